@@ -1,0 +1,11 @@
+namespace Rennetor.Shared.Models;
+
+// Period a leaderboard is computed over.
+public enum LeaderboardPeriod
+{
+	/// <summary>
+	/// Period a leaderboard is computed over.
+	/// </summary>
+	Weekly,
+	Monthly,
+}

@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace Rennetor.Client.Views;
+public partial class PersonalFilesSyncView : UserControl { public PersonalFilesSyncView() { InitializeComponent(); } }

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Rennetor.Server.Data;
+using Rennetor.Shared.Models;
+using Rennetor.Shared.Network;
+using Newtonsoft.Json;
+
+namespace Rennetor.Server.Services;
+
+public partial class TcpServerService
+{
+    private async Task HandleSettleGuestOnPayAll(ConnectedClient admin, NetworkMessage msg)
+    {
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int memberId = (int)p.MemberId;
+        var member = _db.GetMemberById(memberId);
+        if (member == null || !member.IsGuest)
+        {
+            await SendOk(admin, "Not a guest — nothing to settle.");
+            return;
+        }
+
+        _db.SettleGuestWalletAndCredits(memberId);
+        LogActivity(admin.Employee?.Id, "guest_wallet_settled",
+            $"Guest {ResolveMemberUsername(memberId)} wallet cleared after Pay All (balance + time credit zeroed, credits marked used)",
+            0, memberId, admin.IpAddress, LogType.ShiftBackup);
+        await BroadcastMemberUpdateAsync(memberId);
+        await SendOk(admin, "Guest wallet settled.");
+    }
+
+    // ── Time Credits ──────────────────────────────────────────────────────
+
+    private async Task HandleGetTimeCredits(ConnectedClient admin, NetworkMessage msg)
+    {
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int memberId = (int)p.MemberId;
+        int? sessionId = p.UserSessionId != null ? (int?)p.UserSessionId : null;
+        var list = _db.GetTimeCredits(memberId, sessionId);
+        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditsData, list));
+    }
+
+    private async Task HandleGetTimeCreditPresets(ConnectedClient admin)
+    {
+        var list = _db.GetTimeCreditPresets();
+        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditPresetsData, list));
+    }
+
+    private async Task HandleSaveTimeCreditPresets(ConnectedClient admin, NetworkMessage msg)
+    {
+        var presets = msg.GetPayload<List<TimeCreditPreset>>()!;
+        _db.SaveTimeCreditPresets(presets);
+        await SendOk(admin, "Presets saved.");
+    }
+
+    private async Task HandleResolveTimeCredit(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, "admin:transferdebt")) return;
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int sessionId = (int)p.SessionId;
+        var session = _db.GetSession(sessionId);
+        if (session == null) { await SendError(admin, "Session not found."); return; }
+        _db.SetSessionTimeCreditResolved(sessionId);
+        LogActivity(admin.Employee?.Id, "time_credit_resolved",
+            $"Session #{sessionId} unused time written off",
+            session.ComputerNumber, session.MemberId, admin.IpAddress, LogType.Session);
+        if (session.MemberId.HasValue) await BroadcastMemberUpdateAsync(session.MemberId.Value);
+        await SendOk(admin, "Marked as done.");
+    }
+
+    private async Task HandleLock(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, "admin:lockcomputer")) return;
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int computerNumber = (int)p.ComputerNumber;
+        lock (_computersLock) { var c = Find(computerNumber); if (c != null) c.Status = ComputerStatus.Locked; }
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.ComputerLockCommand, new { Reason = "locked" }));
+        await SendOk(admin, $"{ResolveDeviceName(computerNumber)} locked");
+        await NotifyAdmins(computerNumber);
+    }
+
+    private async Task HandleSetLogoutDisallowed(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, "admin:disallowlogout")) return;
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int computerNumber = (int)p.ComputerNumber;
+        bool disallowed = p.Disallowed != null && (bool)p.Disallowed;
+        Computer? comp;
+        lock (_computersLock)
+        {
+            comp = Find(computerNumber);
+            if (comp != null) comp.LogoutDisallowed = disallowed;
+        }
+        if (comp == null) { await SendError(admin, "Unknown device"); return; }
+        SendLogoutButtonState(computerNumber, comp.ActiveMemberId);
+        await SendOk(admin, disallowed ? $"Logout disallowed on {ResolveDeviceName(computerNumber)}" : $"Logout re-allowed on {ResolveDeviceName(computerNumber)}");
+        await NotifyAdmins(computerNumber);
+    }
+}

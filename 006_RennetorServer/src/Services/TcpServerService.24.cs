@@ -1,0 +1,174 @@
+using System.IO.Compression;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+using Rennetor.Server.Data;
+using Rennetor.Shared.Constants;
+using Rennetor.Shared.Helpers;
+using Rennetor.Shared.Models;
+using Rennetor.Shared.Network;
+using Newtonsoft.Json;
+using Serilog;
+using ModelLogType = Rennetor.Shared.Models.LogType;
+using LocalStorageService = Rennetor.Server.Services.LocalStorageService;
+
+namespace Rennetor.Server.Services;
+
+public partial class TcpServerService
+{
+    private readonly DatabaseService _db;
+    private async Task HandleGetMemberLogs(ConnectedClient admin, NetworkMessage msg)
+    {
+        dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int    mid  = (int)req.MemberId;
+        int    days = req.Days != null ? (int)req.Days : 30;
+        int    lim  = req.Limit != null ? (int)req.Limit : 0;
+        int    off  = req.Offset != null ? (int)req.Offset : 0;
+        var    logs = _db.GetLogsForMember(mid, days, lim, off);
+        await SendTo(admin, NetworkMessage.Create(MessageType.MemberLogsData, logs));
+    }
+
+    // ─────────────────────────────────────────────────────────────────────────
+    // Session HIDE / VOID
+    // ─────────────────────────────────────────────────────────────────────────
+
+    private async Task HandleMarkSessionPaid(ConnectedClient admin, NetworkMessage msg)
+    {
+        dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int sid = (int)req.SessionId;
+
+        bool applied = _db.MarkSessionPaid(sid, admin.Employee?.Id,
+            admin.Employee?.Username);
+
+        if (applied)
+        {
+            Services.LocalStorageService.DeleteBudgetForSession(sid);
+            _db.AddLog(new ActivityLog
+            {
+                EmployeeId     = admin.Employee?.Id,
+                EmployeeName   = admin.Employee?.Username ?? "admin",
+                LogType        = ModelLogType.System,
+                Action         = ActivityActions.PaymentRemoved,
+                IsFinancial    = true,
+                Details        = $"Session #{sid} marked PAID by {admin.Employee?.Username ?? "admin"}",
+                IpAddress      = admin.IpAddress
+            });
+            await SendOk(admin, "Session marked as paid");
+            await SendInitialData(admin);
+        }
+        else
+        {
+            await SendError(admin, "Session not found or not unpaid");
+        }
+    }
+
+    private async Task HandleMarkSessionUnpaid(ConnectedClient admin, NetworkMessage msg)
+    {
+        dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int sid = (int)req.SessionId;
+
+        int? memberIdBefore = _db.GetSession(sid)?.MemberId;
+        _db.MarkSessionUnpaid(sid);
+        LogActivity(admin.Employee?.Id, "payment_hidden",
+            $"Session {sid} hidden from Logouts by {admin.Employee?.Username ?? "admin"}",
+            0, null, admin.IpAddress, ModelLogType.System);
+
+        if (memberIdBefore.HasValue)
+            await BroadcastMemberUpdateAsync(memberIdBefore.Value);
+
+        await SendOk(admin, "Session hidden from Logouts");
+        var updated = _db.GetUnpaidSessions();
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsData, updated));
+    }
+
+    private async Task HandleHideSession(ConnectedClient admin, NetworkMessage msg)
+    {
+        dynamic req       = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int     sessionId = (int)req.SessionId;
+
+        int? memberId = _db.GetSession(sessionId)?.MemberId;
+        _db.HideSession(sessionId);
+        var unpaidAfterHide = _db.GetUnpaidSessions();
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsData, unpaidAfterHide));
+        if (memberId.HasValue)
+            _ = BroadcastMemberUpdateAsync(memberId.Value);
+    }
+
+    private async Task HandleVoidSession(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, AdminPermissions.VoidWithReason))
+            return;
+
+        dynamic req       = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int     sessionId = (int)req.SessionId;
+        string? reason    = req.Reason?.ToString();
+
+        var session = _db.GetSession(sessionId);
+        _db.VoidSession(sessionId, admin.Employee?.Id, reason);
+
+        if (session != null)
+        {
+            string memberUsername = ResolveMemberUsername(session.MemberId);
+            var nb = session.MemberId.HasValue ? _db.GetMemberBalance(session.MemberId.Value) : 0m;
+            var cur = LoadCurrency();
+            var reasonSuffix = string.IsNullOrWhiteSpace(reason) ? "" : $" | Reason: {reason}";
+            _db.AddLog(new ActivityLog
+            {
+                EmployeeId         = admin.Employee?.Id,
+                EmployeeName       = ResolveEmployeeName(admin.Employee?.Id),
+                MemberId           = session.MemberId,
+                MemberUsername     = memberUsername,
+                LogType            = ModelLogType.System,
+                Action             = ActivityActions.SessionVoided,
+                Details            = $"Session #{sessionId} #{session.ReceiptCode ?? "?"} | " +
+                                     $"Station: {session.ComputerNumber} | " +
+                                     $"Cost: {MoneyFormatter.Format(session.TotalCost, cur)} | " +
+                                     $"Balance: {MoneyFormatter.Format(nb, cur)}{reasonSuffix} | " +
+                                     $"By: {ResolveEmployeeName(admin.Employee?.Id)}",
+                IpAddress          = admin.IpAddress
+            });
+        }
+
+        await SendOk(admin, "Session voided");
+    }
+
+    private async Task HandleTransferDebt(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, "admin:transferdebt"))
+            return;
+
+        dynamic req       = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int     sessionId = (int)req.SessionId;
+        int     memberId  = (int)req.MemberId;
+
+        var session   = _db.GetSession(sessionId);
+        var empName   = ResolveEmployeeName(admin.Employee?.Id);
+        bool debited  = _db.TransferDebtToMember(sessionId, memberId, admin.Employee?.Id, empName);
+        var balAfter  = _db.GetMemberBalance(memberId);
+
+        _db.AddLog(new ActivityLog
+        {
+            EmployeeId   = admin.Employee?.Id,
+            EmployeeName = empName,
+            MemberId     = memberId,
+            MemberUsername = ResolveMemberUsername(memberId),
+            LogType      = ModelLogType.System,
+            Action       = "debt_transferred",
+            Details      = debited
+                ? $"Session {sessionId} debt moved to member | Cost: {MoneyFormatter.Format(session?.TotalCost ?? 0, LoadCurrency())} | Balance after: {MoneyFormatter.Format(balAfter, LoadCurrency())}"
+                : $"Session {sessionId} debt moved to member | Cost: {MoneyFormatter.Format(session?.TotalCost ?? 0, LoadCurrency())} | Insufficient balance ({MoneyFormatter.Format(balAfter, LoadCurrency())}) — left unpaid",
+            IsFinancial  = true,
+            Cost         = session?.TotalCost ?? 0,
+            UserBalance  = balAfter,
+            IsPaid       = debited,
+            IpAddress    = admin.IpAddress
+        });
+
+        await BroadcastMemberUpdateAsync(memberId);
+        await SendOk(admin, "Debt transferred to member account");
+
+        var updated = _db.GetUnpaidSessions();
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsData, updated));
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Collections.Concurrent;
+using Newtonsoft.Json;
+using Rennetor.Shared.Network;
+
+namespace Rennetor.Server.Services
+{
+    public partial class TcpServerService
+    {
+        private async Task HandleVoiceFrameToClient(ConnectedClient admin, NetworkMessage msg)
+        {
+            if (!await CheckAdminPermission(admin, "admin:voicechat")) return;
+            dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+            int targetPcNumber = (int)data.ComputerNumber;
+            SendToPC(targetPcNumber, NetworkMessage.Create(MessageType.VOICE_FRAME_SERVER, new { Data = (string)data.Data }));
+        }
+
+        private Task HandleStopVoiceChat(ConnectedClient admin, NetworkMessage msg)
+        {
+            dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+            int pcNumber = (int)data.ComputerNumber;
+            _voiceWatchers.TryRemove(pcNumber, out _);
+            SendToPC(pcNumber, NetworkMessage.Create(MessageType.VOICE_STOP_SERVER, new { }));
+            Log($"Voice chat stopped for PC-{pcNumber:D2}");
+            return Task.CompletedTask;
+        }
+
+        private async Task HandleRequestFileTransferSession(ConnectedClient admin, NetworkMessage msg)
+        {
+            if (!await CheckAdminPermission(admin, "admin:filetransfer")) return;
+            dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+            int pcNumber = (int)data.ComputerNumber;
+
+            // RelayMode: optional bool in request payload. Off by default.
+            bool relayMode = data.RelayMode != null && (bool)data.RelayMode;
+
+            _fileTransferWatchers[pcNumber] = admin;
+
+            string sessionToken = "";
+            if (!relayMode)
+            {
+                sessionToken = Guid.NewGuid().ToString("N");
+                _fileTransferTokens[pcNumber] = sessionToken;
+            }
+            else
+            {
+                _fileTransferTokens.TryRemove(pcNumber, out _);
+            }
+
+            SendToPC(pcNumber, NetworkMessage.Create(
+                MessageType.FILE_TRANSFER_SESSION,
+                new
+                {
+                    RelayMode = relayMode,
+                    SessionToken = sessionToken
+                }
+            ));
+
+            Log($"File transfer requested for PC-{pcNumber:D2} (relay={relayMode}) by {admin.Employee?.Username}");
+        }
+
+        private async Task HandleFileTransferPort(ConnectedClient client, NetworkMessage msg)
+        {
+            if (_fileTransferWatchers.TryGetValue(client.ComputerNumber, out var admin))
+            {
+                _fileTransferTokens.TryGetValue(client.ComputerNumber, out var token);
+                await SendTo(admin, NetworkMessage.Create(
+                    MessageType.FILE_TRANSFER_AGENT_READY,
+                    new
+                    {
+                        ComputerNumber = client.ComputerNumber,
+                        AgentIp = client.IpAddress,
+                        Port = (object)JsonConvert.DeserializeObject<dynamic>(msg.Payload).Port,
+                        SessionToken = token ?? ""
+                    }
+                ));
+            }
+        }
+
+        private async Task HandleFileTransferSessionReady(ConnectedClient client, NetworkMessage msg)
+        {
+            // Agent reports ready — forward to admin
+            if (_fileTransferWatchers.TryGetValue(client.ComputerNumber, out var admin))
+            {
+                await SendTo(admin, NetworkMessage.Create(
+                    MessageType.FILE_TRANSFER_SESSION_READY,
+                    new { ComputerNumber = client.ComputerNumber }
+                ));
+            }
+        }
+
+        private Task HandleStopFileTransferSession(ConnectedClient admin, NetworkMessage msg)
+        {
+            dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+            int pcNumber = (int)data.ComputerNumber;
+            _fileTransferWatchers.TryRemove(pcNumber, out _);
+            _fileTransferTokens.TryRemove(pcNumber, out _);
+            SendToPC(pcNumber, NetworkMessage.Create(MessageType.FILE_TRANSFER_SESSION_STOP, new { }));
+            Log($"File transfer stopped for PC-{pcNumber:D2}");
+            return Task.CompletedTask;
+        }
+
+        private Task HandleFileTransferRequestRelay(ConnectedClient admin, NetworkMessage msg)
+        {
+            dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+            int pcNumber = (int)data.ComputerNumber;
+            string requestId = (string)data.RequestId;
+            string op = (string)data.Op;
+            string payload = (string)data.Payload;
+
+            SendToPC(pcNumber, NetworkMessage.Create(
+                MessageType.FILE_TRANSFER_REQUEST_RELAY,
+                new { RequestId = requestId, Op = op, Payload = payload }
+            ));
+            return Task.CompletedTask;
+        }
+    }
+}
