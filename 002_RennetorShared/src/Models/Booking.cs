@@ -37,7 +37,7 @@ namespace Rennetor.Shared.Models
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
         public decimal AmountPaid { get; set; } = 0;
-        public BookingStatus Status { get; set; } = BookingStatus.Reserved;
+        public BookingStatus Status { get; set; } = BookingStatus.Active;
         public string Notes { get; set; } = string.Empty;
         public string CreatedByName { get; set; } = string.Empty;
         public DateTime CreatedAt { get; set; } = DateTime.Now;

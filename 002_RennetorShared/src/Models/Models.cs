@@ -631,8 +631,6 @@ namespace Rennetor.Shared.Models
 namespace Rennetor.Shared.Models
 {
     // ── Leaderboard shared models ─────────────────────────────────────────────
-    public enum LeaderboardPeriod { Daily, Weekly, Monthly, Yearly }
-
     public class LeaderboardEntry
     {
         public int    Rank        { get; set; }
@@ -952,14 +950,6 @@ namespace Rennetor.Shared.Models
 
 namespace Rennetor.Shared.Models
 {
-    public enum OfferType
-    {
-        Savings,        // flat-rate savings: price → lower price, covers sessions/+products
-        SaveMoney,      // % savings: e.g. 20% off all sessions/products
-        FreeMinutes,    // time credit: gift free session minutes
-        Refund,         // cashback: return % of spending as time credit
-    }
-
     public class OfferPackage
     {
         // ── Identity ──────────────────────────────────────────────────────────

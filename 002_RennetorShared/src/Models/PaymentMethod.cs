@@ -17,7 +17,7 @@ public class PaymentMethod
     public bool FullAccessOnly { get; set; } = false;
 
     /// <summary>True for the OS Default and Balance methods — cannot be deleted.</summary>
-    public bool IsSystemDefault => Type is PaymentMethodType.SystemDefault or PaymentMethodType.Balance;
+    public bool IsSystemDefault => Type is PaymentMethodType.Cash or PaymentMethodType.Balance;
 
     /// <summary>Display label — "Bank Name (12345)" or just the name if no account.</summary>
     public string DisplayLabel => string.IsNullOrWhiteSpace(BankAccount)

@@ -22,7 +22,7 @@ public class ProductRequest
     /// Uses local time, not UTC.
     /// </summary>
     public DateTime CreatedAt { get; set; } = DateTime.Now;
-    public ProductRequestStatus Status { get; set; } = ProductRequestStatus.Waiting;
+    public ProductRequestStatus Status { get; set; } = ProductRequestStatus.Pending;
 
     /// <summary>
     /// Set by admin when approving a member request.

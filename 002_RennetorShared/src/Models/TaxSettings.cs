@@ -11,9 +11,9 @@ public class TaxSettings
     /// A percentage, so 18 means 18%, not 0.18.
     /// </summary>
     public decimal SessionRate { get; set; }   // e.g. 18 = 18%
-    public TaxMode SessionMode { get; set; } = TaxMode.AddedOnTop;
+    public TaxMode SessionMode { get; set; } = TaxMode.Excluded;
     public decimal ProductRate { get; set; }
-    public TaxMode ProductMode { get; set; } = TaxMode.AddedOnTop;
+    public TaxMode ProductMode { get; set; } = TaxMode.Excluded;
 
     /// <summary>
     /// Applies a rate to a gross amount and returns the taxed gross.
@@ -31,7 +31,7 @@ public class TaxSettings
         // taxed.
         if (!Enabled || rate <= 0m || baseAmount <= 0m)
             return (baseAmount, 0m);
-        if (mode == TaxMode.AddedOnTop)
+        if (mode == TaxMode.Excluded)
         {
             // For example, 10.00 at 18% gives a tax of 1.80 and a gross of 11.80.
             decimal tax = Math.Round(baseAmount * rate / 100m, 2, MidpointRounding.AwayFromZero);
