@@ -5,13 +5,13 @@ internal class Program
 {
     private static void Main(string[] args)
     {
-        // Resolve our own identity from the module path.
-        var processPath = Process.GetCurrentProcess().MainModule?.FileName ?? Environment.ProcessPath ?? "";
+        // Resolve our own identity from our own assembly (under Mono the process module is mono itself).
+        var processPath = typeof(Program).Assembly.Location;
         var selfDir = Path.GetDirectoryName(processPath) ?? AppContext.BaseDirectory;
         var selfName = Path.GetFileName(processPath);
         var selfDll = Path.GetFileNameWithoutExtension(selfName) + ".dll";
 
-        Log($"updater starting, args={string.Join(' ', args)}");
+        Log($"updater starting, args={string.Join(" ", args)}");
 
         // Clean up .old files left by a previous update run (running .NET files can be
         // renamed even when locked — this is how we safely swap our own DLL/exe).
@@ -69,7 +69,7 @@ internal class Program
         for (var index = 0; index < files.Length; index++)
         {
             var src = files[index];
-            var relativePath = Path.GetRelativePath(staging, src);
+            var relativePath = src.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var dest = Path.Combine(appDir, relativePath);
             try
             {
