@@ -111,7 +111,7 @@ public partial class App : Application
             // limit as exceeded.
             await vm.License.ValidateAsync(vm.Computers.Count);
 
-            if (vm.License.Status == LicenseStatus.ExceedingLimit)
+            if (vm.License.Status == LicenseStatus.DeviceLimitExceeded)
             {
                 // When over the limit, devices are reduced to fit and the license is checked again
                 // with the new count; any status other than Valid still leads to the dialog below.
@@ -129,7 +129,7 @@ public partial class App : Application
                 // it, and set to null so later steps skip it.
                 splash.CloseSplash(); splash = null;
 
-                var licenseDialog = new LicenseWindow(vm.License, () => vm.Computers.Count, vm.EnforceDeviceLimit, firstRun: true);
+                var licenseDialog = new LicenseWindow(vm.License, () => vm.Computers.Count, vm.EnforceDeviceLimit, blocking: true);
                 licenseDialog.ShowDialog();
 
                 // Closing the dialog without activating, or activating without reaching Valid,

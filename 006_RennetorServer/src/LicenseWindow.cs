@@ -210,14 +210,14 @@ namespace Rennetor.Server
             _statusText.Text = _license.Status switch
             {
                 LicenseStatus.Valid               => license != null ? $"Licensed to {license.CustomerName}, valid until {license.ExpiresAtUtc:yyyy-MM-dd}. Enter a new key below to renew or replace this license." : "License is active.",
-                LicenseStatus.NoLicense           => "No license activated. Enter a license key below to activate.",
-                LicenseStatus.InvalidOrCorrupt    => "The provided license key is invalid or corrupted.",
+                LicenseStatus.Missing             => "No license activated. Enter a license key below to activate.",
+                LicenseStatus.BadSignature        => "The provided license key is invalid or corrupted.",
                 LicenseStatus.HardwareMismatch    => "This license was issued for different hardware. Contact support for a license bound to this machine.",
                 LicenseStatus.Expired             => license != null ? $"Your license expired on {license.ExpiresAtUtc:yyyy-MM-dd}. Please renew." : "Your license has expired.",
-                LicenseStatus.ClockTampering      => "The system clock does not match network time. Correct the system clock and try again.",
+                LicenseStatus.ClockRollback       => "The system clock does not match network time. Correct the system clock and try again.",
                 LicenseStatus.DeviceLimitExceeded => license != null ? $"This license allows up to {license.MaxDevices} device(s), but {_getDeviceCount()} are configured. Remove devices or upgrade your license." : "Device limit exceeded.",
                 LicenseStatus.Revoked             => "This license has been revoked. Contact support.",
-                LicenseStatus.RequiresFirstOnlineActivation => "First-time activation requires an internet connection. Connect to the internet and try again.",
+                LicenseStatus.ActivationRequiresInternet => "First-time activation requires an internet connection. Connect to the internet and try again.",
                 _                                 => "",
             };
         }

@@ -27,4 +27,8 @@ public class MilestoneConfig
     public string AllowedUserGroupIds    { get; set; } = ""; 
     // UI flat field
     public string AllowedUserGroupNames  { get; set; } = "All Groups"; 
+
+    /// <summary>True once the member's lifetime total for Metric reaches ThresholdValue (minutes counted as whole hours).</summary>
+    public bool IsMetricReached(decimal totalSpent, long totalMinutes)
+        => Metric == MilestoneMetric.TotalSpending ? totalSpent >= ThresholdValue : totalMinutes / 60 >= ThresholdValue;
 }

@@ -435,4 +435,16 @@ public enum MessageType
     /// This is the newest kind. New members go after it.
     /// </summary>
     RollbackPreviewResult,
+    // Replies the Admin dispatcher consumes without raising an event
+    UpdateFileResponse,
+    SliceResponse,
+    LogFilesResponse,
+    ExportInstallerResult,
+    BuildAndUploadInstallerResult,
+    CheckForUpdatesResult,
+    // Server: admin refresh notices relayed to every admin; duplicate device id notice to admins
+    AdminRefreshProducts,
+    AdminRefreshApps,
+    AdminRefreshChatAccent,
+    DuplicateDeviceId,
 }

@@ -29,11 +29,11 @@ namespace Rennetor.Admin.Services
                     ComputerStatusChanged?.Invoke(msg.GetPayload<Computer>()); break;
                 case MessageType.MemberList:
                     MemberListReceived?.Invoke(msg.GetPayload<List<Member>>()); break;
-                case MessageType.MemberUpdated:
+                case MessageType.MemberData:
                     MemberUpdated?.Invoke(msg.GetPayload<Member>()); break;
-                case MessageType.MemberAddedNotify:
+                case MessageType.MemberAddedFull:
                     MemberAddedFull?.Invoke(msg.GetPayload<Member>()); break;
-                case MessageType.MemberDeletedNotify:
+                case MessageType.MemberDeleted:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       // A missing MemberId makes the int cast throw before the event is raised.
                       MemberDeleted?.Invoke((int)p.MemberId); break; }
@@ -43,7 +43,7 @@ namespace Rennetor.Admin.Services
                     RateListReceived?.Invoke(msg.GetPayload<List<Rate>>()); break;
                 case MessageType.ProductList:
                     ProductListReceived?.Invoke(msg.GetPayload<List<Product>>()); break;
-                case MessageType.ProductStockUpdated:
+                case MessageType.ProductStockUpdate:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       // Both ProductId and NewStock are required for the cast. The new stock value
                       // is passed through exactly as received.
@@ -58,7 +58,7 @@ namespace Rennetor.Admin.Services
                     SessionProductListReceived?.Invoke(msg.GetPayload<List<SessionProduct>>()); break;
                 case MessageType.ProductRequestList:
                     ProductRequestListReceived?.Invoke(msg.GetPayload<List<ProductRequest>>()); break;
-                case MessageType.ProductRequestArrived:
+                case MessageType.ProductRequestNotify:
                     ProductRequestArrived?.Invoke(msg.GetPayload<ProductRequest>()); break;
                 case MessageType.BookingList:
                     BookingListReceived?.Invoke(msg.GetPayload<List<Booking>>()); break;
@@ -78,9 +78,9 @@ namespace Rennetor.Admin.Services
                     TrafficStatsReceived?.Invoke(msg.GetPayload<List<TrafficSnapshot>>()); break;
                 case MessageType.UnpaidSessionList:
                     UnpaidSessionListReceived?.Invoke(msg.GetPayload<List<Session>>()); break;
-                case MessageType.ActivityLog:
+                case MessageType.ActivityLogList:
                     ActivityLogListReceived?.Invoke(msg.GetPayload<List<ActivityLog>>()); break;
-                case MessageType.ActivityLogRangeResult:
+                case MessageType.ActivityLogRangeList:
                     ActivityLogRangeReceived?.Invoke(msg.GetPayload<List<ActivityLog>>()); break;
                 case MessageType.MemberSessionList:
                     MemberSessionListReceived?.Invoke(msg.GetPayload<List<Session>>()); break;
@@ -88,24 +88,24 @@ namespace Rennetor.Admin.Services
                     MemberLogListReceived?.Invoke(msg.GetPayload<List<ActivityLog>>()); break;
                 case MessageType.FinancialReportData:
                     FinancialReportDataReceived?.Invoke(msg.GetPayload<FinancialReportPayload>()); break;
-                case MessageType.FinancialAdjustments:
+                case MessageType.FinancialAdjustmentsList:
                     FinancialAdjustmentsReceived?.Invoke(msg.GetPayload<FinancialReportPayload>()); break;
                 case MessageType.PaymentMethodList:
                     PaymentMethodListReceived?.Invoke(msg.GetPayload<List<PaymentMethod>>()); break;
                 case MessageType.SettingsList:
                     // Subscribers always get a dictionary, even when the payload is null.
                     SettingsListReceived?.Invoke(msg.GetPayload<Dictionary<string, string>>() ?? new Dictionary<string, string>()); break;
-                case MessageType.CurrencySetting:
+                case MessageType.CurrencyUpdate:
                     // The stored code is updated before the event is raised, so handlers that read
                     // CurrentCurrencyCode see the new value. A null payload falls back to "IRT".
                     CurrentCurrencyCode = msg.GetPayload<string>() ?? "IRT";
                     CurrencyReceived?.Invoke(CurrentCurrencyCode); break;
-                case MessageType.LanguageSetting:
+                case MessageType.LanguageUpdate:
                     // A null payload falls back to "en". The field is set before LanguageReceived
                     // fires.
                     CurrentLanguageCode = msg.GetPayload<string>() ?? "en";
                     LanguageReceived?.Invoke(CurrentLanguageCode); break;
-                case MessageType.CalendarSystemSetting:
+                case MessageType.CalendarUpdate:
                     // The shared CalendarHelper is switched before subscribers are told, so any
                     // date they format inside their handlers already uses the new calendar. A null
                     // payload falls back to "Christian".
@@ -120,7 +120,7 @@ namespace Rennetor.Admin.Services
                     TimeCreditListReceived?.Invoke(msg.GetPayload<List<MemberTimeCredit>>()); break;
                 case MessageType.TimeCreditPresetList:
                     TimeCreditPresetListReceived?.Invoke(msg.GetPayload<List<TimeCreditPreset>>()); break;
-                case MessageType.UserSession:
+                case MessageType.UserSessionData:
                     UserSessionReceived?.Invoke(msg.GetPayload<UserSession>()); break;
                 case MessageType.OfferPackageList:
                     OfferPackageListReceived?.Invoke(msg.GetPayload<List<OfferPackage>>()); break;
@@ -130,7 +130,7 @@ namespace Rennetor.Admin.Services
                     GiftRequestListReceived?.Invoke(msg.GetPayload<List<GiftRequest>>()); break;
                 case MessageType.GiftRequestNotify:
                     GiftRequestNotify?.Invoke(msg.GetPayload<GiftRequest>()); break;
-                case MessageType.HelpRequestReceived:
+                case MessageType.HelpRequestAlert:
                     { var o = Newtonsoft.Json.Linq.JObject.Parse(msg.Payload);
                       // ComputerNumber must be present, because casting a missing token to int
                       // throws. The name and message may be null.
@@ -138,25 +138,25 @@ namespace Rennetor.Admin.Services
                 case MessageType.MessageReply:
                     { var a = Newtonsoft.Json.Linq.JObject.Parse(msg.Payload);
                       MessageReplyReceived?.Invoke((int)a["ComputerNumber"]!, (string?)a["MemberName"]!, (string?)a["ReplyText"]!); break; }
-                case MessageType.GameWishReceived:
+                case MessageType.GameWishAlert:
                     GameWishReceived?.Invoke(msg.GetPayload<Rennetor.Shared.Models.GameWishInfo>()); break;
-                case MessageType.GameWishListResult:
+                case MessageType.GameWishList:
                     // A null list becomes an empty list, so handlers never receive null here. Most
                     // other list cases pass the GetPayload result through as is.
                     GameWishListReceived?.Invoke(msg.GetPayload<List<Rennetor.Shared.Models.GameWishInfo>>() ?? new()); break;
                 case MessageType.ClientBookingRequest:
                     ClientBookingRequestReceived?.Invoke(msg.GetPayload<Rennetor.Shared.Models.ClientBookingRequestInfo>()); break;
-                case MessageType.ClientBookingRequestListResult:
+                case MessageType.ClientBookingRequestList:
                     // As above, a null payload is replaced by an empty list.
                     ClientBookingRequestListReceived?.Invoke(msg.GetPayload<List<Rennetor.Shared.Models.ClientBookingRequestInfo>>() ?? new()); break;
-                case MessageType.OfferAnalyticsReceived:
+                case MessageType.OfferAnalyticsData:
                     OfferAnalyticsReceived?.Invoke(msg.GetPayload<OfferAnalyticsSummary>()); break;
-                case MessageType.LeaderboardReport:
+                case MessageType.LeaderboardData:
                     LeaderboardReportReceived?.Invoke(msg.GetPayload<LeaderboardPayload>()); break;
                 case MessageType.FileTransferSessionReady:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload); FileTransferSessionReadyReceived?.Invoke((int)p.ComputerNumber); }
                     break;
-                case MessageType.RequestUpdateManifest:
+                case MessageType.UpdateManifest:
                     // Manifest handling runs on the thread pool and is not awaited, so the receive
                     // loop keeps going. Its exceptions stay on the discarded task and do not reach
                     // this method.
@@ -174,7 +174,7 @@ namespace Rennetor.Admin.Services
                 case MessageType.BuildAndUploadInstallerResult:
                 case MessageType.CheckForUpdatesResult:
                     break;
-                case MessageType.ProcessListResult:
+                case MessageType.ProcessListData:
                     { var n = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       // Processes is re-serialized and then parsed as a list of strings.
                       ProcessListReceived?.Invoke((int)n.ComputerNumber, JsonConvert.DeserializeObject<List<string>>(n.Processes.ToString())); break; }
@@ -186,13 +186,13 @@ namespace Rennetor.Admin.Services
                       // A null Message is turned into an empty string, while Command and Success
                       // are required.
                       CommandResultReceived?.Invoke((int)n.ComputerNumber, (string)n.Command, (bool)n.Success, n.Message == null ? "" : (string)n.Message); break; }
-                case MessageType.ScreenshotResult:
+                case MessageType.ScreenshotData:
                     { var f = JsonConvert.DeserializeObject<dynamic>(msg.Payload); ScreenshotReceived?.Invoke((int)f.ComputerNumber, (string)f.ImageBase64); break; }
                 case MessageType.SessionEndedNotify:
                     { var g = JsonConvert.DeserializeObject<JObject>(msg.Payload);
                       // A payload that deserializes to null raises nothing.
                       if (g != null) SessionEndedNotifyReceived?.Invoke(g); break; }
-                case MessageType.DismissedDebtorListResult:
+                case MessageType.DismissedDebtorList:
                     DismissedDebtorListReceived?.Invoke(msg.GetPayload<List<int>>()); break;
                 case MessageType.GuestIdentitySwapped:
                     { var ids = msg.GetPayload<JObject>();
@@ -202,14 +202,14 @@ namespace Rennetor.Admin.Services
                       // The swap is raised only when both ids are present. A half-filled payload
                       // is dropped without any error.
                       if (idA.HasValue && idB.HasValue) GuestIdentitySwapped?.Invoke(idA.Value, idB.Value); break; }
-                case MessageType.FinancialSummaryResult:
+                case MessageType.FinancialSummary:
                     FinancialSummaryReceived?.Invoke(msg.GetPayload<object>()); break;
-                case MessageType.EmployeeProfileResult:
+                case MessageType.EmployeeProfile:
                     EmployeeProfileReceived?.Invoke(msg.GetPayload<Employee>()); break;
-                case MessageType.ChangePasswordResult:
+                case MessageType.AdminReAuthResponse:
                     { dynamic rr = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       bool ok = (bool)rr.Success;
-                      if (!ok) Error?.Invoke((string)rr.Error);
+                      if (!ok) Error?.Invoke((string)rr.Message);
                       // The pending re-auth source is cleared before it is completed, so a second
                       // ChangePasswordResult finds null and does nothing. A reply that arrives
                       // with no pending request is also ignored. The Error event fires first, so
@@ -217,7 +217,7 @@ namespace Rennetor.Admin.Services
                       var tcs = _reauthTcs; _reauthTcs = null; tcs?.SetResult(ok);
                     }
                     break;
-                case MessageType.SuccessResult:
+                case MessageType.Success:
                     {
                         string text = (string)JsonConvert.DeserializeObject<dynamic>(msg.Payload).Message;
                         // MuteSuccessToasts only hides the toast. The MemberAdded parsing below
@@ -236,7 +236,7 @@ namespace Rennetor.Admin.Services
                         }
                         break;
                     }
-                case MessageType.ErrorResult:
+                case MessageType.Error:
                     ErrorMessage?.Invoke((string)JsonConvert.DeserializeObject<dynamic>(msg.Payload).Message); break;
                 case MessageType.SafeShutdown:
                     { var a = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
@@ -264,10 +264,10 @@ namespace Rennetor.Admin.Services
                 case MessageType.VoiceChatPort:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       VoiceChatPortReceived?.Invoke((string)p.ClientIp, (int)p.Port, (int)p.ComputerNumber); break; }
-                case MessageType.VoiceData:
+                case MessageType.VoiceFrameToAdmin:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       VoiceFrameReceived?.Invoke((string)p.Data); break; }
-                case MessageType.VoiceStop:
+                case MessageType.StopVoiceChat:
                     VoiceStopped?.Invoke(); break;
                 case MessageType.FileTransferPort:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
@@ -305,7 +305,7 @@ namespace Rennetor.Admin.Services
                         BatchGuestDebtWarning?.Invoke(items);
                         break;
                     }
-                case MessageType.ForceDisconnect:
+                case MessageType.AdminForceDisconnected:
                     {
                         var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         // When the server gives no reason, this fixed text is shown instead.

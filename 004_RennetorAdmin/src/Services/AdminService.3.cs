@@ -43,7 +43,7 @@ public partial class AdminService
         {
             UpdateStatusChanged?.Invoke("Already up to date.");
             UpdateFinished?.Invoke();
-            await Send(NetworkMessage.Create(MessageType.UpdateRequest, new { Version = CurrentVersionString() }));
+            await Send(NetworkMessage.Create(MessageType.ModuleUpdated, new { Version = CurrentVersionString() }));
         }
     }
 
@@ -183,14 +183,14 @@ public partial class AdminService
     }
 
     public System.Threading.Tasks.Task UpdateCalendarSettingAsync(string calSystem)
-        => Send(NetworkMessage.Create(MessageType.CalendarSettingUpdate,
+        => Send(NetworkMessage.Create(MessageType.UpdateSetting,
             new { Key = "CalendarSystem", Value = calSystem }));
 
     public System.Threading.Tasks.Task GetComputerListAsync()
         => Send(NetworkMessage.Create(MessageType.GetComputerList, new { }));
 
     public System.Threading.Tasks.Task GetProductListAsync()
-        => Send(NetworkMessage.Create(MessageType.GetProductList, new { }));
+        => Send(NetworkMessage.Create(MessageType.GetProducts, new { }));
 
     public System.Threading.Tasks.Task AdjustProductStockAsync(int productId, int delta)
         => Send(NetworkMessage.Create(MessageType.AdjustProductStock,
@@ -219,7 +219,7 @@ public partial class AdminService
         => Send(NetworkMessage.Create(MessageType.GetMember, new { MemberId = memberId }));
 
     public System.Threading.Tasks.Task GetOrCreateGuestMemberAsync(int computerNumber)
-        => Send(NetworkMessage.Create(MessageType.GetMemberIdForPC, new { ComputerNumber = computerNumber }));
+        => Send(NetworkMessage.Create(MessageType.GetOrCreateGuestMember, new { ComputerNumber = computerNumber }));
 
     public System.Threading.Tasks.Task GetBookingsAsync()
         => Send(NetworkMessage.Create(MessageType.GetBookings, new { }));
@@ -251,8 +251,8 @@ public partial class AdminService
 
     public System.Threading.Tasks.Task MarkSessionPaidAsync(int id, int paymentMethodId = 0, decimal balanceToDeduct = 0m,
         decimal bonusToDeduct = 0m, decimal timeBalanceToDeduct = 0m, decimal unusedAmount = 0m)
-        => Send(NetworkMessage.Create(MessageType.MarkPaid,
-            new { Id = id, PaymentMethodId = paymentMethodId, BalanceToDeduct = balanceToDeduct,
+        => Send(NetworkMessage.Create(MessageType.MarkSessionPaid,
+            new { SessionId = id, PaymentMethodId = paymentMethodId, BalanceToDeduct = balanceToDeduct,
                   BonusToDeduct = bonusToDeduct, TimeBalanceToDeduct = timeBalanceToDeduct,
                   UnusedAmount = unusedAmount }));
 
@@ -263,10 +263,10 @@ public partial class AdminService
         => Send(NetworkMessage.Create(MessageType.HideSession, new { SessionId = id }));
 
     public System.Threading.Tasks.Task VoidSessionAsync(int id, string reason = "")
-        => Send(NetworkMessage.Create(MessageType.VoidSession, new { Id = id, Reason = reason }));
+        => Send(NetworkMessage.Create(MessageType.VoidSession, new { SessionId = id, Reason = reason }));
 
     public System.Threading.Tasks.Task TransferDebtToMemberAsync(int sessionId, int memberId)
-        => Send(NetworkMessage.Create(MessageType.TransferSessionDebt,
+        => Send(NetworkMessage.Create(MessageType.TransferDebtToMember,
             new { SessionId = sessionId, TargetMemberId = memberId }));
 
     public System.Threading.Tasks.Task DismissDebtorAsync(int memberId)
@@ -277,7 +277,7 @@ public partial class AdminService
 
     public System.Threading.Tasks.Task TransferGuestDebtToMemberAsync(int guestMemberId, string destUsername)
         => Send(NetworkMessage.Create(MessageType.TransferGuestDebtToMember,
-            new { GuestMemberId = guestMemberId, DestinationUsername = destUsername }));
+            new { GuestMemberId = guestMemberId, DestUsername = destUsername }));
 
     public System.Threading.Tasks.Task ResolveTimeCreditAsync(int sessionId)
         => Send(NetworkMessage.Create(MessageType.ResolveTimeCredit, new { SessionId = sessionId }));
@@ -349,7 +349,7 @@ public partial class AdminService
         => Send(NetworkMessage.Create(MessageType.GetOfferAnalytics, new { }));
 
     public System.Threading.Tasks.Task GetLeaderboardReportAsync(DateTime from, DateTime to, int? appId = null)
-        => Send(NetworkMessage.Create(MessageType.GetLeaderboardReport, new { From = from.ToString("o"), To = to.ToString("o"), AppId = appId }));
+        => Send(NetworkMessage.Create(MessageType.GetLeaderboard, new { From = from.ToString("o"), To = to.ToString("o"), AppId = appId }));
 
     public System.Threading.Tasks.Task MarkProductPaidAsync(int memberId, int productId, int paymentMethodId,
         decimal balanceToDeduct = 0m, decimal bonusToDeduct = 0m, decimal discountToDeduct = 0m, int? discountOfferId = null)
@@ -402,21 +402,21 @@ public partial class AdminService
 
     public System.Threading.Tasks.Task StartPrepaidPaidSessionAsync(
         int n, int m, int pmId, int playerCount = 1, bool bypassGuestDebt = false)
-        => Send(NetworkMessage.Create(MessageType.StartPrepaidPaidSession,
-            new { ComputerNumber = n, MinutesPurchased = m, PaymentMethodId = pmId,
+        => Send(NetworkMessage.Create(MessageType.StartPrepaidPaid,
+            new { ComputerNumber = n, Minutes = m, PaymentMethodId = pmId,
                   PlayerCount = playerCount, BypassGuestDebt = bypassGuestDebt }));
 
     public System.Threading.Tasks.Task StartPrepaidSessionAsync(int n, int m, int playerCount = 1,
         bool bypassGuestDebt = false)
         => Send(NetworkMessage.Create(MessageType.StartPrepaidSession,
-            new { ComputerNumber = n, MinutesPurchased = m, PlayerCount = playerCount,
+            new { ComputerNumber = n, Minutes = m, PlayerCount = playerCount,
                   BypassGuestDebt = bypassGuestDebt }));
 
     public System.Threading.Tasks.Task StartPostpaidSessionAsync(
         int n, string name = "Guest", int? mId = null,
         int playerCount = 1, bool bypassGuestDebt = false, string? username = null)
         => Send(NetworkMessage.Create(MessageType.StartPostpaidSession,
-            new { ComputerNumber = n, Name = name, MemberId = mId, PlayerCount = playerCount,
+            new { ComputerNumber = n, MemberName = name, MemberId = mId, PlayerCount = playerCount,
                   BypassGuestDebt = bypassGuestDebt, Username = username }));
 
     public System.Threading.Tasks.Task StopSessionAsync(int n)

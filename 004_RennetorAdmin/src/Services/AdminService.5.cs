@@ -52,7 +52,7 @@ public partial class AdminService
             });
             _stream = sslStream;
 
-            var msg = NetworkMessage.Create(MessageType.AdminLoginRequest,
+            var msg = NetworkMessage.Create(MessageType.AdminConnect,
                 new
                 {
                     Username        = username,
@@ -89,9 +89,9 @@ public partial class AdminService
 
             // Confirmation is reported only when the server sets the flag; Error is raised either
             // way with the server's message.
-            bool requiresConfirmation = doc.RequiresConfirmation != null && (bool)doc.RequiresConfirmation;
+            bool requiresConfirmation = doc.DeviceConflict != null && (bool)doc.DeviceConflict;
 
-            Error?.Invoke((string)doc.Error);
+            Error?.Invoke((string)doc.Message);
             return requiresConfirmation ? AdminConnectResult.RequiresConfirmation : AdminConnectResult.Failed;
         }
         catch (Exception ex)

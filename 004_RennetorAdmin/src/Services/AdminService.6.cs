@@ -86,7 +86,7 @@ namespace Rennetor.Admin.Services
                     _updateFilesComplete   = 0;
                 }
 
-                await Send(NetworkMessage.Create(MessageType.RequestModuleUpdate,
+                await Send(NetworkMessage.Create(MessageType.UpdateFileRequest,
                     new { module = "admin", files = filesNeeded }));
             }
             catch (Exception)

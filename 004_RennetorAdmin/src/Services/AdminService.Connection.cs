@@ -47,7 +47,7 @@ public partial class AdminService
             string curV = CurrentVersionString();
             // Reports only when a previous version was recorded and differs from the running one.
             if (prev.Length > 0 && prev != curV)
-                await Send(NetworkMessage.Create(MessageType.Cmd_UpdateReport,
+                await Send(NetworkMessage.Create(MessageType.ModuleUpdated,
                     new { Kind = "admin", PreviousVersion = prev, CurrentVersion = curV }));
         }
         catch { }

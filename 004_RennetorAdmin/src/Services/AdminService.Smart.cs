@@ -15,7 +15,7 @@ public partial class AdminService
     /// </summary>
     public Task AddTimeCreditAsync(int memberId, decimal amount, bool isPaid,
         string notes = "", int? paymentMethodId = null)
-    => Send(NetworkMessage.Create(MessageType.Cmd_AddTimeCredit,
+    => Send(NetworkMessage.Create(MessageType.AddTimeCredit,
                new { memberId, amount, isPaid, notes, paymentMethodId }));
 
     /// <summary>
@@ -24,7 +24,7 @@ public partial class AdminService
     /// </summary>
     public Task BatchAddTimeCreditAsync(IEnumerable<(int MemberId, decimal Amount)> items,
         bool isPaid, string notes = "", int? paymentMethodId = null)
-        => Send(NetworkMessage.Create(MessageType.Cmd_BatchAddTimeCredit,
+        => Send(NetworkMessage.Create(MessageType.BatchAddTimeCredit,
                new
                {
                    items = items.Select(x => new { MemberId = x.MemberId, Amount = x.Amount }).ToList(),
@@ -40,29 +40,29 @@ public partial class AdminService
         int? paymentMethodId = null,
         decimal balanceToDeduct = 0, decimal bonusToDeduct = 0, decimal timeBalanceToDeduct = 0,
         decimal? payableAmount = null)
-    => Send(NetworkMessage.Create(MessageType.Cmd_MarkTimeCreditPaid,
+    => Send(NetworkMessage.Create(MessageType.MarkTimeCreditPaid,
                new { memberId, creditId, paymentMethodId, balanceToDeduct, bonusToDeduct, timeBalanceToDeduct, payableAmount }));
 
     public Task VoidTimeCreditAsync(int creditId, int memberId, string reason = "")
-        => Send(NetworkMessage.Create(MessageType.Cmd_VoidTimeCredit,
+        => Send(NetworkMessage.Create(MessageType.VoidTimeCredit,
                new { creditId, memberId, reason }));
 
     public Task SettleGuestOnPayAllAsync(int memberId)
-        => Send(NetworkMessage.Create(MessageType.Cmd_SettleGuestOnPayAll,
+        => Send(NetworkMessage.Create(MessageType.SettleGuestOnPayAll,
                new { MemberId = memberId }));
 
     /// <summary>Requests a member's time credits, optionally scoped to a session.</summary>
     public Task GetTimeCreditsAsync(int memberId, int? userSessionId = null)
-        => Send(NetworkMessage.Create(MessageType.Cmd_GetTimeCredits,
+        => Send(NetworkMessage.Create(MessageType.GetTimeCredits,
                new { memberId, userSessionId }));
 
     public Task GetTimeCreditPresetsAsync()
-        => Send(NetworkMessage.Create(MessageType.Cmd_GetTimeCreditPresets, new { }));
+        => Send(NetworkMessage.Create(MessageType.GetTimeCreditPresets, new { }));
 
     /// <summary>
     /// The full preset list is sent as the payload.
     /// </summary>
     public Task SaveTimeCreditPresetsAsync(System.Collections.Generic.List<Rennetor.Shared.Models.TimeCreditPreset> presets)
-        => Send(NetworkMessage.Create(MessageType.Cmd_SaveTimeCreditPresets, presets));
+        => Send(NetworkMessage.Create(MessageType.SaveTimeCreditPresets, presets));
 
 }

@@ -53,7 +53,7 @@ public partial class DatabaseService
                     {
                         string cur = GetSetting("Currency", "IRT");
                         AddLog(new ActivityLog { MemberId=memberId, MemberUsername=GetMemberById(memberId)?.Username??"",
-                            LogType=LogType.Success, Action="cashback_earned",
+                            LogType=LogType.Member, Action="cashback_earned",
                             Details=$"Cashback {pkg.PercentValue}% on {MoneyFormatter.Format(totalPaid,cur)} = {MoneyFormatter.Format(bonus,cur)} from '{pkg.Name}'" });
                     }
                 }
@@ -98,7 +98,7 @@ public partial class DatabaseService
                 if (m.IsRepeatable)
                 {
                     // Award all outstanding tiers (multiple if spending jumped past several thresholds)
-                    long currentTier = m.Metric == MilestoneMetric.ReachSpending
+                    long currentTier = m.Metric == MilestoneMetric.TotalSpending
                         ? (long)(progressSpent / m.ThresholdValue)
                         : progressMinutes / 60 / m.ThresholdValue;
                     int awarded = GetMilestoneAwardCount(memberId, m.Id);
@@ -118,7 +118,7 @@ public partial class DatabaseService
                             if (dropResult >= 0 && rewardPkg != null && rewardPkg.Type == OfferType.Discount && rewardPkg.AppliesToSessions)
                                 totalBonusEarned += rewardPkg.AmountValue;
                             AddLog(new ActivityLog { MemberId=memberId, MemberUsername=GetMemberById(memberId)?.Username??"",
-                                LogType=LogType.Success,
+                                LogType=LogType.Member,
                                 Action=dropResult >= 0 ? "milestone_reward" : "milestone_reward_skipped",
                                 Details=dropResult >= 0
                                     ? $"Milestone '{m.Name}' tier {awarded+tier} reached — '{m.RewardOfferPackageName}' granted"
@@ -133,7 +133,7 @@ public partial class DatabaseService
                 else if (!HasMilestoneBeenAwarded(memberId, m.Id))
                 {
                     // One-time milestone
-                    bool reached = m.Metric == MilestoneMetric.ReachSpending
+                    bool reached = m.Metric == MilestoneMetric.TotalSpending
                         ? progressSpent >= m.ThresholdValue
                         : progressMinutes / 60 >= m.ThresholdValue;
 
@@ -149,14 +149,14 @@ public partial class DatabaseService
                             // a one-time milestone from firing again on later payments.
                             RecordMilestoneAwarded(memberId, m.Id);
                             AddLog(new ActivityLog { MemberId=memberId, MemberUsername=GetMemberById(memberId)?.Username??"",
-                                LogType=LogType.Success, Action="milestone_reward",
+                                LogType=LogType.Member, Action="milestone_reward",
                                 Details=$"Milestone '{m.Name}' reached — '{m.RewardOfferPackageName}' granted" });
                         }
                         else
                         {
                             // Skipped: do NOT record as awarded so it retries next session
                             AddLog(new ActivityLog { MemberId=memberId, MemberUsername=GetMemberById(memberId)?.Username??"",
-                                LogType=LogType.Success, Action="milestone_reward_skipped",
+                                LogType=LogType.Member, Action="milestone_reward_skipped",
                                 Details=$"Milestone '{m.Name}' reached but '{m.RewardOfferPackageName}' skipped (active offer limit) — will retry" });
                         }
                     }
@@ -338,7 +338,7 @@ public partial class DatabaseService
         c.Parameters.AddWithValue("@mid",memberId);
         // joinedFlags tells the reader to take the four extra OfferPackages columns after
         // CoverRemaining. The LEFT JOIN keeps offers whose package no longer exists.
-        using var r=c.ExecuteReader(); while(r.Read()) list.Add(ReadMemberOffer(r, joinedFlags:true));
+        using var r=c.ExecuteReader(); while(r.Read()) list.Add(ReadMemberOffer(r, hasPkgCols:true));
         return list;
     }
 
@@ -388,7 +388,7 @@ public partial class DatabaseService
             if (reverseAmt<=0) continue;
             total+=reverseAmt;
             AddLog(new ActivityLog { MemberId=memberId, MemberUsername=uname,
-                LogType=LogType.Success, Action="cashback_reversed",
+                LogType=LogType.Member, Action="cashback_reversed",
                 Details=$"Cashback {pkg.PercentValue}% on {MoneyFormatter.Format(cashPortion,cur)} = {MoneyFormatter.Format(reverseAmt,cur)} reversed (product voided) from '{pkg.Name}'" });
         }
         // The deduction is made once for the combined total after all offers are summed. No

@@ -329,7 +329,7 @@ public partial class DatabaseService
                     ORDER BY mo.AssignedAt ASC";
             cmd.Parameters.AddWithValue("@mid", us.MemberId);
             using var r = cmd.ExecuteReader();
-            while (r.Read()) us.ActiveOffers.Add(ReadMemberOffer(r, hasPricingFields: true));
+            while (r.Read()) us.ActiveOffers.Add(ReadMemberOffer(r, hasPkgCols: true));
         }
         return us;
     }

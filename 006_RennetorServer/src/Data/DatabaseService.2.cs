@@ -4,7 +4,6 @@ using Serilog;
 using System.ComponentModel.Design;
 using System.IO;
 using System.Management;
-using System.Windows;
 
 namespace Rennetor.Server.Data;
 

@@ -4,9 +4,7 @@ using Microsoft.Data.Sqlite;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Rennetor.Updater;
 using Rennetor.Shared.Models;
-using Rennetor.Shared.Enums;
 
 namespace Rennetor.Server.Data;
 
@@ -288,6 +286,9 @@ public partial class DatabaseService
         conn.ExecuteNonQuery("PRAGMA busy_timeout=10000;");
         return conn;
     }
+
+    /// <summary>Opens a new connection for callers outside this assembly; the caller disposes it.</summary>
+    public SqliteConnection GetConnection() => Open();
 
     private static void TryAlter(SqliteConnection conn, string sql)
     {

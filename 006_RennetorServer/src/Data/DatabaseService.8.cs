@@ -1,4 +1,3 @@
-using Rennetor.Server.Helpers;
 using Rennetor.Shared.Models;
 using Microsoft.Data.Sqlite;
 using Serilog;

@@ -15,8 +15,8 @@ public partial class DatabaseService
         // "this week" rule (e.g. Saturday-start in Jordan) matches the rest of the app.
         DateTime? from = period switch
         {
-            LeaderboardPeriod.Week  => CalendarHelper.GetWeekStart(DateTime.Now, calSys),
-            LeaderboardPeriod.Month => CalendarHelper.GetMonthStart(DateTime.Now, calSys),
+            LeaderboardPeriod.Weekly  => CalendarHelper.GetWeekStart(DateTime.Now, calSys),
+            LeaderboardPeriod.Monthly => CalendarHelper.GetMonthStart(DateTime.Now, calSys),
             _                        => null
         };
         // Week and month ranges have no upper bound and run to the newest log; AllTime passes null

@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Helpers;
-using System.Windows;
 namespace Rennetor.Server.Data;
 public partial class DatabaseService
 {
@@ -385,7 +384,7 @@ public partial class DatabaseService
             // For any metric other than MoneySpent, minutes are converted to whole hours by
             // integer division before the comparison. Example: 179 minutes counts as 2 hours, so a
             // threshold of 3 is not reached.
-            if (m.Metric == MilestoneMetric.MoneySpent ? memberTotalSpent >= m.ThresholdValue : memberTotalMinutes / 60 >= m.ThresholdValue)
+            if (m.Metric == MilestoneMetric.TotalSpending ? memberTotalSpent >= m.ThresholdValue : memberTotalMinutes / 60 >= m.ThresholdValue)
                 list.Add(m);
         }
         return list;

@@ -118,7 +118,7 @@ public partial class DatabaseService
                           + (m.Balance < 0 ? Math.Abs(m.Balance) : 0m);
             m.TimeBalance = timeBalances.TryGetValue(m.Id, out var tb) ? tb : 0m;
             m.HasNotes    = membersWithNotes.Contains(m.Id);
-            if (logouts.TryGetValue(m.Id, out var lo)) { m.LastLogoutDeviceName = lo.deviceName; m.LastLogoutTime = lo.time; }
+            if (logouts.TryGetValue(m.Id, out var lo)) { m.LastLogoutDeviceName = lo.DeviceName; m.LastLogoutTime = lo.LogoutTime; }
             m.HasPendingLogout = !dismissed.Contains(m.Id) && !loggedInIds.Contains(m.Id)
                               && (m.Outstanding > 0 || logouts.ContainsKey(m.Id));
             if (lastSessions.TryGetValue(m.Id, out var ls))
@@ -168,7 +168,7 @@ public partial class DatabaseService
         var logouts   = GetTrackedLogouts();
         var dismissed = GetDismissedDebtorIds();
         var loggedIn  = BatchLoadLoggedInMemberIds(conn);
-        if (logouts.TryGetValue(m.Id, out var lo)) { m.LastLogoutDeviceName = lo.deviceName; m.LastLogoutTime = lo.time; }
+        if (logouts.TryGetValue(m.Id, out var lo)) { m.LastLogoutDeviceName = lo.DeviceName; m.LastLogoutTime = lo.LogoutTime; }
         m.HasPendingLogout = !dismissed.Contains(m.Id) && !loggedIn.Contains(m.Id)
                            && (m.Outstanding > 0 || logouts.ContainsKey(m.Id));
         if (lastSessions.TryGetValue(m.Id, out var ls))
@@ -209,7 +209,7 @@ public partial class DatabaseService
                 int usedMin       = r.IsDBNull(4) ? 0 : r.GetInt32(4);
                 bool timeCredRes  = r.GetInt32(5) == 1;
                 int compNum       = r.GetInt32(6);
-                int remainingSecs = type == SessionType.Timed ? Math.Max(0, (allocMin - usedMin) * 60) : 0;
+                int remainingSecs = type == SessionType.Prepaid ? Math.Max(0, (allocMin - usedMin) * 60) : 0;
                 result[memberId]  = (sessionId, type, remainingSecs, timeCredRes, compNum);
             }
         }

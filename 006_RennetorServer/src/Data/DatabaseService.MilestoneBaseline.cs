@@ -65,11 +65,11 @@ public partial class DatabaseService
                 {
                     // Pre-baseline award row for a since-added member: anchor them in at their
                     // current lifetime (already-earned awards stay; only future progress counts).
-                    decimal baseSpent = ms.Metric == MilestoneMetric.Spending
+                    decimal baseSpent = ms.Metric == MilestoneMetric.TotalSpending
                         ? (decimal)awardCount * ms.ThresholdValue : 0m;
                     // The threshold counts hours, so minutes are threshold times 60 per award; for
                     // example, 3 awards at a 10-hour threshold give 1800 minutes.
-                    long baseMinutes = ms.Metric == MilestoneMetric.PlayMinutes
+                    long baseMinutes = ms.Metric == MilestoneMetric.TotalHours
                         ? (long)awardCount * ms.ThresholdValue * 60L : 0L;
                     using var upd = conn.CreateCommand();
                     upd.CommandText = @"UPDATE MemberMilestoneAwards SET BaselineSpent=@bs, BaselineMinutes=@bm

@@ -47,7 +47,7 @@ public partial class DatabaseService
     /// <summary>
     /// Returns new MemberOffer.Id on success, -1 on error, -2 if cap exceeded.
     /// </summary>
-    public int AssignOfferToMember(int memberId, int offerPackageId, int paymentMethodId, int? employeeId)
+    public int AssignOfferToMember(int memberId, int offerPackageId, int paymentMethodId = -1, int? employeeId = null)
     {
         // Load package
         OfferPackage? pkg = null;
@@ -123,7 +123,7 @@ public partial class DatabaseService
         cmd2.Parameters.AddWithValue("@name",  pkg.Name);
         cmd2.Parameters.AddWithValue("@type",  (int)pkg.Type);
         // Only FixedBonus offers carry a bonus ledger. Other types start at 0.
-        cmd2.Parameters.AddWithValue("@bonus", pkg.Type == OfferType.FixedBonus ? pkg.AmountValue : 0m);
+        cmd2.Parameters.AddWithValue("@bonus", pkg.Type == OfferType.BonusCharge ? pkg.AmountValue : 0m);
         cmd2.Parameters.AddWithValue("@start", (object?)startDate ?? DBNull.Value);
         cmd2.Parameters.AddWithValue("@end",   (object?)endDate   ?? DBNull.Value);
         cmd2.Parameters.AddWithValue("@now",   now.ToString("o"));
@@ -137,7 +137,7 @@ public partial class DatabaseService
         cmd2.Parameters.AddWithValue("@assignedPrice", isPayPending ? "0" : pkg.Price.ToString());
         // A cover budget is stored only for DiscountCover packages with a positive MaxCoverAmount.
         // NULL means the discount has no cap.
-        decimal? cover = (pkg.Type == OfferType.DiscountCover && pkg.MaxCoverAmount > 0) ? pkg.MaxCoverAmount : null;
+        decimal? cover = (pkg.Type == OfferType.Discount && pkg.MaxCoverAmount > 0) ? pkg.MaxCoverAmount : null;
         cmd2.Parameters.AddWithValue("@coverRemaining", (object?)cover ?? DBNull.Value);
 
         // The batch ends with last_insert_rowid(), which is read on the same connection that did
@@ -147,7 +147,7 @@ public partial class DatabaseService
         IncrementOfferSoldCount(offerPackageId);
 
         // FixedBonus → also add to member's running BonusBalance
-        if (pkg.Type == OfferType.FixedBonus)
+        if (pkg.Type == OfferType.BonusCharge)
             AddMemberBonusBalance(memberId, pkg.AmountValue);
 
         return newId;

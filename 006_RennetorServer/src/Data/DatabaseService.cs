@@ -15,7 +15,6 @@ public partial class DatabaseService
 
     private const string LogCols = "Id,DateTime,EmployeeId,EmployeeName,MemberId,MemberUsername,\r\n            ComputerNumber,IpAddress,LogType,Action,Details,Note,\r\n            IsFinancial,Cost,UserBalance,ProductId,ProductCount,\r\n            PaymentMethod,IsPaid,PaidDateTime,IsVoid";
 
-    private const string DismissedUpdateVersionKey = "DismissedUpdateVersion";
 
     public string DbPath { get; }
     public string ConnectionString => _connectionString;

@@ -66,7 +66,7 @@ public partial class TcpServerService
 
             // The personal-files config is synced before the client receives the start message.
             await SyncPersonalFilesConfigOnlyAsync(number);
-            SendToPC(number, NetworkMessage.Create(MessageType.StartSession,
+            SendToPC(number, NetworkMessage.Create(MessageType.SessionStarted,
                 new { SessionId = session.Id, Username = guestName, RemainingMinutes = -1, SessionType = "Postpaid", RatePerHour = session.RatePerHour, OpenEnded = true }));
 
             LogActivity(admin.Employee?.Id, "postpaid_start",
@@ -80,7 +80,7 @@ public partial class TcpServerService
         }
 
         if (debtItems.Count > 0)
-            await SendTo(admin, NetworkMessage.Create(MessageType.BatchNeedsGuestDebtDecision, new { Items = debtItems }));
+            await SendTo(admin, NetworkMessage.Create(MessageType.BatchGuestDebtWarning, new { Items = debtItems }));
 
         // When every requested device was held back for a debt decision and nothing else happened,
         // the debt prompt is the only reply; no ok or error summary follows it.

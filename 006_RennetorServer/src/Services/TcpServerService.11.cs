@@ -66,7 +66,7 @@ public partial class TcpServerService
 
             // Push fresh time to the PC client
             SendToPC(activeSess.Session.ComputerNumber,
-                NetworkMessage.Create(MessageType.SessionTimeUpdate,
+                NetworkMessage.Create(MessageType.TimeUpdate,
                     new SessionTimeUpdatePayload(activeSess.Session.TimeRemainingSeconds, 0)));
             await NotifyAdmins(activeSess.Session.ComputerNumber);
         }
@@ -105,11 +105,11 @@ public partial class TcpServerService
         List<MemberTimeCredit> credits = _db.GetTimeCredits(memberId);
         // Sends the refreshed credit list and balance before the OK, so the admin view already
         // holds the new data when the success message arrives.
-        await SendTo(admin, NetworkMessage.Create(MessageType.MemberTimeCreditsList, credits));
+        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditList, credits));
 
         // F18: Push updated UserSession balance to admin
         UserSession updatedSession = _db.GetUserSessionData(memberId);
-        await SendTo(admin, NetworkMessage.Create(MessageType.MemberUpdate, updatedSession));
+        await SendTo(admin, NetworkMessage.Create(MessageType.UserSessionData, updatedSession));
 
         await SendOk(admin, $"Time credit of {MoneyFormatter.Format(amount, currency)} added{(isPaid ? "" : " (Pay Later)")}.");
     }

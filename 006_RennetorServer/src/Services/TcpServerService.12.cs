@@ -72,7 +72,7 @@ public partial class TcpServerService
 
                 // The client gets the session's remaining seconds as the new total, not the added
                 // amount.
-                SendToPC(active.Session.ComputerNumber, NetworkMessage.Create(MessageType.AddTime,
+                SendToPC(active.Session.ComputerNumber, NetworkMessage.Create(MessageType.TimeUpdate,
                     new { Seconds = active.Session.TimeRemainingSeconds, ExpiryTicks = 0 }));
                 await NotifyAdmins(active.Session.ComputerNumber);
             }

@@ -40,13 +40,13 @@ public partial class TcpServerService
         int memberId = (int)p.MemberId;
         int? sessionId = p.UserSessionId != null ? (int?)p.UserSessionId : null;
         var list = _db.GetTimeCredits(memberId, sessionId);
-        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditsData, list));
+        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditList, list));
     }
 
     private async Task HandleGetTimeCreditPresets(ConnectedClient admin)
     {
         var list = _db.GetTimeCreditPresets();
-        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditPresetsData, list));
+        await SendTo(admin, NetworkMessage.Create(MessageType.TimeCreditPresetList, list));
     }
 
     private async Task HandleSaveTimeCreditPresets(ConnectedClient admin, NetworkMessage msg)
@@ -77,7 +77,7 @@ public partial class TcpServerService
         var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
         int computerNumber = (int)p.ComputerNumber;
         lock (_computersLock) { var c = Find(computerNumber); if (c != null) c.Status = ComputerStatus.Locked; }
-        SendToPC(computerNumber, NetworkMessage.Create(MessageType.ComputerLockCommand, new { Reason = "locked" }));
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.ComputerLocked, new { Reason = "locked" }));
         await SendOk(admin, $"{ResolveDeviceName(computerNumber)} locked");
         await NotifyAdmins(computerNumber);
     }

@@ -204,7 +204,7 @@ public partial class TcpServerService
 
             // The requesting staff client gets the stored row, with its server-side prices and
             // discount. It only arrives after all the refreshes above have finished.
-            await SendTo(admin, NetworkMessage.Create(MessageType.SessionUpdate,
+            await SendTo(admin, NetworkMessage.Create(MessageType.Success,
                 new { Message = "Product added to session", Product = sp }));
         }
         catch (Exception ex) { await SendError(admin, ex.Message); }

@@ -17,100 +17,97 @@ namespace Rennetor.Server.Services
     {
         private async Task ProcessMessage(ConnectedClient client, NetworkMessage msg)
         {
-            var needsAuth = msg.Type is MessageType.AdminGetComputerList or MessageType.AdminGetMemberList
-                or MessageType.AdminGetMember or MessageType.AdminGetOrCreateGuestMember
-                or MessageType.AdminStartPrepaid or MessageType.AdminStartPostpaid
-                or MessageType.LoginRequestAdmin or MessageType.AdminStopSession
-                or MessageType.AdminMoveSession or MessageType.AdminChangePlayerCount
-                or MessageType.AdminResolveTimeCredit or MessageType.AdminResumeSession
-                or MessageType.AdminLock or MessageType.AdminUnlock
-                or MessageType.AdminReserve or MessageType.AdminUnreserve
-                or MessageType.AdminMarkOutOfOrder or MessageType.AdminUnmarkOutOfOrder
-                or MessageType.AdminBatchComputerCommand or MessageType.AdminBatchStartPrepaid
-                or MessageType.AdminBatchStartPostpaid
-                or MessageType.AdminAddMember or MessageType.AdminUpdateMember or MessageType.AdminDeleteMember
-                or MessageType.AdminAddBalance or MessageType.AdminWithdrawBalance
-                or MessageType.AdminSetMemberLocked or MessageType.AdminResetPassword
-                or MessageType.AdminSetNeedsProfile or MessageType.AdminSetUserGroup
-                or MessageType.AdminAddMemberNote or MessageType.AdminGetMemberNotes
-                or MessageType.AdminClearMemberNotes
-                or MessageType.AdminSendMessage or MessageType.AdminGetRateList
-                or MessageType.AdminAddProduct or MessageType.AdminUpdateProduct or MessageType.AdminDeleteProduct
-                or MessageType.AdminAdjustProductStock or MessageType.AdminSubmitStockReport
-                or MessageType.AdminAddProductToSession or MessageType.AdminGetSessionProducts
-                or MessageType.AdminGetProductGroupList or MessageType.AdminAddProductGroup
-                or MessageType.AdminUpdateProductGroup or MessageType.AdminDeleteProductGroup
-                or MessageType.AdminResolveRequest or MessageType.AdminRejectRequest
-                or MessageType.AdminGetProductRequests
-                or MessageType.AdminGetBookings or MessageType.AdminAddBooking or MessageType.AdminEditBooking
-                or MessageType.AdminConfirmBooking or MessageType.AdminMarkArrived
-                or MessageType.AdminDeleteBooking or MessageType.AdminGetBookingLogs
-                or MessageType.AdminGetEmployeeList or MessageType.AdminAddEmployee or MessageType.AdminUpdateEmployee
-                or MessageType.AdminGetUserGroupList or MessageType.AdminAddUserGroup
-                or MessageType.AdminUpdateUserGroup or MessageType.AdminDeleteUserGroup
-                or MessageType.AdminGetAppCategories or MessageType.AdminAddAppCategory
-                or MessageType.AdminUpdateAppCategory or MessageType.AdminDeleteAppCategory
-                or MessageType.AdminGetAppList or MessageType.AdminAddApp
-                or MessageType.AdminUpdateApp or MessageType.AdminDeleteApp
-                or MessageType.AdminGetTrafficStats or MessageType.AdminGetLogs
-                or MessageType.AdminGetFinancial or MessageType.AdminGetSettings or MessageType.AdminUpdateSetting
-                or MessageType.AdminGetUnpaidSessions
-                or MessageType.AdminMarkSessionPaid or MessageType.AdminMarkSessionUnpaid
-                or MessageType.AdminVoidSession or MessageType.AdminTransferDebt
-                or MessageType.AdminSetMaxDebt or MessageType.AdminChangeUsername
-                or MessageType.AdminGetMemberSessions or MessageType.AdminGetMemberLogs
-                or MessageType.AdminGetPaymentMethods
-                or MessageType.AdminGetLogsDelta or MessageType.AdminGetTrafficDelta
-                or MessageType.AdminStartPrepaidPaid or MessageType.AdminGetUserSession
-                or MessageType.AdminMarkProductPaid or MessageType.AdminVoidProduct
-                or MessageType.AdminGetFinancialReport
-                or MessageType.AdminGetOfferPackages or MessageType.AdminAddOfferPackage
-                or MessageType.AdminUpdateOfferPackage or MessageType.AdminDeleteOfferPackage
-                or MessageType.AdminAssignOfferToMember or MessageType.AdminVoidMemberOffer
-                or MessageType.AdminMarkOfferPaid or MessageType.AdminGetGiftRequests
-                or MessageType.AdminApproveGiftRequest or MessageType.AdminRejectGiftRequest
-                or MessageType.AdminGetOfferAnalytics
-                or MessageType.AdminGetStockReportHistory
-                or MessageType.AdminAddProductChargeToMember or MessageType.AdminAddGuestSaleCart
-                or MessageType.AdminGetEmployeeGroupList or MessageType.AdminAddEmployeeGroup
-                or MessageType.AdminUpdateEmployeeGroup or MessageType.AdminDeleteEmployeeGroup
-                or MessageType.AdminAssignEmployeeGroup
+            var needsAuth = msg.Type is MessageType.GetComputerList or MessageType.GetMemberList
+                or MessageType.GetMember or MessageType.GetOrCreateGuestMember
+                or MessageType.StartPrepaidSession or MessageType.StartPostpaidSession
+                or MessageType.AdminLoginUser or MessageType.StopSession
+                or MessageType.MoveSession or MessageType.ChangePlayerCount
+                or MessageType.ResolveTimeCredit or MessageType.ResumeSession
+                or MessageType.LockComputer or MessageType.UnlockComputer
+                or MessageType.ReserveComputer or MessageType.UnreserveComputer
+                or MessageType.MarkOutOfOrder or MessageType.UnmarkOutOfOrder
+                or MessageType.BatchComputerCommand or MessageType.BatchStartPrepaidSession
+                or MessageType.BatchStartPostpaidSession
+                or MessageType.AddMember or MessageType.UpdateMember or MessageType.DeleteMember
+                or MessageType.AddBalance or MessageType.WithdrawBalance
+                or MessageType.SetMemberLocked or MessageType.ResetMemberPassword
+                or MessageType.SetMemberNeedsProfileUpdate or MessageType.SetMemberUserGroup
+                or MessageType.AddMemberNote or MessageType.GetMemberNotes
+                or MessageType.ClearMemberNotes
+                or MessageType.SendMessage or MessageType.GetRates
+                or MessageType.AddProduct or MessageType.UpdateProduct or MessageType.DeleteProduct
+                or MessageType.AdjustProductStock or MessageType.SubmitStockReport
+                or MessageType.AddProductToSession or MessageType.GetSessionProducts
+                or MessageType.GetProductGroups or MessageType.AddProductGroup
+                or MessageType.UpdateProductGroup or MessageType.DeleteProductGroup
+                or MessageType.AcceptProductRequest or MessageType.DeclineProductRequest
+                or MessageType.GetProductRequests
+                or MessageType.GetBookings or MessageType.AddBooking or MessageType.EditBooking
+                or MessageType.CancelBooking or MessageType.ReleaseBooking
+                or MessageType.DeleteBooking or MessageType.GetBookingLogs
+                or MessageType.GetEmployees or MessageType.AddEmployee or MessageType.UpdateEmployee
+                or MessageType.GetUserGroups or MessageType.AddUserGroup
+                or MessageType.UpdateUserGroup or MessageType.DeleteUserGroup
+                or MessageType.GetAppCategories or MessageType.AddAppCategory
+                or MessageType.UpdateAppCategory or MessageType.DeleteAppCategory
+                or MessageType.GetApps or MessageType.AddApp
+                or MessageType.UpdateApp or MessageType.DeleteApp
+                or MessageType.GetTrafficStats or MessageType.GetActivityLogs
+                or MessageType.GetFinancialSummary or MessageType.GetSettings or MessageType.UpdateSetting
+                or MessageType.GetUnpaidSessions
+                or MessageType.MarkSessionPaid or MessageType.MarkSessionUnpaid
+                or MessageType.VoidSession or MessageType.TransferDebtToMember
+                or MessageType.SetMemberMaxDebt or MessageType.ChangeUsername
+                or MessageType.GetMemberSessions or MessageType.GetMemberLogs
+                or MessageType.GetPaymentMethods
+                or MessageType.GetActivityLogsSince or MessageType.GetTrafficStatsSince
+                or MessageType.StartPrepaidPaid or MessageType.GetUserSession
+                or MessageType.MarkProductPaid or MessageType.VoidProduct
+                or MessageType.GetFinancialReport
+                or MessageType.GetOfferPackages or MessageType.AddOfferPackage
+                or MessageType.UpdateOfferPackage or MessageType.DeleteOfferPackage
+                or MessageType.AssignOfferToMember or MessageType.VoidMemberOffer
+                or MessageType.MarkOfferPaid or MessageType.GetGiftRequests
+                or MessageType.ApproveGiftRequest or MessageType.RejectGiftRequest
+                or MessageType.GetOfferAnalytics
+                or MessageType.GetStockReportHistory
+                or MessageType.AddProductChargeToMember or MessageType.AddGuestSaleCart
+                or MessageType.GetEmployeeGroups or MessageType.AddEmployeeGroup
+                or MessageType.UpdateEmployeeGroup or MessageType.DeleteEmployeeGroup
+                or MessageType.AssignEmployeeGroup
                 or MessageType.RequestScreenShare or MessageType.StopScreenShare
-                or MessageType.RemoteInputRelay
+                or MessageType.RemoteInput
                 or MessageType.RequestVoiceChat or MessageType.StopVoiceChat
                 or MessageType.RequestFileTransferSession or MessageType.StopFileTransferSession
-                or MessageType.FileTransferRequestRelay
-                or MessageType.AdminGetSecurityProfiles or MessageType.AdminSaveSecurityProfile
-                or MessageType.AdminDeleteSecurityProfile
-                or MessageType.AdminGetPricingProfiles or MessageType.AdminSavePricingProfile
-                or MessageType.AdminDeletePricingProfile
-                or MessageType.AdminGetDailyCapRules or MessageType.AdminSaveDailyCapRule
-                or MessageType.AdminDeleteDailyCapRule
-                or MessageType.AdminRefreshUserSession or MessageType.AdminHideSession
-                or MessageType.AdminBatchAddTimeCredit
-                or MessageType.AdminGetNewsList or MessageType.AdminAddNews
-                or MessageType.AdminUpdateNews or MessageType.AdminDeleteNews
-                or MessageType.AdminAddTimeCredit or MessageType.AdminMarkTimeCreditPaid
-                or MessageType.AdminVoidTimeCredit or MessageType.AdminGetTimeCredits
-                or MessageType.AdminGetTimeCreditPresets or MessageType.AdminSaveTimeCreditPresets
-                or MessageType.AdminDismissDebtor or MessageType.AdminGetDismissedDebtorIds
-                or MessageType.AdminTransferGuestDebtToMember
-                or MessageType.AdminGetGameWishes or MessageType.AdminDismissGameWish
+                or MessageType.FileTransferRequest
+                or MessageType.GetSecurityProfiles or MessageType.SaveSecurityProfile
+                or MessageType.DeleteSecurityProfile
+                or MessageType.GetPricingProfiles or MessageType.SavePricingProfile
+                or MessageType.DeletePricingProfile
+                or MessageType.GetDailyCapRules or MessageType.SaveDailyCapRule
+                or MessageType.DeleteDailyCapRule
+                or MessageType.RefreshUserSession or MessageType.HideSession
+                or MessageType.BatchAddTimeCredit
+                or MessageType.GetNewsList or MessageType.AddNews
+                or MessageType.UpdateNews or MessageType.DeleteNews
+                or MessageType.AddTimeCredit or MessageType.MarkTimeCreditPaid
+                or MessageType.VoidTimeCredit or MessageType.GetTimeCredits
+                or MessageType.GetTimeCreditPresets or MessageType.SaveTimeCreditPresets
+                or MessageType.DismissDebtor or MessageType.GetDismissedDebtors
+                or MessageType.TransferGuestDebtToMember
+                or MessageType.GetGameWishes or MessageType.DismissGameWish
                 or MessageType.AdminSetLeaderboardOptOut
-                or MessageType.AdminClientBookingDecision or MessageType.AdminGetClientBookingRequests
-                or MessageType.AdminGetLogsRange
-                or MessageType.AdminBatchSetMemberLocked
-                or MessageType.AdminGetFinancialAdjustments or MessageType.AdminUpdateFinancialDatetime
-                or MessageType.AdminVoidBalanceTransaction or MessageType.AdminSettleGuestOnPayAll
-                or MessageType.AdminAdjustMemberBalance or MessageType.AdminSetLogoutDisallowed
-                or MessageType.AdminGetExpenses or MessageType.AdminAddExpense
-                or MessageType.AdminUpdateExpense or MessageType.AdminVoidExpense
-                or MessageType.AdminDuplicateRecurringExpenses
-                or MessageType.AdminGetExpenseCategories or MessageType.AdminAddExpenseCategory
-                or MessageType.AdminUpdateExpenseCategory or MessageType.AdminDeleteExpenseCategory
-                or MessageType.AdminGetProductList or MessageType.AdminGetMemberOffers
-                or MessageType.AdminSubmitGiftRequest or MessageType.AdminGetOnlineMembers
-                or MessageType.AdminGetMemberTransactions;
+                or MessageType.ClientBookingDecision or MessageType.GetClientBookingRequests
+                or MessageType.GetActivityLogsInRange
+                or MessageType.BatchSetMemberLocked
+                or MessageType.GetFinancialAdjustments or MessageType.UpdateFinancialDate
+                or MessageType.VoidBalanceTransaction or MessageType.SettleGuestOnPayAll
+                or MessageType.AdjustMemberBalance or MessageType.SetLogoutDisallowed
+                or MessageType.GetExpenses or MessageType.AddExpense
+                or MessageType.UpdateExpense or MessageType.VoidExpense
+                or MessageType.DuplicateRecurringExpenses
+                or MessageType.GetExpenseCategories or MessageType.AddExpenseCategory
+                or MessageType.UpdateExpenseCategory or MessageType.DeleteExpenseCategory;
 
             if (needsAuth && client.Employee == null)
             {
@@ -131,28 +128,28 @@ namespace Rennetor.Server.Services
                 case MessageType.LoginRequest:
                     await HandleLoginRequest(client, msg);
                     break;
-                case MessageType.LoginLogout:
+                case MessageType.LogoutRequest:
                     await HandleLogout(client);
                     break;
-                case MessageType.LoginFirstLoginSetup:
+                case MessageType.FirstLoginSetup:
                     await HandleFirstLoginSetup(client, msg);
                     break;
-                case MessageType.EmpScreenshotData:
+                case MessageType.ScreenshotData:
                     await HandleScreenshotData(client, msg);
                     break;
-                case MessageType.EmpRequestProductList:
+                case MessageType.RequestProduct:
                     await HandleProductRequest(client, msg);
                     break;
-                case MessageType.ClientRequestBackgroundVideo:
+                case MessageType.RequestBackgroundVideo:
                     await HandleRequestBackgroundVideo(client, msg);
                     break;
-                case MessageType.ClientRequestBackgroundImage:
+                case MessageType.RequestBackgroundImage:
                     await HandleRequestBackgroundImage(client, msg);
                     break;
                 case MessageType.EmployeeClientLogin:
                     await HandleEmployeeClientLogin(client, msg);
                     break;
-                case MessageType.EmpRequestGuestSession:
+                case MessageType.EmpStartGuestSession:
                     await HandleEmpGuestSession(client, msg);
                     break;
                 case MessageType.EmpUnlockMember:
@@ -161,37 +158,37 @@ namespace Rennetor.Server.Services
                 case MessageType.EmpAdminLogin:
                     await HandleEmpAdminLogin(client, msg);
                     break;
-                case MessageType.LoginRequestAdmin:
+                case MessageType.AdminLoginUser:
                     await HandleAdminLoginUser(client, msg);
                     break;
-                case MessageType.EmpUpdateMouseSpeed:
+                case MessageType.UpdateMouseSpeed:
                     HandleUpdateMouseSpeed(client, msg);
                     break;
-                case MessageType.EmpAcceptRules:
+                case MessageType.AcceptRules:
                     HandleAcceptRules(client, msg);
                     break;
-                case MessageType.EmpNetworkStatus:
+                case MessageType.ClientNetworkStatus:
                     HandleClientNetworkStatus(client, msg);
                     break;
-                case MessageType.EmpAdminModeChanged:
+                case MessageType.ClientAdminMode:
                     await HandleClientAdminMode(client, msg);
                     break;
-                case MessageType.EmpTransferBalance:
+                case MessageType.TransferBalance:
                     await HandleTransferBalance(client, msg);
                     break;
-                case MessageType.EmpGetMemberBalance:
+                case MessageType.GetMemberBalance:
                     await HandleGetMemberBalance(client);
                     break;
-                case MessageType.EmpOfflineSessionReport:
+                case MessageType.OfflineSessionReport:
                     await HandleOfflineSessionReport(client, msg);
                     break;
-                case MessageType.EmpNotifyLocalSession:
+                case MessageType.NotifyLocalSession:
                     await HandleNotifyLocalSession(client, msg);
                     break;
-                case MessageType.EmpSafeShutdown:
+                case MessageType.SafeShutdown:
                     await HandleSafeShutdown(client);
                     break;
-                case MessageType.GetAppImageSuccess:
+                case MessageType.GetAppImage:
                     await HandleGetAppImage(client, msg);
                     break;
                 case MessageType.PersonalFileUploadBegin:
@@ -203,19 +200,19 @@ namespace Rennetor.Server.Services
                 case MessageType.PersonalFileDownloadRequest:
                     await HandlePersonalFileDownloadRequest(client, msg);
                     break;
-                case MessageType.EmpPufSyncComplete:
+                case MessageType.PersonalFilesLogoutSyncComplete:
                     client.PendingPufSyncCompleteTcs?.TrySetResult(true);
                     break;
-                case MessageType.EmpReportAppLaunch:
+                case MessageType.ReportAppLaunch:
                     await HandleReportAppLaunch(client, msg);
                     break;
-                case MessageType.EmpReportAppExit:
+                case MessageType.ReportAppExit:
                     await HandleReportAppExit(client, msg);
                     break;
-                case MessageType.EmpReportBlockedProcess:
+                case MessageType.ReportBlockedProcess:
                     await HandleReportBlockedProcess(client, msg);
                     break;
-                case MessageType.ScreenFrameRelay:
+                case MessageType.ScreenFrame:
                     await HandleScreenFrameRelay(client, msg);
                     break;
                 case MessageType.ScreenSharePort:
@@ -224,7 +221,7 @@ namespace Rennetor.Server.Services
                 case MessageType.RequestScreenShare:
                     await HandleRequestScreenShare(client, msg);
                     break;
-                case MessageType.RemoteInputRelay:
+                case MessageType.RemoteInput:
                     await HandleRemoteInputRelay(client, msg);
                     break;
                 case MessageType.StopScreenShare:
@@ -260,10 +257,10 @@ namespace Rennetor.Server.Services
                 case MessageType.StopFileTransferSession:
                     await HandleStopFileTransferSession(client, msg);
                     break;
-                case MessageType.FileTransferRequestRelay:
+                case MessageType.FileTransferRequest:
                     await HandleFileTransferRequestRelay(client, msg);
                     break;
-                case MessageType.FileTransferResponseRelay:
+                case MessageType.FileTransferResponse:
                     await HandleFileTransferResponseRelay(client, msg);
                     break;
                 case MessageType.AdminConnect:
@@ -272,505 +269,505 @@ namespace Rennetor.Server.Services
                 case MessageType.AdminReAuth:
                     await HandleAdminReAuth(client, msg);
                     break;
-                case MessageType.AdminGetComputerList:
+                case MessageType.GetComputerList:
                     await SendComputerList(client);
                     break;
-                case MessageType.AdminStartPrepaid:
+                case MessageType.StartPrepaidSession:
                     await HandleStartPrepaid(client, msg);
                     break;
-                case MessageType.AdminStartPostpaid:
+                case MessageType.StartPostpaidSession:
                     await HandleStartPostpaid(client, msg);
                     break;
-                case MessageType.AdminStopSession:
+                case MessageType.StopSession:
                     await HandleStopSession(client, msg);
                     break;
-                case MessageType.AdminAddTimeCredit:
+                case MessageType.AddTimeCredit:
                     await HandleAddTimeCredit(client, msg);
                     break;
-                case MessageType.AdminMarkTimeCreditPaid:
+                case MessageType.MarkTimeCreditPaid:
                     await HandleMarkTimeCreditPaid(client, msg);
                     break;
-                case MessageType.AdminVoidTimeCredit:
+                case MessageType.VoidTimeCredit:
                     await HandleVoidTimeCredit(client, msg);
                     break;
-                case MessageType.AdminSettleGuestOnPayAll:
+                case MessageType.SettleGuestOnPayAll:
                     await HandleSettleGuestOnPayAll(client, msg);
                     break;
-                case MessageType.AdminGetTimeCredits:
+                case MessageType.GetTimeCredits:
                     await HandleGetTimeCredits(client, msg);
                     break;
-                case MessageType.AdminGetTimeCreditPresets:
+                case MessageType.GetTimeCreditPresets:
                     await HandleGetTimeCreditPresets(client);
                     break;
-                case MessageType.AdminSaveTimeCreditPresets:
+                case MessageType.SaveTimeCreditPresets:
                     await HandleSaveTimeCreditPresets(client, msg);
                     break;
-                case MessageType.AdminMoveSession:
+                case MessageType.MoveSession:
                     await HandleMoveSession(client, msg);
                     break;
-                case MessageType.AdminChangePlayerCount:
+                case MessageType.ChangePlayerCount:
                     await HandleChangePlayerCount(client, msg);
                     break;
-                case MessageType.AdminResolveTimeCredit:
+                case MessageType.ResolveTimeCredit:
                     await HandleResolveTimeCredit(client, msg);
                     break;
-                case MessageType.AdminResumeSession:
+                case MessageType.ResumeSession:
                     await HandleResumeSession(client, msg);
                     break;
-                case MessageType.AdminLock:
+                case MessageType.LockComputer:
                     await HandleLock(client, msg);
                     break;
-                case MessageType.AdminSetLogoutDisallowed:
+                case MessageType.SetLogoutDisallowed:
                     await HandleSetLogoutDisallowed(client, msg);
                     break;
-                case MessageType.AdminUnlock:
+                case MessageType.UnlockComputer:
                     await HandleUnlock(client, msg);
                     break;
-                case MessageType.AdminReserve:
+                case MessageType.ReserveComputer:
                     await HandleReserve(client, msg, true);
                     break;
-                case MessageType.AdminUnreserve:
+                case MessageType.UnreserveComputer:
                     await HandleReserve(client, msg, false);
                     break;
-                case MessageType.AdminMarkOutOfOrder:
+                case MessageType.MarkOutOfOrder:
                     await HandleMarkOutOfOrder(client, msg);
                     break;
-                case MessageType.AdminUnmarkOutOfOrder:
+                case MessageType.UnmarkOutOfOrder:
                     await HandleUnmarkOutOfOrder(client, msg);
                     break;
-                case MessageType.AdminSendMessage:
+                case MessageType.SendMessage:
                     await HandleSendMessage(client, msg);
                     break;
-                case MessageType.AdminBatchComputerCommand:
+                case MessageType.BatchComputerCommand:
                     await HandleBatchComputerCommand(client, msg);
                     break;
-                case MessageType.AdminBatchStartPrepaid:
+                case MessageType.BatchStartPrepaidSession:
                     await HandleBatchStartPrepaidSession(client, msg);
                     break;
-                case MessageType.AdminBatchStartPostpaid:
+                case MessageType.BatchStartPostpaidSession:
                     await HandleBatchStartPostpaidSession(client, msg);
                     break;
-                case MessageType.AdminBatchAddTimeCredit:
+                case MessageType.BatchAddTimeCredit:
                     await HandleBatchAddTimeCredit(client, msg);
                     break;
-                case MessageType.AdminGetMemberList:
+                case MessageType.GetMemberList:
                     await SendMemberList(client);
                     break;
-                case MessageType.AdminGetMember:
+                case MessageType.GetMember:
                     await HandleGetMember(client, msg);
                     break;
-                case MessageType.AdminGetOrCreateGuestMember:
+                case MessageType.GetOrCreateGuestMember:
                     await HandleGetOrCreateGuestMember(client, msg);
                     break;
-                case MessageType.AdminAddMember:
+                case MessageType.AddMember:
                     await HandleAddMember(client, msg);
                     break;
-                case MessageType.AdminUpdateMember:
+                case MessageType.UpdateMember:
                     await HandleUpdateMember(client, msg);
                     break;
-                case MessageType.AdminDeleteMember:
+                case MessageType.DeleteMember:
                     await HandleDeleteMember(client, msg);
                     break;
-                case MessageType.AdminAddBalance:
+                case MessageType.AddBalance:
                     await HandleAddBalance(client, msg);
                     break;
-                case MessageType.AdminWithdrawBalance:
+                case MessageType.WithdrawBalance:
                     await HandleWithdrawBalance(client, msg);
                     break;
-                case MessageType.AdminAdjustMemberBalance:
+                case MessageType.AdjustMemberBalance:
                     await HandleAdjustMemberBalance(client, msg);
                     break;
-                case MessageType.AdminSetMemberLocked:
+                case MessageType.SetMemberLocked:
                     await HandleSetMemberLocked(client, msg);
                     break;
-                case MessageType.AdminBatchSetMemberLocked:
+                case MessageType.BatchSetMemberLocked:
                     await HandleBatchSetMemberLocked(client, msg);
                     break;
-                case MessageType.AdminResetPassword:
+                case MessageType.ResetMemberPassword:
                     await HandleResetPassword(client, msg);
                     break;
-                case MessageType.AdminSetNeedsProfile:
+                case MessageType.SetMemberNeedsProfileUpdate:
                     await HandleSetNeedsProfile(client, msg);
                     break;
-                case MessageType.AdminSetUserGroup:
+                case MessageType.SetMemberUserGroup:
                     await HandleSetUserGroup(client, msg);
                     break;
-                case MessageType.AdminAddMemberNote:
+                case MessageType.AddMemberNote:
                     await HandleAddMemberNote(client, msg);
                     break;
-                case MessageType.AdminGetMemberNotes:
+                case MessageType.GetMemberNotes:
                     await HandleGetMemberNotes(client, msg);
                     break;
-                case MessageType.AdminClearMemberNotes:
+                case MessageType.ClearMemberNotes:
                     await HandleClearMemberNotes(client, msg);
                     break;
-                case MessageType.AdminGetProductList:
+                case MessageType.GetProducts:
                     await SendProductList(client);
                     break;
-                case MessageType.AdminGetStockReportHistory:
+                case MessageType.GetStockReportHistory:
                     await SendStockReportHistory(client, msg);
                     break;
-                case MessageType.AdminAdjustProductStock:
+                case MessageType.AdjustProductStock:
                     await HandleAdjustProductStock(client, msg);
                     break;
-                case MessageType.AdminSubmitStockReport:
+                case MessageType.SubmitStockReport:
                     await HandleSubmitStockReport(client, msg);
                     break;
-                case MessageType.AdminAddProduct:
+                case MessageType.AddProduct:
                     await HandleAddProduct(client, msg);
                     break;
-                case MessageType.AdminUpdateProduct:
+                case MessageType.UpdateProduct:
                     await HandleUpdateProduct(client, msg);
                     break;
-                case MessageType.AdminDeleteProduct:
+                case MessageType.DeleteProduct:
                     await HandleDeleteProduct(client, msg);
                     break;
-                case MessageType.AdminAddProductToSession:
+                case MessageType.AddProductToSession:
                     await HandleAddProductToSession(client, msg);
                     break;
-                case MessageType.AdminGetSessionProducts:
+                case MessageType.GetSessionProducts:
                     await HandleGetSessionProducts(client, msg);
                     break;
-                case MessageType.AdminGetProductGroupList:
+                case MessageType.GetProductGroups:
                     await SendProductGroupList(client);
                     break;
-                case MessageType.AdminAddProductGroup:
+                case MessageType.AddProductGroup:
                     await HandleAddProductGroup(client, msg);
                     break;
-                case MessageType.AdminUpdateProductGroup:
+                case MessageType.UpdateProductGroup:
                     await HandleUpdateProductGroup(client, msg);
                     break;
-                case MessageType.AdminDeleteProductGroup:
+                case MessageType.DeleteProductGroup:
                     await HandleDeleteProductGroup(client, msg);
                     break;
-                case MessageType.AdminGetProductRequests:
+                case MessageType.GetProductRequests:
                     await SendProductRequests(client);
                     break;
-                case MessageType.AdminResolveRequest:
+                case MessageType.AcceptProductRequest:
                     await HandleResolveRequest(client, msg, true);
                     break;
-                case MessageType.AdminRejectRequest:
+                case MessageType.DeclineProductRequest:
                     await HandleResolveRequest(client, msg, false);
                     break;
-                case MessageType.AdminGetAppCategories:
+                case MessageType.GetAppCategories:
                     await SendAppCategories(client);
                     break;
-                case MessageType.AdminAddAppCategory:
+                case MessageType.AddAppCategory:
                     await HandleAddAppCategory(client, msg);
                     break;
-                case MessageType.AdminUpdateAppCategory:
+                case MessageType.UpdateAppCategory:
                     await HandleUpdateAppCategory(client, msg);
                     break;
-                case MessageType.AdminDeleteAppCategory:
+                case MessageType.DeleteAppCategory:
                     await HandleDeleteAppCategory(client, msg);
                     break;
-                case MessageType.AdminGetAppList:
+                case MessageType.GetApps:
                     await SendAppList(client);
                     break;
-                case MessageType.AdminAddApp:
+                case MessageType.AddApp:
                     await HandleAddApp(client, msg);
                     break;
-                case MessageType.AdminUpdateApp:
+                case MessageType.UpdateApp:
                     await HandleUpdateApp(client, msg);
                     break;
-                case MessageType.AdminDeleteApp:
+                case MessageType.DeleteApp:
                     await HandleDeleteApp(client, msg);
                     break;
-                case MessageType.AdminGetBookings:
+                case MessageType.GetBookings:
                     await SendBookings(client);
                     break;
-                case MessageType.AdminAddBooking:
+                case MessageType.AddBooking:
                     await HandleAddBooking(client, msg);
                     break;
-                case MessageType.AdminEditBooking:
+                case MessageType.EditBooking:
                     await HandleEditBooking(client, msg);
                     break;
-                case MessageType.AdminConfirmBooking:
+                case MessageType.CancelBooking:
                     await HandleBookingStatus(client, msg, Shared.Models.BookingStatus.Confirmed);
                     break;
-                case MessageType.AdminMarkArrived:
+                case MessageType.ReleaseBooking:
                     await HandleBookingStatus(client, msg, Shared.Models.BookingStatus.Arrived);
                     break;
-                case MessageType.AdminDeleteBooking:
+                case MessageType.DeleteBooking:
                     await HandleDeleteBooking(client, msg);
                     break;
-                case MessageType.AdminGetBookingLogs:
+                case MessageType.GetBookingLogs:
                     await HandleGetBookingLogs(client, msg);
                     break;
-                case MessageType.AdminGetSecurityProfiles:
+                case MessageType.GetSecurityProfiles:
                     await HandleGetSecurityProfiles(client);
                     break;
-                case MessageType.AdminSaveSecurityProfile:
+                case MessageType.SaveSecurityProfile:
                     await HandleSaveSecurityProfile(client, msg);
                     break;
-                case MessageType.AdminDeleteSecurityProfile:
+                case MessageType.DeleteSecurityProfile:
                     await HandleDeleteSecurityProfile(client, msg);
                     break;
-                case MessageType.AdminGetPricingProfiles:
+                case MessageType.GetPricingProfiles:
                     await HandleGetPricingProfiles(client);
                     break;
-                case MessageType.AdminSavePricingProfile:
+                case MessageType.SavePricingProfile:
                     await HandleSavePricingProfile(client, msg);
                     break;
-                case MessageType.AdminDeletePricingProfile:
+                case MessageType.DeletePricingProfile:
                     await HandleDeletePricingProfile(client, msg);
                     break;
-                case MessageType.AdminGetDailyCapRules:
+                case MessageType.GetDailyCapRules:
                     await HandleGetDailyCapRules(client);
                     break;
-                case MessageType.AdminSaveDailyCapRule:
+                case MessageType.SaveDailyCapRule:
                     await HandleSaveDailyCapRule(client, msg);
                     break;
-                case MessageType.AdminDeleteDailyCapRule:
+                case MessageType.DeleteDailyCapRule:
                     await HandleDeleteDailyCapRule(client, msg);
                     break;
-                case MessageType.AdminGetEmployeeList:
+                case MessageType.GetEmployees:
                     await SendEmployeeList(client);
                     break;
-                case MessageType.AdminAddEmployee:
+                case MessageType.AddEmployee:
                     await HandleAddEmployee(client, msg);
                     break;
-                case MessageType.AdminUpdateEmployee:
+                case MessageType.UpdateEmployee:
                     await HandleUpdateEmployee(client, msg);
                     break;
-                case MessageType.AdminGetEmployeeGroupList:
+                case MessageType.GetEmployeeGroups:
                     await SendEmployeeGroupList(client);
                     break;
-                case MessageType.AdminAddEmployeeGroup:
+                case MessageType.AddEmployeeGroup:
                     await HandleAddEmployeeGroup(client, msg);
                     break;
-                case MessageType.AdminUpdateEmployeeGroup:
+                case MessageType.UpdateEmployeeGroup:
                     await HandleUpdateEmployeeGroup(client, msg);
                     break;
-                case MessageType.AdminDeleteEmployeeGroup:
+                case MessageType.DeleteEmployeeGroup:
                     await HandleDeleteEmployeeGroup(client, msg);
                     break;
-                case MessageType.AdminAssignEmployeeGroup:
+                case MessageType.AssignEmployeeGroup:
                     await HandleAssignEmployeeGroup(client, msg);
                     break;
-                case MessageType.AdminGetUserGroupList:
+                case MessageType.GetUserGroups:
                     await SendUserGroupList(client);
                     break;
-                case MessageType.AdminAddUserGroup:
+                case MessageType.AddUserGroup:
                     await HandleAddUserGroup(client, msg);
                     break;
-                case MessageType.AdminUpdateUserGroup:
+                case MessageType.UpdateUserGroup:
                     await HandleUpdateUserGroup(client, msg);
                     break;
-                case MessageType.AdminDeleteUserGroup:
+                case MessageType.DeleteUserGroup:
                     await HandleDeleteUserGroup(client, msg);
                     break;
-                case MessageType.AdminGetRateList:
+                case MessageType.GetRates:
                     await SendRateList(client);
                     break;
-                case MessageType.AdminGetTrafficStats:
+                case MessageType.GetTrafficStats:
                     await HandleGetTrafficStats(client);
                     break;
-                case MessageType.AdminGetTrafficDelta:
+                case MessageType.GetTrafficStatsSince:
                     {
                         dynamic dp = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         int since = (int)dp.SinceId;
-                        await SendTo(client, NetworkMessage.Create(MessageType.AdminTrafficDeltaResult,
+                        await SendTo(client, NetworkMessage.Create(MessageType.TrafficStats,
                             _db.GetTrafficSnapshotsSince(since, 7)));
                         break;
                     }
-                case MessageType.AdminGetLogs:
+                case MessageType.GetActivityLogs:
                     await HandleGetLogs(client);
                     break;
-                case MessageType.AdminGetLogsDelta:
+                case MessageType.GetActivityLogsSince:
                     {
                         dynamic dp = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         int since = (int)dp.SinceId;
-                        await SendTo(client, NetworkMessage.Create(MessageType.AdminGetLogsDeltaResult,
+                        await SendTo(client, NetworkMessage.Create(MessageType.ActivityLogList,
                             _db.GetLogsSinceId(since, 24)));
                         break;
                     }
-                case MessageType.AdminGetLogsRange:
+                case MessageType.GetActivityLogsInRange:
                     {
                         dynamic dp = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         DateTime from = (DateTime)dp.From;
                         DateTime to = (DateTime)dp.To;
-                        await SendTo(client, NetworkMessage.Create(MessageType.AdminGetLogsRangeResult,
+                        await SendTo(client, NetworkMessage.Create(MessageType.ActivityLogRangeList,
                             _db.GetLogsInRange(from, to)));
                         break;
                     }
-                case MessageType.AdminGetFinancial:
+                case MessageType.GetFinancialSummary:
                     await HandleGetFinancial(client, msg);
                     break;
-                case MessageType.AdminGetSettings:
+                case MessageType.GetSettings:
                     await HandleGetSettings(client);
                     break;
-                case MessageType.AdminUpdateSetting:
+                case MessageType.UpdateSetting:
                     await HandleUpdateSetting(client, msg);
                     break;
-                case MessageType.AdminGetUnpaidSessions:
-                    await SendTo(client, NetworkMessage.Create(MessageType.AdminGetUnpaidSessionsResult, _db.GetUnpaidSessions()));
+                case MessageType.GetUnpaidSessions:
+                    await SendTo(client, NetworkMessage.Create(MessageType.UnpaidSessionList, _db.GetUnpaidSessions()));
                     break;
-                case MessageType.AdminGetMemberSessions:
+                case MessageType.GetMemberSessions:
                     await HandleGetMemberSessions(client, msg);
                     break;
-                case MessageType.AdminGetMemberLogs:
+                case MessageType.GetMemberLogs:
                     await HandleGetMemberLogs(client, msg);
                     break;
-                case MessageType.AdminGetPaymentMethods:
-                    await SendTo(client, NetworkMessage.Create(MessageType.AdminGetPaymentMethodsResult, _db.GetPaymentMethods(includeHidden: true, isFullAccess: client.Employee?.IsFullAccess ?? false)));
+                case MessageType.GetPaymentMethods:
+                    await SendTo(client, NetworkMessage.Create(MessageType.PaymentMethodList, _db.GetPaymentMethods(includeHidden: true, isFullAccess: client.Employee?.IsFullAccess ?? false)));
                     break;
-                case MessageType.AdminStartPrepaidPaid:
+                case MessageType.StartPrepaidPaid:
                     await HandleStartPrepaidPaid(client, msg);
                     break;
-                case MessageType.AdminMarkSessionPaid:
+                case MessageType.MarkSessionPaid:
                     await HandleMarkSessionPaid(client, msg);
                     break;
-                case MessageType.AdminMarkSessionUnpaid:
+                case MessageType.MarkSessionUnpaid:
                     await HandleMarkSessionUnpaid(client, msg);
                     break;
-                case MessageType.AdminHideSession:
+                case MessageType.HideSession:
                     await HandleHideSession(client, msg);
                     break;
-                case MessageType.AdminVoidSession:
+                case MessageType.VoidSession:
                     await HandleVoidSession(client, msg);
                     break;
-                case MessageType.AdminTransferDebt:
+                case MessageType.TransferDebtToMember:
                     await HandleTransferDebt(client, msg);
                     break;
-                case MessageType.AdminDismissDebtor:
+                case MessageType.DismissDebtor:
                     await HandleDismissDebtor(client, msg);
                     break;
-                case MessageType.AdminGetDismissedDebtorIds:
-                    await SendTo(client, NetworkMessage.Create(MessageType.AdminGetDismissedDebtorIdsResult, _db.GetDismissedDebtorIds()));
+                case MessageType.GetDismissedDebtors:
+                    await SendTo(client, NetworkMessage.Create(MessageType.DismissedDebtorList, _db.GetDismissedDebtorIds()));
                     break;
-                case MessageType.AdminTransferGuestDebtToMember:
+                case MessageType.TransferGuestDebtToMember:
                     await HandleTransferGuestDebtToMember(client, msg);
                     break;
-                case MessageType.AdminSetMaxDebt:
+                case MessageType.SetMemberMaxDebt:
                     await HandleSetMaxDebt(client, msg);
                     break;
-                case MessageType.AdminChangeUsername:
+                case MessageType.ChangeUsername:
                     await HandleChangeUsername(client, msg);
                     break;
-                case MessageType.AdminAddProductChargeToMember:
+                case MessageType.AddProductChargeToMember:
                     await HandleAddProductChargeToMember(client, msg);
                     break;
-                case MessageType.AdminAddGuestSaleCart:
+                case MessageType.AddGuestSaleCart:
                     await HandleAddGuestSaleCart(client, msg);
                     break;
-                case MessageType.AdminGetUserSession:
+                case MessageType.GetUserSession:
                     await HandleGetUserSession(client, msg);
                     break;
-                case MessageType.AdminMarkProductPaid:
+                case MessageType.MarkProductPaid:
                     await HandleMarkProductPaid(client, msg);
                     break;
-                case MessageType.AdminVoidProduct:
+                case MessageType.VoidProduct:
                     await HandleVoidProduct(client, msg);
                     break;
-                case MessageType.AdminRefreshUserSession:
+                case MessageType.RefreshUserSession:
                     await HandleRefreshUserSession(client, msg);
                     break;
-                case MessageType.AdminGetFinancialReport:
+                case MessageType.GetFinancialReport:
                     await HandleGetFinancialReport(client, msg);
                     break;
-                case MessageType.AdminGetFinancialAdjustments:
+                case MessageType.GetFinancialAdjustments:
                     await HandleGetFinancialAdjustments(client, msg);
                     break;
-                case MessageType.AdminUpdateFinancialDatetime:
+                case MessageType.UpdateFinancialDate:
                     await HandleUpdateFinancialDate(client, msg);
                     break;
-                case MessageType.AdminVoidBalanceTransaction:
+                case MessageType.VoidBalanceTransaction:
                     await HandleVoidBalanceTransaction(client, msg);
                     break;
-                case MessageType.AdminGetOfferPackages:
+                case MessageType.GetOfferPackages:
                     await HandleGetOfferPackages(client);
                     break;
-                case MessageType.AdminAddOfferPackage:
+                case MessageType.AddOfferPackage:
                     await HandleAddOfferPackage(client, msg);
                     break;
-                case MessageType.AdminUpdateOfferPackage:
+                case MessageType.UpdateOfferPackage:
                     await HandleUpdateOfferPackage(client, msg);
                     break;
-                case MessageType.AdminDeleteOfferPackage:
+                case MessageType.DeleteOfferPackage:
                     await HandleDeleteOfferPackage(client, msg);
                     break;
-                case MessageType.AdminAssignOfferToMember:
+                case MessageType.AssignOfferToMember:
                     await HandleAssignOfferToMember(client, msg);
                     break;
-                case MessageType.AdminGetMemberOffers:
+                case MessageType.GetMemberOffers:
                     await HandleGetMemberOffers(client, msg);
                     break;
-                case MessageType.AdminVoidMemberOffer:
+                case MessageType.VoidMemberOffer:
                     await HandleVoidMemberOffer(client, msg);
                     break;
-                case MessageType.AdminMarkOfferPaid:
+                case MessageType.MarkOfferPaid:
                     await HandleMarkOfferPaid(client, msg);
                     break;
-                case MessageType.AdminGetGiftRequests:
+                case MessageType.GetGiftRequests:
                     await HandleGetGiftRequests(client);
                     break;
-                case MessageType.AdminSubmitGiftRequest:
+                case MessageType.SubmitGiftRequest:
                     await HandleSubmitGiftRequest(client, msg);
                     break;
-                case MessageType.AdminApproveGiftRequest:
+                case MessageType.ApproveGiftRequest:
                     await HandleApproveGiftRequest(client, msg);
                     break;
-                case MessageType.AdminRejectGiftRequest:
+                case MessageType.RejectGiftRequest:
                     await HandleRejectGiftRequest(client, msg);
                     break;
-                case MessageType.AdminGetOfferAnalytics:
+                case MessageType.GetOfferAnalytics:
                     await HandleGetOfferAnalytics(client);
                     break;
-                case MessageType.AdminGetGameWishes:
+                case MessageType.GetGameWishes:
                     await HandleAdminGetGameWishes(client);
                     break;
-                case MessageType.AdminDismissGameWish:
+                case MessageType.DismissGameWish:
                     HandleAdminDismissGameWish(client, msg);
                     break;
-                case MessageType.AdminGetClientBookingRequests:
+                case MessageType.GetClientBookingRequests:
                     await HandleAdminGetClientBookingRequests(client);
                     break;
                 case MessageType.AdminSetLeaderboardOptOut:
                     HandleAdminSetLeaderboardOptOut(client, msg);
                     break;
                 // ── News ──
-                case MessageType.AdminGetNewsList:
+                case MessageType.GetNewsList:
                     await HandleGetNewsList(client);
                     break;
-                case MessageType.AdminAddNews:
+                case MessageType.AddNews:
                     await HandleAddNews(client, msg);
                     break;
-                case MessageType.AdminUpdateNews:
+                case MessageType.UpdateNews:
                     await HandleUpdateNews(client, msg);
                     break;
-                case MessageType.AdminDeleteNews:
+                case MessageType.DeleteNews:
                     await HandleDeleteNews(client, msg);
                     break;
-                case MessageType.ClientGetLeaderboard:
+                case MessageType.GetLeaderboard:
                     await HandleGetLeaderboard(client, msg);
                     break;
                 // ── Expenses (Harcamalar) ──
-                case MessageType.AdminGetExpenses:
+                case MessageType.GetExpenses:
                     await HandleGetExpenses(client, msg);
                     break;
-                case MessageType.AdminAddExpense:
+                case MessageType.AddExpense:
                     await HandleAddExpense(client, msg);
                     break;
-                case MessageType.AdminUpdateExpense:
+                case MessageType.UpdateExpense:
                     await HandleUpdateExpense(client, msg);
                     break;
-                case MessageType.AdminVoidExpense:
+                case MessageType.VoidExpense:
                     await HandleVoidExpense(client, msg);
                     break;
-                case MessageType.AdminDuplicateRecurringExpenses:
+                case MessageType.DuplicateRecurringExpenses:
                     await HandleDuplicateRecurringExpenses(client, msg);
                     break;
-                case MessageType.AdminGetExpenseCategories:
+                case MessageType.GetExpenseCategories:
                     await HandleGetExpenseCategories(client);
                     break;
-                case MessageType.AdminAddExpenseCategory:
+                case MessageType.AddExpenseCategory:
                     await HandleAddExpenseCategory(client, msg);
                     break;
-                case MessageType.AdminUpdateExpenseCategory:
+                case MessageType.UpdateExpenseCategory:
                     await HandleUpdateExpenseCategory(client, msg);
                     break;
-                case MessageType.AdminDeleteExpenseCategory:
+                case MessageType.DeleteExpenseCategory:
                     await HandleDeleteExpenseCategory(client, msg);
                     break;
 
@@ -784,41 +781,41 @@ namespace Rennetor.Server.Services
                         await SendTo(adminTarget, msg);
                     break;
 
-                case MessageType.EmpHelpRequest:
+                case MessageType.HelpRequest:
                     await HandleHelpRequest(client, msg);
                     break;
-                case MessageType.EmpMessageReply:
+                case MessageType.MessageReply:
                     await HandleMessageReply(client, msg);
                     break;
-                case MessageType.EmpCurrentApp:
+                case MessageType.CurrentlyPlaying:
                     await HandleCurrentlyPlaying(client, msg);
                     break;
-                case MessageType.EmpRunningApps:
+                case MessageType.RunningAppsUpdate:
                     await HandleRunningAppsUpdate(client, msg);
                     break;
 
-                case MessageType.AdminGetOnlineMembers:
+                case MessageType.GetOnlineMembers:
                     await HandleGetOnlineMembers(client);
                     break;
-                case MessageType.AdminGetMemberTransactions:
+                case MessageType.GetMemberTransactions:
                     await HandleGetMemberTransactions(client, msg);
                     break;
-                case MessageType.ClientGetMilestones:
+                case MessageType.GetMilestoneProgress:
                     await HandleGetMilestoneProgress(client, msg);
                     break;
-                case MessageType.ClientSubmitGameWish:
+                case MessageType.SubmitGameWish:
                     await HandleSubmitGameWish(client, msg);
                     break;
-                case MessageType.ClientSetLeaderboardOptOut:
+                case MessageType.SetLeaderboardOptOut:
                     HandleSetLeaderboardOptOut(client, msg);
                     break;
-                case MessageType.ClientRequestClientBooking:
+                case MessageType.ClientBookingRequest:
                     await HandleClientBookingRequest(client, msg);
                     break;
-                case MessageType.AdminClientBookingDecision:
+                case MessageType.ClientBookingDecision:
                     await HandleClientBookingDecision(client, msg);
                     break;
-                case MessageType.ClientSetMemberAccentColor:
+                case MessageType.SetMemberAccentColor:
                     HandleSetMemberAccentColor(client, msg);
                     break;
                 case MessageType.UpdateCheckRequest:

@@ -18,7 +18,7 @@ namespace Rennetor.Server.Services
             // The payload must carry a SessionId that can be cast to int; the cast throws if the
             // value is missing.
             var req = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload);
-            await SendTo(admin, NetworkMessage.Create(MessageType.SessionProductsData,
+            await SendTo(admin, NetworkMessage.Create(MessageType.SessionProductList,
                 _db.GetSessionProducts((int)req.SessionId)));
         }
 
@@ -95,10 +95,10 @@ namespace Rennetor.Server.Services
             // the others never see it.
             foreach (var admin in adminsSnapshot.Where(a => IsAdminAllowed(a, req.ComputerNumber)))
                 await SendTo(admin, NetworkMessage.Create(
-                    MessageType.ProductRequestNew, req));
+                    MessageType.ProductRequestNotify, req));
 
             // Ack to PC
-            await SendTo(client, NetworkMessage.Create(MessageType.AdminActionDone,
+            await SendTo(client, NetworkMessage.Create(MessageType.ProductRequestResult,
                 new { Success = (bool?)null, Message = "Request received. Waiting for staff approval." }));
         }
 

@@ -57,7 +57,7 @@ public partial class TcpServerService
         dynamic payload = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
         int bookingId = (int)payload.BookingId!;
         var logs = _db.GetBookingLogs(bookingId);
-        await SendTo(admin, NetworkMessage.Create(MessageType.GetBookingLogs_Response, logs));
+        await SendTo(admin, NetworkMessage.Create(MessageType.BookingLogList, logs));
     }
 
     private async Task HandleAddEmployee(ConnectedClient admin, NetworkMessage msg)
@@ -110,14 +110,14 @@ public partial class TcpServerService
     private async Task HandleGetTrafficStats(ConnectedClient admin)
     {
         var rows = _db.GetTrafficSnapshots(7);
-        await SendTo(admin, NetworkMessage.Create(MessageType.GetTrafficStats_Response, rows));
+        await SendTo(admin, NetworkMessage.Create(MessageType.TrafficStats, rows));
     }
 
     private async Task HandleGetLogs(ConnectedClient admin)
     {
         // last 24h, max 2000 events to keep payload size manageable
         var rows = _db.GetLogsLastHours(24, 2000);
-        await SendTo(admin, NetworkMessage.Create(MessageType.GetLogs_Response, rows));
+        await SendTo(admin, NetworkMessage.Create(MessageType.ActivityLogList, rows));
     }
 
     private async Task HandleGetFinancial(ConnectedClient admin, NetworkMessage msg)
@@ -136,7 +136,7 @@ public partial class TcpServerService
         var (revenue, refunds, settlements) = _db.GetFinancialSummary(from, to);
         int peakSessions                    = _db.GetPeakActiveSessions(from, to);
 
-        await SendTo(admin, NetworkMessage.Create(MessageType.GetFinancial_Response, new
+        await SendTo(admin, NetworkMessage.Create(MessageType.FinancialSummary, new
         {
             Revenue     = revenue,
             Refunds     = refunds,
@@ -149,7 +149,7 @@ public partial class TcpServerService
     private async Task HandleGetSettings(ConnectedClient admin)
     {
         var all = _db.GetAllSettings();
-        await SendTo(admin, NetworkMessage.Create(MessageType.GetSettings_Response, all));
+        await SendTo(admin, NetworkMessage.Create(MessageType.SettingsList, all));
     }
 
     // Path fallback: explicit settings path → Data/Admin or Data/Client under the process base directory.
@@ -184,13 +184,13 @@ public partial class TcpServerService
         if (appType == "client" && _sessionService.GetActiveSession(client.ComputerId) != null)
         {
             _deferredClientUpdates[client.ComputerNumber] = 1;
-            await SendTo(client, NetworkMessage.Create(MessageType.UpdateSummary, new { Files = Array.Empty<object>() }));
+            await SendTo(client, NetworkMessage.Create(MessageType.UpdateManifest, new { Files = Array.Empty<object>() }));
             Log($"PC-{client.ComputerNumber:D2}: client update deferred — session active");
             return;
         }
 
         _updateSvc.ValidateDeployFolder(updatePath, appType!, out _);
         var manifest = _updateSvc.GetManifest(updatePath);
-        await SendTo(client, NetworkMessage.Create(MessageType.UpdateSummary, new { Files = manifest }));
+        await SendTo(client, NetworkMessage.Create(MessageType.UpdateManifest, new { Files = manifest }));
     }
 }

@@ -44,7 +44,7 @@ namespace Rennetor.Server.Services
                     for (int i = 0; i < total; i++)
                     {
                         var chunk = new {
-                            RelativePath = relPath, ChunkIndex = i, TotalChunks = total, TotalSize = bytes.Length, Data = UpdateService.GetChunkData(bytes, i)
+                            RelPath = relPath, ChunkIndex = i, TotalChunks = total, TotalSize = bytes.Length, Data = UpdateService.GetChunkData(bytes, i)
                         };
                         await SendTo(client, NetworkMessage.Create(MessageType.UpdateFileChunk, chunk));
                     }
@@ -117,7 +117,7 @@ namespace Rennetor.Server.Services
             
             var all = _db.GetAllSettings();
             foreach (var a in admins)
-                await SendTo(a, NetworkMessage.Create(MessageType.SettingsData, all));
+                await SendTo(a, NetworkMessage.Create(MessageType.SettingsList, all));
         }
 
         private async Task HandleGetMemberSessions(ConnectedClient admin, NetworkMessage msg)
@@ -127,7 +127,7 @@ namespace Rennetor.Server.Services
             // With no Limit given, at most 100 sessions are requested.
             int limit = payload.Limit != null ? (int)payload.Limit : 100;
             var sessions = _db.GetMemberSessions(memberId, limit);
-            await SendTo(admin, NetworkMessage.Create(MessageType.MemberSessionsData, sessions));
+            await SendTo(admin, NetworkMessage.Create(MessageType.MemberSessionList, sessions));
         }
     }
 }

@@ -26,7 +26,7 @@ public partial class TcpServerService
         int    lim  = req.Limit != null ? (int)req.Limit : 0;
         int    off  = req.Offset != null ? (int)req.Offset : 0;
         var    logs = _db.GetLogsForMember(mid, days, lim, off);
-        await SendTo(admin, NetworkMessage.Create(MessageType.MemberLogsData, logs));
+        await SendTo(admin, NetworkMessage.Create(MessageType.MemberLogList, logs));
     }
 
     // ─────────────────────────────────────────────────────────────────────────
@@ -79,7 +79,7 @@ public partial class TcpServerService
 
         await SendOk(admin, "Session hidden from Logouts");
         var updated = _db.GetUnpaidSessions();
-        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsData, updated));
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionList, updated));
     }
 
     private async Task HandleHideSession(ConnectedClient admin, NetworkMessage msg)
@@ -90,7 +90,7 @@ public partial class TcpServerService
         int? memberId = _db.GetSession(sessionId)?.MemberId;
         _db.HideSession(sessionId);
         var unpaidAfterHide = _db.GetUnpaidSessions();
-        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsData, unpaidAfterHide));
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionList, unpaidAfterHide));
         if (memberId.HasValue)
             _ = BroadcastMemberUpdateAsync(memberId.Value);
     }
@@ -169,6 +169,6 @@ public partial class TcpServerService
         await SendOk(admin, "Debt transferred to member account");
 
         var updated = _db.GetUnpaidSessions();
-        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsData, updated));
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionList, updated));
     }
 }

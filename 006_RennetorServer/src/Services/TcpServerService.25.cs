@@ -38,7 +38,7 @@ public partial class TcpServerService
         lock (_adminLock) admins = new List<ConnectedClient>(_adminClients);
 
         foreach (var a in admins)
-            await SendTo(a, NetworkMessage.Create(MessageType.GuestIdentitySwap,
+            await SendTo(a, NetworkMessage.Create(MessageType.GuestIdentitySwapped,
                 new { MemberIdA = memberIdA, MemberIdB = memberIdB }));
     }
 

@@ -91,7 +91,7 @@ public partial class TcpServerService
             await SyncPersonalFilesForMemberAsync(number, member.Username);
         }
 
-        SendToPC(number, NetworkMessage.Create(MessageType.MemberSessionStarted,
+        SendToPC(number, NetworkMessage.Create(MessageType.SessionStarted,
             new
             {
                 SessionId = session.Id, MemberId = member.Id, Name = displayName,
@@ -208,7 +208,7 @@ public partial class TcpServerService
         if (member == null) return;
 
         SendToPC(client.ComputerNumber, NetworkMessage.Create(
-            MessageType.MemberBalanceInfo,
+            MessageType.MemberBalanceResult,
             new
             {
                 Balance = member.Balance,

@@ -146,7 +146,7 @@ public partial class TcpServerService
         List<ConnectedClient> snapshot;
         lock (_adminLock) snapshot = new List<ConnectedClient>(_adminClients);
         foreach (var admin in snapshot)
-            await SendTo(admin, NetworkMessage.Create(MessageType.MemberAdded, member));
+            await SendTo(admin, NetworkMessage.Create(MessageType.MemberAddedFull, member));
     }
 
     private async Task BroadcastMemberDeletedAsync(int memberId)
@@ -165,7 +165,7 @@ public partial class TcpServerService
         if (session == null) return;
         // SendToPC is not awaited. The admins are notified after the offers are handed off for the
         // PC, without waiting for delivery.
-        SendToPC(session.Session.ComputerNumber, NetworkMessage.Create(MessageType.OffersListRequest,
+        SendToPC(session.Session.ComputerNumber, NetworkMessage.Create(MessageType.MemberOfferList,
             _db.GetMemberOffers(memberId, 0, activeOnly: false)));
         await NotifyAdmins(session.Session.ComputerNumber);
     }
@@ -190,7 +190,7 @@ public partial class TcpServerService
         lock (_adminLock) snapshot = new List<ConnectedClient>(_adminClients);
         var payload = new { ProductId = productId, NewStock = newStock };
         foreach (var admin in snapshot)
-            await SendTo(admin, NetworkMessage.Create(MessageType.StockUpdateBroadcast, payload));
+            await SendTo(admin, NetworkMessage.Create(MessageType.ProductStockUpdate, payload));
     }
 
     private async Task BroadcastProductGroupListToAdminsAsync()
@@ -287,7 +287,7 @@ public partial class TcpServerService
             Details = $"Stock report submitted by {employeeName}: {items.Count} products, {discrepancies.Count} discrepancies",
             IpAddress = admin.IpAddress,
         });
-        await SendTo(admin, NetworkMessage.Create(MessageType.StockReportResult, discrepancies));
+        await SendTo(admin, NetworkMessage.Create(MessageType.StockReportSubmitResult, discrepancies));
         // A report can touch many products at once, so every admin gets the full product list
         // rather than per-product stock updates. The refreshed history goes only to the admin who
         // submitted it.

@@ -191,7 +191,7 @@ namespace Rennetor.Server.Services
                 }
             }
 
-            SendToPCById(computerId, NetworkMessage.Create(MessageType.SessionExpired,
+            SendToPCById(computerId, NetworkMessage.Create(MessageType.SessionStopped,
                 new { }));
 
             // Log
@@ -248,7 +248,7 @@ namespace Rennetor.Server.Services
             // end.
             if (_deferredClientUpdates.TryRemove(computerNumber, out _))
             {
-                SendToPC(computerNumber, NetworkMessage.Create(MessageType.ClientCommand,
+                SendToPC(computerNumber, NetworkMessage.Create(MessageType.MessageReceived,
                     new { Command = "__CMD__FORCE_UPDATE" }));
                 Log($"PC-{computerNumber:D2}: triggering deferred client update after session end");
             }
@@ -296,7 +296,7 @@ namespace Rennetor.Server.Services
         public void SendCommandToClient(int computerNumber, string command)
         {
             // The prefix is added here, so callers pass the bare command name.
-            SendToPC(computerNumber, NetworkMessage.Create(MessageType.ClientCommand,
+            SendToPC(computerNumber, NetworkMessage.Create(MessageType.MessageReceived,
                 new { Command = "__CMD__" + command }));
         }
     }

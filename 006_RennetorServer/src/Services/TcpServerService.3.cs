@@ -35,32 +35,32 @@ public partial class TcpServerService
 
         if (computer == null || computer.IsDisabled || computer.Status != ComputerStatus.Available)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = "Device is not available." }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Device is not available." }));
             return;
         }
 
         if (computer.IsOutOfOrder)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = "Device is out of order." }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Device is out of order." }));
             return;
         }
 
         var loginStatus = _db.CheckMemberLoginStatus(username, password);
         if (loginStatus == "locked")
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = "Your account is locked. Please contact staff at the counter." }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Your account is locked. Please contact staff at the counter." }));
             return;
         }
         if (loginStatus == "notfound" || loginStatus == "wrongpassword")
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = "Invalid username or password." }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Invalid username or password." }));
             return;
         }
 
         var member = _db.ValidateMember(username, password);
         if (member == null)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = "Invalid username or password." }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Invalid username or password." }));
             return;
         }
 
@@ -70,7 +70,7 @@ public partial class TcpServerService
             // Records the member this connection is allowed to set up. AddOrUpdate replaces any
             // earlier pending member on the same connection, so only the latest login counts.
             _pendingFirstLoginSetups.AddOrUpdate(client, new StrongBox<int>(member.Id));
-            await SendTo(client, NetworkMessage.Create(MessageType.MemberFirstLoginSetup, new {
+            await SendTo(client, NetworkMessage.Create(MessageType.FirstLoginRequired, new {
                 memberId = member.Id,
                 username = member.Username,
                 isPasswordReset = member.NeedsPasswordReset,
@@ -90,7 +90,7 @@ public partial class TcpServerService
             int activeCount = _sessionService.GetActiveSessionCountByMemberId(member.Id);
             if (activeCount >= maxSessions)
             {
-                await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new {
+                await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new {
                     success = false,
                     message = $"Maximum simultaneous logins ({maxSessions}) reached for this account."
                 }));
@@ -106,7 +106,7 @@ public partial class TcpServerService
         // A rate of 0 or less skips the balance check entirely.
         if (computer.RatePerHour > 0 && available * 60 < computer.RatePerHour)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = "Insufficient balance." }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Insufficient balance." }));
             return;
         }
 
@@ -114,7 +114,7 @@ public partial class TcpServerService
         var (session, sessionError) = _sessionService.StartMemberSession(computer.Id, computer.Number, username, password, computer.RatePerHour, false, (int)computer.DeviceType, loginPricingProfile);
         if (session == null)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new { success = false, message = sessionError }));
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = sessionError }));
             return;
         }
 
@@ -129,7 +129,7 @@ public partial class TcpServerService
         await SendPersonalFilesConfigSync(client);
 
         // ── Send LoginSuccess ──────────────────────────────────────────────
-        await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new
+        await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new
         {
             success = true,
             sessionId = session.Id,
@@ -166,7 +166,7 @@ public partial class TcpServerService
             return;
 
         var configs = _db.GetPersonalFileConfigs().Where(c => c.IsActive).ToList();
-        await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileConfigSync, new { configs }));
+        await SendTo(client, NetworkMessage.Create(MessageType.PersonalFilesConfigSync, new { configs }));
     }
 
     /// <summary>Push PUF to member's PC. Uses PersonalFileConfig (includes LocalZipSubFolder).</summary>
@@ -249,7 +249,7 @@ public partial class TcpServerService
         // for that same member id. Any other request is told to log in again.
         if (!_pendingFirstLoginSetups.TryGetValue(client, out var pending) || pending.Value != memberId)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new
+            await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new
             {
                 success = false,
                 message = "Please log in again to complete profile setup."
@@ -272,7 +272,7 @@ public partial class TcpServerService
 
         // Success is false even though setup completed. The client returns to the login screen,
         // and the session only starts on the next login, which now passes the first-login check.
-        await SendTo(client, NetworkMessage.Create(MessageType.LoginResult, new
+        await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new
         {
             success = false,
             message = "Profile setup complete. Please log in to start your session."

@@ -15,7 +15,7 @@ namespace Rennetor.Server.Services
             if (!await CheckAdminPermission(admin, "admin:voicechat")) return;
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
             int targetPcNumber = (int)data.ComputerNumber;
-            SendToPC(targetPcNumber, NetworkMessage.Create(MessageType.VOICE_FRAME_SERVER, new { Data = (string)data.Data }));
+            SendToPC(targetPcNumber, NetworkMessage.Create(MessageType.VoiceFrameToClient, new { Data = (string)data.Data }));
         }
 
         private Task HandleStopVoiceChat(ConnectedClient admin, NetworkMessage msg)
@@ -23,7 +23,7 @@ namespace Rennetor.Server.Services
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
             int pcNumber = (int)data.ComputerNumber;
             _voiceWatchers.TryRemove(pcNumber, out _);
-            SendToPC(pcNumber, NetworkMessage.Create(MessageType.VOICE_STOP_SERVER, new { }));
+            SendToPC(pcNumber, NetworkMessage.Create(MessageType.StopVoiceChat, new { }));
             Log($"Voice chat stopped for PC-{pcNumber:D2}");
             return Task.CompletedTask;
         }
@@ -51,7 +51,7 @@ namespace Rennetor.Server.Services
             }
 
             SendToPC(pcNumber, NetworkMessage.Create(
-                MessageType.FILE_TRANSFER_SESSION,
+                MessageType.RequestFileTransferSession,
                 new
                 {
                     RelayMode = relayMode,
@@ -68,7 +68,7 @@ namespace Rennetor.Server.Services
             {
                 _fileTransferTokens.TryGetValue(client.ComputerNumber, out var token);
                 await SendTo(admin, NetworkMessage.Create(
-                    MessageType.FILE_TRANSFER_AGENT_READY,
+                    MessageType.FileTransferPort,
                     new
                     {
                         ComputerNumber = client.ComputerNumber,
@@ -86,7 +86,7 @@ namespace Rennetor.Server.Services
             if (_fileTransferWatchers.TryGetValue(client.ComputerNumber, out var admin))
             {
                 await SendTo(admin, NetworkMessage.Create(
-                    MessageType.FILE_TRANSFER_SESSION_READY,
+                    MessageType.FileTransferSessionReady,
                     new { ComputerNumber = client.ComputerNumber }
                 ));
             }
@@ -98,7 +98,7 @@ namespace Rennetor.Server.Services
             int pcNumber = (int)data.ComputerNumber;
             _fileTransferWatchers.TryRemove(pcNumber, out _);
             _fileTransferTokens.TryRemove(pcNumber, out _);
-            SendToPC(pcNumber, NetworkMessage.Create(MessageType.FILE_TRANSFER_SESSION_STOP, new { }));
+            SendToPC(pcNumber, NetworkMessage.Create(MessageType.StopFileTransferSession, new { }));
             Log($"File transfer stopped for PC-{pcNumber:D2}");
             return Task.CompletedTask;
         }
@@ -112,7 +112,7 @@ namespace Rennetor.Server.Services
             string payload = (string)data.Payload;
 
             SendToPC(pcNumber, NetworkMessage.Create(
-                MessageType.FILE_TRANSFER_REQUEST_RELAY,
+                MessageType.FileTransferRequest,
                 new { RequestId = requestId, Op = op, Payload = payload }
             ));
             return Task.CompletedTask;

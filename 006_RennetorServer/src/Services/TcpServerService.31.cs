@@ -42,7 +42,7 @@ public partial class TcpServerService
         lock (_adminLock)
             admins = new List<ConnectedClient>(_adminClients);
         foreach (var admin in admins)
-            await SendTo(admin, NetworkMessage.Create(MessageType.ComputerSafeShutdown,
+            await SendTo(admin, NetworkMessage.Create(MessageType.SafeShutdown,
                 new { ComputerNumber = computerNumber }));
         Log($"PC-{computerNumber:D2}: safe shutdown (auto-shutdown)");
     }
@@ -53,7 +53,7 @@ public partial class TcpServerService
         // Whole minutes until start, truncated toward zero, and negative once the start has
         // passed; 90 seconds left gives 1.
         int remaining = (int)(booking.StartTime - DateTime.Now).TotalMinutes;
-        SendToPC(computerNumber, NetworkMessage.Create(MessageType.BookingWarningToClient,
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.BookingWarning,
             new
             {
                 booking.CustomerName,
@@ -71,7 +71,7 @@ public partial class TcpServerService
         lock (_adminLock)
             admins = new List<ConnectedClient>(_adminClients);
         foreach (var admin in admins)
-            await SendTo(admin, NetworkMessage.Create(MessageType.BookingReminderToAdmins, booking));
+            await SendTo(admin, NetworkMessage.Create(MessageType.BookingReminder, booking));
         Log($"Booking reminder: {booking.CustomerName} - " +
             $"PC-{booking.ComputerNumber:D2} at {booking.StartTime:HH:mm}");
     }
@@ -87,7 +87,7 @@ public partial class TcpServerService
             // TryRemove guards against another thread removing the same watcher first, so the stop
             // message is sent at most once per monitored station.
             if (kvp.Value.Id == client.Id && _voiceWatchers.TryRemove(kvp.Key, out _))
-                SendToPC(kvp.Key, NetworkMessage.Create(MessageType.StopVoiceMonitoring, new { }));
+                SendToPC(kvp.Key, NetworkMessage.Create(MessageType.StopVoiceChat, new { }));
         }
 
         // Partial uploads from this connection are closed and their files deleted; each step
@@ -229,7 +229,7 @@ public partial class TcpServerService
 
     private void SendLogoutButtonState(int computerNumber, int? memberId)
     {
-        SendToPC(computerNumber, NetworkMessage.Create(MessageType.LogoutButtonState,
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.LogoutButtonUpdate,
             new { HideLogout = ShouldHideLogout(computerNumber, memberId) }));
     }
 
@@ -284,7 +284,7 @@ public partial class TcpServerService
             admins = new List<ConnectedClient>(_adminClients);
 
         foreach (var admin in admins.Where(a => IsAdminAllowed(a, computerNumber)))
-            await SendTo(admin, NetworkMessage.Create(MessageType.ComputerStatusUpdate, computer));
+            await SendTo(admin, NetworkMessage.Create(MessageType.ComputerStatusChanged, computer));
     }
 
     // -- SEND HELPERS --
@@ -311,7 +311,7 @@ public partial class TcpServerService
     }
 
     private Task SendOk(ConnectedClient c, string msg) =>
-        SendTo(c, NetworkMessage.Create(MessageType.Ok, new { Message = msg }));
+        SendTo(c, NetworkMessage.Create(MessageType.Success, new { Message = msg }));
 
     private Task SendError(ConnectedClient c, string msg) =>
         SendTo(c, NetworkMessage.Create(MessageType.Error, new { Message = msg }));
@@ -395,7 +395,7 @@ public partial class TcpServerService
                 }
             }
             foreach (var cl in _clients.Values.Where(c => c.ClientType == "client" && c.ComputerNumber == num).ToList())
-                _ = SendTo(cl, NetworkMessage.Create(MessageType.ShiftTimeRefreshNeeded, new { }));
+                _ = SendTo(cl, NetworkMessage.Create(MessageType.ComputerUnlocked, new { }));
         }
 
         foreach (var num in nowEnabled)
@@ -409,7 +409,7 @@ public partial class TcpServerService
                     c.Status = ComputerStatus.Disabled;
             }
             foreach (var cl in _clients.Values.Where(c => c.ClientType == "client" && c.ComputerNumber == num).ToList())
-                _ = SendTo(cl, NetworkMessage.Create(MessageType.ComputerDisabled, new { Status = "disabled" }));
+                _ = SendTo(cl, NetworkMessage.Create(MessageType.ComputerLocked, new { Status = "disabled" }));
         }
 
         // Every station is pushed to admins, not only the ones that changed.

@@ -108,7 +108,7 @@ public partial class TcpServerService
     }
 
     private Task HandleGetOfferPackages(ConnectedClient client)
-        => SendTo(client, NetworkMessage.Create(MessageType.OfferPackageListResponse, _db.GetOfferPackages()));
+        => SendTo(client, NetworkMessage.Create(MessageType.OfferPackageList, _db.GetOfferPackages()));
 
     private async Task HandleAddOfferPackage(ConnectedClient client, NetworkMessage msg)
     {

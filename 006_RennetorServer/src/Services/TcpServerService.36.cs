@@ -35,7 +35,7 @@ public partial class TcpServerService
                     DateTime to = DateTime.Parse((string)reqObj.To);
                     var entries = _db.GetLeaderboardRange(from, to, appId, 50);
                     var payload = new LeaderboardPayload { AppId = appId, Entries = entries, Games = _db.GetLeaderboardGames() };
-                    await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardResult, payload));
+                    await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardData, payload));
                 }
                 else
                 {
@@ -43,7 +43,7 @@ public partial class TcpServerService
                     // check.
                     LeaderboardPeriod period = (LeaderboardPeriod)(int)reqObj.Period;
                     var payload = GetLeaderboardPayload(period, appId);
-                    await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardResult, payload));
+                    await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardData, payload));
                 }
             }
         /// <summary>

@@ -68,7 +68,7 @@ public partial class TcpServerService
             await PushMemberBalanceToClientPCAsync(memberId, -mo.BonusRemaining);
 
         await SendTo(client, NetworkMessage.Create(
-            MessageType.MemberOffersResponse,
+            MessageType.MemberOfferList,
             _db.GetMemberOffers(memberId)));
         await SendOk(client, $"Offer '{mo.OfferPackageName}' voided.");
     }
@@ -119,7 +119,7 @@ public partial class TcpServerService
         await PushMemberOffersToClientPCAsync(mo.MemberId);
 
         await SendTo(client, NetworkMessage.Create(
-            MessageType.MemberOffersResponse,
+            MessageType.MemberOfferList,
             _db.GetMemberOffers(mo.MemberId)));
         await SendOk(client, $"Offer '{mo.OfferPackageName}' marked as paid.");
     }
@@ -127,14 +127,14 @@ public partial class TcpServerService
     private async Task HandleGetGiftRequests(ConnectedClient client)
     {
         await SendTo(client, NetworkMessage.Create(
-            MessageType.GiftRequestsResponse,
+            MessageType.GiftRequestList,
             _db.GetPendingGiftRequests()));
     }
 
     private async Task HandleGetOfferAnalytics(ConnectedClient client)
     {
         await SendTo(client, NetworkMessage.Create(
-            MessageType.OfferAnalyticsResponse,
+            MessageType.OfferAnalyticsData,
             _db.GetOfferAnalytics()));
     }
 }

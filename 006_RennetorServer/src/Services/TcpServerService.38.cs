@@ -42,7 +42,7 @@ public partial class TcpServerService
     List<ConnectedClient> snapshot;
     lock (_adminLock) snapshot = new List<ConnectedClient>(_adminClients);
     foreach (var c in snapshot)
-        await SendTo(c, NetworkMessage.Create(MessageType.GiftRequestNotification, req));
+        await SendTo(c, NetworkMessage.Create(MessageType.GiftRequestNotify, req));
 
     await SendOk(client, "Gift request submitted.");
 }
@@ -106,13 +106,13 @@ private async Task HandleApproveGiftRequest(ConnectedClient client, NetworkMessa
     if (sourceSession != null)
     {
         int pcNum = sourceSession.Session.ComputerNumber;
-        SendToPC(pcNum, NetworkMessage.Create(MessageType.MemberOffersResponse, _db.GetMemberOffers(req.FromMemberId, 0, false)));
+        SendToPC(pcNum, NetworkMessage.Create(MessageType.MemberOfferList, _db.GetMemberOffers(req.FromMemberId, 0, false)));
         await PushMemberBalanceToClientPCAsync(req.FromMemberId, 0m);
     }
     if (destSession != null)
     {
         int pcNum = destSession.Session.ComputerNumber;
-        SendToPC(pcNum, NetworkMessage.Create(MessageType.MemberOffersResponse, _db.GetMemberOffers(req.ToMemberId, 0, false)));
+        SendToPC(pcNum, NetworkMessage.Create(MessageType.MemberOfferList, _db.GetMemberOffers(req.ToMemberId, 0, false)));
         await PushMemberBalanceToClientPCAsync(req.ToMemberId, 0m);
     }
 

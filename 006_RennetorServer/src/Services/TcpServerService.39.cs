@@ -27,7 +27,7 @@ namespace Rennetor.Server.Services
 			bool hide     = req.HideConsumed != null ? (bool)req.HideConsumed : false;
 
 			var offers = _db.GetMemberOffers(memberId, limit, hide);
-			await SendTo(client, NetworkMessage.Create(MessageType.MemberOffersData, offers));
+			await SendTo(client, NetworkMessage.Create(MessageType.MemberOfferList, offers));
 		}
 
 		private async Task HandleGetUserSession(ConnectedClient client, NetworkMessage msg)
@@ -35,7 +35,7 @@ namespace Rennetor.Server.Services
 			var req = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
 			int memberId = (int)req.MemberId;
 			var response = _db.GetUserSessionData(memberId);
-			await SendTo(client, NetworkMessage.Create(MessageType.UserSessionDataResponse, response));
+			await SendTo(client, NetworkMessage.Create(MessageType.UserSessionData, response));
 		}
 
 		// ══════════════════════════════════════════════════════════
@@ -60,7 +60,7 @@ namespace Rennetor.Server.Services
 			// Session data is re-read after the refresh so the console sees the refreshed values.
 			// On failure the console gets only the error message.
 			var response = _db.GetUserSessionData(memberId);
-			await SendTo(client, NetworkMessage.Create(MessageType.UserSessionDataResponse, response));
+			await SendTo(client, NetworkMessage.Create(MessageType.UserSessionData, response));
 		}
 
 		// ══════════════════════════════════════════════════════════
@@ -68,7 +68,7 @@ namespace Rennetor.Server.Services
 		// ══════════════════════════════════════════════════════════
 
 		private Task HandleGetSecurityProfiles(ConnectedClient client) =>
-			SendTo(client, NetworkMessage.Create(MessageType.SecurityProfilesResponse, _db.GetSecurityProfiles()));
+			SendTo(client, NetworkMessage.Create(MessageType.SecurityProfileList, _db.GetSecurityProfiles()));
 
 		/// <summary>
 		/// Saves the profile, pushes it to affected computers, then returns the full list to the
@@ -91,7 +91,7 @@ namespace Rennetor.Server.Services
 					await PushProfileToAffectedClientsAsync(p.Id, p);
 				});
 			}
-			await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfilesResponse, _db.GetSecurityProfiles()));
+			await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfileList, _db.GetSecurityProfiles()));
 		}
 
 		private async Task HandleDeleteSecurityProfile(ConnectedClient client, NetworkMessage msg)
@@ -102,7 +102,7 @@ namespace Rennetor.Server.Services
 			var profile = _db.GetSecurityProfile(id);
 			if (profile == null || profile.IsDefault)
 			{
-				await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfilesResponse, _db.GetSecurityProfiles()));
+				await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfileList, _db.GetSecurityProfiles()));
 				return;
 			}
 
@@ -118,7 +118,7 @@ namespace Rennetor.Server.Services
 			foreach (var type in assignedTypes)
 				await PushProfileToClientsByDeviceTypeAsync(type.DeviceTypeInt, SecurityProfile.AllOn);
 			
-			await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfilesResponse, _db.GetSecurityProfiles()));
+			await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfileList, _db.GetSecurityProfiles()));
 		}
 
 		// ══════════════════════════════════════════════════════════
@@ -126,7 +126,7 @@ namespace Rennetor.Server.Services
 		// ══════════════════════════════════════════════════════════
 
 		private Task HandleGetPricingProfiles(ConnectedClient client) =>
-			SendTo(client, NetworkMessage.Create(MessageType.PricingProfilesResponse, _db.GetAllPricingProfiles()));
+			SendTo(client, NetworkMessage.Create(MessageType.PricingProfileList, _db.GetAllPricingProfiles()));
 
 		private async Task HandleSavePricingProfile(ConnectedClient client, NetworkMessage msg)
 		{
@@ -138,7 +138,7 @@ namespace Rennetor.Server.Services
 			_db.SyncComputerRatesFromPricingProfiles();
 			RefreshComputerRates();
 			// Push to all admin connections
-			var push = NetworkMessage.Create(MessageType.PricingProfilesResponse, _db.GetAllPricingProfiles());
+			var push = NetworkMessage.Create(MessageType.PricingProfileList, _db.GetAllPricingProfiles());
 			List<ConnectedClient> copy;
 			// The admin list is copied under the lock so sends happen outside it and connections
 			// that join or leave meanwhile cannot disturb the loop.
@@ -155,7 +155,7 @@ namespace Rennetor.Server.Services
 			int id = (int)JsonConvert.DeserializeObject<dynamic>(msg.Payload).Id;
 			_db.DeletePricingProfile(id);
 			RefreshComputerRates();
-			var push = NetworkMessage.Create(MessageType.PricingProfilesResponse, _db.GetAllPricingProfiles());
+			var push = NetworkMessage.Create(MessageType.PricingProfileList, _db.GetAllPricingProfiles());
 			List<ConnectedClient> copy;
 			lock (_adminLock) copy = new List<ConnectedClient>(_adminClients);
 			foreach (var c in copy) SendTo(c, push);
@@ -163,13 +163,13 @@ namespace Rennetor.Server.Services
 		}
 
 		private Task HandleGetDailyCapRules(ConnectedClient client) =>
-			SendTo(client, NetworkMessage.Create(MessageType.DailyCapRulesResponse, _db.GetDailyCapRules()));
+			SendTo(client, NetworkMessage.Create(MessageType.DailyCapRuleList, _db.GetDailyCapRules()));
 
 		private async Task HandleSaveDailyCapRule(ConnectedClient client, NetworkMessage msg)
 		{
 			var rule = msg.GetPayload<DailyCapRule>();
 			_db.SaveDailyCapRule(rule);
-			var push = NetworkMessage.Create(MessageType.DailyCapRulesResponse, _db.GetDailyCapRules());
+			var push = NetworkMessage.Create(MessageType.DailyCapRuleList, _db.GetDailyCapRules());
 			List<ConnectedClient> copy;
 			lock (_adminLock) copy = new List<ConnectedClient>(_adminClients);
 			foreach (var c in copy) SendTo(c, push);

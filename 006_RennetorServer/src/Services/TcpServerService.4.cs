@@ -33,7 +33,7 @@ public partial class TcpServerService
         var emp = _db.ValidateEmployee(username, password);
         if (emp is null)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientAuth,
+            await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientLoginResponse,
                 new { Success = false, Error = "Invalid credentials." }));
             return;
         }
@@ -42,7 +42,7 @@ public partial class TcpServerService
 
         if (!emp.IsFullAccess && !PermissionKey.Has(emp.Permissions, "client:secretpanel"))
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientAuth,
+            await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientLoginResponse,
                 new { Success = false, Error = "No secret panel access." }));
             return;
         }
@@ -51,7 +51,7 @@ public partial class TcpServerService
             $"{emp.Username} → {ResolveDeviceName(client.ComputerNumber)}",
             client.ComputerNumber, null, client.IpAddress, LogType.Task);
 
-        await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientAuth,
+        await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientLoginResponse,
             new
             {
                 Success = true,
@@ -73,7 +73,7 @@ public partial class TcpServerService
             computer = FindById(client.ComputerId);
         if (computer is null || computer.Status != ComputerStatus.Available)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.GuestSessionError,
+            await SendTo(client, NetworkMessage.Create(MessageType.Error,
                 new { Error = "PC not available for a new session." }));
             return;
         }
@@ -108,7 +108,7 @@ public partial class TcpServerService
         // Push the PC's secret navigator files to the client now that it's unlocked.
         await SendPersonalFilesConfigSync(client);
 
-        await SendTo(client, NetworkMessage.Create(MessageType.GuestSessionStarted,
+        await SendTo(client, NetworkMessage.Create(MessageType.SessionStarted,
             new
             {
                 SessionId = session.Id,
@@ -168,7 +168,7 @@ public partial class TcpServerService
         var ended = _sessionService.StopSession(client.ComputerId);
         ClearComputer(client.ComputerNumber);
 
-        await SendTo(client, NetworkMessage.Create(MessageType.GuestSessionStopped, new { }));
+        await SendTo(client, NetworkMessage.Create(MessageType.SessionStopped, new { }));
 
         bool autoSettled = AutoSettleEndedSession(ended);
 

@@ -85,7 +85,7 @@ public partial class TcpServerService
             var client = _clients.Values.FirstOrDefault(c =>
                 c.ClientType == "client" && c.ComputerNumber == number);
             if (client != null)
-                await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfile, new { Profile = profile, Enabled = enabled }));
+                await SendTo(client, NetworkMessage.Create(MessageType.ApplySecurityProfile, new { Profile = profile, Enabled = enabled }));
         }
     }
 
@@ -115,7 +115,7 @@ public partial class TcpServerService
                         (computerNumber == null || c.ComputerNumber == computerNumber))
             .ToList();
         foreach (var t in targets)
-            await SendTo(t, NetworkMessage.Create(MessageType.ClientTheme, theme));
+            await SendTo(t, NetworkMessage.Create(MessageType.ApplyClientTheme, theme));
     }
 
     // ─── Currency broadcast ────────────────────────────────
@@ -137,27 +137,27 @@ public partial class TcpServerService
         // separate admin and client settings.
         var targets = _clients.Values.Where(c => c.ClientType == "client" || c.ClientType == "admin").ToList();
         foreach (var t in targets)
-            await SendTo(t, NetworkMessage.Create(MessageType.CurrencySetting, code));
+            await SendTo(t, NetworkMessage.Create(MessageType.CurrencyUpdate, code));
     }
     public async System.Threading.Tasks.Task BroadcastLanguageToAdminsAsync(string code)
     {
         var targets = _clients.Values.Where(c => c.ClientType == "admin").ToList();
         foreach (var t in targets)
-            await SendTo(t, NetworkMessage.Create(MessageType.LanguageSetting, code));
+            await SendTo(t, NetworkMessage.Create(MessageType.LanguageUpdate, code));
     }
 
     public async System.Threading.Tasks.Task BroadcastLanguageToClientsAsync(string code)
     {
         var targets = _clients.Values.Where(c => c.ClientType == "client").ToList();
         foreach (var t in targets)
-            await SendTo(t, NetworkMessage.Create(MessageType.LanguageSetting, code));
+            await SendTo(t, NetworkMessage.Create(MessageType.LanguageUpdate, code));
     }
 
     public async System.Threading.Tasks.Task BroadcastCalendarAsync(string calSystem)
     {
         var targets = _clients.Values.Where(c => c.ClientType == "client" || c.ClientType == "admin").ToList();
         foreach (var t in targets)
-            await SendTo(t, NetworkMessage.Create(MessageType.CalendarSetting, calSystem));
+            await SendTo(t, NetworkMessage.Create(MessageType.CalendarUpdate, calSystem));
     }
 
     // ─── FeatureFlags push helper ──────────────────────────
@@ -199,7 +199,7 @@ public partial class TcpServerService
                         (computerNumber == null || c.ComputerNumber == computerNumber))
             .ToList();
         foreach (var t in targets)
-            await SendTo(t, NetworkMessage.Create(MessageType.NewsItems, items));
+            await SendTo(t, NetworkMessage.Create(MessageType.NewsList, items));
     }
 
     public async System.Threading.Tasks.Task BroadcastFeatureFlagsAsync()
@@ -211,14 +211,14 @@ public partial class TcpServerService
 
         foreach (var target in targets)
         {
-            await SendTo(target, NetworkMessage.Create(MessageType.FeatureFlags, flags));
+            await SendTo(target, NetworkMessage.Create(MessageType.ClientFeatureFlagsUpdate, flags));
             // Also push fresh news
             if (flags.EnableNews)
             {
                 // News and leaderboard are read again for each client inside the loop. Moving
                 // these reads outside the loop would not change what each client receives.
                 var news = _db.GetNewsItems(true, 5);
-                await SendTo(target, NetworkMessage.Create(MessageType.NewsItems, news));
+                await SendTo(target, NetworkMessage.Create(MessageType.NewsList, news));
             }
             // Also push fresh leaderboard
             if (flags.EnableLeaderboard)
@@ -282,7 +282,7 @@ public partial class TcpServerService
 
                 // Payload format: {"FileName":"x","ChunkIndex":0,"TotalChunks":5,"FileSize":12345,"Checksum":"...","Data":"..."}
                 await SendTo(client, NetworkMessage.Create(
-                    MessageType.ClientThemeVideo,
+                    MessageType.BackgroundVideoChunk,
                     new { FileName = fileName, ChunkIndex = i, TotalChunks = total,
                           FileSize = bytes.Length, Checksum = checksum, Data = chunk }));
             }
@@ -329,7 +329,7 @@ public partial class TcpServerService
                 string chunk  = Convert.ToBase64String(bytes, offset, count);
 
                 await SendTo(client, NetworkMessage.Create(
-                    MessageType.ClientThemeBackground,
+                    MessageType.BackgroundImageChunk,
                     new { FileName   = fileName,
                            ChunkIndex  = i,
                            TotalChunks = total,
@@ -361,7 +361,7 @@ public partial class TcpServerService
         var client = _clients.Values.FirstOrDefault(
             cl => cl.ClientType == "client" && cl.ComputerNumber == computerNumber);
         if (client != null)
-            await SendTo(client, NetworkMessage.Create(MessageType.SecurityProfile,
+            await SendTo(client, NetworkMessage.Create(MessageType.ApplySecurityProfile,
                 new { Profile = profile, Enabled = enabled }));
     }
 

@@ -48,7 +48,7 @@ public partial class TcpServerService
                 Checksum = checksum,
                 Data = Convert.ToBase64String(bytes)
             };
-            await SendTo(client, NetworkMessage.Create(MessageType.ResponseAppImage, payload));
+            await SendTo(client, NetworkMessage.Create(MessageType.AppImageData, payload));
         }
         catch { }
     }
@@ -213,7 +213,7 @@ public partial class TcpServerService
             }
             else { try { File.Delete(up.Tmp); } catch { } }
 
-            await SendTo(client, NetworkMessage.Create(MessageType.ResponsePersonalFileUploadEnd,
+            await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileUploadComplete,
                 new { ConfigName = c.ConfigName, Ok = ok, ErrorMessage = ok ? "" : "Checksum mismatch" }));
         }
         catch (Exception ex)
@@ -221,7 +221,7 @@ public partial class TcpServerService
             try
             {
                 var c = msg.GetPayload<PersonalFileChunk>();
-                await SendTo(client, NetworkMessage.Create(MessageType.ResponsePersonalFileUploadEnd,
+                await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileUploadComplete,
                     new { ConfigName = c.ConfigName, Ok = false, ErrorMessage = ex.Message }));
             }
             catch { }
@@ -250,7 +250,7 @@ public partial class TcpServerService
             if (!File.Exists(path))
             {
                 // No copy yet: answer with an empty start.
-                await SendTo(client, NetworkMessage.Create(MessageType.ResponsePersonalFileStart,
+                await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileDownloadBegin,
                     new { ConfigName = configName, FileSize = 0L, Checksum = "" }));
                 return;
             }
@@ -281,7 +281,7 @@ public partial class TcpServerService
         // 0, which ends the transfer.
         if (bytes == null || bytes.Length == 0)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.ResponsePersonalFileStart,
+            await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileDownloadBegin,
                 new { ConfigName = configName, FileSize = 0L, Checksum = "" }));   // none / not cached
             return;
         }
@@ -294,7 +294,7 @@ public partial class TcpServerService
         using (var sha = System.Security.Cryptography.SHA256.Create())
             checksum = Convert.ToHexString(sha.ComputeHash(bytes)).ToLowerInvariant();
 
-        await SendTo(client, NetworkMessage.Create(MessageType.ResponsePersonalFileStart,
+        await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileDownloadBegin,
             new { ConfigName = configName, FileSize = bytes.LongLength, Checksum = checksum }));
 
         // One checksum covers the whole archive and is repeated in every chunk; the client
@@ -302,7 +302,7 @@ public partial class TcpServerService
         int total = UpdateService.TotalChunks(bytes.Length);
         for (int i = 0; i < total; i++)
         {
-            await SendTo(client, NetworkMessage.Create(MessageType.ResponsePersonalFileChunk, new PersonalFileChunk
+            await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileDownloadChunk, new PersonalFileChunk
             {
                 ConfigName = configName, ChunkIndex = i, TotalChunks = total, TotalSize = bytes.Length,
                 Checksum = checksum, Data = UpdateService.GetChunkData(bytes, i)

@@ -80,7 +80,7 @@ public partial class TcpServerService
             // Forward to all admin clients
             List<ConnectedClient> admins;
             lock (_adminLock) admins = new List<ConnectedClient>(_adminClients);
-            var alert = new NetworkMessage { Type = MessageType.BC_HelpRequestAlert, Payload = msg.Payload };
+            var alert = new NetworkMessage { Type = MessageType.HelpRequestAlert, Payload = msg.Payload };
             foreach (var admin in admins)
                 await SendTo(admin, alert);
         }
@@ -94,7 +94,7 @@ public partial class TcpServerService
         {
             List<ConnectedClient> admins;
             lock (_adminLock) admins = new List<ConnectedClient>(_adminClients);
-            var alert = new NetworkMessage { Type = MessageType.BC_MessageReply, Payload = msg.Payload };
+            var alert = new NetworkMessage { Type = MessageType.MessageReply, Payload = msg.Payload };
             foreach (var admin in admins)
                 await SendTo(admin, alert);
         }
@@ -107,7 +107,7 @@ public partial class TcpServerService
         try
         {
             var wishes = _db.GetGameWishes("Pending");
-            await SendTo(client, NetworkMessage.Create(MessageType.A_GameWishesData, wishes));
+            await SendTo(client, NetworkMessage.Create(MessageType.GameWishList, wishes));
         }
         catch { }
     }
@@ -128,7 +128,7 @@ public partial class TcpServerService
         try
         {
             var requests = _db.GetClientBookingRequests("Pending");
-            await SendTo(client, NetworkMessage.Create(MessageType.A_ClientBookingRequests, requests));
+            await SendTo(client, NetworkMessage.Create(MessageType.ClientBookingRequestList, requests));
         }
         catch { }
     }

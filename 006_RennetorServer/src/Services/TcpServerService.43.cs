@@ -49,7 +49,7 @@ public partial class TcpServerService
         try
         {
             var members = BuildOnlineMemberList();
-            await SendTo(client, NetworkMessage.Create(MessageType.OnlineMembersResponse, members));
+            await SendTo(client, NetworkMessage.Create(MessageType.OnlineMemberList, members));
         }
         catch { }
     }
@@ -81,7 +81,7 @@ public partial class TcpServerService
         var members = BuildOnlineMemberList();
         var admins  = _clients.Values.Where(c => c.ClientType == "client").ToList();
         foreach (var admin in admins)
-            await SendTo(admin, NetworkMessage.Create(MessageType.OnlineMembersUpdate, members));
+            await SendTo(admin, NetworkMessage.Create(MessageType.MemberPlayingBroadcast, members));
     }
 
     // Returns recent sessions, time credits, products, and balance movements for a member.
@@ -158,7 +158,7 @@ public partial class TcpServerService
                 });
 
             items.Sort((a, b) => b.Date.CompareTo(a.Date));
-            await SendTo(client, NetworkMessage.Create(MessageType.MemberTransactionsResponse, items));
+            await SendTo(client, NetworkMessage.Create(MessageType.MemberTransactionList, items));
         }
         catch { }
     }
@@ -203,7 +203,7 @@ public partial class TcpServerService
                 MilestonesEarned = earned,
                 Milestones     = items
             };
-            await SendTo(client, NetworkMessage.Create(MessageType.MilestoneProgressResponse, progress));
+            await SendTo(client, NetworkMessage.Create(MessageType.MilestoneProgressData, progress));
         }
         catch { }
     }

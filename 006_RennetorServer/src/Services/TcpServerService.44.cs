@@ -30,7 +30,7 @@ public partial class TcpServerService
             List<ConnectedClient> adminSnap;
             lock (_adminLock) { adminSnap = new List<ConnectedClient>(_adminClients); }
             foreach (var admin in adminSnap)
-                await SendTo(admin, NetworkMessage.Create(MessageType.GameWishReceived, wish, ""));
+                await SendTo(admin, NetworkMessage.Create(MessageType.GameWishAlert, wish, ""));
         }
         catch { }
     }

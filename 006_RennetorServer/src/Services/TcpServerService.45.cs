@@ -77,7 +77,7 @@ namespace Rennetor.Server.Services
 
                 if (targetClient != null)
                 {
-                    await SendTo(targetClient, NetworkMessage.Create(MessageType.ClientBookingResponse, new
+                    await SendTo(targetClient, NetworkMessage.Create(MessageType.ClientBookingDecision, new
                     {
                         Approved = approved,
                         AdminNote = adminNote,

@@ -124,7 +124,7 @@ namespace Rennetor.Server.Services
                     await PushMemberBalanceToClientPCAsync(memberId, offer.AmountValue);
 
                 var allOffers = _db.GetMemberOffers(memberId);
-                await SendTo(client, NetworkMessage.Create(MessageType.GetOffersResult, allOffers));
+                await SendTo(client, NetworkMessage.Create(MessageType.MemberOfferList, allOffers));
                 await SendOk(client, $"Offer '{offer?.Name ?? offerPackageId.ToString()}' assigned.");
             }
             catch (Exception ex)

@@ -48,47 +48,47 @@ namespace Rennetor.Server.Services
                 {
                     case "Lock":
                         lock (_computersLock) { var c = Find(number); if (c != null) c.Status = ComputerStatus.Locked; }
-                        SendToPC(number, NetworkMessage.Create(MessageType.LockComputer, new LockComputerMessage("locked")));
+                        SendToPC(number, NetworkMessage.Create(MessageType.ComputerLocked, new LockComputerMessage("locked")));
                         break;
                     case "Reserve":
                         Computer? rc;
                         lock (_computersLock) { rc = Find(number); if (rc != null) rc.IsReserved = true; }
                         if (rc != null) _db.SetComputerReserved(rc.Id, true);
-                        SendToPC(number, NetworkMessage.Create(MessageType.LockComputer, new LockComputerMessage("reserved")));
+                        SendToPC(number, NetworkMessage.Create(MessageType.ComputerLocked, new LockComputerMessage("reserved")));
                         break;
                     case "MarkOutOfOrder":
                         Computer? oc;
                         lock (_computersLock) { oc = Find(number); if (oc != null) { oc.Status = ComputerStatus.Locked; oc.IsOutOfOrder = true; } }
                         if (oc != null) _db.SetComputerOutOfOrder(oc.Id, true);
-                        SendToPC(number, NetworkMessage.Create(MessageType.LockComputer, new LockComputerMessage("outoforder")));
+                        SendToPC(number, NetworkMessage.Create(MessageType.ComputerLocked, new LockComputerMessage("outoforder")));
                         break;
                     case "Unlock":
                         lock (_computersLock) { var c = Find(number); if (c != null && c.Status == ComputerStatus.Locked) { c.Status = c.IsConnected ? ComputerStatus.Online : ComputerStatus.Offline; if (c.Status == ComputerStatus.Online) c.IdleSince = DateTime.Now; } }
-                        SendToPC(number, NetworkMessage.Create(MessageType.UnlockComputer, new UnlockComputerMessage()));
+                        SendToPC(number, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
                         break;
                     case "Unreserve":
                         Computer? urc;
                         lock (_computersLock) { urc = Find(number); if (urc != null) { urc.IsReserved = false; if (urc.Status == ComputerStatus.Online) urc.IdleSince = DateTime.Now; } }
                         if (urc != null) _db.SetComputerReserved(urc.Id, false);
-                        SendToPC(number, NetworkMessage.Create(MessageType.UnlockComputer, new UnlockComputerMessage()));
+                        SendToPC(number, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
                         break;
                     case "CancelOutOfOrder":
                         Computer? cc;
                         lock (_computersLock) { cc = Find(number); if (cc != null) { cc.IsOutOfOrder = false; if (cc.Status == ComputerStatus.Locked) { cc.Status = cc.IsConnected ? ComputerStatus.Online : ComputerStatus.Offline; if (cc.Status == ComputerStatus.Online) cc.IdleSince = DateTime.Now; } } }
                         if (cc != null) _db.SetComputerOutOfOrder(cc.Id, false);
-                        SendToPC(number, NetworkMessage.Create(MessageType.UnlockComputer, new UnlockComputerMessage()));
+                        SendToPC(number, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
                         break;
                     case "SendMessage":
-                        SendToPC(number, NetworkMessage.Create(MessageType.AdminMessage, new AdminMessage(messageText)));
+                        SendToPC(number, NetworkMessage.Create(MessageType.MessageReceived, new AdminMessage(messageText)));
                         break;
                     case "Shutdown":
-                        SendToPC(number, NetworkMessage.Create(MessageType.AdminMessage, new AdminMessage("__CMD__SHUTDOWN")));
+                        SendToPC(number, NetworkMessage.Create(MessageType.MessageReceived, new AdminMessage("__CMD__SHUTDOWN")));
                         break;
                     case "Restart":
-                        SendToPC(number, NetworkMessage.Create(MessageType.AdminMessage, new AdminMessage("__CMD__RESTART")));
+                        SendToPC(number, NetworkMessage.Create(MessageType.MessageReceived, new AdminMessage("__CMD__RESTART")));
                         break;
                     case "EnterAdminMode":
-                        SendToPC(number, NetworkMessage.Create(MessageType.AdminMessage, new AdminMessage("__CMD__ENTERADMIN")));
+                        SendToPC(number, NetworkMessage.Create(MessageType.MessageReceived, new AdminMessage("__CMD__ENTERADMIN")));
                         break;
                     case "Wol":
                         Computer? target;

@@ -83,7 +83,7 @@ namespace Rennetor.Server.Services
             // SessionStarted goes out before SessionTimeInit, so the device resets before it
             // receives the new time, rate and player count.
             SendToPC(pcId, NetworkMessage.Create(MessageType.SessionStarted, new { }));
-            SendToPC(pcId, NetworkMessage.Create(MessageType.SessionTimeInit,
+            SendToPC(pcId, NetworkMessage.Create(MessageType.TimeUpdate,
                 new
                 {
                     SessionId = updatedSession.Id,

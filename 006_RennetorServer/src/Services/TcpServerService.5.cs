@@ -83,7 +83,7 @@ public partial class TcpServerService
         }
 
         _db.SetMemberLocked(member.Id, false);
-        await SendTo(client, NetworkMessage.Create(MessageType.Response, new { Message = $"Account '{username}' unlocked." }));
+        await SendTo(client, NetworkMessage.Create(MessageType.Success, new { Message = $"Account '{username}' unlocked." }));
     }
 
     // ── emp_admin_login ───────────────────────────────────────────────────
@@ -149,7 +149,7 @@ public partial class TcpServerService
         if (!member.IsGuest)
             await SyncPersonalFilesForMemberAsync(client, member.Username);
 
-        await SendTo(client, NetworkMessage.Create(MessageType.LoginSuccess, new
+        await SendTo(client, NetworkMessage.Create(MessageType.SessionStarted, new
         {
             SessionId           = session.Id,
             MemberId            = member.Id,

@@ -27,7 +27,7 @@ public partial class TcpServerService
         if (computer == null)
         {
             Log($"PC-{computerNumber:D2}: connection refused — device ID not registered");
-            await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed, new { reason = "notfound" }));
+            await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "notfound" }));
             return;
         }
 
@@ -35,7 +35,7 @@ public partial class TcpServerService
         if (!computer.HasClient)
         {
             Log($"PC-{computerNumber:D2}: connection refused — device type '{computer.DeviceTypeName}' does not run a client");
-            await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed, new { reason = "noclient" }));
+            await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "noclient" }));
             return;
         }
 
@@ -43,7 +43,7 @@ public partial class TcpServerService
         if (!string.IsNullOrWhiteSpace(computer.BoundIp) && computer.BoundIp != client.IpAddress)
         {
             Log($"PC-{computerNumber:D2}: connection rejected — IP mismatch: {computer.BoundIp}");
-            await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed, new { reason = "ipmismatch" }));
+            await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "ipmismatch" }));
             return;
         }
 
@@ -65,7 +65,7 @@ public partial class TcpServerService
             _clients[client.Id] = client;
 
             // Tell the client it's disabled
-            await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed, new { reason = "disabled" }));
+            await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "disabled" }));
 
             // Notify admins so the UI shows the lock
             await NotifyAdmins(computerNumber);
@@ -145,7 +145,7 @@ public partial class TcpServerService
             }
             else autoLoginPassword = encPwd;
             var json = JsonConvert.SerializeObject(new { Username = autoLoginUsername, Password = autoLoginPassword });
-            await SendTo(client, NetworkMessage.Create(MessageType.StaffAction, new { Action = $"__CMD__AUTOLOGIN::{json}" }));
+            await SendTo(client, NetworkMessage.Create(MessageType.MessageReceived, new { Action = $"__CMD__AUTOLOGIN::{json}" }));
         }
 
         // Step 7: If another client is already connected with the same computer number,
@@ -158,7 +158,7 @@ public partial class TcpServerService
             Log($"PC-{computerNumber:D2}: duplicate ID — new {client.IpAddress} replaces old {existingClient.IpAddress}");
 
             // Notify old client it has been replaced
-            await SendTo(existingClient, NetworkMessage.Create(MessageType.DeviceConnectFailed,
+            await SendTo(existingClient, NetworkMessage.Create(MessageType.ComputerLocked,
                 new { reason = "replaced" }));
 
             // Force-disconnect old client
@@ -174,16 +174,16 @@ public partial class TcpServerService
         }
 
         // Step 8: Send plain-data messages
-        await SendTo(client, NetworkMessage.Create(MessageType.AppCategories, _db.GetAppCategories()));
+        await SendTo(client, NetworkMessage.Create(MessageType.AppCategoryList, _db.GetAppCategories()));
 
         var apps = _db.GetApps(visibleOnly: true);
         var secProfileLookup = _db.GetSecurityProfiles().ToDictionary(p => p.Id);
         foreach (var app in apps)
             if (app.SecurityProfileId.HasValue && secProfileLookup.TryGetValue(app.SecurityProfileId.Value, out var secProf))
                 app.AppSecurityProfile = secProf;
-        await SendTo(client, NetworkMessage.Create(MessageType.PreRegisteredApps, apps));
+        await SendTo(client, NetworkMessage.Create(MessageType.AppList, apps));
 
-        await SendTo(client, NetworkMessage.Create(MessageType.LicenseStatus, new
+        await SendTo(client, NetworkMessage.Create(MessageType.TimeSync, new
         {
             serverTime = DateTime.Now.ToString("o"),
             serverTimezone = TimeZoneInfo.Local.Id,
@@ -201,7 +201,7 @@ public partial class TcpServerService
         var employeesToSend = clientEmployees.Where(e => e.IsFullAccess || PermissionKey.Has(e.Permissions, "client:secretpanel"))
             .Select(e => new { e.Username, e.PasswordHash, Permissions = e.Permissions, IsFullAccess = e.IsFullAccess, Name = e.Name.Length > 0 ? e.Name : e.Username })
             .ToList();
-        await SendTo(client, NetworkMessage.Create(MessageType.FullAccessEmployees, employeesToSend));
+        await SendTo(client, NetworkMessage.Create(MessageType.EmployeeHashList, employeesToSend));
 
         // Step 9: Background index sync and network info (non-critical)
         if (computer != null && !string.IsNullOrEmpty(client.IpAddress))
@@ -233,7 +233,7 @@ public partial class TcpServerService
             }
             // Notify client so it can clear its in-process accumulator
             if (offlineReports.Count > 0)
-                await SendTo(client, NetworkMessage.Create(MessageType.OfflineReportApplied, new { }));
+                await SendTo(client, NetworkMessage.Create(MessageType.OfflineReportAck, new { }));
         }
 
         // Resume active session
@@ -336,7 +336,7 @@ public partial class TcpServerService
                     height = devType.ResolutionHeight,
                     refreshRate = devType.RefreshRate
                 });
-                await SendTo(client, NetworkMessage.Create(MessageType.StaffAction,
+                await SendTo(client, NetworkMessage.Create(MessageType.MessageReceived,
                     new { Action = $"__CMD__DISPLAYMODE::{dmSetting}" }));
             }
         }
@@ -345,11 +345,11 @@ public partial class TcpServerService
         if (computer != null && !resumedSessionSent)
         {
             if (computer.IsOutOfOrder)
-                await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed, new { reason = "outoforder" }));
+                await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "outoforder" }));
             else if (computer.Status == ComputerStatus.Locked)
-                await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed, new { reason = "locked" }));
+                await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "locked" }));
             else if (computer.IsReserved && computer.Status == ComputerStatus.Available)
-                await SendTo(client, NetworkMessage.Create(MessageType.DeviceConnectFailed,
+                await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked,
                     new { reason = "reserved" }));
         }
 
@@ -358,7 +358,7 @@ public partial class TcpServerService
         {
             var secProfile = _db.GetSecurityProfileForDeviceTypeInt((int)computer.DeviceType) ?? SecurityProfile.AllOn;
             var secOverride = computer.SecurityOverride ?? true;
-            await SendTo(client, NetworkMessage.Create(MessageType.ClientSecurityProfile, new
+            await SendTo(client, NetworkMessage.Create(MessageType.ApplySecurityProfile, new
             {
                 Profile  = secProfile,
                 Override = secOverride,
@@ -368,24 +368,24 @@ public partial class TcpServerService
         // Push client theme after security profile
         {
             var cfg = LoadClientTheme();
-            await SendTo(client, NetworkMessage.Create(MessageType.ClientThemeChange, cfg));
+            await SendTo(client, NetworkMessage.Create(MessageType.ApplyClientTheme, cfg));
         }
 
-        await SendTo(client, NetworkMessage.Create(MessageType.CurrencyChange, LoadCurrency()));
-        await SendTo(client, NetworkMessage.Create(MessageType.LanguageChange, LoadLanguageClient()));
-        await SendTo(client, NetworkMessage.Create(MessageType.CalendarChange, LoadCalendar()));
+        await SendTo(client, NetworkMessage.Create(MessageType.CurrencyUpdate, LoadCurrency()));
+        await SendTo(client, NetworkMessage.Create(MessageType.LanguageUpdate, LoadLanguageClient()));
+        await SendTo(client, NetworkMessage.Create(MessageType.CalendarUpdate, LoadCalendar()));
 
         // Push feature flags before news/leaderboard so the client gate has the
         // right state by the time it processes the data pushes that follow.
         var featureFlags = LoadClientFeatureFlags();
-        await SendTo(client, NetworkMessage.Create(MessageType.ClientFeatureFlagsChange, featureFlags));
+        await SendTo(client, NetworkMessage.Create(MessageType.ClientFeatureFlagsUpdate, featureFlags));
 
         // Initial news + leaderboard data so the client has something to render immediately.
         // Gated by their respective feature flags.
         if (featureFlags.EnableNews)
-            await SendTo(client, NetworkMessage.Create(MessageType.NewsPush, _db.GetNewsItems(visibleOnly: true, limit: 5)));
+            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(visibleOnly: true, limit: 5)));
         if (featureFlags.EnableLeaderboard)
-            await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardPush, GetLeaderboardPayload(LeaderboardPeriod.Week, GetDefaultLeaderboardGameId())));
+            await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardData, GetLeaderboardPayload(LeaderboardPeriod.Week, GetDefaultLeaderboardGameId())));
 
         await NotifyAdmins(computerNumber);
     }

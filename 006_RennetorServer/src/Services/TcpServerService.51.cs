@@ -17,14 +17,14 @@ namespace Rennetor.Server.Services
             var activeSession = _sessionService.GetActiveSession(client.ComputerId);
             if (activeSession == null || !activeSession.Session.MemberId.HasValue)
             {
-                await SendTo(client, NetworkMessage.Create(MessageType.ResponseSessionBalance, new NumberResponse<int>(0)));
+                await SendTo(client, NetworkMessage.Create(MessageType.MemberBalanceResult, new NumberResponse<int>(0)));
                 return;
             }
             var member = _db.GetMemberById(activeSession.Session.MemberId.Value);
             
             if (member == null)
             {
-                await SendTo(client, NetworkMessage.Create(MessageType.ResponseSessionBalance, new NumberResponse<int>(0)));
+                await SendTo(client, NetworkMessage.Create(MessageType.MemberBalanceResult, new NumberResponse<int>(0)));
                 return;
             }
             
@@ -41,7 +41,7 @@ namespace Rennetor.Server.Services
             // an overrun reports zero rather than a negative.
             var availableTime = Math.Max(decimal.Zero, member.Balance + member.TimeBalance - cost);
 
-            await SendTo(client, NetworkMessage.Create(MessageType.ResponseSessionBalance, new NumberResponse<decimal>(availableTime)));
+            await SendTo(client, NetworkMessage.Create(MessageType.MemberBalanceResult, new NumberResponse<decimal>(availableTime)));
         }
     }
 }

@@ -124,6 +124,6 @@ public partial class TcpServerService
         await PushMemberBalanceToClientPCAsync(memberId, -balanceToDeduct + totalBonusEarned);
 
         await SendOk(client, "Product paid.");
-        await SendTo(client, NetworkMessage.Create(MessageType.MemberSessionResponse, session, ""));
+        await SendTo(client, NetworkMessage.Create(MessageType.UserSessionData, session, ""));
     }
 }

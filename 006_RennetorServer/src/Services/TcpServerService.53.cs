@@ -218,6 +218,6 @@ public partial class TcpServerService
 
         await SendOk(admin, "Session marked as paid");
         // Sends the admin the refreshed unpaid list so the session just paid drops out of it.
-        await SendTo(admin, NetworkMessage.Create(MessageType.CloseSessionsList, _db.GetUnpaidSessions()));
+        await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionList, _db.GetUnpaidSessions()));
     }
 }

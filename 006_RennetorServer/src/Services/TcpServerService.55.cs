@@ -154,7 +154,7 @@ public partial class TcpServerService
             if (senderSession != null)
             {
                 int senderSeconds = (int)(DateTime.Now - senderSession.TrueStart).TotalSeconds;
-                SendToPC(client.ComputerNumber, NetworkMessage.Create(MessageType.SessionUpdate,
+                SendToPC(client.ComputerNumber, NetworkMessage.Create(MessageType.TimeUpdate,
                     new { RemainingSeconds = senderSession.Session.TimeRemainingSeconds, SecondsElapsed = senderSeconds }));
             }
         }
@@ -169,7 +169,7 @@ public partial class TcpServerService
             if (_sessionService.UpdateMemberSessionBudget(receiverSession.Session.ComputerId, receiverBalance))
             {
                 int receiverSeconds = (int)(DateTime.Now - receiverSession.TrueStart).TotalSeconds;
-                SendToPC(receiverSession.Session.ComputerNumber, NetworkMessage.Create(MessageType.SessionUpdate,
+                SendToPC(receiverSession.Session.ComputerNumber, NetworkMessage.Create(MessageType.TimeUpdate,
                     new { RemainingSeconds = receiverSession.Session.TimeRemainingSeconds, SecondsElapsed = receiverSeconds }));
             }
             await NotifyAdmins(receiverSession.Session.ComputerNumber);
@@ -208,7 +208,7 @@ public partial class TcpServerService
         }
 
         // The unlock command is sent even when the station was not in the Locked state.
-        SendToPC(computerNumber, NetworkMessage.Create(MessageType.PCUnlockCommand, new { }));
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.ComputerUnlocked, new { }));
         await SendOk(admin, $"{ResolveDeviceName(computerNumber)} unlocked");
         await NotifyAdmins(computerNumber);
     }

@@ -110,7 +110,7 @@ namespace Rennetor.Server.Services
             // refreshed unpaid list.
             if (memberId.HasValue) await BroadcastMemberUpdateAsync(memberId.Value);
             await SendOk(admin, "Session voided");
-            await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionsList, _db.GetUnpaidSessions()));
+            await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionList, _db.GetUnpaidSessions()));
         }
     }
 }

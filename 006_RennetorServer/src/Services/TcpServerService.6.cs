@@ -38,14 +38,14 @@ public partial class TcpServerService
 
             if (duplicate != null && !forceDisconnect)
             {
-                await SendTo(client, NetworkMessage.Create(MessageType.ADMIN_LOGIN_RESULT,
+                await SendTo(client, NetworkMessage.Create(MessageType.AdminConnectResponse,
                     new { Success = false, DeviceConflict = true,
                         Message = "Another session is already connected with this device ID. Continuing will disconnect it." }));
                 return;
             }
             else if (duplicate != null)
             {
-                await SendTo(duplicate, NetworkMessage.Create(MessageType.FORCE_DISCONNECT,
+                await SendTo(duplicate, NetworkMessage.Create(MessageType.AdminForceDisconnected,
                     new { Message = $"Another login using this device ID connected from {client.IpAddress}." }));
                 lock (_adminLock) _adminClients.RemoveAll(a => a.Id == duplicate.Id);
                 _clients.TryRemove(duplicate.Id, out _);
@@ -59,7 +59,7 @@ public partial class TcpServerService
             _clients[client.Id] = client;
         }
 
-        await SendTo(client, NetworkMessage.Create(MessageType.ADMIN_LOGIN_RESULT,
+        await SendTo(client, NetworkMessage.Create(MessageType.AdminConnectResponse,
             new { Success = emp != null, Message = emp != null ? "" : "Invalid credentials.",
                 CanManageUserGroups = emp?.CanManageUserGroups == true, CanAccessServer = emp?.CanAccessServer == true,
                 IsFullAccess = emp?.IsFullAccess == true }));
@@ -77,14 +77,14 @@ public partial class TcpServerService
         Log($"Admin '{emp.Username}' connected from {client.IpAddress}");
         LogActivity(emp.Id, "admin_connect", $"from {client.IpAddress}", 0, null, client.IpAddress, LogType.Session);
 
-        await SendTo(client, NetworkMessage.Create(MessageType.EMPLOYEE_INFO, emp));
+        await SendTo(client, NetworkMessage.Create(MessageType.EmployeeProfile, emp));
         await SendComputerList(client);
         await SendProductRequests(client);
-        await SendTo(client, NetworkMessage.Create(MessageType.SERVER_TIME, new { IsoTime = DateTime.Now.ToString("o"), TimeZoneId = TimeZoneInfo.Local.Id }));
+        await SendTo(client, NetworkMessage.Create(MessageType.TimeSync, new { IsoTime = DateTime.Now.ToString("o"), TimeZoneId = TimeZoneInfo.Local.Id }));
 
-        await SendTo(client, NetworkMessage.Create(MessageType.CURRENCY, LoadCurrency()));
-        await SendTo(client, NetworkMessage.Create(MessageType.LANGUAGE, LoadLanguageAdmin()));
-        await SendTo(client, NetworkMessage.Create(MessageType.CALENDAR, LoadCalendar()));
+        await SendTo(client, NetworkMessage.Create(MessageType.CurrencyUpdate, LoadCurrency()));
+        await SendTo(client, NetworkMessage.Create(MessageType.LanguageUpdate, LoadLanguageAdmin()));
+        await SendTo(client, NetworkMessage.Create(MessageType.CalendarUpdate, LoadCalendar()));
 
         lock (_adminLock) _adminClients.Add(client);
     }

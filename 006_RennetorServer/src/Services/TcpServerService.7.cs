@@ -45,7 +45,7 @@ public partial class TcpServerService
             decimal outstanding = debtMember?.Outstanding ?? 0m;
             if (outstanding > 0m)
             {
-                await SendTo(admin, NetworkMessage.Create(MessageType.PrepaidDebtBlock,
+                await SendTo(admin, NetworkMessage.Create(MessageType.GuestDebtWarning,
                     new
                     {
                         computerNumber = number,

@@ -126,7 +126,7 @@ namespace Rennetor.Server.Services
                         int? lsid = (guestM?.CanResumeSession == true)
                                     ? guestM.LastSessionId : null;
                         await SendTo(admin, NetworkMessage
-                            .Create(MessageType.InsufficientBalance,
+                            .Create(MessageType.GuestDebtWarning,
                                     new { ComputerNumber = number,
                                           Outstanding    = gout,
                                           LastSessionId  = lsid }));

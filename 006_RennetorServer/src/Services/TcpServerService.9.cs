@@ -66,7 +66,7 @@ namespace Rennetor.Server.Services
 
                 ApplySession(computer, session);
                 await SyncPersonalFilesConfigOnlyAsync(number);
-                SendToPC(number, NetworkMessage.Create(MessageType.PrepaidSessionStarted,
+                SendToPC(number, NetworkMessage.Create(MessageType.SessionStarted,
                     new { SessionId = session.Id, Username = "Guest",
                           TimeRemainingSeconds = session.TimeRemainingSeconds,
                           SessionType = "Prepaid", RatePerHour = session.RatePerHour,
@@ -99,7 +99,7 @@ namespace Rennetor.Server.Services
 
             if (debtItems.Count > 0)
             {
-                 await SendTo(admin, NetworkMessage.Create(MessageType.IndividualPrepaidDebtBlocked,
+                 await SendTo(admin, NetworkMessage.Create(MessageType.BatchGuestDebtWarning,
                      new { Items = debtItems }));
              }
              // When the only outcome was debt holds, the debt report alone answers the admin and

@@ -22,10 +22,10 @@ namespace Rennetor.Server.Services
             // the employee.
             if (emp != null) ResolveGroupPermissions(emp);
             bool ok = emp != null;
-            await SendTo(client, NetworkMessage.Create(MessageType.AdminReAuth,
+            await SendTo(client, NetworkMessage.Create(MessageType.AdminReAuthResponse,
                 new
                 {
-                    Ok = ok,
+                    Success = ok,
                     Message = ok ? "" : "Invalid credentials.",
                     // expose to the client UI so it can gate the group-management tab
                     CanManageUserGroups = emp?.CanManageUserGroups ?? false,
@@ -61,7 +61,7 @@ namespace Rennetor.Server.Services
 
             // The employee and the lists are pushed only after a successful re-auth and the
             // view-all flag are set, so the lists reflect the new login.
-            await SendTo(client, NetworkMessage.Create(MessageType.AdminEmployeeResult, emp));
+            await SendTo(client, NetworkMessage.Create(MessageType.EmployeeProfile, emp));
             await SendComputerList(client);
             await SendProductRequests(client);
         }
@@ -98,7 +98,7 @@ namespace Rennetor.Server.Services
                     int? resumeSessionId = owing == null || !owing.CanResumeSession
                         ? null
                         : owing.LastSessionId;
-                    await SendTo(admin, NetworkMessage.Create(MessageType.GuestOutstandingBalance, new
+                    await SendTo(admin, NetworkMessage.Create(MessageType.GuestDebtWarning, new
                     {
                         ComputerNumber  = number,
                         Outstanding     = outstanding,
@@ -126,7 +126,7 @@ namespace Rennetor.Server.Services
             ApplySession(computer, session);
             await SyncPersonalFilesConfigOnlyAsync(number);
 
-            SendToPC(number, NetworkMessage.Create(MessageType.StartSession, new
+            SendToPC(number, NetworkMessage.Create(MessageType.SessionStarted, new
             {
                 SessionId        = session.Id,
                 Username         = "Guest",

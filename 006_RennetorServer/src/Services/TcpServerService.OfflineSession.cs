@@ -22,7 +22,7 @@ public partial class TcpServerService
 
         await ProcessOfflineReport(client, sessionId, offlineSecs, wasLogout, endTime);
         await NotifyAdmins(client.ComputerNumber);
-        await SendTo(client, NetworkMessage.Create(MessageType.OfflineSessionClosed, new EmptyMessage()));
+        await SendTo(client, NetworkMessage.Create(MessageType.OfflineReportAck, new EmptyMessage()));
     }
 
     private async Task ProcessOfflineReport(
@@ -103,7 +103,7 @@ public partial class TcpServerService
 
         foreach (var admin in admins)
         {
-            await SendTo(admin, NetworkMessage.Create(MessageType.SafeShutdownInitiated,
+            await SendTo(admin, NetworkMessage.Create(MessageType.SafeShutdown,
                 new ValueMessage<int>(client.ComputerNumber)));
         }
     }
@@ -152,7 +152,7 @@ public partial class TcpServerService
 
                 // Send SessionExpired to the PC and refresh admin panels
                 SendToPCById(computerId,
-                    NetworkMessage.Create(MessageType.SessionExpired, new EmptyMessage()));
+                    NetworkMessage.Create(MessageType.SessionStopped, new EmptyMessage()));
                 _ = NotifyAdmins(computerNumber);
 
                 Log($"PC-{computerNumber:D2}: offline prepaid session expired");

@@ -108,13 +108,13 @@ public partial class TcpServerService
         var client = _clients.Values.FirstOrDefault(
             c => c.ClientType == "client" && c.ComputerNumber == newSession.ComputerNumber);
         if (client != null)
-            _ = SendTo(client, NetworkMessage.Create(MessageType.SessionUpdate, newSession));
+            _ = SendTo(client, NetworkMessage.Create(MessageType.SessionStarted, newSession));
 
         List<ConnectedClient> adminSnapshot;
         lock (_adminLock)
             adminSnapshot = new List<ConnectedClient>(_adminClients);
         foreach (var admin in adminSnapshot)
-            _ = SendTo(admin, NetworkMessage.Create(MessageType.OfferSessionAutoSwitched, newSession));
+            _ = SendTo(admin, NetworkMessage.Create(MessageType.SessionStartedNotify, newSession));
     }
 
     // ─── Financial report (per-date paid grouping) ───────────────
@@ -185,6 +185,6 @@ public partial class TcpServerService
                         .OrderByDescending(o => o.PaidAt)
                         .Take(100).ToList(),
         };
-        await SendTo(admin, NetworkMessage.Create(MessageType.FinancialAdjustmentsData, payload));
+        await SendTo(admin, NetworkMessage.Create(MessageType.FinancialAdjustmentsList, payload));
     }
 }

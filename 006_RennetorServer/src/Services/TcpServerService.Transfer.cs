@@ -77,7 +77,7 @@ namespace Rennetor.Server.Services
             else if (resumeIsGuest)
                 await SyncPersonalFilesConfigOnlyAsync(targetComputerNum);
 
-            SendToPC(targetComputerNum, NetworkMessage.Create(MessageType.SessionStarted_Client,
+            SendToPC(targetComputerNum, NetworkMessage.Create(MessageType.SessionStarted,
                 new
                 {
                     SessionId = resumedSession.Id,

@@ -252,7 +252,7 @@ public partial class TcpServerService
             var estimatedNow = timeCost + products;
             var priorOutstanding = active.PriorUserSessionCost;
 
-            var msg = NetworkMessage.Create(MessageType.CostUpdate,
+            var msg = NetworkMessage.Create(MessageType.SessionCostUpdate,
                 new { EstimatedNow = estimatedNow, PriorSessionCost = priorOutstanding });
             SendToPCById(computerId, msg);
 

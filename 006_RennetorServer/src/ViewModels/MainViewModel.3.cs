@@ -559,15 +559,15 @@ public partial class MainViewModel : INotifyPropertyChanged
     // ===== License (server side) =====
     public string LicenseStatusDisplay => _license.Status switch
     {
-        Rennetor.Shared.Licensing.LicenseStatus.Active => "Active",
-        Rennetor.Shared.Licensing.LicenseStatus.NotActivated => "Not Activated",
-        Rennetor.Shared.Licensing.LicenseStatus.InvalidKey => "Invalid Key",
-        Rennetor.Shared.Licensing.LicenseStatus.WrongHardware => "Wrong Hardware",
+        Rennetor.Shared.Licensing.LicenseStatus.Valid => "Active",
+        Rennetor.Shared.Licensing.LicenseStatus.Missing => "Not Activated",
+        Rennetor.Shared.Licensing.LicenseStatus.BadSignature => "Invalid Key",
+        Rennetor.Shared.Licensing.LicenseStatus.HardwareMismatch => "Wrong Hardware",
         Rennetor.Shared.Licensing.LicenseStatus.Expired => "Expired",
-        Rennetor.Shared.Licensing.LicenseStatus.ClockManipulation => "Clock Error",
+        Rennetor.Shared.Licensing.LicenseStatus.ClockRollback => "Clock Error",
         Rennetor.Shared.Licensing.LicenseStatus.DeviceLimitExceeded => "Device Limit Exceeded",
         Rennetor.Shared.Licensing.LicenseStatus.Revoked => "Revoked",
-        Rennetor.Shared.Licensing.LicenseStatus.NeedsInternetVerification => "Needs Internet",
+        Rennetor.Shared.Licensing.LicenseStatus.ActivationRequiresInternet => "Needs Internet",
         _ => "Unknown",
     };
 
@@ -575,7 +575,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// Only Active gets the first colour. Every other status, including Unknown, uses the second
     /// one.
     /// </summary>
-    public string LicenseStatusColor => _license.Status == Rennetor.Shared.Licensing.LicenseStatus.Active ? "#2BE08B" : "#FF5470";
+    public string LicenseStatusColor => _license.Status == Rennetor.Shared.Licensing.LicenseStatus.Valid ? "#2BE08B" : "#FF5470";
 
     public string LicenseCustomerName => _license.CurrentLicense?.CustomerName ?? "—";
     /// <summary>
