@@ -1,4 +1,3 @@
-using Rennetor.Server.Models;
 
 namespace Rennetor.Server.Services;
 

@@ -1,5 +1,4 @@
 using Rennetor.Server.Data;
-using Rennetor.Server.Helpers;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net.Sockets;
 using Rennetor.Server.Data;
-using Rennetor.Shared.Configuration;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 using Newtonsoft.Json;

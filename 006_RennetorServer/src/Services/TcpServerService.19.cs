@@ -12,14 +12,12 @@ using Microsoft.Win32;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
-using Rennetor.Shared.Network.Payloads;
 using Newtonsoft.Json;
 using MessageType = Rennetor.Shared.Network.MessageType;
 using Rennetor.Server.Data;
 using Serilog;
 using System.Threading.Channels;
 using Rennetor.Server.Services;
-using ComputerActionType = Rennetor.Shared.Helpers.ComputerActionType;
 using Session = Rennetor.Shared.Models.Session;
 
 namespace Rennetor.Server.Services;

@@ -1,12 +1,9 @@
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using Rennetor.Server.Data;
-using Rennetor.Server.Helpers;
 using Rennetor.Shared.Network;
-using Rennetor.Shared.Security;
 using Newtonsoft.Json;
 using Serilog;
-using Rennetor.Server.Models;
 using Rennetor.Shared.Models;
 
 

@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using Rennetor.Shared.Network;
 using Rennetor.Shared.Helpers;
 using Rennetor.Server.Data;
-using Rennetor.Server.Logging;
 using Newtonsoft.Json;
 
 namespace Rennetor.Server.Services;

@@ -11,7 +11,6 @@ using Rennetor.Server.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
-using Rennetor.Shared.Security;
 using System.IO;
 using System.IO.Compression;
 

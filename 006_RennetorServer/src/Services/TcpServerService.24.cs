@@ -11,13 +11,11 @@ using Rennetor.Shared.Network;
 using Newtonsoft.Json;
 using Serilog;
 using ModelLogType = Rennetor.Shared.Models.LogType;
-using LocalStorageService = Rennetor.Server.Services.LocalStorageService;
 
 namespace Rennetor.Server.Services;
 
 public partial class TcpServerService
 {
-    private readonly DatabaseService _db;
     private async Task HandleGetMemberLogs(ConnectedClient admin, NetworkMessage msg)
     {
         dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;

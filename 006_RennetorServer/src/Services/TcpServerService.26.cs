@@ -1,4 +1,3 @@
-using Rennetor.Server.GUI.Dialogs;
 using Rennetor.Server.Data;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
@@ -10,10 +9,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace Rennetor.Server.Services {
     public partial class TcpServerService {

@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Rennetor.Server.Data;
-using Rennetor.Server.Protection;
-using Rennetor.Server.Security;
 using Rennetor.Shared.Network;
 using Rennetor.Shared.Models;
 using Newtonsoft.Json;

@@ -5,13 +5,10 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Windows;
 using Newtonsoft.Json;
-using Rennetor.Server.Adapters;
 using Rennetor.Server.Data;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 using ComputerStatus = Rennetor.Shared.Models.ComputerStatus;
-using Rennetor.Shared.Utilities;
-using SServerFile = Rennetor.Shared.Models.ServerFile;
 
 namespace Rennetor.Server.Services;
 

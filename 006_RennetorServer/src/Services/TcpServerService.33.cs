@@ -2,7 +2,6 @@ using Rennetor.Server.Data;
 using Rennetor.Shared;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
-using Rennetor.Shared.Protocol;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

@@ -2,7 +2,6 @@ using Rennetor.Server.Data;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
-using Rennetor.Shared.Settings;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.IO;

@@ -2,12 +2,10 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Windows.Threading;
 using Rennetor.Server.Data;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 using Rennetor.Shared.Helpers;
-using Rennetor.Shared.Crypto;
 using Newtonsoft.Json;
 
 namespace Rennetor.Server.Services;

@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using Rennetor.Server.Data;
-using Rennetor.Server.Logging;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 

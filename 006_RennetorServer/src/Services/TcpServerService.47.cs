@@ -1,4 +1,3 @@
-using Rennetor.Server.Database;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
@@ -12,7 +11,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using System.Windows.Controls;
 
 namespace Rennetor.Server.Services
 {

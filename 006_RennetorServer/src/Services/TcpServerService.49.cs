@@ -4,12 +4,9 @@ using System.Windows;
 using Rennetor.Server.Data;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
-using Rennetor.Server.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
-using Rennetor.Server.Windows;
-using Rennetor.Server.ViewModels;
 
 namespace Rennetor.Server.Services
 {

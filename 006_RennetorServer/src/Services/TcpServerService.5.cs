@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Rennetor.Server.Data;
-using Rennetor.Server.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 using Newtonsoft.Json;

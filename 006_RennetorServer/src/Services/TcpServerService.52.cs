@@ -7,12 +7,9 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using Rennetor.Server.Helpers;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
-using Rennetor.Shared.Models.AppCatalog;
 using Rennetor.Shared.Network;
-using Rennetor.Shared.Sql;
 using Newtonsoft.Json;
 using Serilog;
 

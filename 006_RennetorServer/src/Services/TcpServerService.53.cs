@@ -5,21 +5,18 @@ using System.IO.Compression;
 using System.Net.Sockets;
 using System.Windows;
 using Rennetor.Server.Data;
-using Rennetor.Server.Helpers;
-using Rennetor.Server.Views.Windows;
 using Rennetor.Shared.Constants;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 using Newtonsoft.Json;
 using Serilog;
-using WpfApplication = System.Windows.Application;
 
 namespace Rennetor.Server.Services;
 
 public partial class TcpServerService
 {
-    private async Task HandleAdminPayMarkPayAsync(TcpClientSession admin, NetworkMessage msg)
+    private async Task HandleAdminPayMarkPayAsync(ConnectedClient admin, NetworkMessage msg)
     {
         var payload = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
         int sessionId = (int)payload.SessionId;

@@ -1,13 +1,8 @@
 using System.Net.Sockets;
 using Rennetor.Server.Data;
-using Rennetor.Server.Environment;
-using Rennetor.Server.Security;
-using Rennetor.Server.Services.Lockdown;
-using Rennetor.Server.Windows;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 using Newtonsoft.Json;
-using Rennetor.Server.Data.Repositories;
 
 namespace Rennetor.Server.Services;
 

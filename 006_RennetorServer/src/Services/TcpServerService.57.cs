@@ -1,12 +1,7 @@
 using Rennetor.Server.Data;
-using Rennetor.Server.Hardware;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
-using Rennetor.Shared.Models.ApiRequests;
-using Rennetor.Shared.Models.ApiResponses;
 using Rennetor.Shared.Network;
-using Rennetor.Shared.Platform;
-using Rennetor.Shared.Security;
 using Newtonsoft.Json;
 using Serilog;
 using System.Net.Sockets;

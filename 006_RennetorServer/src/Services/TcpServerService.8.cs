@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
 using Rennetor.Server.Data;
-using Rennetor.Server.Helpers;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
