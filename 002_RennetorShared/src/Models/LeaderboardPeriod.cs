@@ -8,4 +8,6 @@ public enum LeaderboardPeriod
 	/// </summary>
 	Weekly,
 	Monthly,
+	/// <summary>No start date: every row counts.</summary>
+	AllTime,
 }

@@ -11,4 +11,6 @@ public enum PaymentType
 	External,
 	/// <summary>Unsettled charge recorded as a receivable, resolved by a later payment.</summary>
 	Debt,
+	/// <summary>Given free of charge; nothing is collected.</summary>
+	Complimentary,
 }

@@ -90,6 +90,8 @@ public class Session
     public string PaymentMethodName { get; set; } = "";
     /// <summary>Payment method bank account — populated by JOIN.</summary>
     public string PaymentMethodBankAccount { get; set; } = "";
+    /// <summary>Receipt code shown in void logs; no DB column backs it, so it stays null.</summary>
+    public string? ReceiptCode { get; set; }
     /// <summary>
     /// Notes and Products default to empty values, so they are never null after construction.
     /// </summary>

@@ -43,7 +43,7 @@ public class AutoShutdownService
             {
                 if (!_db.GetHasClientForDeviceTypeId((int)comp.DeviceType)) continue; // device types without a client are excluded from auto-shutdown
                 if (!comp.IsConnected) continue;
-                if (comp.Status != ComputerStatus.Available) continue;
+                if (comp.Status != ComputerStatus.Free) continue;
                 if (comp.ActiveSessionId.HasValue) continue;
                 if (comp.IsReserved) continue;
                 if (comp.IsAdminMode) continue;

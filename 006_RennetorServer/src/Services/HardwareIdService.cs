@@ -35,4 +35,21 @@ public static partial class HardwareIdService
         }
         return _cached = sb.ToString();
     }
+
+    /// <summary>First non-empty value of <paramref name="property"/> across the instances of a WMI class; "" when none has one.</summary>
+    [SupportedOSPlatform("windows")]
+    private static string QueryWmi(string wmiClass, string property)
+    {
+        using var searcher = new ManagementObjectSearcher($"SELECT {property} FROM {wmiClass}");
+        using var results = searcher.Get();
+        foreach (ManagementBaseObject obj in results)
+        {
+            using (obj)
+            {
+                var value = obj[property]?.ToString()?.Trim();
+                if (!string.IsNullOrEmpty(value)) return value;
+            }
+        }
+        return "";
+    }
 }

@@ -44,7 +44,7 @@ namespace Rennetor.Server.Services
             if (baseRate <= 0) return baseRate;
 
             decimal groupPct = _db.GetUserGroups().FirstOrDefault(g => g.Id == userGroupId)?.SessionDiscountPercent ?? 0;
-            var pkg = _db.GetHighestPriorityDiscountOffer(memberId, forSession: true, devTypeInt: deviceTypeInt);
+            var pkg = _db.GetHighestPriorityDiscountOffer(memberId, forSessions: true, deviceTypeInt: deviceTypeInt);
             decimal offerPct = pkg != null ? (_db.GetOfferPackageById(pkg.OfferPackageId)?.PercentValue ?? 0) : 0;
 
             var best = Math.Max(groupPct, offerPct);
@@ -79,7 +79,7 @@ namespace Rennetor.Server.Services
             foreach (var kv in _activeSessions)
             {
                 var active = kv.Value;
-                if (active.Session.MemberId == memberId && active.Session.Type == SessionType.MemberTime)
+                if (active.Session.MemberId == memberId && active.Session.Type == SessionType.Member)
                     list.Add((kv.Key, active, GetLiveBillingRate(active, member)));
             }
             return list;
@@ -168,7 +168,7 @@ namespace Rennetor.Server.Services
                 ComputerNumber = computerNumber,
                 MemberId = memberId,
                 MemberName = memberName,
-                Type = SessionType.Timed,
+                Type = SessionType.Prepaid,
                 StartTime = DateTime.Now,
                 AllocatedMinutes = minutes,
                 RatePerHour = profile?.BaseRatePerHour ?? ratePerHour,
@@ -196,7 +196,7 @@ namespace Rennetor.Server.Services
                 ComputerNumber = computerNumber,
                 MemberId = memberId,
                 MemberName = memberName,
-                Type = SessionType.Guest,
+                Type = SessionType.Postpaid,
                 StartTime = DateTime.Now,
                 AllocatedMinutes = 0,
                 RatePerHour = profile?.BaseRatePerHour ?? ratePerHour,
@@ -276,7 +276,7 @@ namespace Rennetor.Server.Services
                 ComputerNumber = computerNumber,
                 MemberId = member.Id,
                 MemberName = member.FullName,
-                Type = walletFunded ? SessionType.MemberTime : SessionType.Guest,
+                Type = walletFunded ? SessionType.Member : SessionType.Postpaid,
                 StartTime = DateTime.Now,
                 RatePerHour = baseRate,
                 TimeRemainingSeconds = budgetSeconds,
@@ -305,7 +305,7 @@ namespace Rennetor.Server.Services
             var result = FinalizeSession(active, endTimeOverride);
             // The member's other wallet-funded devices have their budget recomputed now that this
             // device's rate no longer draws on the shared funds.
-            if (active.Session.Type == SessionType.MemberTime && active.Session.MemberId.HasValue)
+            if (active.Session.Type == SessionType.Member && active.Session.MemberId.HasValue)
                 RebalanceMemberTimeBudgets(active.Session.MemberId.Value);
             return result;
         }
@@ -326,8 +326,8 @@ namespace Rennetor.Server.Services
             // Countdown sessions never bill past the budget they were given.
             int? budgetSecs = session.Type switch
             {
-                SessionType.Timed => active.InitialSeconds + active.BalanceExtendedSeconds,
-                SessionType.MemberTime => active.InitialSeconds,
+                SessionType.Prepaid => active.InitialSeconds + active.BalanceExtendedSeconds,
+                SessionType.Member => active.InitialSeconds,
                 _ => (int?)null
             };
             // Countdown sessions bill at most the seconds they were granted, even if ending ran
@@ -356,7 +356,7 @@ namespace Rennetor.Server.Services
                 // A prepaid Timed session that does not bill for used time is charged for its
                 // whole block even when it ends early. Max keeps a longer billable time from being
                 // cut short.
-                if (session.Type == SessionType.Timed && !profile.PrepaidBillForUsedTime)
+                if (session.Type == SessionType.Prepaid && !profile.PrepaidBillForUsedTime)
                     billingEnd = active.TrueStart.AddSeconds(Math.Max(billableSecs, active.InitialSeconds));
                 else
                     billingEnd = budgetSecs.HasValue ? active.TrueStart.AddSeconds(billableSecs) : endTime;
@@ -391,20 +391,20 @@ namespace Rennetor.Server.Services
 
                 // Tax is computed on the engine total before the credit offset.
                 tax = taxSettings.ApplySession(result.TotalCost).Item2;
-                if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Exclusive && tax > 0)
+                if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Excluded && tax > 0)
                 {
                     timeCost += tax;
                     totalCost += tax;
                 }
                 Diag($"  PricingEngine result: BilledSecs={result.BilledSeconds} TimeCost={result.TimeCost} ExtraPlayer={result.ExtraPlayerCost} StartFee={result.StartFee} Total={result.TotalCost} Tax={tax} → totalCost={totalCost} (products={productsCost} prior={priorCost})");
 
-                if (session.Type == SessionType.Timed && !profile.PrepaidBillForUsedTime)
+                if (session.Type == SessionType.Prepaid && !profile.PrepaidBillForUsedTime)
                 {
                     var usedResult = PricingEngine.Calculate(profile, active.TrueStart, active.TrueStart.AddSeconds(billableSecs),
                         session.PlayerCount, memberBalance, dailySpend, capCompare, cur);
                     decimal usedCost = usedResult.StartFee + usedResult.TimeCost + usedResult.ExtraPlayerCost;
                     decimal usedTax = taxSettings.ApplySession(usedResult.TotalCost).Item2;
-                    if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Exclusive && usedTax > 0)
+                    if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Excluded && usedTax > 0)
                         usedCost += usedTax;
 
                     // Credit consumed is the part of the used-time cost that exceeds what remains
@@ -428,7 +428,7 @@ namespace Rennetor.Server.Services
             {
                 // This mirrors the profile path without a pricing engine: a Timed session bills at
                 // least its initial block.
-                int billedSecs = session.Type == SessionType.Timed ? Math.Max(billableSecs, active.InitialSeconds) : billableSecs;
+                int billedSecs = session.Type == SessionType.Prepaid ? Math.Max(billableSecs, active.InitialSeconds) : billableSecs;
                 // For example, 5400 billed seconds at 40 per hour gives 5400 × 40 / 3600 = 60
                 // before rounding.
                 timeCost = MoneyFormatter.Round(billedSecs * session.RatePerHour / 3600m, cur);
@@ -444,19 +444,19 @@ namespace Rennetor.Server.Services
                 decimal timeCostAfterCredit = timeCost;
 
                 tax = taxSettings.ApplySession(timeCost).Item2;
-                if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Exclusive && tax > 0)
+                if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Excluded && tax > 0)
                 {
                     timeCost += tax;
                     totalCost += tax;
                 }
                 Diag($"  Fallback path billedSecs={billedSecs} rate={session.RatePerHour} timeCost={timeCost} totalCost={totalCost} tax={tax}");
 
-                if (session.Type == SessionType.Timed)
+                if (session.Type == SessionType.Prepaid)
                 {
                     decimal usedCostBeforeTax = MoneyFormatter.Round(billableSecs * session.RatePerHour / 3600m, cur);
                     decimal usedCost = usedCostBeforeTax;
                     decimal usedTax = taxSettings.ApplySession(usedCost).Item2;
-                    if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Exclusive && usedTax > 0)
+                    if (taxSettings.Enabled && taxSettings.SessionMode == TaxMode.Excluded && usedTax > 0)
                         usedCost += usedTax;
 
                     decimal creditUsed = active.CreditedAmount > 0 ? Math.Max(0, usedCostBeforeTax - timeCostAfterCredit) : 0;
@@ -494,7 +494,7 @@ namespace Rennetor.Server.Services
 
                 if (due > 0)
                 {
-                    var discountOffer = _db.GetHighestPriorityDiscountOffer(session.MemberId.Value, forSession: true, devTypeInt: active.DeviceTypeInt);
+                    var discountOffer = _db.GetHighestPriorityDiscountOffer(session.MemberId.Value, forSessions: true, deviceTypeInt: active.DeviceTypeInt);
                     decimal offerPct = discountOffer != null ? (_db.GetOfferPackageById(discountOffer.OfferPackageId)?.PercentValue ?? 0) : 0;
                     var memberForDisc = _db.GetMemberById(session.MemberId.Value);
                     var group = memberForDisc != null ? _db.GetUserGroups().FirstOrDefault(g => g.Id == memberForDisc.UserGroupId) : null;
@@ -569,7 +569,7 @@ namespace Rennetor.Server.Services
             }
 
             // Wallet-funded and postpaid member sessions are charged from time balance, then wallet.
-            if ((session.Type == SessionType.MemberTime || session.Type == SessionType.Guest)
+            if ((session.Type == SessionType.Member || session.Type == SessionType.Postpaid)
                 && session.MemberId.HasValue && totalCost > 0)
             {
                 var payer = _db.GetMemberById(session.MemberId.Value);
@@ -746,7 +746,7 @@ namespace Rennetor.Server.Services
             int remainingSeconds;
             int remainingSeconds_floor;   // remaining part of the initial block
             int remainingSeconds_extended; // remaining part of the balance top-up extension
-            if (session.Type == SessionType.Guest)
+            if (session.Type == SessionType.Postpaid)
             {
                 remainingSeconds = -1;
                 remainingSeconds_floor = -1;
@@ -848,9 +848,9 @@ namespace Rennetor.Server.Services
             // the new row instead of being consumed here.
             _db.EndSession(session.Id,
                 usedMinutes: (secsUsed + session.CarryOverSeconds) / 60,
-                totalCost: srcTimeCost,
+                timeCost: srcTimeCost,
                 productsCost: prodCost,
-                forceCost: srcTimeCost + prodCost);
+                totalCost: srcTimeCost + prodCost);
 
             _db.SetSessionNotes(session.Id, "moved");
             // The remaining time continues on the new session, so the source row's credit is resolved.
@@ -864,7 +864,7 @@ namespace Rennetor.Server.Services
             if (moveResolveMemberId > 0 && moveResolveTimeDue > 0
                 && _db.GetMemberBalance(moveResolveMemberId) >= moveResolveTimeDue)
             {
-                var srcRemaining = _db.DeductBalanceClamped(moveResolveMemberId, moveResolveTimeDue, isGuest: true);
+                var srcRemaining = _db.DeductBalanceClamped(moveResolveMemberId, moveResolveTimeDue, clampAtZero: true);
                 if (srcRemaining > 0)
                 {
                     _db.ApplyBalanceDeduction(session.Id, srcRemaining);
@@ -887,8 +887,8 @@ namespace Rennetor.Server.Services
                 AllocatedMinutes = remainingSeconds > 0 ? remainingSeconds / 60 : 0,
                 RatePerHour = hourlyRate,
                 TimeRemainingSeconds = remainingSeconds,
-                CarryOverSeconds = session.Type == SessionType.Guest ||
-                                   session.Type == SessionType.MemberTime ? 0 : secsUsed + session.CarryOverSeconds,
+                CarryOverSeconds = session.Type == SessionType.Postpaid ||
+                                   session.Type == SessionType.Member ? 0 : secsUsed + session.CarryOverSeconds,
                 PlayerCount = playerCount > 0 ? playerCount : session.PlayerCount,
                 PricingProfileId = targetProfile?.Id > 0 ? targetProfile.Id : (int?)null,
                 CreditedAmount = carryCreditedAmount,
@@ -927,7 +927,7 @@ namespace Rennetor.Server.Services
 
             var session = _db.GetSession(sessionId);
             if (session == null) return (null, "Session not found.");
-            if (session.Type != SessionType.Timed)
+            if (session.Type != SessionType.Prepaid)
                 return (null, "Only Fixed Time sessions can be resumed.");
             if (session.Status != SessionStatus.Ended || session.EndTime == null)
                 return (null, "Session has not ended.");
@@ -966,8 +966,8 @@ namespace Rennetor.Server.Services
             _db.ReopenSession(sessionId, targetComputerId, targetComputerNumber,
                 initialSeconds: fullBlockSecs,
                 carryOverSeconds: 0,
-                sessionStartTime: resumeTrueStart,
-                preservePaidState: wasPaid);
+                newStartTime: resumeTrueStart,
+                keepPayment: wasPaid);
 
             // Reassign to the checking-in member before the timer starts.
             if (overrideMemberId.HasValue)
@@ -1032,7 +1032,7 @@ namespace Rennetor.Server.Services
         public bool UpdateMemberSessionBudget(int computerId, decimal newBalance)
         {
             if (!_activeSessions.TryGetValue(computerId, out var active)) return false;
-            if (active.Session.Type != SessionType.MemberTime) return false;
+            if (active.Session.Type != SessionType.Member) return false;
             if (!active.Session.MemberId.HasValue) return false;
 
             var member = _db.GetMemberById(active.Session.MemberId.Value);
@@ -1171,7 +1171,7 @@ namespace Rennetor.Server.Services
                     MemberId = member.Id,
                     MemberName = member.FullName,
                     MemberUsername = member.IsGuest ? "" : member.Username,
-                    Type = SessionType.MemberTime,
+                    Type = SessionType.Member,
                     StartTime = DateTime.Now,
                     RatePerHour = baseRate,
                     TimeRemainingSeconds = totalSeconds,
@@ -1254,7 +1254,7 @@ namespace Rennetor.Server.Services
             // The combined check may have ended or replaced this computer's session.
             if (!_activeSessions.TryGetValue(computerId, out active)) return;
 
-            if (active.Session.Type == SessionType.Guest)
+            if (active.Session.Type == SessionType.Postpaid)
             {
                 // Count-up session: report elapsed time and check debt every 10s.
                 int elapsed = (int)(DateTime.Now - active.TrueStart).TotalSeconds + active.Session.CarryOverSeconds;

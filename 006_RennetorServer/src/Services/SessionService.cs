@@ -323,7 +323,7 @@ namespace Rennetor.Server.Services
             {
                 RoundingDirection.Up => Math.Ceiling(value / unit) * unit,
                 RoundingDirection.Down => Math.Floor(value / unit) * unit,
-                RoundingDirection.Normal => Math.Round(value / unit, MidpointRounding.AwayFromZero) * unit,
+                RoundingDirection.Nearest => Math.Round(value / unit, MidpointRounding.AwayFromZero) * unit,
                 _ => value,
             };
         }

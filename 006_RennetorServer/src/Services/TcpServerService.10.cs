@@ -71,7 +71,7 @@ public partial class TcpServerService
 
             LogActivity(admin.Employee?.Id, "postpaid_start",
                 $"{ResolveDeviceName(number)} '{logName}' @ {MoneyFormatter.Format(computer.RatePerHour + Math.Max(0, playerCount - computer.MinPlayers) * computer.ExtraPlayerCostPerHour, LoadCurrency())}/hr ({playerCount}p)",
-                computerNumber: number, memberId: guestMemberId, ipAddress: admin.IpAddress,
+                computerNumber: number, memberId: guestMemberId, ip: admin.IpAddress,
                 logType: LogType.Session);
 
             await NotifyAdmins(number);
@@ -127,8 +127,8 @@ public partial class TcpServerService
                         $"{p.Quantity}× {p.ProductName} = {MoneyFormatter.Format(p.TotalPrice, currency)}"));
             }
             LogFinancialActivity(admin.Employee?.Id, ended.MemberId, number, admin.IpAddress,
-                description: $"{ResolveDeviceName(number)} | {ended.UsedMinutes}min | {MoneyFormatter.Format(ResolveSessionRatePerHour(ended), currency)}/hr | Products: {MoneyFormatter.Format(ended.ProductsCost, currency)}{productsNote}",
-                actionType: "session_ended", amount: ended.TotalCost, autoSettled: autoSettled,
+                details: $"{ResolveDeviceName(number)} | {ended.UsedMinutes}min | {MoneyFormatter.Format(ResolveSessionRatePerHour(ended), currency)}/hr | Products: {MoneyFormatter.Format(ended.ProductsCost, currency)}{productsNote}",
+                action: "session_ended", cost: ended.TotalCost, isPaid: autoSettled,
                 logType: LogType.Session);
         }
         else LogActivity(admin.Employee?.Id, "session_ended", ResolveDeviceName(number),

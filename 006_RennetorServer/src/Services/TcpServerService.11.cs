@@ -39,7 +39,7 @@ public partial class TcpServerService
         if (isPaid && pmId is > 0)
         {
             _db.IncrementMemberTotalSpent(memberId, amount);
-            _db.ApplyCashbackAndMilestones(memberId, amount, isTopUp: false, isPayLater: false);
+            _db.ApplyCashbackAndMilestones(memberId, amount, forProducts: false, applyCashback: true);
         }
 
         string currency = LoadCurrency();

@@ -81,7 +81,7 @@ public partial class TcpServerService
             {
                 EmployeeId = admin.Employee?.Id, EmployeeName = addedByEmp,
                 MemberId = memberId, MemberUsername = ResolveMemberUsername(memberId),
-                LogType = LogType.PaymentReceived, Action = "time_credit_added",
+                LogType = LogType.Financial, Action = "time_credit_added",
                 Details = $"Batch time credit: {Rennetor.Shared.Helpers.MoneyFormatter.Format(amount, currency)}{(isPaid ? "" : " (Pay Later)")}",
                 IsFinancial = true, Cost = amount,
                 IsPaid = isPaid,

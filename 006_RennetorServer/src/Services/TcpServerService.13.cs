@@ -44,7 +44,7 @@ public partial class TcpServerService
                     EmployeeName = ResolveEmployeeName(admin.Employee?.Id),
                     MemberId = memberId,
                     MemberUsername = ResolveMemberUsername(memberId),
-                    LogType = LogType.Payment,
+                    LogType = LogType.Financial,
                     Action = "balance_used_credit",
                     Details = $"Time Credit {creditId} | {MoneyFormatter.Format(totalMixedDeduct, LoadCurrency())}",
                     IsFinancial = true,
@@ -107,7 +107,7 @@ public partial class TcpServerService
                 EmployeeName = ResolveEmployeeName(admin.Employee?.Id),
                 MemberId = memberId > 0 ? memberId : default(int?),
                 MemberUsername = memberId > 0 ? ResolveMemberUsername(memberId) : "",
-                LogType = LogType.Payment,
+                LogType = LogType.Financial,
                 Action = "time_credit_paid",
                 Details = $"Time Credit {creditId}: {MoneyFormatter.Format(billableAmount, currency)} via {methodName}{mixedSuffix}",
                 IsFinancial = true,
@@ -130,7 +130,7 @@ public partial class TcpServerService
             if (cashPaid > 0)
             {
                 _db.IncrementMemberTotalSpent(memberId, cashPaid);
-                milestoneBonus = _db.ApplyCashbackAndMilestones(memberId, cashPaid, isCash: false, addToScore: false);
+                milestoneBonus = _db.ApplyCashbackAndMilestones(memberId, cashPaid, forProducts: false, applyCashback: true);
             }
         }
 
@@ -144,5 +144,33 @@ public partial class TcpServerService
         }
 
         await SendOk(admin, "Time credit marked as paid.");
+    }
+
+    /// <summary>
+    /// The Admin sends creditId, memberId and reason in camelCase (AdminService.Smart).
+    /// </summary>
+    private async Task HandleVoidTimeCredit(ConnectedClient admin, NetworkMessage msg)
+    {
+        dynamic d = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+        int creditId = (int)d.creditId;
+        int memberId = d.memberId != null ? (int)d.memberId : 0;
+        string reason = d.reason != null ? (string)d.reason : "";
+
+        var (returnedBalance, returnedBonus, returnedTimeBalance, _) =
+            _db.VoidTimeCredit(creditId, admin.Employee?.Username ?? "admin");
+
+        string currency = LoadCurrency();
+        LogActivity(admin.Employee?.Id, "time_credit_voided",
+            $"Time Credit {creditId} voided | Returned: {MoneyFormatter.Format(returnedBalance, currency)} balance, {MoneyFormatter.Format(returnedBonus, currency)} bonus, {MoneyFormatter.Format(returnedTimeBalance, currency)} time credit"
+            + (string.IsNullOrEmpty(reason) ? "" : $" | Reason: {reason}"),
+            0, memberId > 0 ? memberId : default(int?), admin.IpAddress, LogType.Financial);
+
+        if (memberId > 0)
+        {
+            await BroadcastMemberUpdateAsync(memberId);
+            await PushMemberBalanceToClientPCAsync(memberId, returnedBalance);
+        }
+
+        await SendOk(admin, "Time credit voided.");
     }
 }

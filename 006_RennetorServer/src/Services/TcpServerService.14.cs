@@ -27,7 +27,7 @@ public partial class TcpServerService
         _db.SettleGuestWalletAndCredits(memberId);
         LogActivity(admin.Employee?.Id, "guest_wallet_settled",
             $"Guest {ResolveMemberUsername(memberId)} wallet cleared after Pay All (balance + time credit zeroed, credits marked used)",
-            0, memberId, admin.IpAddress, LogType.ShiftBackup);
+            0, memberId, admin.IpAddress, LogType.Financial);
         await BroadcastMemberUpdateAsync(memberId);
         await SendOk(admin, "Guest wallet settled.");
     }
@@ -98,5 +98,95 @@ public partial class TcpServerService
         SendLogoutButtonState(computerNumber, comp.ActiveMemberId);
         await SendOk(admin, disallowed ? $"Logout disallowed on {ResolveDeviceName(computerNumber)}" : $"Logout re-allowed on {ResolveDeviceName(computerNumber)}");
         await NotifyAdmins(computerNumber);
+    }
+
+    private async Task HandleReserve(ConnectedClient admin, NetworkMessage msg, bool reserve)
+    {
+        if (!await CheckAdminPermission(admin, "admin:reservecomputer")) return;
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int computerNumber = (int)p.ComputerNumber;
+        Computer? comp;
+        lock (_computersLock)
+        {
+            comp = Find(computerNumber);
+            if (comp != null)
+            {
+                comp.IsReserved = reserve;
+                if (!reserve && comp.Status == ComputerStatus.Free) comp.IdleSince = DateTime.Now;
+            }
+        }
+        if (comp != null) _db.SetComputerReserved(comp.Id, reserve);
+        SendToPC(computerNumber, reserve
+            ? NetworkMessage.Create(MessageType.ComputerLocked, new LockComputerMessage("reserved"))
+            : NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
+        await SendOk(admin, $"{ResolveDeviceName(computerNumber)} {(reserve ? "reserved" : "unreserved")}");
+        await NotifyAdmins(computerNumber);
+    }
+
+    private async Task HandleMarkOutOfOrder(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, "admin:markoutoforder")) return;
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int computerNumber = (int)p.ComputerNumber;
+        Computer? comp;
+        lock (_computersLock) { comp = Find(computerNumber); if (comp != null) { comp.Status = ComputerStatus.Locked; comp.IsOutOfOrder = true; } }
+        if (comp != null) _db.SetComputerOutOfOrder(comp.Id, true);
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.ComputerLocked, new LockComputerMessage("outoforder")));
+        await SendOk(admin, $"{ResolveDeviceName(computerNumber)} marked out of order");
+        await NotifyAdmins(computerNumber);
+    }
+
+    private async Task HandleUnmarkOutOfOrder(ConnectedClient admin, NetworkMessage msg)
+    {
+        if (!await CheckAdminPermission(admin, "admin:markoutoforder")) return;
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int computerNumber = (int)p.ComputerNumber;
+        Computer? comp;
+        lock (_computersLock)
+        {
+            comp = Find(computerNumber);
+            if (comp != null)
+            {
+                comp.IsOutOfOrder = false;
+                if (comp.Status == ComputerStatus.Locked)
+                {
+                    comp.Status = comp.IsConnected ? ComputerStatus.Free : ComputerStatus.Offline;
+                    if (comp.Status == ComputerStatus.Free) comp.IdleSince = DateTime.Now;
+                }
+            }
+        }
+        if (comp != null) _db.SetComputerOutOfOrder(comp.Id, false);
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
+        await SendOk(admin, $"{ResolveDeviceName(computerNumber)} back in order");
+        await NotifyAdmins(computerNumber);
+    }
+
+    /// <summary>
+    /// Plain text, a "__CMD__WARN::" warning or any other "__CMD__" command goes to the PC as is;
+    /// the PC's replies (screenshot, process list, command result, install check) are relayed to
+    /// the admins by HandleScreenshotData.
+    /// </summary>
+    private async Task HandleSendMessage(ConnectedClient admin, NetworkMessage msg)
+    {
+        var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
+        int computerNumber = (int)p.ComputerNumber;
+        string text = p.Message != null ? (string)p.Message : "";
+
+        string? requiredPerm = null;
+        if (text.StartsWith("__CMD__VOLUME::")) requiredPerm = "admin:setvolume";
+        else if (text.StartsWith("__CMD__WARN::") || !text.StartsWith("__CMD__")) requiredPerm = "admin:sendmessage";
+        if (requiredPerm != null && !await CheckAdminPermission(admin, requiredPerm)) return;
+
+        SendToPC(computerNumber, NetworkMessage.Create(MessageType.MessageReceived, new AdminMessage(text)));
+
+        if (text.StartsWith("__CMD__WARN::"))
+            LogActivity(admin.Employee?.Id, "admin_warning_sent", $"To: [{ResolveDeviceName(computerNumber)}] {text["__CMD__WARN::".Length..]}",
+                computerNumber, null, admin.IpAddress);
+        else if (!text.StartsWith("__CMD__"))
+            LogActivity(admin.Employee?.Id, "admin_message_sent", $"To: [{ResolveDeviceName(computerNumber)}] {text}",
+                computerNumber, null, admin.IpAddress);
+
+        if (!text.StartsWith("__CMD__") || text.StartsWith("__CMD__WARN::"))
+            await SendOk(admin, $"Message sent to {ResolveDeviceName(computerNumber)}");
     }
 }

@@ -70,9 +70,9 @@ public partial class TcpServerService
         PaymentType saleType = pm?.Type switch
         {
             PaymentMethodType.Cash => PaymentType.Cash,
-            PaymentMethodType.Wallet => PaymentType.Wallet,
-            PaymentMethodType.Credit => PaymentType.Credit,
-            PaymentMethodType.Transfer => PaymentType.Bank,
+            PaymentMethodType.Balance => PaymentType.Balance,
+            PaymentMethodType.Pos => PaymentType.Card,
+            PaymentMethodType.MobileTransfer => PaymentType.External,
             _ => PaymentType.Cash
         };
         string pmName = pm?.Name ?? "Cash";

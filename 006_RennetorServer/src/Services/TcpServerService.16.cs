@@ -56,7 +56,7 @@ public partial class TcpServerService
         _db.IncrementMemberTotalSpent(memberId, amount);
         // The top-up is passed as a postpaid, non-credit spend, and the returned bonus amount
         // feeds the station push below.
-        decimal bonusAdded = _db.ApplyCashbackAndMilestones(memberId, amount, isCredit: false, isPostpaid: true);
+        decimal bonusAdded = _db.ApplyCashbackAndMilestones(memberId, amount, forProducts: false, applyCashback: true);
 
         await BroadcastMemberUpdateAsync(memberId);
         // اطلاع‌رسانی فوری به ClientPC (FeaturedProductsControl + MemberProfilePanel)

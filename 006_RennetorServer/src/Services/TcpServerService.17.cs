@@ -83,7 +83,7 @@ namespace Rennetor.Server.Services
             LogActivity(admin.Employee?.Id,
                         locked ? "member_locked" : "member_unlocked",
                         $"Member {memberId} {(locked ? "locked" : "unlocked")} by {admin.Employee?.Username}",
-                        0, memberId, admin.IpAddress, LogType.MemberSecurity);
+                        0, memberId, admin.IpAddress, LogType.Member);
             await SendOk(admin, locked ? "Member locked" : "Member unlocked");
             _ = BroadcastMemberUpdateAsync(memberId);
         }
@@ -103,7 +103,7 @@ namespace Rennetor.Server.Services
                 LogActivity(admin.Employee?.Id,
                             locked ? "member_locked" : "member_unlocked",
                             $"Member {id} {(locked ? "locked" : "unlocked")} by {admin.Employee?.Username}",
-                            0, id, admin.IpAddress, LogType.MemberSecurity);
+                            0, id, admin.IpAddress, LogType.Member);
                 successCount++;
                 _ = BroadcastMemberUpdateAsync(id);
             }
@@ -123,7 +123,7 @@ namespace Rennetor.Server.Services
             var member = _db.GetMemberById(memberId);
             if (member?.IsGuest == true) { await SendError(admin, "Guest accounts have no password to reset."); return; }
             _db.ResetMemberPassword(memberId);
-            LogActivity(admin.Employee?.Id, "password_reset", $"Password reset by {admin.Employee?.Username ?? "admin"}", 0, memberId, admin.IpAddress, LogType.MemberSecurity);
+            LogActivity(admin.Employee?.Id, "password_reset", $"Password reset by {admin.Employee?.Username ?? "admin"}", 0, memberId, admin.IpAddress, LogType.Member);
             await SendOk(admin, "Password reset - member will set new password on next login");
         }
 
@@ -137,7 +137,7 @@ namespace Rennetor.Server.Services
             if (member?.IsGuest == true) { await SendError(admin, "Guest accounts cannot be asked to update their profile."); return; }
             _db.SetMemberNeedsProfileUpdate(memberId, needs);
             // Member security — asking member to update profile
-            LogActivity(admin.Employee?.Id, "profile_update_requested", $"Profile update request set={needs} by {admin.Employee?.Username ?? "admin"}", 0, memberId, admin.IpAddress, LogType.MemberSecurity);
+            LogActivity(admin.Employee?.Id, "profile_update_requested", $"Profile update request set={needs} by {admin.Employee?.Username ?? "admin"}", 0, memberId, admin.IpAddress, LogType.Member);
             await SendOk(admin, "Member will update their profile on next login");
             _ = BroadcastMemberUpdateAsync(memberId);
         }

@@ -28,7 +28,7 @@ namespace Rennetor.Server.Services
             _db.SetMemberUserGroup(memberId, groupId);
             LogActivity(admin.Employee?.Id, "usergroup_changed",
                 $"User group changed to {groupId} by {admin.Employee?.Username ?? "admin"}",
-                memberId: memberId, ipAddress: admin.IpAddress, logType: LogType.Member);
+                computerNumber: 0, memberId: memberId, ip: admin.IpAddress, logType: LogType.Member);
             await BroadcastMemberUpdateAsync(memberId);
             await SendOk(admin, "User group updated");
         }
@@ -64,7 +64,7 @@ namespace Rennetor.Server.Services
             _db.ClearMemberNotes(memberId);
             LogActivity(admin.Employee?.Id, "notes_cleared",
                 "All notes cleared by " + (admin.Employee?.Username ?? "admin"),
-                memberId: memberId, ipAddress: admin.IpAddress, logType: LogType.Member);
+                computerNumber: 0, memberId: memberId, ip: admin.IpAddress, logType: LogType.Member);
             await SendOk(admin, "Notes cleared");
             _ = BroadcastMemberUpdateAsync(memberId);
         }

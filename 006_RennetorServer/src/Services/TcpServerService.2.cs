@@ -120,7 +120,7 @@ namespace Rennetor.Server.Services
             switch (msg.Type)
             {
                 case MessageType.ClientConnect:
-                    await HandleClientConnect(client, msg);
+                    await HandleClientLoopAsync(client, msg);
                     break;
                 case MessageType.LoginRequest:
                     await HandleLoginRequest(client, msg);
@@ -132,6 +132,9 @@ namespace Rennetor.Server.Services
                     await HandleFirstLoginSetup(client, msg);
                     break;
                 case MessageType.ScreenshotData:
+                case MessageType.ProcessListData:
+                case MessageType.CommandResult:
+                case MessageType.VerifyInstallationsResult:
                     await HandleScreenshotData(client, msg);
                     break;
                 case MessageType.RequestProduct:
@@ -171,7 +174,7 @@ namespace Rennetor.Server.Services
                     await HandleClientAdminMode(client, msg);
                     break;
                 case MessageType.TransferBalance:
-                    await HandleTransferBalance(client, msg);
+                    await Handle_ClientTransferBalance(client, msg);
                     break;
                 case MessageType.GetMemberBalance:
                     await HandleGetMemberBalance(client);
@@ -303,13 +306,13 @@ namespace Rennetor.Server.Services
                     await HandleMoveSession(client, msg);
                     break;
                 case MessageType.ChangePlayerCount:
-                    await HandleChangePlayerCount(client, msg);
+                    await HandleChangePlayerCount(msg, client);
                     break;
                 case MessageType.ResolveTimeCredit:
                     await HandleResolveTimeCredit(client, msg);
                     break;
                 case MessageType.ResumeSession:
-                    await HandleResumeSession(client, msg);
+                    await HandleResumeSessionAsync(msg, client);
                     break;
                 case MessageType.LockComputer:
                     await HandleLock(client, msg);
@@ -318,7 +321,7 @@ namespace Rennetor.Server.Services
                     await HandleSetLogoutDisallowed(client, msg);
                     break;
                 case MessageType.UnlockComputer:
-                    await HandleUnlock(client, msg);
+                    await Handle_UnlockComputer(client, msg);
                     break;
                 case MessageType.ReserveComputer:
                     await HandleReserve(client, msg, true);
@@ -336,7 +339,7 @@ namespace Rennetor.Server.Services
                     await HandleSendMessage(client, msg);
                     break;
                 case MessageType.BatchComputerCommand:
-                    await HandleBatchComputerCommand(client, msg);
+                    await HandleSetComputerNumbersAsync(client, msg);
                     break;
                 case MessageType.BatchStartPrepaidSession:
                     await HandleBatchStartPrepaidSession(client, msg);
@@ -441,10 +444,10 @@ namespace Rennetor.Server.Services
                     await SendProductRequests(client);
                     break;
                 case MessageType.AcceptProductRequest:
-                    await HandleResolveRequest(client, msg, true);
+                    await HandleApproveProductRequestAsync(msg, true, client);
                     break;
                 case MessageType.DeclineProductRequest:
-                    await HandleResolveRequest(client, msg, false);
+                    await HandleApproveProductRequestAsync(msg, false, client);
                     break;
                 case MessageType.GetAppCategories:
                     await SendAppCategories(client);
@@ -480,10 +483,10 @@ namespace Rennetor.Server.Services
                     await HandleEditBooking(client, msg);
                     break;
                 case MessageType.CancelBooking:
-                    await HandleBookingStatus(client, msg, Shared.Models.BookingStatus.Confirmed);
+                    await HandleBookingStatus(client, msg, Shared.Models.BookingStatus.Cancelled);
                     break;
                 case MessageType.ReleaseBooking:
-                    await HandleBookingStatus(client, msg, Shared.Models.BookingStatus.Arrived);
+                    await HandleBookingStatus(client, msg, Shared.Models.BookingStatus.Released);
                     break;
                 case MessageType.DeleteBooking:
                     await HandleDeleteBooking(client, msg);
@@ -607,13 +610,13 @@ namespace Rennetor.Server.Services
                     await HandleGetMemberLogs(client, msg);
                     break;
                 case MessageType.GetPaymentMethods:
-                    await SendTo(client, NetworkMessage.Create(MessageType.PaymentMethodList, _db.GetPaymentMethods(includeHidden: true, isFullAccess: client.Employee?.IsFullAccess ?? false)));
+                    await SendTo(client, NetworkMessage.Create(MessageType.PaymentMethodList, _db.GetPaymentMethods(activeOnly: false, includePrivate: client.Employee?.IsFullAccess ?? false)));
                     break;
                 case MessageType.StartPrepaidPaid:
                     await HandleStartPrepaidPaid(client, msg);
                     break;
                 case MessageType.MarkSessionPaid:
-                    await HandleMarkSessionPaid(client, msg);
+                    await HandleAdminPayMarkPayAsync(client, msg);
                     break;
                 case MessageType.MarkSessionUnpaid:
                     await HandleMarkSessionUnpaid(client, msg);
@@ -622,7 +625,7 @@ namespace Rennetor.Server.Services
                     await HandleHideSession(client, msg);
                     break;
                 case MessageType.VoidSession:
-                    await HandleVoidSession(client, msg);
+                    await HandleVoidSession(msg, client);
                     break;
                 case MessageType.TransferDebtToMember:
                     await HandleTransferDebt(client, msg);
@@ -652,10 +655,10 @@ namespace Rennetor.Server.Services
                     await HandleGetUserSession(client, msg);
                     break;
                 case MessageType.MarkProductPaid:
-                    await HandleMarkProductPaid(client, msg);
+                    await ProcessProductTransactAsync(msg, client);
                     break;
                 case MessageType.VoidProduct:
-                    await HandleVoidProduct(client, msg);
+                    await HandleVoidProductAsync(msg, client);
                     break;
                 case MessageType.RefreshUserSession:
                     await HandleRefreshUserSession(client, msg);

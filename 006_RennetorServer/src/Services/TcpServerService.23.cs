@@ -82,7 +82,7 @@ namespace Rennetor.Server.Services
                     client.ComputerNumber,
                     null,
                     client.IpAddress,
-                    Shared.Models.LogType.Idle);
+                    Shared.Models.LogType.System);
             }
             catch { }
         }

@@ -31,36 +31,6 @@ public partial class TcpServerService
     // Session HIDE / VOID
     // ─────────────────────────────────────────────────────────────────────────
 
-    private async Task HandleMarkSessionPaid(ConnectedClient admin, NetworkMessage msg)
-    {
-        dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-        int sid = (int)req.SessionId;
-
-        bool applied = _db.MarkSessionPaid(sid, admin.Employee?.Id,
-            admin.Employee?.Username);
-
-        if (applied)
-        {
-            Services.LocalStorageService.DeleteBudgetForSession(sid);
-            _db.AddLog(new ActivityLog
-            {
-                EmployeeId     = admin.Employee?.Id,
-                EmployeeName   = admin.Employee?.Username ?? "admin",
-                LogType        = ModelLogType.System,
-                Action         = ActivityActions.PaymentRemoved,
-                IsFinancial    = true,
-                Details        = $"Session #{sid} marked PAID by {admin.Employee?.Username ?? "admin"}",
-                IpAddress      = admin.IpAddress
-            });
-            await SendOk(admin, "Session marked as paid");
-            await SendInitialData(admin);
-        }
-        else
-        {
-            await SendError(admin, "Session not found or not unpaid");
-        }
-    }
-
     private async Task HandleMarkSessionUnpaid(ConnectedClient admin, NetworkMessage msg)
     {
         dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
@@ -91,44 +61,6 @@ public partial class TcpServerService
         await SendTo(admin, NetworkMessage.Create(MessageType.UnpaidSessionList, unpaidAfterHide));
         if (memberId.HasValue)
             _ = BroadcastMemberUpdateAsync(memberId.Value);
-    }
-
-    private async Task HandleVoidSession(ConnectedClient admin, NetworkMessage msg)
-    {
-        if (!await CheckAdminPermission(admin, AdminPermissions.VoidWithReason))
-            return;
-
-        dynamic req       = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-        int     sessionId = (int)req.SessionId;
-        string? reason    = req.Reason?.ToString();
-
-        var session = _db.GetSession(sessionId);
-        _db.VoidSession(sessionId, admin.Employee?.Id, reason);
-
-        if (session != null)
-        {
-            string memberUsername = ResolveMemberUsername(session.MemberId);
-            var nb = session.MemberId.HasValue ? _db.GetMemberBalance(session.MemberId.Value) : 0m;
-            var cur = LoadCurrency();
-            var reasonSuffix = string.IsNullOrWhiteSpace(reason) ? "" : $" | Reason: {reason}";
-            _db.AddLog(new ActivityLog
-            {
-                EmployeeId         = admin.Employee?.Id,
-                EmployeeName       = ResolveEmployeeName(admin.Employee?.Id),
-                MemberId           = session.MemberId,
-                MemberUsername     = memberUsername,
-                LogType            = ModelLogType.System,
-                Action             = ActivityActions.SessionVoided,
-                Details            = $"Session #{sessionId} #{session.ReceiptCode ?? "?"} | " +
-                                     $"Station: {session.ComputerNumber} | " +
-                                     $"Cost: {MoneyFormatter.Format(session.TotalCost, cur)} | " +
-                                     $"Balance: {MoneyFormatter.Format(nb, cur)}{reasonSuffix} | " +
-                                     $"By: {ResolveEmployeeName(admin.Employee?.Id)}",
-                IpAddress          = admin.IpAddress
-            });
-        }
-
-        await SendOk(admin, "Session voided");
     }
 
     private async Task HandleTransferDebt(ConnectedClient admin, NetworkMessage msg)

@@ -93,8 +93,8 @@ public partial class TcpServerService
         _db.SetMemberMaxDebt(memberId, newMax);
         LogActivity(admin.Employee?.Id, "credit_limit_changed",
             $"Credit limit set to {MoneyFormatter.Format(newMax, LoadCurrency())} by {admin.Employee?.Username ?? "admin"}",
-            logType: LogType.Admin, target: memberId,
-            ipAddress: admin.IpAddress);
+            logType: LogType.Employee, computerNumber: 0, memberId: memberId,
+            ip: admin.IpAddress);
         await SendOk(admin, "Credit limit updated");
         _ = BroadcastMemberUpdateAsync(memberId);
     }
@@ -120,8 +120,8 @@ public partial class TcpServerService
         {
             LogActivity(admin.Employee?.Id, "username_changed",
                 $"'{oldUsername}' → '{newUsername}' by {admin.Employee?.Username ?? "admin"}",
-                logType: LogType.Admin, target: memberId,
-                ipAddress: admin.IpAddress);
+                logType: LogType.Employee, computerNumber: 0, memberId: memberId,
+                ip: admin.IpAddress);
             await SendOk(admin, $"Username changed to '{newUsername}'");
             _ = BroadcastMemberUpdateAsync(memberId);
         }

@@ -67,7 +67,7 @@ namespace Rennetor.Server.Services {
                 LogFinancialActivity(admin.Employee?.Id, memberId, 0, admin.IpAddress,
                     "product_charge",
                     $"{qty}× {storeProduct.Name} = {MoneyFormatter.Format(total, cur)} deducted from balance",
-                    total: total, paymentMethod: PaymentType.Cash, isPaid: true,
+                    cost: total, paymentMethod: PaymentType.Cash, isPaid: true,
                     productId: productId, productCount: qty,
                     logType: LogType.Product);
                 await SendOk(admin, $"{qty}x {storeProduct.Name} charged ({MoneyFormatter.Format(total, cur)} deducted from balance)");
@@ -79,7 +79,7 @@ namespace Rennetor.Server.Services {
                 LogFinancialActivity(admin.Employee?.Id, memberId, 0, admin.IpAddress,
                     "product_charge_debt",
                     $"{qty}× {storeProduct.Name} = {MoneyFormatter.Format(total, cur)} added as debt",
-                    total: total, paymentMethod: PaymentType.Cash, isPaid: false,
+                    cost: total, paymentMethod: PaymentType.Cash, isPaid: false,
                     productId: productId, productCount: qty,
                     logType: LogType.Product);
                 await SendOk(admin, $"{qty}x {storeProduct.Name} charged as debt ({MoneyFormatter.Format(total, cur)})");
@@ -102,7 +102,7 @@ namespace Rennetor.Server.Services {
             }
 
             // ── Resolve payment method type & name ────────────────
-            var pm = _db.GetPaymentMethods(includeInactive: false, includeHidden: true)
+            var pm = _db.GetPaymentMethods(activeOnly: true, includePrivate: true)
                         .FirstOrDefault(p => p.Id == paymentMethodId);
             // Hidden methods are accepted but inactive ones are rejected, so a guest sale can use
             // a method not shown in normal lists.
@@ -150,13 +150,13 @@ namespace Rennetor.Server.Services {
 
                     // Mark as paid immediately with the sale's payment method.
                     _db.MarkProductPaid(
-                        sessionProductId:  sp.Id,
+                        productId:         sp.Id,
                         paymentMethodId:   paymentMethodId,
                         employeeId:        admin.Employee?.Id,
                         employeeName:      empName,
-                        upgradeApplied:    0m,
-                        productUpgradeDrop: 0m,
-                        chargedUpgradeApplied: 0m);
+                        discountApplied:   0m,
+                        balanceDeducted:   0m,
+                        bonusDeducted:     0m);
 
                     // The total comes from the stored row's TotalPrice, not from a price times
                     // quantity computed here, so the summary matches the per-row audit entries.
@@ -200,7 +200,7 @@ namespace Rennetor.Server.Services {
                 admin.Employee?.Id, guestMemberId, 0, admin.IpAddress,
                 "guest_sale",
                 $"Guest sale: {itemsSb} = {MoneyFormatter.Format(totalCost, curr)}",
-                total: totalCost, paymentMethod: pt, isPaid: true, note: pNote,
+                cost: totalCost, paymentMethod: pt, isPaid: true, note: pNote,
                 logType: LogType.Financial);
 
             // Broadcast update so any open UI reflects the change (guest stats, etc.)

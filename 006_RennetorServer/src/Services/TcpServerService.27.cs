@@ -31,7 +31,7 @@ public partial class TcpServerService
 
                 lock (_computersLock)
                 {
-                    target.Status = ComputerStatus.Busy;
+                    target.Status = ComputerStatus.InUse;
                     target.ActiveMemberName = uname + " (WoL)";
                 }
                 await NotifyAdmins(number);
@@ -64,8 +64,8 @@ public partial class TcpServerService
 
         var pricingProfile = _db.GetPricingProfileForDeviceType((int)free.DeviceType);
         var (session, result) = _sessionService.StartMemberSession(free.Id, free.Number, uname, "",
-            rate: free.RatePerHour, skipClubCheck: true,
-            deviceType: (int)free.DeviceType, pricingProfile: pricingProfile);
+            ratePerHour: free.RatePerHour, bypassPassword: true,
+            deviceTypeInt: (int)free.DeviceType, profile: pricingProfile);
         if (session == null)
         {
             var errorMsg = result.StartsWith("FIRST_LOGIN:")
@@ -216,88 +216,9 @@ public partial class TcpServerService
                 TimeBalance = member.TimeBalance,
                 TimeRemainingSeconds = active.Session.TimeRemainingSeconds,
                 RatePerHour = active.Session.RatePerHour,
-                IsExtension = active.Session.IsExtension,
+                IsExtension = active.BalanceExtendedSeconds > 0,
                 SessionType = active.Session.Type.ToString()
             }));
-    }
-
-    // =====================================================================
-    // Balance transfer between members
-    // =====================================================================
-    private async Task HandleTransferBalance(ConnectedClient client, NetworkMessage msg)
-    {
-        var active = _sessionService.GetActiveSession(client.ComputerId);
-        if (active?.Session.MemberId == null)
-        {
-            SendToPC(client.ComputerNumber, NetworkMessage.Create(
-                MessageType.TransferBalanceResult, new { Success = false, Message = "No active member session." }));
-            return;
-        }
-
-        dynamic payload = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-        string targetUsername = (string)payload.TargetUsername;
-        decimal amount = (decimal)payload.Amount;
-
-        if (amount <= 0)
-        {
-            SendToPC(client.ComputerNumber, NetworkMessage.Create(
-                MessageType.TransferBalanceResult, new { Success = false, Message = "Invalid amount." }));
-            return;
-        }
-
-        var sender = _db.GetMemberById(active.Session.MemberId.Value);
-        if (sender == null)
-        {
-            SendToPC(client.ComputerNumber, NetworkMessage.Create(
-                MessageType.TransferBalanceResult, new { Success = false, Message = "Member not found." }));
-            return;
-        }
-
-        var receiver = _db.GetMemberByUsername(targetUsername);
-        if (receiver == null)
-        {
-            SendToPC(client.ComputerNumber, NetworkMessage.Create(
-                MessageType.TransferBalanceResult, new { Success = false, Message = $"Member '{targetUsername}' not found." }));
-            return;
-        }
-
-        if (sender.Id == receiver.Id)
-        {
-            SendToPC(client.ComputerNumber, NetworkMessage.Create(
-                MessageType.TransferBalanceResult, new { Success = false, Message = "Cannot transfer to yourself." }));
-            return;
-        }
-
-        decimal totalAvailable = sender.Balance + sender.BonusBalance + sender.TimeBalance
-                                + Math.Max(0, sender.MaxDebt);
-        if (totalAvailable < amount)
-        {
-            SendToPC(client.ComputerNumber, NetworkMessage.Create(
-                MessageType.TransferBalanceResult, new { Success = false, Message = "Insufficient balance." }));
-            return;
-        }
-
-        var transfer = new BalanceTransfer
-        {
-            SenderMemberId = sender.Id,
-            ReceiverMemberId = receiver.Id,
-            Amount = amount,
-            TransferredAt = DateTime.Now
-        };
-        _db.CreateBalanceTransfer(transfer);
-        _db.UpdateMemberBalance(sender.Id, sender.Balance - amount);
-        _db.UpdateMemberBalance(receiver.Id, receiver.Balance + amount);
-
-        LogActivity(null, "balance_transfer",
-            $"{sender.Username} transferred {amount:F2} to {receiver.Username}",
-            active.Computer.Number, sender.Id);
-
-        SendToPC(client.ComputerNumber, NetworkMessage.Create(
-            MessageType.TransferBalanceResult,
-            new { Success = true, Message = $"Transferred {amount:F2} to {receiver.FullName} ({receiver.Username})." }));
-
-        await BroadcastMemberUpdateAsync(sender.Id);
-        await BroadcastMemberUpdateAsync(receiver.Id);
     }
 
     private static void SendWakeOnLan(string mac)

@@ -97,12 +97,12 @@ public partial class TcpServerService
         // The lookup skips hidden products, so a hidden product is logged by its id, e.g. "#42". A
         // delta of 5 gives "Cola: stock +5 by ..."; a delta of -3 already carries its minus sign.
         // A delta of 0 counts as "stock_added" and shows "+0".
-        var productName = _db.GetProducts(includeHidden: false).FirstOrDefault(p => p.Id == productId)?.Name ?? $"#{productId}";
+        var productName = _db.GetProducts(activeOnly: true).FirstOrDefault(p => p.Id == productId)?.Name ?? $"#{productId}";
         _db.AddLog(new ActivityLog
         {
             EmployeeId = admin.Employee?.Id,
             EmployeeName = employeeName,
-            LogType = LogType.Sale,
+            LogType = LogType.Product,
             Action = delta >= 0 ? "stock_added" : "stock_removed",
             Details = $"{productName}: stock {(delta >= 0 ? "+" : "")}{delta} by {employeeName}",
             IpAddress = admin.IpAddress,
@@ -113,7 +113,7 @@ public partial class TcpServerService
 
     private async Task SendProductList(ConnectedClient client)
     {
-        var products = _db.GetProducts(includeHidden: true);
+        var products = _db.GetProducts(activeOnly: false);
         await SendTo(client, NetworkMessage.Create(MessageType.ProductList, products));
     }
 
@@ -164,8 +164,31 @@ public partial class TcpServerService
         // SendToPC is not awaited. The admins are notified after the offers are handed off for the
         // PC, without waiting for delivery.
         SendToPC(session.Session.ComputerNumber, NetworkMessage.Create(MessageType.MemberOfferList,
-            _db.GetMemberOffers(memberId, 0, activeOnly: false)));
+            _db.GetMemberOffers(memberId, 0, hideConsumed: false)));
         await NotifyAdmins(session.Session.ComputerNumber);
+    }
+
+    /// <summary>
+    /// Sends the member's new balance to the PC where the member is logged in, with the amount
+    /// just added (negative when taken off), and re-budgets the member's running session from it.
+    /// </summary>
+    private async Task PushMemberBalanceToClientPCAsync(int memberId, decimal added = 0m)
+    {
+        var session = _sessionService.GetActiveSessionByMemberId(memberId);
+        if (session == null) return;
+        var member = _db.GetMemberById(memberId);
+        if (member == null) return;
+        int pcNumber = session.Session.ComputerNumber;
+
+        if (_sessionService.UpdateMemberSessionBudget(session.Session.ComputerId, member.Balance))
+        {
+            int seconds = (int)(DateTime.Now - session.TrueStart).TotalSeconds;
+            SendToPC(pcNumber, NetworkMessage.Create(MessageType.TimeUpdate,
+                new { RemainingSeconds = session.Session.TimeRemainingSeconds, SecondsElapsed = seconds }));
+        }
+        SendToPC(pcNumber, NetworkMessage.Create(MessageType.MemberBalanceResult,
+            new { Balance = member.Balance, BonusBalance = member.BonusBalance, TimeBalance = member.TimeBalance, Added = added }));
+        await NotifyAdmins(pcNumber);
     }
 
     private async Task BroadcastProductListToAdminsAsync()
@@ -174,7 +197,7 @@ public partial class TcpServerService
         lock (_adminLock) snapshot = new List<ConnectedClient>(_adminClients);
         // Admin broadcasts include hidden products, while the app list sent to admins excludes
         // hidden apps.
-        var products = _db.GetProducts(includeHidden: true);
+        var products = _db.GetProducts(activeOnly: false);
         foreach (var admin in snapshot)
             await SendTo(admin, NetworkMessage.Create(MessageType.ProductList, products));
     }
@@ -240,7 +263,7 @@ public partial class TcpServerService
     {
         List<ConnectedClient> snapshot;
         lock (_adminLock) snapshot = new List<ConnectedClient>(_adminClients);
-        var apps = _db.GetApps(includeHidden: false);
+        var apps = _db.GetApps(enabledOnly: true);
         foreach (var admin in snapshot)
             await SendTo(admin, NetworkMessage.Create(MessageType.AppList, apps));
     }
@@ -264,7 +287,7 @@ public partial class TcpServerService
             catch { /* fall back to defaults */ }
         }
         // History is capped at 5000 rows whatever range is requested.
-        var history = _db.GetStockReportHistory(from, to, maxRows: 5000);
+        var history = _db.GetStockReportHistory(from, to, limit: 5000);
         await SendTo(admin, NetworkMessage.Create(MessageType.StockReportHistory, history));
     }
 
@@ -280,7 +303,7 @@ public partial class TcpServerService
         {
             EmployeeId = admin.Employee?.Id,
             EmployeeName = employeeName,
-            LogType = LogType.Sale,
+            LogType = LogType.Product,
             Action = "stock_report_submitted",
             Details = $"Stock report submitted by {employeeName}: {items.Count} products, {discrepancies.Count} discrepancies",
             IpAddress = admin.IpAddress,
@@ -302,7 +325,7 @@ public partial class TcpServerService
     private async Task SendProductRequests(ConnectedClient admin)
     {
         // Router de pcs: el admin solo recibe las solicitudes de los pcs que ve.
-        var requests = _db.GetProductRequests(activeOnly: true)
+        var requests = _db.GetProductRequests(pendingOnly: true)
             .Where(r => IsAdminAllowed(admin, r.ComputerNumber)).ToList();
         await SendTo(admin, NetworkMessage.Create(MessageType.ProductRequestList, requests));
     }
@@ -314,12 +337,12 @@ public partial class TcpServerService
 
     private async Task SendAppList(ConnectedClient admin)
     {
-        await SendTo(admin, NetworkMessage.Create(MessageType.AppList, _db.GetApps(includeHidden: false)));
+        await SendTo(admin, NetworkMessage.Create(MessageType.AppList, _db.GetApps(enabledOnly: true)));
     }
 
     private async Task SendBookings(ConnectedClient admin)
     {
-        var bookings = _db.GetBookings(includeExpired: false);
+        var bookings = _db.GetBookings(activeOnly: true);
         await SendTo(admin, NetworkMessage.Create(MessageType.BookingList, bookings));
     }
 

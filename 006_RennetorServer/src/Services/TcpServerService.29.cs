@@ -203,7 +203,7 @@ namespace Rennetor.Server.Services
                 {
                     LogActivity(null, "session_expired",
                         ResolveDeviceName(computerNumber) + " - " + reason,
-                        computerNumber, null, "", LogType.Sessions);
+                        computerNumber, null, "", LogType.Session);
                 }
             }
             catch { }
@@ -290,6 +290,24 @@ namespace Rennetor.Server.Services
             catch { }
             // An empty string means the address was not parsed, not found, or arp failed.
             return "";
+        }
+
+        /// <summary>
+        /// Run in the background on connect: caches the station's MAC address, read from the ARP
+        /// table by its IP, so Wake-on-LAN can reach it later.
+        /// </summary>
+        private void DetectAndSyncPcIndex(ConnectedClient client)
+        {
+            string mac = GetMacFromArp(client.IpAddress);
+            if (string.IsNullOrEmpty(mac)) return;
+            lock (_computersLock)
+            {
+                var c = Find(client.ComputerNumber);
+                if (c == null || c.MacAddress == mac) return;
+                c.MacAddress = mac;
+            }
+            _db.UpdateComputerMac(client.ComputerId, mac);
+            Log($"PC-{client.ComputerNumber:D2} MAC address cached: {mac}");
         }
 
         /// <summary>Public version for use from MainWindow command handler.</summary>

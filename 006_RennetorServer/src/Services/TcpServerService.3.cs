@@ -30,7 +30,7 @@ public partial class TcpServerService
         Computer? computer;
         lock (_computersLock) { computer = FindById(client.ComputerId); }
 
-        if (computer == null || computer.IsDisabled || computer.Status != ComputerStatus.Available)
+        if (computer == null || computer.IsDisabled || computer.Status != ComputerStatus.Free)
         {
             await SendTo(client, NetworkMessage.Create(MessageType.LoginResponse, new { success = false, message = "Device is not available." }));
             return;
@@ -120,7 +120,7 @@ public partial class TcpServerService
         ApplySession(computer, session);
         _db.UpdateMemberLastLogin(member.Id);
         client.ActiveMemberUsername = member.Username;
-        LogActivity(null, "member_login", member.Username + " → " + ResolveDeviceName(computer.Number), computer.Number, member.Id, client.IpAddress, LogType.MemberLogin);
+        LogActivity(null, "member_login", member.Username + " → " + ResolveDeviceName(computer.Number), computer.Number, member.Id, client.IpAddress, LogType.Login);
 
         // ── File sync ──────────────────────────────────────────────────────
         await SendPersonalFilesConfigSync(client);

@@ -94,8 +94,8 @@ public partial class TcpServerService
         // swallows errors so one bad file cannot stop the rest of the cleanup.
         foreach (var (_, upload) in client.PufUploadStreams)
         {
-            try { upload.Stream.Dispose(); } catch { }
-            try { File.Delete(upload.Path); } catch { }
+            try { upload.FileStream.Dispose(); } catch { }
+            try { File.Delete(upload.RelativePath); } catch { }
         }
         client.PufUploadStreams.Clear();
         // Anyone awaiting sync completion receives false instead of waiting forever on a
@@ -124,7 +124,7 @@ public partial class TcpServerService
                         c.IsAdminMode = false;
                         // A station in a session keeps its status so the session survives a
                         // reconnect; only idle or disabled stations fall back to Offline.
-                        if (c.Status == ComputerStatus.Free || c.Status == ComputerStatus.Disabled)
+                        if (c.Status == ComputerStatus.Free || c.Status == ComputerStatus.Offline)
                             c.Status = ComputerStatus.Offline;
                     }
                 }
@@ -162,7 +162,7 @@ public partial class TcpServerService
     {
         lock (_computersLock)
         {
-            c.Status = ComputerStatus.InSession;
+            c.Status = ComputerStatus.InUse;
             c.ActiveSessionId = s.Id;
             c.ActiveMemberId = s.MemberId;
             // The username is preferred; the member name is used when it is null or empty.
@@ -287,6 +287,30 @@ public partial class TcpServerService
             await SendTo(admin, NetworkMessage.Create(MessageType.ComputerStatusChanged, computer));
     }
 
+    /// <summary>
+    /// Tells the admins permitted for this station that a session ended. MemberName is the
+    /// member's username, as the Admin's member list matches it; ended may be null.
+    /// </summary>
+    private async Task NotifyAdminsSessionEnded(int computerNumber, Session? ended)
+    {
+        var member = ended?.MemberId is int memberId ? _db.GetMemberById(memberId) : null;
+        var notice = NetworkMessage.Create(MessageType.SessionEndedNotify, new
+        {
+            SessionId = ended?.Id ?? 0,
+            ComputerNumber = computerNumber,
+            MemberName = member?.Username,
+            SessionCost = ended?.TotalCost ?? 0m,
+            MemberBalance = member?.Balance ?? 0m,
+            MemberMaxDebt = member?.MaxDebt ?? 0m
+        });
+
+        List<ConnectedClient> admins;
+        lock (_adminLock)
+            admins = new List<ConnectedClient>(_adminClients);
+        foreach (var admin in admins.Where(a => IsAdminAllowed(a, computerNumber)))
+            await SendTo(admin, notice);
+    }
+
     // -- SEND HELPERS --
 
     private async Task SendTo(ConnectedClient client, NetworkMessage msg)
@@ -386,7 +410,7 @@ public partial class TcpServerService
             {
                 var c = Find(num);
                 if (c != null && c.IsConnected &&
-                    (c.Status == ComputerStatus.Offline || c.Status == ComputerStatus.Disabled))
+                    (c.Status == ComputerStatus.Offline || c.Status == ComputerStatus.Offline))
                 {
                     // A connected station that becomes usable again starts out Free with a fresh
                     // idle time.
@@ -406,7 +430,7 @@ public partial class TcpServerService
                 // Only an idle connected station is switched to Disabled; a running session keeps
                 // its status.
                 if (c != null && c.IsConnected && c.Status == ComputerStatus.Free)
-                    c.Status = ComputerStatus.Disabled;
+                    c.Status = ComputerStatus.Offline;
             }
             foreach (var cl in _clients.Values.Where(c => c.ClientType == "client" && c.ComputerNumber == num).ToList())
                 _ = SendTo(cl, NetworkMessage.Create(MessageType.ComputerLocked, new { Status = "disabled" }));

@@ -54,7 +54,7 @@ public partial class TcpServerService
         LogFinancialActivity(admin.Employee?.Id, null, 0, admin.IpAddress,
             "financial_date_edited",
             $"{entityType} #{entityId} report date changed to {newDate:yyyy-MM-dd HH:mm} by {admin.Employee?.Username ?? "admin"}",
-            logType: LogType.AdminAction);
+            cost: 0, logType: LogType.Employee);
 
         await SendOk(admin, "Pay-date updated.");
     }
@@ -101,7 +101,7 @@ public partial class TcpServerService
         LogFinancialActivity(admin.Employee?.Id, memberId, 0, admin.IpAddress,
             "balance_transaction_voided",
             $"Voided {txn.Action} #{logId} ({MoneyFormatter.Format(amount, currency)}) by {admin.Employee?.Username ?? "admin"}. Bonus/cashback from a top-up is NOT auto-reversed.",
-            logType: LogType.AdminAction, cost: amount, paymentType: PaymentType.Cash);
+            logType: LogType.Employee, cost: amount, paymentMethod: PaymentType.Cash);
 
         await BroadcastMemberUpdateAsync(memberId);
         await SendOk(admin, "Balance transaction voided.");

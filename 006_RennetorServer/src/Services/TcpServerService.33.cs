@@ -64,7 +64,7 @@ namespace Rennetor.Server.Services
             LogActivity(admin.Employee?.Id, "expense_added",
                 string.Format("Expense {0} {1:0.##} on {2:yyyy-MM-dd} — {3}",
                     new object[] { exp.CategoryName, exp.Amount, exp.ExpenseDate, exp.Description }),
-                0, null, admin.IpAddress, LogType.Info);
+                0, null, admin.IpAddress, LogType.Financial);
 
             await SendOk(admin, "Expense recorded.");
             await SendExpenseWindow(admin, from, to);

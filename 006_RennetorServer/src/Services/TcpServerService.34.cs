@@ -49,7 +49,7 @@ public partial class TcpServerService
         LogActivity(admin.Employee?.Id, "expense_edited",
             $"Expense #{req.Id}: {existing.CategoryName} {existing.Amount:0.##} \"{existing.Description}\" " +
             $"({existing.ExpenseDate:yyyy-MM-dd}) → {req.CategoryName} {req.Amount:0.##} \"{req.Description}\" " +
-            $"({req.ExpenseDate:yyyy-MM-dd})", ipAddress: admin.IpAddress);
+            $"({req.ExpenseDate:yyyy-MM-dd})", computerNumber: 0, memberId: null, ip: admin.IpAddress);
         await SendOk(admin, "Expense updated.");
         // Resends the list for the requested window so the client shows the saved row.
         await SendExpenseWindow(admin, from, to);

@@ -55,7 +55,7 @@ namespace Rennetor.Server.Services
             LogActivity(admin.Employee?.Id, "expense_voided",
                 $"Voided expense #{expenseId}: {expense.CategoryName} {expense.Amount:0.##} " +
                 $"\"{expense.Description}\" ({expense.ExpenseDate:yyyy-MM-dd})",
-                ipAddress: admin.IpAddress, logType: LogType.Activity);
+                computerNumber: 0, memberId: null, ip: admin.IpAddress, logType: LogType.Financial);
 
             await SendOk(admin, "Expense voided.");
             await SendExpenseWindow(admin, from, to);
@@ -103,7 +103,7 @@ namespace Rennetor.Server.Services
                 LogActivity(admin.Employee?.Id, "expenses_duplicated",
                     $"Copied {copied} recurring expense(s) from {sourceMonth:yyyy-MM} to {targetMonth:yyyy-MM} " +
                     $"({skipped} already present)",
-                    ipAddress: admin.IpAddress, logType: LogType.Activity);
+                    computerNumber: 0, memberId: null, ip: admin.IpAddress, logType: LogType.Financial);
 
             await SendOk(admin, recurring.Count == 0
                 ? $"No recurring expenses found in {sourceMonth:yyyy-MM}."
@@ -135,7 +135,7 @@ namespace Rennetor.Server.Services
 
             _db.AddExpenseCategory(cat);
             LogActivity(admin.Employee?.Id, "expense_category_added",
-                $"Expense category \"{cat.Name.Trim()}\" added", ipAddress: admin.IpAddress);
+                $"Expense category \"{cat.Name.Trim()}\" added", computerNumber: 0, memberId: null, ip: admin.IpAddress);
 
             await SendOk(admin, "Category added.");
             _ = BroadcastExpenseCategoryListToAdminsAsync();
@@ -159,7 +159,7 @@ namespace Rennetor.Server.Services
 
             _db.UpdateExpenseCategory(cat);
             LogActivity(admin.Employee?.Id, "expense_category_edited",
-                $"Expense category #{cat.Id} renamed to \"{cat.Name.Trim()}\"", ipAddress: admin.IpAddress);
+                $"Expense category #{cat.Id} renamed to \"{cat.Name.Trim()}\"", computerNumber: 0, memberId: null, ip: admin.IpAddress);
 
             await SendOk(admin, "Category updated.");
             _ = BroadcastExpenseCategoryListToAdminsAsync();
@@ -180,7 +180,7 @@ namespace Rennetor.Server.Services
 
             _db.DeactivateExpenseCategory(id);
             LogActivity(admin.Employee?.Id, "expense_category_deleted",
-                $"Expense category #{id} removed", ipAddress: admin.IpAddress);
+                $"Expense category #{id} removed", computerNumber: 0, memberId: null, ip: admin.IpAddress);
 
             await SendOk(admin, "Category removed.");
             _ = BroadcastExpenseCategoryListToAdminsAsync();
@@ -213,20 +213,20 @@ namespace Rennetor.Server.Services
         // ── News announcements ────────────────────────────────────────────────────
 
         private Task HandleGetNewsList(ConnectedClient client)
-            => SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(publishedOnly: false)));
+            => SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(activeOnly: false)));
 
         private async Task HandleAddNews(ConnectedClient client, NetworkMessage msg)
         {
             var item = msg.GetPayload<NewsItem>();
             item.Id = _db.AddNews(item);
-            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(publishedOnly: false)));
+            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(activeOnly: false)));
             await BroadcastNewsAsync();
         }
 
         private async Task HandleUpdateNews(ConnectedClient client, NetworkMessage msg)
         {
             _db.UpdateNews(msg.GetPayload<NewsItem>());
-            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(publishedOnly: false)));
+            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(activeOnly: false)));
             await BroadcastNewsAsync();
         }
 
@@ -235,7 +235,7 @@ namespace Rennetor.Server.Services
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
             int id = (int)data.Id;
             _db.DeleteNews(id);
-            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(publishedOnly: false)));
+            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(activeOnly: false)));
             await BroadcastNewsAsync();
         }
 
@@ -262,8 +262,8 @@ namespace Rennetor.Server.Services
         {
             var key = (period, appId);
             if (_leaderboardCache.TryGetValue(key, out var hit) &&
-                DateTime.Now - hit.at < LeaderboardCacheTtl)
-                return hit.payload;
+                DateTime.Now - hit.At < LeaderboardCacheTtl)
+                return hit.Data;
 
             var payload = new LeaderboardPayload
             {

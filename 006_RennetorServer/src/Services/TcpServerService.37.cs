@@ -25,7 +25,7 @@ public partial class TcpServerService
         string voidedBy = ResolveEmployeeName(client.Employee?.Id);
         _db.VoidMemberOffer(offerId, client.Employee?.Id ?? 0, voidedBy);
 
-        bool reversedBonus = mo.OfferType == OfferType.Bonus && mo.BonusRemaining > 0;
+        bool reversedBonus = mo.OfferType == OfferType.BonusCharge && mo.BonusRemaining > 0;
         if (reversedBonus)
             _db.DeductMemberBonusBalance(memberId, mo.BonusRemaining);
 

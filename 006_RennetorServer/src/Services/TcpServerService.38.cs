@@ -69,7 +69,7 @@ private async Task HandleApproveGiftRequest(ConnectedClient client, NetworkMessa
     if (!ok) { await SendError(client, "Failed to transfer offer."); return; }
 
     // move unspent bonus from source to recipient
-    bool isBonusOffer = srcOffer.OfferType == OfferType.Bonus && srcOffer.BonusRemaining > 0;
+    bool isBonusOffer = srcOffer.OfferType == OfferType.BonusCharge && srcOffer.BonusRemaining > 0;
     if (isBonusOffer)
     {
         _db.DeductMemberBonusBalance(req.FromMemberId, srcOffer.BonusRemaining);
@@ -88,7 +88,7 @@ private async Task HandleApproveGiftRequest(ConnectedClient client, NetworkMessa
         EmployeeName = approverName,
         MemberId     = req.ToMemberId,
         MemberUsername = ResolveMemberUsername(req.ToMemberId),
-        LogType      = LogType.Finance,
+        LogType      = LogType.Financial,
         Action       = "gift_approved",
         Details      = $"Offer '{req.OfferPackageName}' transferred from {fromName} to {toName} by {approverName}"
                        + (isBonusOffer ? $" — moved {MoneyFormatter.Format(srcOffer.BonusRemaining, LoadCurrency())} bonus" : ""),

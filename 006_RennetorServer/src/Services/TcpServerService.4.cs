@@ -47,7 +47,7 @@ public partial class TcpServerService
 
         LogActivity(emp.Id, "employee_panel_open",
             $"{emp.Username} → {ResolveDeviceName(client.ComputerNumber)}",
-            client.ComputerNumber, null, client.IpAddress, LogType.Task);
+            client.ComputerNumber, null, client.IpAddress, LogType.Employee);
 
         await SendTo(client, NetworkMessage.Create(MessageType.EmployeeClientLoginResponse,
             new
@@ -69,7 +69,7 @@ public partial class TcpServerService
         Computer? computer;
         lock (_computersLock)
             computer = FindById(client.ComputerId);
-        if (computer is null || computer.Status != ComputerStatus.Available)
+        if (computer is null || computer.Status != ComputerStatus.Free)
         {
             await SendTo(client, NetworkMessage.Create(MessageType.Error,
                 new { Error = "PC not available for a new session." }));
@@ -89,7 +89,7 @@ public partial class TcpServerService
             session = _sessionService.StartPrepaidSession(
                 computer.Id, computer.Number, minutes, computer.RatePerHour,
                 guest.Id, guest.Username,
-                employeeId: 1, profile: profile, deviceType: (int)computer.DeviceType);
+                profile: profile, deviceTypeInt: (int)computer.DeviceType);
         }
         else
         {
@@ -97,8 +97,8 @@ public partial class TcpServerService
             var guest = _db.GetOrCreateGuestMember(computer.Number, computer.Name);
             session = _sessionService.StartPostpaidSession(
                 computer.Id, computer.Number, computer.RatePerHour,
-                guest.Username, guest.Id, employeeId: 1,
-                profile: profile, deviceType: (int)computer.DeviceType);
+                guest.Username, guest.Id,
+                profile: profile, deviceTypeInt: (int)computer.DeviceType);
         }
 
         ApplySession(computer, session);
@@ -142,7 +142,7 @@ public partial class TcpServerService
                 _db.RecordSessionPaymentSplit(ended.Id, ended.TotalCost, 0, 0);
                 _db.MarkSessionPaid(ended.Id, null);
                 _db.ApplyCashbackAndMilestones(
-                    memberId, ended.TotalCost, compApplied: false, sessionFullyFunded: true);
+                    memberId, ended.TotalCost, forProducts: false, applyCashback: true);
                 isSettled = true;
             }
         }
@@ -187,12 +187,12 @@ public partial class TcpServerService
             LogFinancialActivity(null, ended.MemberId, client.ComputerNumber, client.IpAddress,
                 "user_logout",
                 $"{ResolveDeviceName(client.ComputerNumber)} | {ended.UsedMinutes}min | {MoneyFormatter.Format(ResolveSessionRatePerHour(ended), currency)}/hr | Products: {MoneyFormatter.Format(ended.ProductsCost, currency)}{productsSummary}",
-                ended.TotalCost, isPaid: (ended.TotalCost == 0 || autoSettled), invoiceId: null,
-                type: LogType.Billing);
+                ended.TotalCost, isPaid: (ended.TotalCost == 0 || autoSettled),
+                logType: LogType.Financial);
         }
         else
         {
-            LogActivity(null, "user_logout", ResolveDeviceName(client.ComputerNumber) + " - no charge", client.ComputerNumber, ended?.MemberId, client.IpAddress, LogType.Billing);
+            LogActivity(null, "user_logout", ResolveDeviceName(client.ComputerNumber) + " - no charge", client.ComputerNumber, ended?.MemberId, client.IpAddress, LogType.Financial);
         }
         Log($"PC-{client.ComputerNumber:D2} user logout");
         await NotifyAdmins(client.ComputerNumber);

@@ -163,7 +163,7 @@ public partial class TcpServerService
             // new open fail.
             if (client.PufUploadStreams.TryGetValue(configName, out var prev))
             {
-                try { prev.Stream.Dispose(); } catch { }
+                try { prev.FileStream.Dispose(); } catch { }
             }
             var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None);
             client.PufUploadStreams[configName] = (fs, tmp);
@@ -180,13 +180,13 @@ public partial class TcpServerService
             if (!client.PufUploadStreams.TryGetValue(c.ConfigName, out var up)) return;
 
             var data = Convert.FromBase64String(c.Data);
-            up.Stream.Write(data, 0, data.Length);
+            up.FileStream.Write(data, 0, data.Length);
             // Only the last chunk (index TotalChunks - 1) finalizes; earlier chunks just append. A
             // lost or reordered chunk is not detected here, only by the checksum below.
             if (c.ChunkIndex < c.TotalChunks - 1) return;
 
-            up.Stream.Flush();
-            up.Stream.Dispose();
+            up.FileStream.Flush();
+            up.FileStream.Dispose();
             // The stream is removed before verification, so a later chunk for the same config is
             // ignored until a new Begin arrives.
             client.PufUploadStreams.Remove(c.ConfigName);
@@ -196,7 +196,7 @@ public partial class TcpServerService
             {
                 string actual;
                 using (var sha = System.Security.Cryptography.SHA256.Create())
-                using (var fsRead = File.OpenRead(up.Tmp))
+                using (var fsRead = File.OpenRead(up.RelativePath))
                     actual = Convert.ToHexString(sha.ComputeHash(fsRead)).ToLowerInvariant();
                 // Both sides produce lowercase hex, so a plain ordinal compare is enough. An empty
                 // client checksum skips verification entirely.
@@ -205,13 +205,13 @@ public partial class TcpServerService
 
             // Strips the ".part" suffix added in HandlePersonalFileUploadBegin, so the final path
             // is the member's "<config>.puf".
-            var finalPath = up.Tmp[..^".part".Length];
+            var finalPath = up.RelativePath[..^".part".Length];
             if (ok)
             {
-                File.Move(up.Tmp, finalPath, overwrite: true);
+                File.Move(up.RelativePath, finalPath, overwrite: true);
                 Log($"Personal Files: '{c.ConfigName}' received for {client.ActiveMemberUsername}");
             }
-            else { try { File.Delete(up.Tmp); } catch { } }
+            else { try { File.Delete(up.RelativePath); } catch { } }
 
             await SendTo(client, NetworkMessage.Create(MessageType.PersonalFileUploadComplete,
                 new { ConfigName = c.ConfigName, Ok = ok, ErrorMessage = ok ? "" : "Checksum mismatch" }));

@@ -63,7 +63,7 @@ public partial class TcpServerService
                 MemberUsername = ResolveMemberUsername(memberId),
                 ComputerNumber = client.ComputerNumber,
                 IpAddress = client.IpAddress,
-                LogType = LogType.TerminalBlock,
+                LogType = LogType.Device,
                 Action = "blocked_process_killed",
                 Details = processName
             });

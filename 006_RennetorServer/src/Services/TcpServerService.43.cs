@@ -178,7 +178,7 @@ public partial class TcpServerService
                 int awardCount = c.IsRepeatable
                     ? _db.GetMilestoneAwardCount(memberId, c.Id)
                     : _db.HasMilestoneBeenAwarded(memberId, c.Id) ? 1 : 0;
-                decimal current = c.Metric == MilestoneMetric.Payment
+                decimal current = c.Metric == MilestoneMetric.TotalSpending
                     ? member.TotalSpent
                     : (decimal)(member.TotalMinutesUsed / 60);
                 return new MilestoneItemInfo

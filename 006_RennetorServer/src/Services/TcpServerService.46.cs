@@ -80,7 +80,7 @@ namespace Rennetor.Server.Services
 
             LogActivity(client.Employee?.Id, "private_payment_method_denied",
                 $"Employee '{client.Employee?.Username ?? "?"}' attempted {msg.Type} with full-access-only payment method {pmId}",
-                0, null, client.IpAddress, LogType.Security);
+                0, null, client.IpAddress, LogType.Employee);
             await SendError(client, "This payment method is restricted to full-access employees.");
             return false;
         }

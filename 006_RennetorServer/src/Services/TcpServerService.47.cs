@@ -49,7 +49,7 @@ namespace Rennetor.Server.Services
                 if (offer != null && offer.Price <= 0)
                 {
                     string empName = ResolveEmployeeName(client.Employee?.Id);
-                    string offerValue = offer.Type != OfferType.BalanceAdd
+                    string offerValue = offer.Type != OfferType.BonusCharge
                         ? $"{offer.PercentValue}% {offer.Type.ToString().ToLower()}"
                         : $"{MoneyFormatter.Format(offer.AmountValue, LoadCurrency())} bonus";
                     _db.AddLog(new ActivityLog
@@ -72,7 +72,7 @@ namespace Rennetor.Server.Services
                     PaymentType paymentType;
                     if (paymentMethodId == 0)
                     {
-                        paymentType = PaymentType.None;
+                        paymentType = PaymentType.Debt;
                         paymentTypeLabel = "Pay Later";
                     }
                     else if (paymentMethodId > 0)
@@ -88,7 +88,7 @@ namespace Rennetor.Server.Services
                     }
 
                     string currency = LoadCurrency();
-                    string offerValue = offer.Type != OfferType.BalanceAdd
+                    string offerValue = offer.Type != OfferType.BonusCharge
                         ? $"{offer.PercentValue}% {offer.Type.ToString().ToLower()}"
                         : $"{MoneyFormatter.Format(offer.AmountValue, currency)} bonus";
                     var taxCfg    = _db.GetTaxSettings();
@@ -118,7 +118,7 @@ namespace Rennetor.Server.Services
 
                 await BroadcastMemberUpdateAsync(memberId);
                 await PushMemberOffersToClientPCAsync(memberId);
-                if (offer?.Type == OfferType.BalanceAdd && offer.AmountValue > 0)
+                if (offer?.Type == OfferType.BonusCharge && offer.AmountValue > 0)
                     await PushMemberBalanceToClientPCAsync(memberId, offer.AmountValue);
 
                 var allOffers = _db.GetMemberOffers(memberId);

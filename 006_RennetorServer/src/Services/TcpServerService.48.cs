@@ -63,18 +63,18 @@ namespace Rennetor.Server.Services
                         SendToPC(number, NetworkMessage.Create(MessageType.ComputerLocked, new LockComputerMessage("outoforder")));
                         break;
                     case "Unlock":
-                        lock (_computersLock) { var c = Find(number); if (c != null && c.Status == ComputerStatus.Locked) { c.Status = c.IsConnected ? ComputerStatus.Online : ComputerStatus.Offline; if (c.Status == ComputerStatus.Online) c.IdleSince = DateTime.Now; } }
+                        lock (_computersLock) { var c = Find(number); if (c != null && c.Status == ComputerStatus.Locked) { c.Status = c.IsConnected ? ComputerStatus.Free : ComputerStatus.Offline; if (c.Status == ComputerStatus.Free) c.IdleSince = DateTime.Now; } }
                         SendToPC(number, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
                         break;
                     case "Unreserve":
                         Computer? urc;
-                        lock (_computersLock) { urc = Find(number); if (urc != null) { urc.IsReserved = false; if (urc.Status == ComputerStatus.Online) urc.IdleSince = DateTime.Now; } }
+                        lock (_computersLock) { urc = Find(number); if (urc != null) { urc.IsReserved = false; if (urc.Status == ComputerStatus.Free) urc.IdleSince = DateTime.Now; } }
                         if (urc != null) _db.SetComputerReserved(urc.Id, false);
                         SendToPC(number, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
                         break;
                     case "CancelOutOfOrder":
                         Computer? cc;
-                        lock (_computersLock) { cc = Find(number); if (cc != null) { cc.IsOutOfOrder = false; if (cc.Status == ComputerStatus.Locked) { cc.Status = cc.IsConnected ? ComputerStatus.Online : ComputerStatus.Offline; if (cc.Status == ComputerStatus.Online) cc.IdleSince = DateTime.Now; } } }
+                        lock (_computersLock) { cc = Find(number); if (cc != null) { cc.IsOutOfOrder = false; if (cc.Status == ComputerStatus.Locked) { cc.Status = cc.IsConnected ? ComputerStatus.Free : ComputerStatus.Offline; if (cc.Status == ComputerStatus.Free) cc.IdleSince = DateTime.Now; } } }
                         if (cc != null) _db.SetComputerOutOfOrder(cc.Id, false);
                         SendToPC(number, NetworkMessage.Create(MessageType.ComputerUnlocked, new UnlockComputerMessage()));
                         break;

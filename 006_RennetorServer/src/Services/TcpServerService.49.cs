@@ -103,5 +103,65 @@ namespace Rennetor.Server.Services
             if (updatedSession.MemberId.HasValue)
                 BroadcastMemberUpdateAsync(updatedSession.MemberId.Value);
         }
+
+        /// <summary>
+        /// Moves the running session from SourceNumber to the free, connected TargetNumber;
+        /// PlayerCount 0 keeps the session's count.
+        /// </summary>
+        private async Task HandleMoveSession(ConnectedClient admin, NetworkMessage msg)
+        {
+            dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
+            int sourceNumber = (int)data.SourceNumber;
+            int targetNumber = (int)data.TargetNumber;
+            int playerCount = data.PlayerCount != null ? (int)data.PlayerCount : 0;
+
+            Computer? source;
+            lock (_computersLock) source = Find(sourceNumber);
+            if (source == null || source.Status != ComputerStatus.InUse)
+            {
+                await SendError(admin, "Source device has no active session."); return;
+            }
+            var (target, targetErr) = GetFreeConnected(targetNumber);
+            if (target == null) { await SendError(admin, targetErr!); return; }
+
+            var targetProfile = _db.GetPricingProfileForDeviceType((int)target.DeviceType);
+            var sourceProfile = _db.GetPricingProfileForDeviceType((int)source.DeviceType);
+            var (movedSession, error) = _sessionService.MoveSession(
+                source.Id, target.Id, target.Number, target.RatePerHour, playerCount,
+                targetProfile, (int)target.DeviceType,
+                sourceProfile, (int)source.DeviceType);
+            if (movedSession == null) { await SendError(admin, error!); return; }
+
+            var adminName = admin.Employee?.Username ?? "";
+            if (!string.IsNullOrEmpty(adminName))
+                _db.SetSessionStartedBy(movedSession.Id, adminName);
+
+            ClearComputer(sourceNumber);
+            ApplySession(target, movedSession);
+            SendToPC(sourceNumber, NetworkMessage.Create(MessageType.SessionStopped, new EmptyMessage()));
+
+            bool isGuest = movedSession.MemberId.HasValue && _db.GetMemberById(movedSession.MemberId.Value)?.IsGuest == true;
+            SendToPC(targetNumber, NetworkMessage.Create(MessageType.SessionStarted,
+                new
+                {
+                    SessionId = movedSession.Id,
+                    MemberId = movedSession.MemberId,
+                    MemberName = movedSession.MemberName,
+                    MemberUsername = !isGuest && movedSession.MemberId.HasValue ? ResolveMemberUsername(movedSession.MemberId.Value) : "",
+                    RemainingSeconds = movedSession.TimeRemainingSeconds,
+                    SessionType = movedSession.Type.ToString(),
+                    RatePerHour = movedSession.RatePerHour,
+                    PlayerCount = movedSession.PlayerCount,
+                    IsGuest = isGuest
+                }));
+
+            LogActivity(admin.Employee?.Id, "session_moved",
+                $"{ResolveDeviceName(sourceNumber)} → {ResolveDeviceName(targetNumber)}", targetNumber, movedSession.MemberId, admin.IpAddress, LogType.Session);
+            await SendOk(admin, $"Session moved to {ResolveDeviceName(targetNumber)}");
+            await NotifyAdmins(sourceNumber);
+            await NotifyAdmins(targetNumber);
+            if (movedSession.MemberId.HasValue)
+                await BroadcastMemberUpdateAsync(movedSession.MemberId.Value);
+        }
     }
 }

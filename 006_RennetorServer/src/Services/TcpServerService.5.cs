@@ -94,7 +94,7 @@ public partial class TcpServerService
         Computer? computer;
         lock (_computersLock) computer = FindById(client.ComputerId);
 
-        if (computer == null || computer.IsDisabled || computer.Status != ComputerStatus.Available)
+        if (computer == null || computer.IsDisabled || computer.Status != ComputerStatus.Free)
         {
             await SendTo(client, NetworkMessage.Create(MessageType.Error,
                 new { Message = "PC not available." }));

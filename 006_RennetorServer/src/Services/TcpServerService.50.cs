@@ -93,11 +93,11 @@ public partial class TcpServerService
                             }
                             else
                             {
-                                computer.Status = ComputerStatus.Available;
+                                computer.Status = ComputerStatus.Free;
                                 computer.IdleSince = DateTime.Now;
                             }
                         }
-                        else if (computer.Status == ComputerStatus.Available)
+                        else if (computer.Status == ComputerStatus.Free)
                         {
                             computer.IdleSince = DateTime.Now;
                         }
@@ -176,7 +176,7 @@ public partial class TcpServerService
         // Step 8: Send plain-data messages
         await SendTo(client, NetworkMessage.Create(MessageType.AppCategoryList, _db.GetAppCategories()));
 
-        var apps = _db.GetApps(visibleOnly: true);
+        var apps = _db.GetApps(enabledOnly: true);
         var secProfileLookup = _db.GetSecurityProfiles().ToDictionary(p => p.Id);
         foreach (var app in apps)
             if (app.SecurityProfileId.HasValue && secProfileLookup.TryGetValue(app.SecurityProfileId.Value, out var secProf))
@@ -245,7 +245,7 @@ public partial class TcpServerService
             {
                 var s = resumedSession.Session;
                 // Use wall-clock elapsed since server-side session start to compute remaining time
-                int remainSeconds   = s.Type == SessionType.PayAsYouGo
+                int remainSeconds   = s.Type == SessionType.Postpaid
                     ? -1
                     : Math.Max(0, (int)(s.AllocatedMinutes * 60 - (DateTime.Now - resumedSession.TrueStart).TotalSeconds));
 
@@ -281,13 +281,13 @@ public partial class TcpServerService
 
         // WoL session: client booted while staff had a member selected
         if (_pendingWolSessions.TryRemove(computerNumber, out var pending) && pending != null
-            && computer != null && computer.Status == ComputerStatus.Available)
+            && computer != null && computer.Status == ComputerStatus.Free)
         {
             var pricingProfile = _db.GetPricingProfileForDeviceType((int)computer.DeviceType);
             var (wolSession, _) = _sessionService.StartMemberSession(
                 computer.Id, computer.Number,
                 pending.Username, "", computer.RatePerHour,
-                isCountUp: true, deviceType: (int)computer.DeviceType,
+                bypassPassword: true, deviceTypeInt: (int)computer.DeviceType,
                 profile: pricingProfile);
             if (wolSession != null)
             {
@@ -327,7 +327,7 @@ public partial class TcpServerService
         // Send display mode settings to the remote client
         if (computer != null)
         {
-            var devType = _db.GetDeviceTypeDefinitions().Find(dt => (int)dt.DeviceType == (int)computer.DeviceType);
+            var devType = _db.GetDeviceTypeDefinitions().Find(dt => (int)dt.DeviceTypeInt == (int)computer.DeviceType);
             if (devType != null && devType.ResolutionWidth > 0 && devType.ResolutionHeight > 0)
             {
                 var dmSetting = System.Text.Json.JsonSerializer.Serialize(new
@@ -348,7 +348,7 @@ public partial class TcpServerService
                 await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "outoforder" }));
             else if (computer.Status == ComputerStatus.Locked)
                 await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked, new { reason = "locked" }));
-            else if (computer.IsReserved && computer.Status == ComputerStatus.Available)
+            else if (computer.IsReserved && computer.Status == ComputerStatus.Free)
                 await SendTo(client, NetworkMessage.Create(MessageType.ComputerLocked,
                     new { reason = "reserved" }));
         }
@@ -383,9 +383,9 @@ public partial class TcpServerService
         // Initial news + leaderboard data so the client has something to render immediately.
         // Gated by their respective feature flags.
         if (featureFlags.EnableNews)
-            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(visibleOnly: true, limit: 5)));
+            await SendTo(client, NetworkMessage.Create(MessageType.NewsList, _db.GetNewsItems(activeOnly: true, limit: 5)));
         if (featureFlags.EnableLeaderboard)
-            await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardData, GetLeaderboardPayload(LeaderboardPeriod.Week, GetDefaultLeaderboardGameId())));
+            await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardData, GetLeaderboardPayload(LeaderboardPeriod.Weekly, GetDefaultLeaderboardGameId())));
 
         await NotifyAdmins(computerNumber);
     }

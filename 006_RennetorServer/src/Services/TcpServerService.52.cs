@@ -30,7 +30,7 @@ public partial class TcpServerService
         // Charge balance + bonus credit
         decimal totalCharged = balanceToDeduct + bonusToDeduct;
         if (balanceToDeduct > 0) _db.DeductBalance(memberId, balanceToDeduct);
-        if (bonusToDeduct   > 0) _db.ConsumeBonusCredit(memberId, bonusToDeduct, addLog: true);
+        if (bonusToDeduct   > 0) _db.ConsumeBonusCredit(memberId, bonusToDeduct, forProducts: true);
 
         // Mark the product as paid
         string? empName = ResolveEmployeeName(client.Employee?.Id);
@@ -38,7 +38,7 @@ public partial class TcpServerService
 
         // Fetch product details after updating order status
         var session = _db.GetUserSessionData(memberId);
-        var prod    = session?.Products.FirstOrDefault(p => p.ProductId == productId);
+        var prod    = session?.Products.FirstOrDefault(p => p.Id == productId);
 
         // Credit total spent and fire membership cashback/milestones
         decimal totalBonusEarned = 0;
@@ -49,7 +49,7 @@ public partial class TcpServerService
             if (cashPaid > 0)
             {
                 _db.IncrementMemberTotalSpent(memberId, cashPaid);
-                totalBonusEarned = _db.ApplyCashbackAndMilestones(memberId, cashPaid, byEmployee: true, allowCashback: true);
+                totalBonusEarned = _db.ApplyCashbackAndMilestones(memberId, cashPaid, forProducts: true, applyCashback: true);
             }
         }
 
@@ -84,7 +84,7 @@ public partial class TcpServerService
             EmployeeName   = empName,
             MemberId       = memberId,
             MemberUsername = memberName,
-            LogType        = Shared.Models.LogType.Purchase,
+            LogType        = Shared.Models.LogType.Product,
             Action         = "product_paid",
             Details        = productDetails,
             Cost           = prod?.TotalPrice ?? 0,
@@ -103,7 +103,7 @@ public partial class TcpServerService
                 EmployeeName   = empName,
                 MemberId       = memberId,
                 MemberUsername = ResolveMemberUsername(memberId),
-                LogType        = Shared.Models.LogType.Balance,
+                LogType        = Shared.Models.LogType.Financial,
                 Action         = "balance_used_product",
                 Details        = prod != null
                     ? $"{prod.Quantity}× {prod.ProductName} = {MoneyFormatter.Format(totalCharged, LoadCurrency())}"

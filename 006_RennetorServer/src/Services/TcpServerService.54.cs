@@ -62,7 +62,7 @@ public partial class TcpServerService
                         EmployeeName      = adminName,
                         MemberId          = req.MemberId,
                         MemberUsername    = req.MemberId.HasValue ? ResolveMemberUsername(req.MemberId.Value) : "",
-                        LogType           = LogType.Products,
+                        LogType           = LogType.Product,
                         Action            = "product_added",
                         Details           = $"{req.Quantity}× {sp.ProductName} @ {MoneyFormatter.Format(sp.UnitPrice, LoadCurrency())} = {MoneyFormatter.Format(sp.TotalPrice, LoadCurrency())} | via request",
                         Cost              = sp.TotalPrice,

@@ -196,8 +196,8 @@ public partial class TcpServerService
             {
                 // A disconnected station goes to Offline, not Idle, and only Idle stations get an
                 // IdleSince time.
-                computer.Status = computer.IsConnected ? ComputerStatus.Idle : ComputerStatus.Offline;
-                if (computer.Status == ComputerStatus.Idle)
+                computer.Status = computer.IsConnected ? ComputerStatus.Free : ComputerStatus.Offline;
+                if (computer.Status == ComputerStatus.Free)
                     computer.IdleSince = DateTime.Now;
             }
         }

@@ -25,7 +25,7 @@ public partial class TcpServerService
 
         // Fetch product before voiding — needed for the limit check and refund logic
         var session = _db.GetUserSessionData(memberId);
-        var product = session?.Products.FirstOrDefault(x => x.ProductId == productId);
+        var product = session?.Products.FirstOrDefault(x => x.Id == productId);
 
         // ── Spending limit check ─────────────────────────────────────────────
         var empEarly = client.Employee;
@@ -67,10 +67,10 @@ public partial class TcpServerService
             if (balRef > 0) _db.AddBalance(memberId, balRef);
             if (bonRef > 0) _db.CreateVoidRefundBonus(
                 memberId, bonRef,
-                allowUnmatchedCancel: false,
-                cancelOppositeBonusType: true,
+                appliesToSessions: false,
+                appliesToProducts: true,
                 note: "Voiding Refund",
-                voidedByEmployeeId: client.Employee?.Id);
+                employeeId: client.Employee?.Id);
 
             if (totalRef > 0)
                 _db.AddLog(new ActivityLog
@@ -79,7 +79,7 @@ public partial class TcpServerService
                     EmployeeName   = employeeName,
                     MemberId        = memberId,
                     MemberUsername  = ResolveMemberUsername(memberId),
-                    LogType        = LogType.MemberUpdated,
+                    LogType        = LogType.Member,
                     Action         = "void_refund",
                     Details        = $"Product {productId} voided — refunded {MoneyFormatter.Format(balRef, LoadCurrency())} balance" +
                                      $", {MoneyFormatter.Format(bonRef, LoadCurrency())} bonus",
@@ -100,7 +100,7 @@ public partial class TcpServerService
             EmployeeName   = employeeName,
             MemberId       = memberId,
             MemberUsername = ResolveMemberUsername(memberId),
-            LogType        = LogType.ProductUpdated,
+            LogType        = LogType.Product,
             Action         = "product_voided",
             Details        = who,
             Cost           = product?.TotalPrice ?? 0,

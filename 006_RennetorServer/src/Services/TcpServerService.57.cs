@@ -51,8 +51,8 @@ namespace Rennetor.Server.Services
             {
                 var split = _db.GetSessionPaymentSplit(sessionId);
                 decimal balanceRefund = split.balance;
-                decimal cashRefund    = split.cost;
-                decimal timeRefund = split.time;
+                decimal cashRefund    = split.bonus;
+                decimal timeRefund = split.timeBalance;
                 // The bonus used in the session counts toward the logged total even though it
                 // comes back as a new bonus, not as balance.
                 decimal totalRefund = balanceRefund + timeRefund + cashRefund + voidable.BonusAmountUsed;
@@ -65,11 +65,11 @@ namespace Rennetor.Server.Services
 
                 // Refund cash as bonus — transient
                 if (cashRefund > 0)
-                    _db.CreateVoidRefundBonus(vmid, cashRefund, useTimeEnd: true, isPermanent: false, note: "Voiding Refund", admin.Employee?.Id);
+                    _db.CreateVoidRefundBonus(vmid, cashRefund, appliesToSessions: true, appliesToProducts: false, note: "Voiding Refund", admin.Employee?.Id);
 
                 // Only refund the portion of total bonuses used in this session
                 if (voidable.BonusAmountUsed > 0)
-                    _db.CreateVoidRefundBonus(vmid, voidable.BonusAmountUsed, useTimeEnd: true, isPermanent: false, note: "Voiding Refund (session bonus)", admin.Employee?.Id);
+                    _db.CreateVoidRefundBonus(vmid, voidable.BonusAmountUsed, appliesToSessions: true, appliesToProducts: false, note: "Voiding Refund (session bonus)", admin.Employee?.Id);
 
                 if (totalRefund > 0)
                 {
@@ -82,7 +82,7 @@ namespace Rennetor.Server.Services
                         MemberUsername = ResolveMemberUsername(vmid),
                         ComputerNumber = voidable.ComputerNumber,
                         IpAddress = admin.IpAddress,
-                        LogType = LogType.Revenue,
+                        LogType = LogType.Financial,
                         Action = "void_refund",
                         Details = $"Session {sessionId} voided — refunded {MoneyFormatter.Format(balanceRefund, currency)} balance, {MoneyFormatter.Format(timeRefund, currency)} time credit, {MoneyFormatter.Format(cashRefund + voidable.BonusAmountUsed, currency)} bonus",
                         IsFinancial = true,
@@ -100,7 +100,7 @@ namespace Rennetor.Server.Services
 
             LogActivity(admin.Employee?.Id, "session_voided",
                 $"Session {sessionId} voided by {employeeName}" + (string.IsNullOrEmpty(reason) ? "" : $" — Reason: {reason}"),
-                0, memberId, admin.IpAddress, LogType.Administrative);
+                0, memberId, admin.IpAddress, LogType.Employee);
             // Members get the update first, then the admin gets the acknowledgement and the
             // refreshed unpaid list.
             if (memberId.HasValue) await BroadcastMemberUpdateAsync(memberId.Value);

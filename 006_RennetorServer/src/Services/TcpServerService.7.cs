@@ -83,9 +83,9 @@ public partial class TcpServerService
         LogFinancialActivity(admin.Employee?.Id, guest.Id, number,
             admin.IpAddress, "prepaid_start_paid",
             $"{ResolveDeviceName(number)} {mins} min | {Rennetor.Shared.Helpers.MoneyFormatter.Format(prepaidCharge, LoadCurrency())} via {pmShort}",
-            prepaidCharge, paymentType: pmType, isPaid: true,
-            logType: Rennetor.Shared.Models.LogType.SessionEvent,
-            receivedByName: pmShort);
+            prepaidCharge, paymentMethod: pmType, isPaid: true,
+            logType: Rennetor.Shared.Models.LogType.Session,
+            note: pmShort);
 
         await SendOk(admin, $"Prepaid session started on {ResolveDeviceName(number)}, member logged in ({mins} min)");
         Log($"PrepaidPaid PC-{number:D2} ({mins}min pmId={pmId})");

@@ -88,7 +88,7 @@ namespace Rennetor.Server.Services
                     {
                         // Reserved status is set under the lock so other handlers do not see the
                         // device as free while it boots.
-                        cp.Status          = ComputerStatus.Reserved;
+                        cp.Status          = ComputerStatus.InUse;
                         cp.ActiveMemberName = mName + " (WoL)";
                     }
                     await NotifyAdmins(number);
@@ -184,7 +184,7 @@ namespace Rennetor.Server.Services
             // minimum never lowers it.
             LogActivity(admin.Employee?.Id, "postpaid_start",
                 $"{ResolveDeviceName(number)} '{mLogName}' @ {MoneyFormatter.Format(computer.RatePerHour + Math.Max(0, playerCount - computer.MinPlayers) * computer.ExtraPlayerCostPerHour, LoadCurrency())}/hr ({playerCount}p)",
-                computerNumber: number, memberId: mId, ipAddress: admin.IpAddress);
+                computerNumber: number, memberId: mId, ip: admin.IpAddress);
             await SendOk(admin,
                 $"Postpaid session started on {ResolveDeviceName(number)}");
             await NotifyAdmins(number);

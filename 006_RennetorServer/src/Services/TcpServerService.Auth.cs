@@ -49,7 +49,7 @@ namespace Rennetor.Server.Services
                 Log($"Admin '{previousUser}' switched to '{emp.Username}' from {client.IpAddress}");
             else
                 Log($"Admin '{emp.Username}' re-authenticated from {client.IpAddress}");
-            LogActivity(emp.Id, "admin_reauth", $"from {client.IpAddress}", 0, null, client.IpAddress, LogType.Admin);
+            LogActivity(emp.Id, "admin_reauth", $"from {client.IpAddress}", 0, null, client.IpAddress, LogType.Employee);
 
             // Stamp this device as recently active under this login so the login dialog can
             // offer the right username on the next launch.
@@ -115,8 +115,8 @@ namespace Rennetor.Server.Services
 
             Session session = _sessionService.StartPrepaidSession(
                 computer.Id, computer.Number, mins, computer.RatePerHour, guest.Id, guest.Username,
-                playerCount: playerCount, pricingProfile: pricingProfile,
-                deviceTypeID: (int)computer.DeviceType);
+                playerCount: playerCount, profile: pricingProfile,
+                deviceTypeInt: (int)computer.DeviceType);
             // Records who started the session only when the admin's employee id resolves to a
             // non-empty name. A null id or empty name leaves the session with no started-by value.
             if ((startedBy = ResolveEmployeeName(admin.Employee?.Id)) is { Length: > 0 })

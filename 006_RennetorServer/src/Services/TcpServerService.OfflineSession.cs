@@ -41,8 +41,8 @@ public partial class TcpServerService
         var session = _sessionService.GetActiveSession(client.ComputerId);
         if (session is not null)
         {
-            session = _sessionService.StopSession(client.ComputerId, endTime);
-            if (session is not null)
+            var ended = _sessionService.StopSession(client.ComputerId, endTime);
+            if (ended is not null)
             {
                 // Force DB status back to free immediately
                 lock (_computersLock)
@@ -50,7 +50,7 @@ public partial class TcpServerService
                     var comp = Find(client.ComputerNumber);
                     if (comp is not null) ClearComputer(comp);
                 }
-                await NotifyAdminsSessionEnded(client.ComputerNumber, session);
+                await NotifyAdminsSessionEnded(client.ComputerNumber, ended);
             }
         }
         else
@@ -75,7 +75,7 @@ public partial class TcpServerService
                 ComputerNumber = comp.Number,
                 MemberId = member.Id,
                 MemberName = member.Username,
-                Type = SessionType.PerMinute,
+                Type = SessionType.Postpaid,
                 StartTime = startTime,
                 RatePerHour = rate,
                 AllocatedMinutes = 0,

@@ -65,7 +65,7 @@ public partial class TcpServerService
         // session.
         if (result.TotalCost <= 0) return flat;
         // Session tax is applied only to the engine total; the flat fallback is returned untaxed.
-        return _db.GetTaxSettings().ApplySession(result.TotalCost).Total;
+        return _db.GetTaxSettings().ApplySession(result.TotalCost).baseAmount;
     }
 
     private decimal ResolveSessionRatePerHour(Session session)
@@ -131,7 +131,7 @@ public partial class TcpServerService
         bool bucketByPaidDate = data.UsePaidVoidDate != null && (bool)data.UsePaidVoidDate;
         LogActivity(admin.Employee?.Id, "report_generated",
             $"Financial report {from:yyyy-MM-dd} → {to:yyyy-MM-dd} by {admin.Employee?.Username ?? "admin"}",
-            0, null, admin.IpAddress, LogType.Reports);
+            0, null, admin.IpAddress, LogType.Employee);
 
         var callerEmp = admin.Employee;
         // Expenses need full access or the explicit permission; a caller with no employee record

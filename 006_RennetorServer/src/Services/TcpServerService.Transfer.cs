@@ -93,7 +93,7 @@ namespace Rennetor.Server.Services
 
             LogActivity(admin.Employee?.Id, "session_resumed",
                 $"{ResolveDeviceName(targetComputerNum)} resumed session #{resumedSession.Id} ({resumedSession.TimeRemainingSeconds / 60}min remaining)",
-                targetComputerNum, resumedSession.MemberId, admin.IpAddress, LogType.Admin);
+                targetComputerNum, resumedSession.MemberId, admin.IpAddress, LogType.Employee);
 
             if (resumedSession.MemberId != null)
                 await BroadcastMemberUpdateAsync(resumedSession.MemberId.Value);

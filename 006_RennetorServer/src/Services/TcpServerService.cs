@@ -116,7 +116,7 @@ public partial class TcpServerService
                 if (!c.HasClient)
                 {
                     c.IsConnected = true;
-                    c.Status = ComputerStatus.Idle;
+                    c.Status = ComputerStatus.Free;
                     c.IdleSince = DateTime.Now;
                 }
             }
