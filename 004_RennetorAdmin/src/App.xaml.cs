@@ -13,6 +13,12 @@ public partial class App : Application
     private static Mutex? _mutex;
     private static bool _mutexOwned;
 
+    /// <summary>Server and account of the current sign-in (set by MainViewModel on connect).</summary>
+    public static string ServerIp { get; set; } = "";
+    public static int Port { get; set; }
+    public static string Username { get; set; } = "";
+    public static string Password { get; set; } = "";
+
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hWnd);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hWnd, int nCmdShow);
     [DllImport("user32.dll")] private static extern bool IsIconic(nint hWnd);
@@ -126,4 +132,16 @@ public partial class App : Application
         }
         catch (Exception ex) { AppLogger.Exception($"RunNetsh {args}", ex); }
     }
+}
+
+/// <summary>Appends warnings and exceptions to admin.log under the admin data folder.</summary>
+internal static class AppLogger
+{
+    private static string LogPath => Path.Combine(AppPaths.Admin, "admin.log");
+
+    public static void Warn(string message) =>
+        LogRotator.Append(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}\tWARN\t{message}\n");
+
+    public static void Exception(string context, Exception ex) =>
+        LogRotator.Append(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}\tERROR\t{context}: {ex}\n");
 }

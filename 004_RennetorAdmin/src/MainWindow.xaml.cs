@@ -428,7 +428,7 @@ namespace Rennetor.Admin
 
         void SetupMiniLogoutsWindow(MainViewModel vm)
         {
-            vm.AdminSvc.SessionEndedNotifyReceived += _ =>
+            vm.AdminSvc.SessionEndedNotifyReceived += notice =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -436,6 +436,7 @@ namespace Rennetor.Admin
                     // so the next session-ended notice creates a fresh one.
                     if (_miniLogoutsWindow != null && _miniLogoutsWindow.IsLoaded) return;
                     _miniLogoutsWindow = new MiniLogoutsWindow(vm);
+                    _miniLogoutsWindow.AddNotice(notice);
                     _miniLogoutsWindow.Show(); // non-modal
                 });
             };

@@ -159,5 +159,11 @@ namespace Rennetor.Shared.Models
             get => (int)DeviceType;
             set => DeviceType = (DeviceType)value;
         }
+
+        /// <summary>Server display only: the station's coming booking, e.g. "Booking at 18:30";
+        /// not sent on the wire.</summary>
+        private string _bookingWarning = string.Empty;
+        [Newtonsoft.Json.JsonIgnore]
+        public string BookingWarning { get => _bookingWarning; set { _bookingWarning = value; Notify(); } }
     }
 }

@@ -160,7 +160,7 @@ namespace Rennetor.Admin.Services
                     // Manifest handling runs on the thread pool and is not awaited, so the receive
                     // loop keeps going. Its exceptions stay on the discarded task and do not reach
                     // this method.
-                    _ = Task.Run(async () => await HandleUpdateManifest(msg));
+                    _ = Task.Run(async () => await HandleUpdateResult(msg));
                     break;
                 case MessageType.UpdateFileChunk:
                     HandleUpdateFileChunk(msg);
@@ -205,7 +205,8 @@ namespace Rennetor.Admin.Services
                 case MessageType.FinancialSummary:
                     FinancialSummaryReceived?.Invoke(msg.GetPayload<object>()); break;
                 case MessageType.EmployeeProfile:
-                    EmployeeProfileReceived?.Invoke(msg.GetPayload<Employee>()); break;
+                    CurrentEmployee = msg.GetPayload<Employee>();
+                    EmployeeProfileReceived?.Invoke(CurrentEmployee); break;
                 case MessageType.AdminReAuthResponse:
                     { dynamic rr = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                       bool ok = (bool)rr.Success;
@@ -271,8 +272,8 @@ namespace Rennetor.Admin.Services
                     VoiceStopped?.Invoke(); break;
                 case MessageType.FileTransferPort:
                     { var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
-                      // A missing Token becomes an empty string.
-                      FileTransferPortReceived?.Invoke((string)p.ClientIp, (int)p.Port, (int)p.ComputerNumber, p.Token == null ? "" : (string)p.Token); break; }
+                      // A missing SessionToken becomes an empty string.
+                      FileTransferPortReceived?.Invoke((string)p.ClientIp, (int)p.Port, (int)p.ComputerNumber, p.SessionToken == null ? "" : (string)p.SessionToken); break; }
                 case MessageType.FileTransferResponse:
                     {
                         var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
@@ -288,9 +289,9 @@ namespace Rennetor.Admin.Services
                     {
                         var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         int cn = (int)p.ComputerNumber;
-                        decimal debt = (decimal)p.UnpaidAmount;
-                        // An absent or null ResumableSessionId is passed on as null rather than 0.
-                        int? resumableId = p.ResumableSessionId != null ? (int?)p.ResumableSessionId : null;
+                        decimal debt = (decimal)p.Outstanding;
+                        // An absent or null LastSessionId is passed on as null rather than 0.
+                        int? resumableId = p.LastSessionId != null ? (int?)p.LastSessionId : null;
                         GuestDebtWarning?.Invoke(cn, debt, resumableId);
                         break;
                     }
@@ -298,10 +299,10 @@ namespace Rennetor.Admin.Services
                     {
                         var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         var items = new List<(int cn, decimal d)>();
-                        // Each item must carry ComputerNumber and UnpaidAmount. A missing one
+                        // Each item must carry ComputerNumber and Outstanding. A missing one
                         // makes the cast throw, and then no batch event is raised at all.
                         foreach (var x in p.Items)
-                            items.Add(((int)x["ComputerNumber"], (decimal)x["UnpaidAmount"]));
+                            items.Add(((int)x["ComputerNumber"], (decimal)x["Outstanding"]));
                         BatchGuestDebtWarning?.Invoke(items);
                         break;
                     }

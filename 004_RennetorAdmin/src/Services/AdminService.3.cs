@@ -97,7 +97,7 @@ public partial class AdminService
                         fileDone       = _updateFilesComplete;
                         fileLeft       = _updateFilesExpected;
                         wasLast        = _updateFilesComplete >= _updateFilesExpected;
-                        if (wasLast) LaunchUpdaterAndExit();
+                        if (wasLast) _ = ApplyUpdateAndRestart();
                     }
                 }
             }
@@ -267,7 +267,7 @@ public partial class AdminService
 
     public System.Threading.Tasks.Task TransferDebtToMemberAsync(int sessionId, int memberId)
         => Send(NetworkMessage.Create(MessageType.TransferDebtToMember,
-            new { SessionId = sessionId, TargetMemberId = memberId }));
+            new { SessionId = sessionId, MemberId = memberId }));
 
     public System.Threading.Tasks.Task DismissDebtorAsync(int memberId)
         => Send(NetworkMessage.Create(MessageType.DismissDebtor, new { MemberId = memberId }));
@@ -319,7 +319,7 @@ public partial class AdminService
         => Send(NetworkMessage.Create(MessageType.GetMemberOffers, new { MemberId = memberId, Limit = limit, HideConsumed = hideConsumed }));
 
     public System.Threading.Tasks.Task AssignOfferToMemberAsync(int memberId, int packageId, int paymentMethodId)
-        => Send(NetworkMessage.Create(MessageType.AssignOfferToMember, new { MemberId = memberId, PackageId = packageId, PaymentMethodId = paymentMethodId }));
+        => Send(NetworkMessage.Create(MessageType.AssignOfferToMember, new { MemberId = memberId, OfferPackageId = packageId, PaymentMethodId = paymentMethodId }));
 
     public System.Threading.Tasks.Task AddOfferPackageAsync(OfferPackage pkg)
         => Send(NetworkMessage.Create(MessageType.AddOfferPackage, pkg));
@@ -367,7 +367,7 @@ public partial class AdminService
             new { MemberId = memberId, Days = days, Limit = limit, Offset = offset }));
 
     public System.Threading.Tasks.Task GetFinancialAsync(DateTime from, DateTime to)
-        => Send(NetworkMessage.Create(MessageType.GetFinancialReport,
+        => Send(NetworkMessage.Create(MessageType.GetFinancialSummary,
             new { From = from.ToString("o"), To = to.ToString("o") }));
 
     public System.Threading.Tasks.Task GetProductRequestsAsync()

@@ -82,8 +82,9 @@ public partial class AdminService
                 // A fresh token source is made only after a successful login, so the loops started
                 // below are not tied to the cancelled one from an earlier connection.
                 _cts = new CancellationTokenSource();
-                _ = Task.Run(ReceiveLoopAsync);
+                _ = Task.Run(RunReceiveLoopAsync);
                 _ = Task.Run(KeepAliveLoopAsync);
+                _ = Task.Run(ReportJustUpdatedAsync);
                 return AdminConnectResult.Success;
             }
 
@@ -105,4 +106,13 @@ public partial class AdminService
             return AdminConnectResult.Failed;
         }
     }
+}
+
+/// <summary>The outcome of <see cref="AdminService.ConnectAsync"/>.</summary>
+public enum AdminConnectResult
+{
+    Success,
+    Failed,
+    /// <summary>Another session holds this device ID; connecting again with forceDisconnect takes it over.</summary>
+    RequiresConfirmation
 }

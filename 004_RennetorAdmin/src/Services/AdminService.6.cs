@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Rennetor.Admin.Models;
 using Rennetor.Admin.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -87,7 +86,7 @@ namespace Rennetor.Admin.Services
                 }
 
                 await Send(NetworkMessage.Create(MessageType.UpdateFileRequest,
-                    new { module = "admin", files = filesNeeded }));
+                    new { AppType = "admin", Files = filesNeeded }));
             }
             catch (Exception)
             {
@@ -104,7 +103,7 @@ namespace Rennetor.Admin.Services
             {
                 string appDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName ?? "")
                                 ?? AppDomain.CurrentDomain.BaseDirectory;
-                string updaterPath = Path.Combine(appDir, "updater.exe");
+                string updaterPath = Path.Combine(appDir, "Rennetor.Updater.exe");
                 // Without the updater there is nothing to hand over to, so the app keeps running.
                 if (!File.Exists(updaterPath)) return;
 

@@ -47,7 +47,7 @@ public partial class AdminService
     /// </summary>
     public Task SendClientBookingDecisionAsync(int requestId, bool approved, string adminNote = null)
         => Send(NetworkMessage.Create(MessageType.ClientBookingDecision,
-            new { requestId, approved, adminNote }));
+            new { RequestId = requestId, Approved = approved, AdminNote = adminNote }));
     /// <summary>
     /// The numbers are copied with ToList so a lazy sequence is enumerated once, before sending; an
     /// empty list is still sent.
@@ -101,20 +101,20 @@ public partial class AdminService
     /// offset, for example 2024-01-05T00:00:00.0000000+03:30.
     /// </summary>
     public Task GetFinancialReportAsync(DateTime from, DateTime to, bool usePaidVoidDate = true)
-        => Send(NetworkMessage.Create(MessageType.GetFinancialReport, new { from = from.ToString("o"), to = to.ToString("o"), usePaidVoidDate }));
+        => Send(NetworkMessage.Create(MessageType.GetFinancialReport, new { From = from.ToString("o"), To = to.ToString("o"), UsePaidVoidDate = usePaidVoidDate }));
 
     public Task GetFinancialAdjustmentsAsync(int memberId, DateTime from, DateTime to)
-        => Send(NetworkMessage.Create(MessageType.GetFinancialAdjustments, new { memberId, from = from.ToString("o"), to = to.ToString("o") }));
+        => Send(NetworkMessage.Create(MessageType.GetFinancialAdjustments, new { MemberId = memberId, From = from.ToString("o"), To = to.ToString("o") }));
 
     /// <summary>
     /// entityType is a free string that the server resolves; the id only has meaning together with
     /// it.
     /// </summary>
     public Task UpdateFinancialDateAsync(string entityType, int id, DateTime newDate)
-        => Send(NetworkMessage.Create(MessageType.UpdateFinancialDate, new { entityType, id, newDate = newDate.ToString("o") }));
+        => Send(NetworkMessage.Create(MessageType.UpdateFinancialDate, new { EntityType = entityType, Id = id, NewDate = newDate.ToString("o") }));
 
     public Task VoidBalanceTransactionAsync(int logId)
-        => Send(NetworkMessage.Create(MessageType.VoidBalanceTransaction, new { logId }));
+        => Send(NetworkMessage.Create(MessageType.VoidBalanceTransaction, new { LogId = logId }));
     public Task SetMemberLockedAsync(int mId,bool locked)=>Send(NetworkMessage.Create(MessageType.SetMemberLocked,new{MemberId=mId,Locked=locked}));
     /// <summary>
     /// Member ids are copied with ToList, as in the other batch calls.
@@ -167,7 +167,7 @@ public partial class AdminService
     /// The old id is sent apart from the new booking, so an edit can replace a booking rather than
     /// change it in place.
     /// </summary>
-    public Task EditBookingAsync(int oldId,Booking newB) => Send(NetworkMessage.Create(MessageType.EditBooking,new{OldId=oldId,NewBooking=newB}));
+    public Task EditBookingAsync(int oldId,Booking newB) => Send(NetworkMessage.Create(MessageType.EditBooking,new{OldBookingId=oldId,NewBooking=newB}));
     public Task CancelBookingAsync(int id) => Send(NetworkMessage.Create(MessageType.CancelBooking,new{BookingId=id}));
     public Task ReleaseBookingAsync(int id) => Send(NetworkMessage.Create(MessageType.ReleaseBooking,new{BookingId=id}));
     public Task DeleteBookingAsync(int id) => Send(NetworkMessage.Create(MessageType.DeleteBooking,new{BookingId=id}));
@@ -246,11 +246,11 @@ public partial class AdminService
     /// <summary>Admin-side: charges products to a member, optionally deducted from the balance.</summary>
     public Task AddProductChargeToMemberAsync(int memberId, int productId, int qty, bool deductFromBalance)
         => Send(NetworkMessage.Create(MessageType.AddProductChargeToMember,
-            new { MemberId = memberId, ProductId = productId, Qty = qty, DeductFromBalance = deductFromBalance }));
+            new { MemberId = memberId, ProductId = productId, Quantity = qty, DeductFromBalance = deductFromBalance }));
 
     /// <summary>Admin-side: sells multiple products to a guest (no session).</summary>
     public Task AddGuestSaleCartAsync(IEnumerable<(int ProductId, int Qty)> items, int paymentMethodId)
         => Send(NetworkMessage.Create(MessageType.AddGuestSaleCart,
-            new { PaymentMethodId = paymentMethodId, Items = items.Select(i => new { i.ProductId, i.Qty }).ToArray() }));
+            new { PaymentMethodId = paymentMethodId, Items = items.Select(i => new { i.ProductId, Quantity = i.Qty }).ToArray() }));
     #endregion
 }

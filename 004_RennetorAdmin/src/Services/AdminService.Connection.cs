@@ -26,6 +26,24 @@ public partial class AdminService
     }
 
     /// <summary>
+    /// Sends a heartbeat every 30 seconds while signed in. A write that fails on a dead link makes
+    /// Send raise Disconnected; the server ignores the heartbeat itself.
+    /// </summary>
+    private async Task KeepAliveLoopAsync()
+    {
+        var ct = _cts.Token;
+        try
+        {
+            while (!ct.IsCancellationRequested && IsConnected)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(30), ct);
+                await Send(NetworkMessage.Create(MessageType.ClientHeartbeat, new { }));
+            }
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    /// <summary>
     /// One-shot check for a "just updated" marker left after a pending admin build
     /// was promoted. If present, reports the previous and now-running version to the server.
     /// </summary>

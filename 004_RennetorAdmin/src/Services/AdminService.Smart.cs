@@ -10,13 +10,12 @@ namespace Rennetor.Admin.Services;
 public partial class AdminService
 {
     /// <summary>
-    /// Payload names are camelCase from the parameter names, unlike the PascalCase used in the
-    /// Commands file.
+    /// Payload names are PascalCase, the names the server's time-credit handler reads.
     /// </summary>
     public Task AddTimeCreditAsync(int memberId, decimal amount, bool isPaid,
         string notes = "", int? paymentMethodId = null)
     => Send(NetworkMessage.Create(MessageType.AddTimeCredit,
-               new { memberId, amount, isPaid, notes, paymentMethodId }));
+               new { MemberId = memberId, Amount = amount, IsPaid = isPaid, Notes = notes, PaymentMethodId = paymentMethodId }));
 
     /// <summary>
     /// Tuples are projected into named objects because Newtonsoft writes ValueTuple fields as Item1
@@ -27,10 +26,10 @@ public partial class AdminService
         => Send(NetworkMessage.Create(MessageType.BatchAddTimeCredit,
                new
                {
-                   items = items.Select(x => new { MemberId = x.MemberId, Amount = x.Amount }).ToList(),
-                   isPaid,
-                   notes,
-                   paymentMethodId
+                   Items = items.Select(x => new { MemberId = x.MemberId, Amount = x.Amount }).ToList(),
+                   IsPaid = isPaid,
+                   Notes = notes,
+                   PaymentMethodId = paymentMethodId
                }));
 
     /// <summary>
@@ -41,11 +40,11 @@ public partial class AdminService
         decimal balanceToDeduct = 0, decimal bonusToDeduct = 0, decimal timeBalanceToDeduct = 0,
         decimal? payableAmount = null)
     => Send(NetworkMessage.Create(MessageType.MarkTimeCreditPaid,
-               new { memberId, creditId, paymentMethodId, balanceToDeduct, bonusToDeduct, timeBalanceToDeduct, payableAmount }));
+               new { MemberId = memberId, CreditId = creditId, PaymentMethodId = paymentMethodId, BalanceToDeduct = balanceToDeduct, BonusToDeduct = bonusToDeduct, TimeBalanceToDeduct = timeBalanceToDeduct, PayableAmount = payableAmount }));
 
     public Task VoidTimeCreditAsync(int creditId, int memberId, string reason = "")
         => Send(NetworkMessage.Create(MessageType.VoidTimeCredit,
-               new { creditId, memberId, reason }));
+               new { CreditId = creditId, MemberId = memberId, Reason = reason }));
 
     public Task SettleGuestOnPayAllAsync(int memberId)
         => Send(NetworkMessage.Create(MessageType.SettleGuestOnPayAll,

@@ -196,7 +196,7 @@ public partial class AdminService
         // resolves it to false rather than throwing to the caller.
         _ = Task.Run(async () =>
         {
-            try { await Send(NetworkMessage.Create(UpdateCheckRequest, new { username = "admin" })); }
+            try { await Send(NetworkMessage.Create(UpdateCheckRequest, new { AppType = "admin" })); }
             catch (Exception) { tcs.TrySetResult(false); }
         });
         // 8-second deadline so the UI doesn't hang if the server doesn't reply.
@@ -230,7 +230,7 @@ public partial class AdminService
             {
                 tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _reauthTcs = tcs;
-                await NetworkHelper.SendMessageAsync(_stream, NetworkMessage.Create(AdminReAuth, new { username, password }));
+                await NetworkHelper.SendMessageAsync(_stream, NetworkMessage.Create(AdminReAuth, new { Username = username, Password = password }));
             }
             finally { _sendLock.Release(); }
             // WaitAsync throws TimeoutException after 10 seconds; that lands in the catch below,

@@ -165,6 +165,8 @@ public partial class DashboardView : System.Windows.Controls.UserControl
         svc.MessageReplyReceived        += OnMessageReplyReceived;
         svc.GameWishReceived            += OnGameWishReceived;
         svc.ClientBookingRequestReceived+= OnClientBookingRequestReceived;
+        svc.ScreenshotReceived          += OnScreenshotReceived;
+        svc.CommandResultReceived       += OnCommandResultReceived;
         // The instance that was subscribed is kept so Unloaded detaches from that same object even
         // if the VM's service changes meanwhile.
         _wiredSvc = svc;
@@ -184,6 +186,8 @@ public partial class DashboardView : System.Windows.Controls.UserControl
             svc.MessageReplyReceived        -= OnMessageReplyReceived;
             svc.GameWishReceived            -= OnGameWishReceived;
             svc.ClientBookingRequestReceived-= OnClientBookingRequestReceived;
+            svc.ScreenshotReceived          -= OnScreenshotReceived;
+            svc.CommandResultReceived       -= OnCommandResultReceived;
         }
         _wiredSvc = null;
         _eventsWired = false;
@@ -229,6 +233,22 @@ public partial class DashboardView : System.Windows.Controls.UserControl
         {
             Services.TtsHelper.Speak("new-request");
         });
+    }
+
+    // A single-PC screenshot (MiScreenshot) comes back here and is offered for saving. While a
+    // multi-screenshot window is open it sets SuppressScreenshotPopup and takes the shots itself.
+    private void OnScreenshotReceived(int pcNumber, string imageBase64)
+    {
+        if (_wiredSvc?.SuppressScreenshotPopup == true) return;
+        // Queued rather than invoked: the save dialog is modal and must not hold the receive loop.
+        Dispatcher.BeginInvoke(() => ScreenshotSaveHelper.SaveJpeg(imageBase64,
+            $"PC-{pcNumber:D2}_{DateTime.Now:yyyyMMdd_HHmmss}.jpg", Window.GetWindow(this)));
+    }
+
+    // Replies of raw PC commands (launch program, kill process) are shown as a toast.
+    private void OnCommandResultReceived(int pcNumber, string command, bool success, string message)
+    {
+        AdminToast.Show($"PC-{pcNumber:D2} {command}: {message}", !success);
     }
 
     private void CloseAllProcessWindows()
@@ -1150,8 +1170,8 @@ return;
         var preselected = targets.Select(t => t.Number).ToList();
         var dlg = new BookingEditWindow(
             booking: null,
-            pcs: mainVm.BookingsVM.PcBookingSelections,
-            preselectedPcNumbers: preselected,
+            computers: mainVm.BookingsVM.PcBookingSelections,
+            preselectNumbers: preselected,
             members: mainVm.BookingsVM.Members)
         {
             Owner = Window.GetWindow(this),

@@ -332,13 +332,10 @@ public class ClientService
 
     public Task RequestMemberBalanceAsync() => Send(MessageType.GetMemberBalance, new { });
 
-    /// <summary>
-    /// The destination goes out under both names the server's two transfer handlers read.
-    /// </summary>
     public Task TransferBalanceAsync(string password, string destUsername, decimal amount)
         => Send(MessageType.TransferBalance, new
         {
-            Password = password, TargetUsername = destUsername, DestUsername = destUsername, Amount = amount
+            Password = password, DestUsername = destUsername, Amount = amount
         });
 
     public Task RequestMemberOffersAsync(int memberId) => Send(MessageType.GetMemberOffers, new { MemberId = memberId });

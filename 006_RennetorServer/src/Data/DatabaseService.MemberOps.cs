@@ -374,9 +374,9 @@ public partial class DatabaseService
     {
         var list = new List<MilestoneConfig>();
         using var conn = Open(); using var cmd = conn.CreateCommand();
-        // AllowedUserGroupIds is not selected in this query, while GetMilestoneConfigs selects it
-        // as the ninth column. ReadMilestoneConfig therefore sees one column fewer here.
-        cmd.CommandText = "SELECT Id,Name,Description,Metric,ThresholdValue,RewardOfferPackageId,IsActive,IsRepeatable FROM MilestoneConfigs WHERE IsActive=1 ORDER BY ThresholdValue ASC";
+        // AllowedUserGroupIds is selected as the ninth column, as in GetMilestoneConfigs, because
+        // ReadMilestoneConfig reads it.
+        cmd.CommandText = "SELECT Id,Name,Description,Metric,ThresholdValue,RewardOfferPackageId,IsActive,IsRepeatable,AllowedUserGroupIds FROM MilestoneConfigs WHERE IsActive=1 ORDER BY ThresholdValue ASC";
         using var r = cmd.ExecuteReader();
         while (r.Read())
         {

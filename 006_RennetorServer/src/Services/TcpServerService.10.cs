@@ -43,7 +43,7 @@ public partial class TcpServerService
                 var outstanding = _db.GetMemberWithOutstanding(member.Id)?.Outstanding ?? 0m;
                 if (outstanding > 0)
                 {
-                    debtItems.Add(new { Number = number, Outstanding = outstanding });
+                    debtItems.Add(new { ComputerNumber = number, Outstanding = outstanding });
                     continue;
                 }
             }

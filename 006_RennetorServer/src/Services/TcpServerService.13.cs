@@ -147,14 +147,14 @@ public partial class TcpServerService
     }
 
     /// <summary>
-    /// The Admin sends creditId, memberId and reason in camelCase (AdminService.Smart).
+    /// The Admin sends CreditId, MemberId and Reason (AdminService.Smart).
     /// </summary>
     private async Task HandleVoidTimeCredit(ConnectedClient admin, NetworkMessage msg)
     {
         dynamic d = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-        int creditId = (int)d.creditId;
-        int memberId = d.memberId != null ? (int)d.memberId : 0;
-        string reason = d.reason != null ? (string)d.reason : "";
+        int creditId = (int)d.CreditId;
+        int memberId = d.MemberId != null ? (int)d.MemberId : 0;
+        string reason = d.Reason != null ? (string)d.Reason : "";
 
         var (returnedBalance, returnedBonus, returnedTimeBalance, _) =
             _db.VoidTimeCredit(creditId, admin.Employee?.Username ?? "admin");

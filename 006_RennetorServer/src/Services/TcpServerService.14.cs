@@ -164,7 +164,7 @@ public partial class TcpServerService
     /// <summary>
     /// Plain text, a "__CMD__WARN::" warning or any other "__CMD__" command goes to the PC as is;
     /// the PC's replies (screenshot, process list, command result, install check) are relayed to
-    /// the admins by HandleScreenshotData.
+    /// the admin who sent the command by HandleScreenshotData.
     /// </summary>
     private async Task HandleSendMessage(ConnectedClient admin, NetworkMessage msg)
     {
@@ -177,6 +177,9 @@ public partial class TcpServerService
         else if (text.StartsWith("__CMD__WARN::") || !text.StartsWith("__CMD__")) requiredPerm = "admin:sendmessage";
         if (requiredPerm != null && !await CheckAdminPermission(admin, requiredPerm)) return;
 
+        // The PC's reply to a command goes back to the admin who sent it.
+        if (text.StartsWith("__CMD__") && !text.StartsWith("__CMD__WARN::"))
+            _commandWatchers[computerNumber] = admin;
         SendToPC(computerNumber, NetworkMessage.Create(MessageType.MessageReceived, new AdminMessage(text)));
 
         if (text.StartsWith("__CMD__WARN::"))

@@ -44,7 +44,7 @@ namespace Rennetor.Server.Services
             note.CreatedByName       = admin.Employee?.Name ?? "";
             _db.AddMemberNote(note);
             await SendOk(admin, "Note saved");
-            await SendTo(admin, NetworkMessage.Create(MessageType.GetMemberNotes,
+            await SendTo(admin, NetworkMessage.Create(MessageType.MemberNoteList,
                 _db.GetMemberNotes(note.MemberId, 0)));
             _ = BroadcastMemberUpdateAsync(note.MemberId);
         }
@@ -53,7 +53,7 @@ namespace Rennetor.Server.Services
         {
             dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
             int limit   = (req.Limit != null) ? (int)req.Limit : 0;
-            await SendTo(admin, NetworkMessage.Create(MessageType.GetMemberNotes,
+            await SendTo(admin, NetworkMessage.Create(MessageType.MemberNoteList,
                 _db.GetMemberNotes((int)req.MemberId, limit)));
         }
 

@@ -138,11 +138,11 @@ public partial class TcpServerService
 
         await SendTo(admin, NetworkMessage.Create(MessageType.FinancialSummary, new
         {
-            Revenue     = revenue,
-            Refunds     = refunds,
-            Settlements = settlements,
-            Net         = revenue + refunds,
-            PeakSessions= peakSessions
+            SessionRevenue     = revenue,
+            ProductRevenue     = refunds,
+            TotalSessions      = settlements,
+            TotalRevenue       = revenue + refunds,
+            PeakActiveSessions = peakSessions
         }));
     }
 

@@ -34,8 +34,8 @@ namespace Rennetor.Server.Services
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
             int pcNumber = (int)data.ComputerNumber;
 
-            // RelayMode: optional bool in request payload. Off by default.
-            bool relayMode = data.RelayMode != null && (bool)data.RelayMode;
+            // Relay: optional bool in request payload, as for screen share and voice. Off by default.
+            bool relayMode = data.Relay != null && (bool)data.Relay;
 
             _fileTransferWatchers[pcNumber] = admin;
 
@@ -72,7 +72,7 @@ namespace Rennetor.Server.Services
                     new
                     {
                         ComputerNumber = client.ComputerNumber,
-                        AgentIp = client.IpAddress,
+                        ClientIp = client.IpAddress,
                         Port = (object)JsonConvert.DeserializeObject<dynamic>(msg.Payload).Port,
                         SessionToken = token ?? ""
                     }

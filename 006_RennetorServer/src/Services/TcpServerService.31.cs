@@ -89,6 +89,16 @@ public partial class TcpServerService
             if (kvp.Value.Id == client.Id && _voiceWatchers.TryRemove(kvp.Key, out _))
                 SendToPC(kvp.Key, NetworkMessage.Create(MessageType.StopVoiceChat, new { }));
         }
+        // Screen share and file transfer end the same way when the admin who asked leaves.
+        foreach (var kvp in _screenShareWatchers)
+            if (kvp.Value.Id == client.Id && _screenShareWatchers.TryRemove(kvp.Key, out _))
+                SendToPC(kvp.Key, NetworkMessage.Create(MessageType.StopScreenShare, new { }));
+        foreach (var kvp in _fileTransferWatchers)
+            if (kvp.Value.Id == client.Id && _fileTransferWatchers.TryRemove(kvp.Key, out _))
+            {
+                _fileTransferTokens.TryRemove(kvp.Key, out _);
+                SendToPC(kvp.Key, NetworkMessage.Create(MessageType.StopFileTransferSession, new { }));
+            }
 
         // Partial uploads from this connection are closed and their files deleted; each step
         // swallows errors so one bad file cannot stop the rest of the cleanup.
@@ -112,6 +122,12 @@ public partial class TcpServerService
             if (noOtherClient)
             {
                 StopOfflineCountdown(client.ComputerId);
+                // The PC's remote-support sessions end with it; the admin in a voice call is told.
+                _screenShareWatchers.TryRemove(client.ComputerNumber, out _);
+                _fileTransferWatchers.TryRemove(client.ComputerNumber, out _);
+                _fileTransferTokens.TryRemove(client.ComputerNumber, out _);
+                if (_voiceWatchers.TryRemove(client.ComputerNumber, out var voiceAdmin))
+                    _ = SendTo(voiceAdmin, NetworkMessage.Create(MessageType.StopVoiceChat, new { }));
 
                 lock (_computersLock)
                 {
@@ -293,6 +309,8 @@ public partial class TcpServerService
     /// </summary>
     private async Task NotifyAdminsSessionEnded(int computerNumber, Session? ended)
     {
+        // Every way a session ends passes here: a client update deferred during it goes out now.
+        MaybeTriggerDeferredClientUpdate(computerNumber);
         var member = ended?.MemberId is int memberId ? _db.GetMemberById(memberId) : null;
         var notice = NetworkMessage.Create(MessageType.SessionEndedNotify, new
         {

@@ -111,7 +111,7 @@ public partial class TcpServerService
         await BroadcastMemberUpdateAsync(memberId);
         await PushMemberBalanceToClientPCAsync(memberId);
         if (!willHardRemove)
-            BroadcastProductStockToAdminsAsync(productId);
+            BroadcastProductStockToAdminsAsync(_db.GetSessionProducts(product!.SessionId).First(x => x.Id == productId).ProductId);
         await SendOk(client, "Product voided.");
         await SendTo(client, NetworkMessage.Create(MessageType.UserSessionData, updatedSession!));
     }

@@ -48,9 +48,9 @@ public partial class TcpServerService
                 await SendTo(admin, NetworkMessage.Create(MessageType.GuestDebtWarning,
                     new
                     {
-                        computerNumber = number,
-                        outstanding,
-                        lastSessionId  = debtMember?.CanResumeSession == true ? debtMember.LastSessionId : null
+                        ComputerNumber = number,
+                        Outstanding    = outstanding,
+                        LastSessionId  = debtMember?.CanResumeSession == true ? debtMember.LastSessionId : null
                     }));
                 return;
             }

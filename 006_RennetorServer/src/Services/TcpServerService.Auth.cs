@@ -102,7 +102,7 @@ namespace Rennetor.Server.Services
                     {
                         ComputerNumber  = number,
                         Outstanding     = outstanding,
-                        ResumeSessionId = resumeSessionId
+                        LastSessionId   = resumeSessionId
                     }));
                     // The start is refused here, before any session is created, so a debt block
                     // never leaves a half-started session.

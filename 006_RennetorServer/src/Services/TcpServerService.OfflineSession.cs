@@ -128,7 +128,9 @@ public partial class TcpServerService
             lock (_computersLock)
             {
                 var comp = FindById(computerId);
-                if (comp is null || comp.Status != ComputerStatus.Offline)
+                // The countdown mirrors a session the PC started on its own; it stops once the PC
+                // is no longer in use, e.g. cleared by staff.
+                if (comp is null || comp.Status != ComputerStatus.InUse)
                 {
                     StopOfflineCountdown(computerId);
                     return;

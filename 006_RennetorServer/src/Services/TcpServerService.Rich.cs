@@ -90,6 +90,13 @@ public partial class TcpServerService
 
     private async Task HandleScreenshotData(ConnectedClient client, NetworkMessage msg)
     {
+        // A reply to a command goes to the admin who sent it; with no known asker, to every admin.
+        if (_commandWatchers.TryGetValue(client.ComputerNumber, out var asker))
+        {
+            await SendTo(asker, msg);
+            return;
+        }
+
         // Copying under the lock lets the awaited sends run without holding _adminLock and keeps
         // the loop safe if the admin list changes meanwhile.
         List<ConnectedClient> adminSnapshot;

@@ -61,6 +61,9 @@ public partial class TcpServerService
     private readonly ConcurrentDictionary<int, ConnectedClient> _fileTransferWatchers = new();
     // Key: computer number  Value: download token (consumed on FileDownloadRequest)
     private readonly ConcurrentDictionary<int, string> _fileTransferTokens = new();
+    // --- Raw "__CMD__" command tracking ---
+    // Key: computer number  Value: admin ConnectedClient that sent the PC its last command
+    private readonly ConcurrentDictionary<int, ConnectedClient> _commandWatchers = new();
 
     // 393,216 bytes raw → exactly 512 KB once Base64-encoded.
     private const int BackgroundVideoChunkSize = 393_216; // 393 KB

@@ -227,7 +227,6 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// raised. The flag getters read the items, so raising them first would report the previous
     /// group's state.
     /// </summary>
-    private EmployeeGroup? _selectedPermGroup;
     public EmployeeGroup? SelectedPermGroup
     {
         get => _selectedPermGroup;
@@ -288,7 +287,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    private string _newGroupName = "";
     public string NewGroupName
     {
         get => _newGroupName;
@@ -321,26 +319,20 @@ public partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    private string _newDtName = "";
     public string NewDeviceTypeName { get => _newDtName; set { _newDtName = value; OnChanged(); } }
 
-    private bool _newDtHasClient = true;
     public bool NewDeviceTypeHasClient { get => _newDtHasClient; set { _newDtHasClient = value; OnChanged(); } }
 
     /// <summary>
     /// Player counts, resolution and refresh rate are kept as raw text here. Parsing and validation
     /// happen wherever the new device type is saved.
     /// </summary>
-    private string _newDtMinPlayers = "";
     public string NewDeviceTypeMinPlayers { get => _newDtMinPlayers; set { _newDtMinPlayers = value; OnChanged(); } }
 
-    private string _newDtMaxPlayers = "";
     public string NewDeviceTypeMaxPlayers { get => _newDtMaxPlayers; set { _newDtMaxPlayers = value; OnChanged(); } }
 
-    private string _newDtResolution = "";
     public string NewDeviceTypeResolution { get => _newDtResolution; set { _newDtResolution = value; OnChanged(); } }
 
-    private string _newDtRefreshRate = "";
     public string NewDeviceTypeRefreshRate { get => _newDtRefreshRate; set { _newDtRefreshRate = value; OnChanged(); } }
 
     public DeviceTypeDefinition? SelectedDeviceTypeDef { get; set; }
@@ -350,7 +342,6 @@ public partial class MainViewModel : INotifyPropertyChanged
     public ObservableCollection<PricingProfile> PricingProfiles { get; } = [];
     public ObservableCollection<DailyCapRule>   DailyCaps        { get; } = [];
 
-    private PricingProfile? _selectedPricingProfile;
     public PricingProfile? SelectedPricingProfile
     {
         get => _selectedPricingProfile;
@@ -365,7 +356,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    private DailyCapRule? _selectedDailyCap;
     public DailyCapRule? SelectedDailyCap
     {
         get => _selectedDailyCap;

@@ -89,7 +89,6 @@ public partial class MainViewModel : INotifyPropertyChanged
     public Rennetor.Shared.Models.AppType[] AppTypeOptions { get; } = System.Enum.GetValues<Rennetor.Shared.Models.AppType>();
 
     // ===== Authentication (Admin Login) =====
-    private bool _isAuthenticated = false;
     public bool IsAuthenticated
     {
         get => _isAuthenticated;
@@ -105,7 +104,6 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     public bool IsLocked => !_isAuthenticated;
     // The employee currently signed in (null until a successful login).
-    private Rennetor.Shared.Models.Employee? _currentEmployee = null;
     public Rennetor.Shared.Models.Employee? CurrentEmployee
     {
         get => _currentEmployee;
@@ -186,21 +184,18 @@ public partial class MainViewModel : INotifyPropertyChanged
     public bool TabAdminConfig   => TabEmployees || TabEmployeeGroups || TabAdminDevices;
     public bool TabFinancials    => TabPricing || TabProducts || TabOfferPackages || TabPaymentMethods || TabFinancialSettings;
 
-    private string _authUser = "";
     public string AuthUsername
     {
         get => _authUser;
         set { _authUser = value; OnChanged(nameof(AuthUsername)); }
     }
 
-    private string _authPass = "";
     public string AuthPassword
     {
         get => _authPass;
         set { _authPass = value; OnChanged(nameof(AuthPassword)); }
     }
 
-    private string _authError = "";
     public string AuthError
     {
         get => _authError;
@@ -228,7 +223,6 @@ public partial class MainViewModel : INotifyPropertyChanged
     }
 
     // ---- Personal Files Preset ----
-    private string _secretKey = "bushi";
     public string SecretHotkey
     {
         get => _secretKey;
@@ -236,42 +230,36 @@ public partial class MainViewModel : INotifyPropertyChanged
     }
 
     // ===== General Settings =====
-    private bool _allowEmpFreeLogin = false;
     public bool AllowEmpFreeLogin
     {
         get => _allowEmpFreeLogin;
         set { _allowEmpFreeLogin = value; OnChanged("AllowEmpFreeLogin"); }
     }
 
-    private int _autoShutdownMinutes = 0;
     public int AutoShutdownMinutes
     {
         get => _autoShutdownMinutes;
         set { _autoShutdownMinutes = value; OnChanged("AutoShutdownMinutes"); }
     }
 
-    private int _adminTimeoutMinutes = 0;
     public int AdminTimeoutMinutes
     {
         get => _adminTimeoutMinutes;
         set { _adminTimeoutMinutes = value; OnChanged("AdminTimeoutMinutes"); }
     }
 
-    private int _autoScreenOffMinutes = 0;
     public int AutoScreenOffMinutes
     {
         get => _autoScreenOffMinutes;
         set { _autoScreenOffMinutes = value; OnChanged("AutoScreenOffMinutes"); }
     }
 
-    private bool _clientBookingReminder = false;
     public bool ClientBookingReminder
     {
         get => _clientBookingReminder;
         set { _clientBookingReminder = value; OnChanged("ClientBookingReminder"); }
     }
 
-    private bool _allowBalanceTransfer = false;
     /// <summary>Whether launched clients may transfer wallet balance to another user (peer-to-peer).</summary>
     public bool AllowBalanceTransfer
     {
@@ -293,7 +281,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _enableLeaderboard = value; OnChanged(nameof(EnableLeaderboard)); }
     }
 
-    private int _defaultLeaderboardGameId = 1;
     public int DefaultLeaderboardGameId
     {
         get => _defaultLeaderboardGameId;
@@ -310,14 +297,12 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _enableBroadcast = value; OnChanged("EnableBroadcast"); }
     }
 
-    private bool _requireRulesAcceptance = false;
     public bool RequireRulesAcceptance
     {
         get => _requireRulesAcceptance;
         set { _requireRulesAcceptance = value; OnChanged("RequireRulesAcceptance"); }
     }
 
-    private string _clientRulesText = "";
     public string ClientRulesText
     {
         get => _clientRulesText;
@@ -325,42 +310,36 @@ public partial class MainViewModel : INotifyPropertyChanged
     }
 
     // ===== Client Settings =====
-    private string _centerName = "";
     public string CenterName
     {
         get => _centerName;
         set { _centerName = value; OnChanged("CenterName"); }
     }
 
-    private bool _clientShowRulesButton = true;
     public bool ClientShowRulesButton
     {
         get => _clientShowRulesButton;
         set { _clientShowRulesButton = value; OnChanged("ClientShowRulesButton"); }
     }
 
-    private bool _rulesEditorOpen = false;
     public bool RulesEditorOpen
     {
         get => _rulesEditorOpen;
         set { _rulesEditorOpen = value; OnChanged("RulesEditorOpen"); }
     }
 
-    private bool _clientShowTransactions = true;
     public bool ClientShowTransactions
     {
         get => _clientShowTransactions;
         set { _clientShowTransactions = value; OnChanged("ClientShowTransactions"); }
     }
 
-    private bool _clientShowMilestones = true;
     public bool ClientShowMilestones
     {
         get => _clientShowMilestones;
         set { _clientShowMilestones = value; OnChanged("ClientShowMilestones"); }
     }
 
-    private bool _clientShowHardwareInfo = true;
     public bool ClientShowHardwareInfo
     {
         get => _clientShowHardwareInfo;
@@ -385,7 +364,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         get => _clientShowGameWish;
         set { _clientShowGameWish = value; OnChanged("ClientShowGameWish"); }
     }
-    private bool _clientShowProductOrdering = true;
     public bool ClientShowProductOrdering
     {
         get => _clientShowProductOrdering;
@@ -405,14 +383,12 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _clientShowHelpRequest = value; OnChanged("ClientShowHelpRequest"); }
     }
 
-    private bool _clientShowAccentColorPicker = false;
     public bool ClientShowAccentColorPicker
     {
         get => _clientShowAccentColorPicker;
         set { _clientShowAccentColorPicker = value; OnChanged(nameof(ClientShowAccentColorPicker)); }
     }
 
-    private string _hiddenTrayIcons = "";
     /// <summary>Comma-separated FeatureIds hidden from the client top bar.</summary>
     public string HiddenTrayIcons
     {
@@ -448,21 +424,18 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _enableSoundBooking10m = value; OnChanged("EnableSoundBooking10m"); }
     }
 
-    private bool _allowReplyToMessages = false;
     public bool AllowReplyToMessages
     {
         get => _allowReplyToMessages;
         set { _allowReplyToMessages = value; OnChanged("AllowReplyToMessages"); }
     }
 
-    private int _backupIntervalValue = 5;
     public int BackupIntervalValue
     {
         get => _backupIntervalValue;
         set { _backupIntervalValue = value; OnChanged("BackupIntervalValue"); }
     }
 
-    private string _backupIntervalUnit = "Minutes";
     public string BackupIntervalUnit
     {
         get => _backupIntervalUnit;
@@ -473,21 +446,18 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// </summary>
     public string[] BackupIntervalUnitOptions { get; } = new[] { "Minutes", "Hours", "Days" };
 
-    private int _backupRetentionDays = 7;
     public int BackupRetentionDays
     {
         get => _backupRetentionDays;
         set { _backupRetentionDays = value; OnChanged("BackupRetentionDays"); }
     }
 
-    private string _autoLoginUsername = "";
     public string AutoLoginUsername
     {
         get => _autoLoginUsername;
         set { _autoLoginUsername = value; OnChanged("AutoLoginUsername"); }
     }
 
-    private string _autoLoginPassword = "";
     public string AutoLoginPassword
     {
         get => _autoLoginPassword;
@@ -510,7 +480,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    private string _languageServer = "en-US";
     public string LanguageServer
     {
         get => _languageServer;
@@ -518,27 +487,23 @@ public partial class MainViewModel : INotifyPropertyChanged
         // the running app right away, before the change notification.
         set { _languageServer = value; CurrentLanguageCode = value; Rennetor.Server.App.ApplyLanguage(value); OnChanged("LanguageServer"); }
     }
-    private string _languageAdmin = "en-US";
     public string LanguageAdmin
     {
         get => _languageAdmin;
         set { _languageAdmin = value; OnChanged("LanguageAdmin"); }
     }
-    private string _languageClient = "en-US";
     public string LanguageClient
     {
         get => _languageClient;
         set { _languageClient = value; OnChanged("LanguageClient"); }
     }
-    private int _portSetting = 91;
     public int PortSetting
     {
         get => _portSetting;
         set { _portSetting = value; OnChanged("PortSetting"); }
     }
-    public Rennetor.Shared.Models.LocaleInfo[] LanguageOptions { get; } = Rennetor.Shared.Localization.LocalizationManager.SupportedLocales;
+    public Rennetor.Shared.Models.LocaleInfo[] LanguageOptions { get; } = Rennetor.Shared.Models.LocaleCatalog.All;
 
-    private string _currency = "USD";
     public string Currency
     {
         get => _currency;
@@ -546,9 +511,8 @@ public partial class MainViewModel : INotifyPropertyChanged
         // that reads it follows the selection.
         set { _currency = value; CurrentCurrencyCode = value; OnChanged("Currency"); }
     }
-    public Rennetor.Shared.Models.CurrencyInfo[] CurrencyOptions { get; } = Rennetor.Shared.Localization.LocalizationManager.SupportedCurrencies;
+    public Rennetor.Shared.Models.CurrencyInfo[] CurrencyOptions { get; } = Rennetor.Shared.Models.CurrencyCatalog.All;
 
-    private string _calendarSystem = "Gregorian";
     public string CalendarSystem
     {
         get => _calendarSystem;
@@ -640,35 +604,30 @@ public partial class MainViewModel : INotifyPropertyChanged
         _ = _tcpServer.BroadcastComputerListAsync();
     }
 
-    private bool _taxEnabled = false;
     public bool TaxEnabled
     {
         get => _taxEnabled;
         set { _taxEnabled = value; OnChanged("TaxEnabled"); }
     }
 
-    private decimal _sessionTaxRate = 0m;
     public decimal SessionTaxRate
     {
         get => _sessionTaxRate;
         set { _sessionTaxRate = value; OnChanged("SessionTaxRate"); }
     }
 
-    private Rennetor.Shared.Models.TaxMode _sessionTaxMode = Rennetor.Shared.Models.TaxMode.None;
     public Rennetor.Shared.Models.TaxMode SessionTaxMode
     {
         get => _sessionTaxMode;
         set { _sessionTaxMode = value; OnChanged("SessionTaxMode"); }
     }
 
-    private decimal _productTaxRate = 0m;
     public decimal ProductTaxRate
     {
         get => _productTaxRate;
         set { _productTaxRate = value; OnChanged("ProductTaxRate"); }
     }
 
-    private Rennetor.Shared.Models.TaxMode _productTaxMode = Rennetor.Shared.Models.TaxMode.None;
     public Rennetor.Shared.Models.TaxMode ProductTaxMode
     {
         get => _productTaxMode;
@@ -678,7 +637,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// Lists the tax modes in a fixed order rather than enumerating them, so the picker order stays
     /// as written.
     /// </summary>
-    public Rennetor.Shared.Models.TaxMode[] TaxModeOptions { get; } = new[] { Rennetor.Shared.Models.TaxMode.None, Rennetor.Shared.Models.TaxMode.Exclusive, Rennetor.Shared.Models.TaxMode.Inclusive };
+    public Rennetor.Shared.Models.TaxMode[] TaxModeOptions { get; } = new[] { Rennetor.Shared.Models.TaxMode.Excluded, Rennetor.Shared.Models.TaxMode.Included };
 
     /// <summary>
     /// These effect option lists are taken from the enum definitions at construction time.
@@ -701,84 +660,72 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _themeGlowLevel = value; OnChanged(nameof(ThemeGlowLevel)); }
     }
 
-    private Rennetor.Shared.Models.BackgroundStyle _themeBackground = Rennetor.Shared.Models.BackgroundStyle.DeepSpace;
     public Rennetor.Shared.Models.BackgroundStyle ThemeBackground
     {
         get => _themeBackground;
         set { _themeBackground = value; OnChanged(nameof(ThemeBackground)); RefreshPreviewTheme(); }
     }
 
-    private Rennetor.Shared.Models.BackgroundStyle _themeSessionBackground = Rennetor.Shared.Models.BackgroundStyle.None;
     public Rennetor.Shared.Models.BackgroundStyle ThemeSessionBackground
     {
         get => _themeSessionBackground;
         set { _themeSessionBackground = value; OnChanged(nameof(ThemeSessionBackground)); }
     }
 
-    private string _themeAccentColor = "#7DF9FF";
     public string ThemeAccentColor
     {
         get => _themeAccentColor;
         set { _themeAccentColor = value; OnChanged(nameof(ThemeAccentColor)); RefreshPreviewTheme(); }
     }
 
-    private string _themeAccentColor2 = "";
     public string ThemeAccentColor2
     {
         get => _themeAccentColor2;
         set { _themeAccentColor2 = value; OnChanged(nameof(ThemeAccentColor2)); RefreshPreviewTheme(); }
     }
 
-    private int _themeGlow = 60;
     public int ThemeGlow
     {
         get => _themeGlow;
         set { _themeGlow = value; OnChanged(nameof(ThemeGlow)); RefreshPreviewTheme(); }
     }
 
-    private bool _themePulseGlow = false;
     public bool ThemePulseGlow
     {
         get => _themePulseGlow;
         set { _themePulseGlow = value; OnChanged(nameof(ThemePulseGlow)); RefreshPreviewTheme(); }
     }
 
-    private double _themeSpeed = 1.0;
     public double ThemeSpeed
     {
         get => _themeSpeed;
         set { _themeSpeed = value; OnChanged(nameof(ThemeSpeed)); RefreshPreviewTheme(); }
     }
 
-    private bool _themeScanlines = false;
     public bool ThemeScanlines
     {
         get => _themeScanlines;
         set { _themeScanlines = value; OnChanged(nameof(ThemeScanlines)); RefreshPreviewTheme(); }
     }
 
-    private Rennetor.Shared.Models.ButtonFx _themeButtonFx = Rennetor.Shared.Models.ButtonFx.LedSweep;
     public Rennetor.Shared.Models.ButtonFx ThemeButtonFx
     {
         get => _themeButtonFx;
         set { _themeButtonFx = value; OnChanged(nameof(ThemeButtonFx)); RefreshPreviewTheme(); }
     }
 
-    private Rennetor.Shared.Models.TileFx _themeTileFx = Rennetor.Shared.Models.TileFx.LedSweep;
     public Rennetor.Shared.Models.TileFx ThemeTileFx
     {
         get => _themeTileFx;
         set { _themeTileFx = value; OnChanged(nameof(ThemeTileFx)); RefreshPreviewTheme(); }
     }
 
-    private string _themeImagePath = "";
     public string ThemeImagePath
     {
         get => _themeImagePath;
         set { _themeImagePath = value; OnChanged(nameof(ThemeImagePath)); RefreshPreviewTheme(); }
     }
 
-    private string _themeVideoPath = "";
     /// <summary>Server-side stored path of the client background video (empty = none).</summary>
     public string ThemeVideoPath
     {
@@ -786,7 +733,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _themeVideoPath = value; OnChanged(nameof(ThemeVideoPath)); RefreshPreviewTheme(); }
     }
 
-    private int _themeVideoDim = 50;
     /// <summary>Dimming (0-100) applied over the background video.</summary>
     public int ThemeVideoDim
     {
@@ -794,7 +740,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _themeVideoDim = value; OnChanged(nameof(ThemeVideoDim)); RefreshPreviewTheme(); }
     }
 
-    private string _themeAllowedAccentColors = "";
     public string ThemeAllowedAccentColors
     {
         get => _themeAllowedAccentColors;
@@ -876,7 +821,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         return Convert.ToHexString(sha.ComputeHash(stream)).ToLowerInvariant();
     }
 
-    private Computer? _selectedDevice;
     public Computer? SelectedDevice
     {
         get => _selectedDevice;
@@ -923,14 +867,12 @@ public partial class MainViewModel : INotifyPropertyChanged
     }
 
     // Selected row in the server "Products" grid.
-    private Rennetor.Shared.Models.Product? _selectedProduct;
     public Rennetor.Shared.Models.Product? SelectedProduct
     {
         get => _selectedProduct;
         set { _selectedProduct = value; OnChanged(nameof(SelectedProduct)); }
     }
 
-    private Rennetor.Shared.Models.Employee? _selectedEmployee;
     public Rennetor.Shared.Models.Employee? SelectedEmployee
     {
         get => _selectedEmployee;

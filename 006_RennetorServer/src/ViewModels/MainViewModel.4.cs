@@ -86,7 +86,7 @@ public partial class MainViewModel : INotifyPropertyChanged
             AppSuspendShellOnLaunch = false;
             AppSecurityProfileObj = null;
             AppUseExeDir = false;
-            NewAppType  = AppType.Application;
+            NewAppType  = AppType.App;
             // The sort order is held as text for the form, so "0" here matches the value that
             // SortOrder.ToString() gives for 0.
             AppSortOrder = "0";
@@ -216,7 +216,7 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     /// <summary>
     /// This is an index into PaymentMethodTypeNames and PaymentMethodTypeValues, which are parallel
-    /// arrays; for example, index 2 is shown as "Rennetor Credit" and maps to RennetorExtra.
+    /// arrays; for example, index 2 is shown as "Rennetor Credit" and maps to Balance.
     /// </summary>
     public int NewPmTypeIndex { get => _pmTypeIndex; set { _pmTypeIndex = value; OnChanged(); } }
 
@@ -244,17 +244,13 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// reordered in both lists at once.
     /// </summary>
     public IReadOnlyList<string> PaymentMethodTypeNames { get; } = new[]
-        { "Money", "Free", "Rennetor Credit", "Bank", "Device Payment", "Health Points", "Credit Points", "Online Payment" };
+        { "Money", "Device Payment", "Rennetor Credit", "Bank" };
     public IReadOnlyList<PaymentMethodType> PaymentMethodTypeValues { get; } = new[]
     {
-        PaymentMethodType.Money,
-        PaymentMethodType.Free,
-        PaymentMethodType.RennetorExtra,
-        PaymentMethodType.Bank,
-        PaymentMethodType.DevicePayment,
-        PaymentMethodType.HealthPoints,
-        PaymentMethodType.CreditPoints,
-        PaymentMethodType.OnlinePayment
+        PaymentMethodType.Cash,
+        PaymentMethodType.Pos,
+        PaymentMethodType.Balance,
+        PaymentMethodType.MobileTransfer
     };
 
     // ── Commands ────────────────────────────────────────────────────────

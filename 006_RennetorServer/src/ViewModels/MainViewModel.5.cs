@@ -4,9 +4,7 @@ using System.Security.Cryptography;
 using System.Windows;
 using Rennetor.Server.Data;
 using Rennetor.Server.Services;
-using Rennetor.Server.Views;
 using Rennetor.Shared.Helpers;
-using Rennetor.Shared.Localization;
 using Rennetor.Shared.Models;
 
 namespace Rennetor.Server.ViewModels;
@@ -27,11 +25,11 @@ public partial class MainViewModel : INotifyPropertyChanged
         _license = new LicenseService(_db);
         _licenseExpiry = new LicenseExpiryNotifier(_db, _license);
         _tcpServer = new TcpServerService(_db, _sessionService, _license);
+        _udp = new UdpDiscoveryService();
         _bookingReminder = new BookingReminderService(_db);
         _trafficTracker = new TrafficTrackerService(_db, _tcpServer);
         _autoShutdown = new AutoShutdownService(_db, _tcpServer);
         _backupService = new BackupService(_db);
-        _backupService.Start();
         var _appVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         AddLog(_appVer != null ? $"Rennetor Server v{_appVer.Major}.{_appVer.Minor}.{_appVer.Build} started" : "Rennetor Server started");
         Computers.CollectionChanged += (_, _) =>
@@ -42,7 +40,9 @@ public partial class MainViewModel : INotifyPropertyChanged
         };
         Computer.NotifyHook = (pc, prop) =>
         {
-            if (prop == nameof(Computer.IsOnline))
+            // The hook replaces the Computer's own raise, so the change is raised here first.
+            pc.RaisePropertyChanged(prop ?? "");
+            if (prop == nameof(Computer.IsConnected))
             {
                 OnChanged(nameof(ConnectedCount));
                 OnChanged(nameof(InSessionCount));
@@ -61,10 +61,10 @@ public partial class MainViewModel : INotifyPropertyChanged
                 // the first instance and only resets its Id to 0.
                 if (pc != null && pc.Id == 0)
                 {
-                    if (_pendingPcs.TryGetValue(pc.PcNumber, out var existing))
+                    if (_pendingPcs.TryGetValue(pc.Number, out var existing))
                         existing.Id = 0;
                     else
-                        _pendingPcs[pc.PcNumber] = pc;
+                        _pendingPcs[pc.Number] = pc;
                     return;
                 }
 
@@ -73,10 +73,10 @@ public partial class MainViewModel : INotifyPropertyChanged
                     // Once the station arrives with a real Id, the pending instance with the same
                     // number is removed if it is a different object, so the number never shows
                     // twice.
-                    if (_pendingPcs.TryGetValue(pc.PcNumber, out var old) && old != pc)
+                    if (_pendingPcs.TryGetValue(pc.Number, out var old) && old != pc)
                         Computers.Remove(old);
-                    _pendingPcs.Remove(pc.PcNumber);
-                    AppliedTheme.UpdateDeviceAllowedColors(pc.PcNumber);
+                    _pendingPcs.Remove(pc.Number);
+                    AppliedTheme.UpdateDeviceAllowedColors(pc.Number);
                 }
 
                 // The list is rebuilt from the service snapshot, then the remaining pending
@@ -102,11 +102,10 @@ public partial class MainViewModel : INotifyPropertyChanged
         _tcpServer.ProductStockChanged += productId =>
             App.Current?.Dispatcher.BeginInvoke((Action)(() =>
             {
-                // A product id of zero or less means a full reload. Stock is recalculated first,
-                // so the rebuilt list shows the new totals.
+                // A product id of zero or less means a full reload of the stored stock, so the
+                // rebuilt list shows the new totals.
                 if (productId <= 0)
                 {
-                    _db.RecalculateAllProductStock();
                     Products.Clear();
                     // A single connection serves every translation lookup in the loop and is
                     // disposed when the handler ends.
@@ -118,11 +117,6 @@ public partial class MainViewModel : INotifyPropertyChanged
                                 ? ResolveTranslation(pg.Name, connS, "ProductGroups", "Name", pg.Id)
                                 : "Uncategorized"
                             : "Uncategorized";
-                        p.AppCategory = p.AppCategoryId.HasValue
-                            ? AppCategories.FirstOrDefault(c => c.Id == p.AppCategoryId.Value) is { } ac
-                                ? ResolveTranslation(ac.Name, connS, "AppCategories", "Name", ac.Id)
-                                : DT("uncategorized", S.Uncategorized)
-                            : DT("uncategorized", S.Uncategorized);
                         Products.Add(p);
                     }
                     return;
@@ -140,26 +134,26 @@ public partial class MainViewModel : INotifyPropertyChanged
                         fresh.CategoryName = fresh.GroupId.HasValue
                             ? ProductGroups.FirstOrDefault(g => g.Id == fresh.GroupId.Value)?.Name ?? "Uncategorized"
                             : "Uncategorized";
-                        fresh.AppCategory = fresh.AppCategoryId.HasValue
-                            ? AppCategories.FirstOrDefault(c => c.Id == fresh.AppCategoryId.Value)?.Name ?? DT("uncategorized", S.Uncategorized)
-                            : DT("uncategorized", S.Uncategorized);
                         // The existing item is updated in place, so bindings and selection on it
                         // are kept.
-                        listItem.CopyFrom(fresh);
+                        CopyProductFrom(listItem, fresh);
                     }
                     else
-                        listItem.RefreshStockView();
+                        RefreshProductView();
                     OnChanged(nameof(HasNoProducts));
                 }
             }));
 
         _bookingReminder.BookingReminder += b =>
-            App.Current?.Dispatcher.BeginInvoke(() => AddLog($"Booking reminder - {b.StationLabel ?? $"PC #{b.PcNumber}"} at {b.BookingDate:HH:mm}"));
+            App.Current?.Dispatcher.BeginInvoke(() => AddLog($"Booking reminder - {b.ComputerName ?? $"PC #{b.ComputerNumber}"} at {b.StartTime:HH:mm}"));
 
+        // The forwarders tell the admins and the booked PC; the handlers here update this display.
+        _bookingReminder.BookingReminder += HandleReminderBookingReady;
+        _bookingReminder.BookingWarningForPc += HandleReminderBookingReady3;
         _bookingReminder.BookingWarningForPc += (pcNum, b, isNow) =>
             App.Current?.Dispatcher.BeginInvoke((Action)(() =>
             {
-                var pc = Computers.FirstOrDefault(c => c.PcNumber == pcNum);
+                var pc = Computers.FirstOrDefault(c => c.Number == pcNum);
                 if (pc == null) return;
                 // When the booking is due now the warning text is cleared. Otherwise it shows the
                 // booking time, for example "Booking at 18:30".
@@ -169,7 +163,7 @@ public partial class MainViewModel : INotifyPropertyChanged
                 }
                 else
                 {
-                    pc.BookingWarning = $"Booking at {b.BookingDate:HH:mm}";
+                    pc.BookingWarning = $"Booking at {b.StartTime:HH:mm}";
                 }
             }));
 
@@ -356,97 +350,97 @@ public partial class MainViewModel : INotifyPropertyChanged
         // The client theme loads last among the settings, after language and currency are set.
         LoadClientThemeFromSettings();
 
-        AuthCommand = new RelayCommand(Auth);
+        AuthCommand = new RelayCommand(LoginExecute);
         LogoutCommand = new RelayCommand(DoLogout);
-        StartCommand = new RelayCommand(Start, CanStart);
-        StopCommand = new RelayCommand(Stop, CanStop);
-        AddDeviceTypeCommand = new RelayCommand(AddDeviceType);
-        DeleteDeviceTypeCommand = new RelayCommand(DeleteDeviceType);
-        SaveDeviceTypesCommand = new RelayCommand(SaveDeviceTypes);
-        SaveRatesCommand = new RelayCommand(SaveRates);
+        StartCommand = new RelayCommand(StartServer, CanStart);
+        StopCommand = new RelayCommand(StopServer_Executed, CanStop);
+        AddDeviceTypeCommand = new RelayCommand(AddDeviceTypeExecute);
+        DeleteDeviceTypeCommand = new RelayCommand(DeleteDeviceTypeExecute);
+        SaveDeviceTypesCommand = new RelayCommand(SaveDeviceTypesExecute);
+        SaveRatesCommand = new RelayCommand(RefreshRatesExecute);
         AddDeviceCommand = new RelayCommand(AddDevice);
-        RemoveDeviceCommand = new RelayCommand(RemoveDevice, CanRemove);
-        SaveDevicesCommand = new RelayCommand(SaveDevices, CanSave);
+        RemoveDeviceCommand = new RelayCommand(RemoveDevice, CanRemoveDevice);
+        SaveDevicesCommand = new RelayCommand(SaveDevices, CanSaveDevices);
         AddProductCommand = new RelayCommand(AddProduct);
         RemoveProductCommand = new RelayCommand(RemoveProduct);
         SaveProductsCommand = new RelayCommand(SaveProducts);
         AddProductGroupCommand = new RelayCommand(AddProductGroup);
-        UpdateProductGroupCommand = new RelayCommand(UpdateProductGroup, CanUpdateProductGroup);
+        UpdateProductGroupCommand = new RelayCommand(EditProductGroup, CanEditProductGroup);
         CancelEditProductGroupCommand = new RelayCommand(CancelEditProductGroup);
-        DeleteProductGroupCommand = new RelayCommand(DeleteProductGroup);
+        DeleteProductGroupCommand = new RelayCommand(RemoveProductGroup);
         AddEmployeeCommand = new RelayCommand(AddEmployee, CanAddEmployee);
         RemoveEmployeeCommand = new RelayCommand(RemoveEmployee);
         SaveEmployeesCommand = new RelayCommand(SaveEmployees);
-        ChangeEmployeePasswordCommand = new RelayCommand(ChangeEmployeePassword, CanChangePassword);
+        ChangeEmployeePasswordCommand = new RelayCommand(ChangePassword, CanChangePassword);
         AddUserGroupCommand = new RelayCommand(AddUserGroup);
         RemoveUserGroupCommand = new RelayCommand(RemoveUserGroup);
-        SaveUserGroupCommand = new RelayCommand(SaveUserGroup);
-        BatchConvertGroupCommand = new RelayCommand(BatchConvertGroup);
+        SaveUserGroupCommand = new RelayCommand(SaveUserGroups);
+        BatchConvertGroupCommand = new RelayCommand(RunBatchConvert);
         AddAppCommand = new RelayCommand(AddApp);
-        SaveAppsCommand = new RelayCommand(SaveApps);
-        RemoveAppCommand = new RelayCommand(RemoveApp);
-        CancelAppEditCommand = new RelayCommand(CancelAppEdit, CanCancelAppEdit);
-        AddCategoryCommand = new RelayCommand(AddCategory);
-        DeleteCategoryCommand = new RelayCommand(DeleteCategory);
-        UpdateAppCategoryCommand = new RelayCommand(UpdateAppCategory, CanUpdateAppCategory);
-        CancelEditAppCategoryCommand = new RelayCommand(CancelEditAppCategory);
+        SaveAppsCommand = new RelayCommand(UpdateApp);
+        RemoveAppCommand = new RelayCommand(DeleteApp);
+        CancelAppEditCommand = new RelayCommand(ClearAppForm, CanEditDelete);
+        AddCategoryCommand = new RelayCommand(AddAppCategory);
+        DeleteCategoryCommand = new RelayCommand(DeleteAppCategory);
+        UpdateAppCategoryCommand = new RelayCommand(UpdateAppCategory, CanSaveAppCategory);
+        CancelEditAppCategoryCommand = new RelayCommand(ClearAppCategoryForm);
         SaveSettingsCommand = new RelayCommand(SaveSettings);
-        // Toggles the rules editor: "Rules" when it is closed, an empty string when it is open.
-        ToggleRulesEditorCommand = new RelayCommand(_ => ExpandedRuleItem = ExpandedRuleItem == "Rules" ? "" : "Rules");
+        // Toggles the rules editor open and closed.
+        ToggleRulesEditorCommand = new RelayCommand(ToggleRulesEditor);
         SaveAutoLoginCommand = new RelayCommand(SaveAutoLogin);
-        SelectPrimaryAccentCommand = new RelayCommand(SelectPrimaryAccentColor);
-        SelectSecondaryAccentCommand = new RelayCommand(SelectSecondaryAccentColor);
-        SaveClientThemeCommand = new RelayCommand(SaveClientTheme);
+        SelectPrimaryAccentCommand = new RelayCommand(SetAccentColor);
+        SelectSecondaryAccentCommand = new RelayCommand(SetAccentColor2);
+        SaveClientThemeCommand = new RelayCommand(SaveTheme);
         CancelBookingCommand = new RelayCommand(CancelBooking);
         AddPaymentMethodCommand = new RelayCommand(AddPaymentMethod);
         DeletePaymentMethodCommand = new RelayCommand(DeletePaymentMethod);
         SavePaymentMethodsCommand = new RelayCommand(SavePaymentMethods);
         AddPermGroupCommand = new RelayCommand(AddPermGroup);
-        SavePermGroupCommand = new RelayCommand(SavePermGroup, CanEditSelectedPermGroup);
-        DeletePermGroupCommand = new RelayCommand(DeletePermGroup, CanEditSelectedPermGroup);
+        SavePermGroupCommand = new RelayCommand(SavePermGroup, CanEditGroup);
+        DeletePermGroupCommand = new RelayCommand(DeletePermGroup, CanDeleteGroup);
         AddOfferPackageCommand = new RelayCommand(AddOfferPackage);
         SaveOfferPackageCommand = new RelayCommand(SaveOfferPackage, CanSaveOfferPackage);
         DeleteOfferPackageCommand = new RelayCommand(DeleteOfferPackage, CanDeleteOfferPackage);
         // Unassigning shares the can-execute check of deleting a package, not the one used for
         // assigning.
         AssignOfferToAllMembersCommand = new RelayCommand(
-            AssignOfferToAllMembers, CanAssignOfferToAllMembers);
+            OnAssignOfferToAll, CanAssignOfferToAll);
         UnassignOfferFromAllMembersCommand = new RelayCommand(
-            UnassignOfferFromAllMembers, CanDeleteOfferPackage);
-        AddNewsCommand = new RelayCommand(AddNews);
-        SaveNewsCommand = new RelayCommand(SaveNews, CanSaveNews);
-        DeleteNewsCommand = new RelayCommand(DeleteNews, CanDeleteNews);
-        ToggleNewsActiveCommand = new RelayCommand(ToggleNewsActive);
-        BackupNowCommand = new RelayCommand(BackupNow);
-        OpenBackupsFolderCommand = new RelayCommand(OpenBackupsFolder);
+            OnUnassignOfferFromAll, CanDeleteOfferPackage);
+        AddNewsCommand = new RelayCommand(OnAddNews);
+        SaveNewsCommand = new RelayCommand(OnSaveNews, CanModifyNews);
+        DeleteNewsCommand = new RelayCommand(OnDeleteNews, CanDeleteNews);
+        ToggleNewsActiveCommand = new RelayCommand(OnToggleNews);
+        BackupNowCommand = new RelayCommand(OnBackupNow);
+        OpenBackupsFolderCommand = new RelayCommand(OnOpenBackupFolder);
         CopyHardwareIdCommand = new RelayCommand(o =>
         {
             // A non-empty string parameter is copied as given. Otherwise this machine's hardware
             // id is used. Nothing is copied when both are empty.
-            var hwid = o is string s && !string.IsNullOrEmpty(s) ? s : HardwareHelper.GetHardwareId();
+            var hwid = o is string s && !string.IsNullOrEmpty(s) ? s : HardwareIdService.GetId();
             if (!string.IsNullOrEmpty(hwid))
                 Clipboard.SetText(hwid);
         });
-        RestoreBackupCommand = new RelayCommand(RestoreBackup, CanRestoreBackup);
-        DeleteBackupCommand = new RelayCommand(DeleteBackup, CanDeleteBackup);
-        DeleteSelectedBackupsCommand = new RelayCommand(DeleteSelectedBackups);
-        RefreshBackupsCommand = new RelayCommand(RefreshBackups);
+        RestoreBackupCommand = new RelayCommand(OnRestoreBackup, CanRestoreBackup);
+        DeleteBackupCommand = new RelayCommand(OnDeleteBackup, CanDeleteBackup);
+        DeleteSelectedBackupsCommand = new RelayCommand(OnDeleteSelectedBackups);
+        RefreshBackupsCommand = new RelayCommand(OnRefreshBackupsList);
         // Saving an admin device is disabled only while PanelScope equals "missing".
-        SaveAdminDeviceCommand = new RelayCommand(SaveAdminDevice, _ => PanelScope != "missing");
-        DeleteAdminDeviceCommand = new RelayCommand(DeleteAdminDevice, CanDeleteAdminDevice);
-        RefreshAdminDevicesCommand = new RelayCommand(RefreshAdminDevices);
-        AddMilestoneCommand = new RelayCommand(AddMilestone);
-        SaveMilestoneCommand = new RelayCommand(SaveMilestone, CanSaveMilestone);
-        DeleteMilestoneCommand = new RelayCommand(DeleteMilestone, CanDeleteMilestone);
-        AddSecurityProfileCommand = new RelayCommand(AddSecurityProfile);
-        SaveSecurityProfileCommand = new RelayCommand(SaveSecurityProfile, CanEditSelectedSecurityProfile);
-        DeleteSecurityProfileCommand = new RelayCommand(DeleteSecurityProfile, CanEditSelectedSecurityProfile);
-        AddCustomKillCommand = new RelayCommand(AddCustomKill);
-        RemoveCustomKillCommand = new RelayCommand(RemoveCustomKill, CanRemoveCustomKill);
-        AddWebsiteBlockCommand = new RelayCommand(AddWebsiteBlock);
-        RemoveWebsiteBlockCommand = new RelayCommand(RemoveWebsiteBlock, CanRemoveWebsiteBlock);
-        AddLogoutAllowedAppCommand = new RelayCommand(AddLogoutAllowedApp);
-        RemoveLogoutAllowedAppCommand = new RelayCommand(RemoveLogoutAllowedApp, CanRemoveLogoutAllowedApp);
+        SaveAdminDeviceCommand = new RelayCommand(OnSaveAdminDevicePcs, _ => PanelScope != "missing");
+        DeleteAdminDeviceCommand = new RelayCommand(OnRemoveAdminDevice, CanRemoveAdminDevice);
+        RefreshAdminDevicesCommand = new RelayCommand(OnRefreshAdminDevices);
+        AddMilestoneCommand = new RelayCommand(OnAddMilestone);
+        SaveMilestoneCommand = new RelayCommand(OnSaveMilestone, CanModifyMilestone);
+        DeleteMilestoneCommand = new RelayCommand(OnDeleteMilestone, CanDeleteMilestone);
+        AddSecurityProfileCommand = new RelayCommand(OnAddSecurityProfile);
+        SaveSecurityProfileCommand = new RelayCommand(OnSaveSecurityProfile, CanModifySecurityProfile);
+        DeleteSecurityProfileCommand = new RelayCommand(OnDeleteSecurityProfile, CanDeleteSecurityProfile);
+        AddCustomKillCommand = new RelayCommand(OnAddCustomKill);
+        RemoveCustomKillCommand = new RelayCommand(OnRemoveCustomKill, CanRemoveCustomKill);
+        AddWebsiteBlockCommand = new RelayCommand(OnAddWebsiteBlock);
+        RemoveWebsiteBlockCommand = new RelayCommand(OnRemoveWebsiteBlock, CanRemoveWebsiteBlock);
+        AddLogoutAllowedAppCommand = new RelayCommand(OnAddLogoutAllowedApp);
+        RemoveLogoutAllowedAppCommand = new RelayCommand(OnRemoveLogoutAllowedApp, CanRemoveLogoutAllowedApp);
         AddPersonalFileCommand = new RelayCommand(AddPersonalFile);
         EditPersonalFileCommand = new RelayCommand(EditPersonalFile, CanEditPersonalFile);
         DeletePersonalFileCommand = new RelayCommand(DeletePersonalFile, CanDeletePersonalFile);

@@ -1,6 +1,5 @@
 using Rennetor.Server.Data;
 using Rennetor.Server.Services;
-using Rennetor.Server.Views;
 using Rennetor.Shared.Models;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -50,12 +49,12 @@ public partial class MainViewModel : INotifyPropertyChanged
     private void OnLimitedDevicesChanged(object? s, NotifyCollectionChangedEventArgs e) => OnChanged(nameof(LicenseDevicesDisplay));
 
     // ── Events ────────────────────────────────────────────────────────────────
-    private void HandleTcpLog(string msg)          => App(() => { AddLog(msg);       RefreshStats(); });
-    private void HandleTcpComputerChanged(Computer c) => App(() => { UpdateComputer(c); RefreshStats(); });
-    private void HandleTcpProductReload(int id)      => App(() => RefreshProductStock(id));
+    private void HandleTcpLog(string msg)          => OnUi(() => { AddLog(msg);       RefreshStats(); });
+    private void HandleTcpComputerChanged(Computer c) => OnUi(() => { UpdateComputer(c); RefreshStats(); });
+    private void HandleTcpProductReload(int id)      => OnUi(() => RefreshProductStock(id));
     private void HandleReminderBookingReady(Booking b)
     {
-        App(() => {
+        OnUi(() => {
             AddLog($"⚠ Booking Soon: {b.CustomerName} PC-{b.ComputerNumber:D2} Time {b.StartTime:HH:mm}");
         });
         _tcpServer.NotifyAdminsBookingReminder(b);
@@ -65,7 +64,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     {
         _tcpServer.SendBookingWarningToClient(num, b, inProgress);
     }
-    private void HandleLicenseWarning(string msg) => App(() => { AddLog("⚠ " + msg); (Application.Current as App)?.ShowBalloon("Rennetor License", msg); });
+    private void HandleLicenseWarning(string msg) => OnUi(() => { AddLog("⚠ " + msg); (Application.Current as App)?.ShowBalloon("Rennetor License", msg); });
 
     // ── Auth ──────────────────────────────────────────────────────────────────
     private void LoginExecute(object? _)
@@ -165,7 +164,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// them on the dispatcher and blocks until done. Nothing runs if there is no current
     /// Application.
     /// </summary>
-    private static void App(Action a) => Application.Current?.Dispatcher.Invoke(a);
+    private static void OnUi(Action a) => Application.Current?.Dispatcher.Invoke(a);
     private static string ProtectPassword(string plaintext)
     {
         // Empty or null input maps to an empty string, and if protection throws the plaintext is
@@ -252,7 +251,7 @@ public partial class MainViewModel : INotifyPropertyChanged
         op = null; error = "";
         if (string.IsNullOrWhiteSpace(NewOpName)) { error = "Name is required."; return false; }
         decimal price, valAmount, valPercent;
-        if (NewOpType == OfferType.Bonus)
+        if (NewOpType == OfferType.BonusCharge)
         {
             // Only the field for the chosen type is validated: Bonus needs a positive amount,
             // every other type needs a percentage above 0 and at most 100.
@@ -319,7 +318,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     void ClearOfferPackageForm()
     {
         NewOpName = ""; NewOpDesc = ""; NewOpPrice = "";
-        NewOpAmount = ""; NewOpPercent = ""; NewOpType = OfferType.Bonus;
+        NewOpAmount = ""; NewOpPercent = ""; NewOpType = OfferType.BonusCharge;
         NewOpRecurring = RecurringInterval.None;
         NewOpActive = true; NewOpAllowPayLater = false;
         NewOpAppliesToSessions = true; NewOpAppliesToProducts = false;

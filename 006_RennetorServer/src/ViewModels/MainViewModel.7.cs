@@ -34,9 +34,9 @@ namespace Rennetor.Server.ViewModels
                 return;
             }
 
-            // An index outside the definitions list falls back to PlayStation.
+            // An index outside the definitions list falls back to PlayStation5.
             var typeDef = DeviceTypeDefinitions.ElementAtOrDefault(NewDeviceTypeIndex);
-            var deviceType = typeDef != null ? (Rennetor.Shared.Models.DeviceType)typeDef.DeviceTypeInt : Rennetor.Shared.Models.DeviceType.PlayStation;
+            var deviceType = typeDef != null ? (Rennetor.Shared.Models.DeviceType)typeDef.DeviceTypeInt : Rennetor.Shared.Models.DeviceType.PlayStation5;
             // The stored rate starts at zero and is filled in by the pricing-profile sync right
             // after the insert.
             var rate = 0m; // Rate now comes from pricing profiles
@@ -55,7 +55,7 @@ namespace Rennetor.Server.ViewModels
                     DeviceTypeName = GetDeviceTypeName(deviceType),
                     DeviceType = deviceType,
                     RatePerHour = rate,
-                    Status = ComputerStatus.Available
+                    Status = ComputerStatus.Free
                 };
                 Computers.Add(_computer);
                 // The order is sorted before it is persisted, so the saved device order follows

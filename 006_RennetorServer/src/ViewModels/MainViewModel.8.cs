@@ -5,7 +5,6 @@ using System.IO;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Helpers;
 using Rennetor.Server.Services;
-using Rennetor.Server.Views;
 using Rennetor.Shared.Constants;
 using System.Windows.Forms;
 using System.Text.Json;
@@ -462,9 +461,9 @@ namespace Rennetor.Server.ViewModels
         private void AddPaymentMethod(object? p)
         {
             if (string.IsNullOrWhiteSpace(NewPmName)) return;
-            // The form index maps onto this order, 0 for Visa and 1 for EWallet. Out-of-range
-            // indexes are clamped, for example 5 gives EWallet and -1 gives Visa.
-            var types = new[] { PaymentMethodType.Visa, PaymentMethodType.EWallet };
+            // The form index maps onto this order, 0 for Pos and 1 for MobileTransfer. Out-of-range
+            // indexes are clamped, for example 5 gives MobileTransfer and -1 gives Pos.
+            var types = new[] { PaymentMethodType.Pos, PaymentMethodType.MobileTransfer };
             var pm = new PaymentMethod
             {
                 Name = NewPmName.Trim(),

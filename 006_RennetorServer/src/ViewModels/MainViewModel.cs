@@ -8,11 +8,8 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Rennetor.Server.Data;
 using Rennetor.Server.Services;
-using Rennetor.Shared.Enums;
 using Rennetor.Server;
 using Rennetor.Shared.Models;
-using Rennetor.Shared.Utils;
-using Rennetor.Server.Localization;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -229,9 +226,9 @@ public partial class MainViewModel : INotifyPropertyChanged
     public ObservableCollection<BackupFileInfo> Backups { get; } = new();
     public ObservableCollection<AdminDevice> AdminDevices { get; } = new();
     /// <summary>
-    /// Points at the shared DeviceType.All list and is assigned once at construction.
+    /// Points at the shared DeviceTypeValues.All list and is assigned once at construction.
     /// </summary>
-    public IReadOnlyList<DeviceType> DeviceTypes { get; } = DeviceType.All;
+    public IReadOnlyList<DeviceType> DeviceTypes { get; } = DeviceTypeValues.All;
 
     public ObservableCollection<PermissionItem> ServerPermItems { get; } = new();
     public ObservableCollection<PermissionItem> AdminPermItems { get; } = new();
@@ -265,13 +262,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     private DailyCapRule? _selectedDailyCap;
 
     // Pricing profile editor fields
-    private int? _editPpId; private string _editPpName;
-    private decimal _editPpBaseRate, _editPpExtraRate, _editPpStartFee, _editPpMinCost;
-    private int _editPpBillingBlock, _editPpGracePeriod, _editPpRoundingUnit, _editPpRoundingDir;
-    private decimal _editPpCarryThreshold;
-    private int _editPpCarryDiscount, _editPpBaseRateIncludedPlayers;
-    private bool _editPpPrepaidBillUsedTime, _editPpExtraRateEnabled, _editPpStartFeeEnabled, _editPpGraceEnabled, _editPpMinCostEnabled;
-    private bool _editPpBillingBlockEnabled, _editPpRoundingEnabled, _editPpCarryInEnabled, _editPpTimeRulesEnabled;
+    private int? _editPpId;
 
     // Daily cap editor fields
     private int? _editCapId; private string _editCapName; private decimal _editCapAmount;
@@ -320,14 +311,12 @@ public partial class MainViewModel : INotifyPropertyChanged
     private int _autoScreenOffMinutes = 0;
     private bool _clientBookingReminder = false;
     private bool _allowBalanceTransfer = true;
-    private bool _enableNews = false;
-    private bool _enableLeaderboard = false;
     private int _backupIntervalValue = 30;
     /// <summary>
     /// The backup interval unit holds the same text as the unit choice it is bound to, so the
     /// stored string has to match one of those choices exactly.
     /// </summary>
-    private string _backupIntervalUnit = "分";
+    private string _backupIntervalUnit = "Minutes";
     /// <summary>
     /// Backups start with 90 days of retention until settings are loaded.
     /// </summary>
@@ -337,24 +326,14 @@ public partial class MainViewModel : INotifyPropertyChanged
     private bool _clientShowTransactions = true;
     private bool _clientShowMilestones = true;
     private bool _clientShowHardwareInfo = true;
-    private bool _clientShowBookSeat = false;
-    private bool _clientShowGiftOffer = false;
-    private bool _clientShowGameWish = false;
     private bool _clientShowProductOrdering = true;
-    private bool _clientShowOnlineMembers = false;
-    private bool _clientShowHelpRequest = false;
     private bool _clientShowAccentColorPicker = false;
     private string _hiddenTrayIcons = "";
-    private bool _enableBroadcast = false;
     private bool _requireRulesAcceptance = false;
     private string _clientRulesText = "";
     private string _centerName = "";
     private bool _clientShowRulesButton = false;
     private bool _rulesEditorOpen = false;
-    private bool _enableSoundRemaining10m = false;
-    private bool _enableSoundMessageFromAdmin = false;
-    private bool _enableSoundBooking30m = false;
-    private bool _enableSoundBooking10m = false;
     private bool _allowReplyToMessages = false;
     //税金設定
     private bool _taxEnabled = false;
@@ -363,15 +342,13 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// each can be changed separately. They have no effect while _taxEnabled is false.
     /// </summary>
     private decimal _sessionTaxRate = 10m;
-    private Rennetor.Shared.Models.TaxMode _sessionTaxMode = Rennetor.Shared.Models.TaxMode.TaxExcluded;
+    private Rennetor.Shared.Models.TaxMode _sessionTaxMode = Rennetor.Shared.Models.TaxMode.Excluded;
     private decimal _productTaxRate = 10m;
-    private Rennetor.Shared.Models.TaxMode _productTaxMode = Rennetor.Shared.Models.TaxMode.TaxExcluded;
+    private Rennetor.Shared.Models.TaxMode _productTaxMode = Rennetor.Shared.Models.TaxMode.Excluded;
 
     // テーマ外観設定
-    private Rennetor.Shared.Models.ClientThemeConfig? _previewTheme;
-    private double _themeGlowLevel;
-    private Rennetor.Shared.Models.BackgroundStyle _themeBackground = Rennetor.Shared.Models.BackgroundStyle.GradientDeep;
-    private Rennetor.Shared.Models.BackgroundStyle _themeSessionBackground = Rennetor.Shared.Models.BackgroundStyle.Flat;
+    private Rennetor.Shared.Models.BackgroundStyle _themeBackground = Rennetor.Shared.Models.BackgroundStyle.Aurora;
+    private Rennetor.Shared.Models.BackgroundStyle _themeSessionBackground = Rennetor.Shared.Models.BackgroundStyle.Mesh;
     private string _themeAccentColor = "";
     private string _themeAccentColor2 = "";
     /// <summary>
@@ -383,7 +360,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     private double _themeSpeed = 1.0;
     private bool _themeScanlines = false;
     private Rennetor.Shared.Models.ButtonFx _themeButtonFx = Rennetor.Shared.Models.ButtonFx.Sweep;
-    private Rennetor.Shared.Models.TileFx _themeTileFx = Rennetor.Shared.Models.TileFx.Lift;
+    private Rennetor.Shared.Models.TileFx _themeTileFx = Rennetor.Shared.Models.TileFx.Glow;
     private string _themeImagePath = "";
     private string _themeImageChecksum = "";
     private string _themeVideoPath = "";
@@ -417,7 +394,7 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     // Add offer fields
     private string _opName = ""; private string _opDesc = ""; private string _opPrice = "0"; private string _opAmount = "0"; private string _opPercent = "100";
-    private OfferType _opType = OfferType.FreePlay; private RecurringInterval _opRecurring = RecurringInterval.None;
+    private OfferType _opType = OfferType.Discount; private RecurringInterval _opRecurring = RecurringInterval.None;
     private bool _opActive = true; private bool _opAllowPayLater = true;
     private bool _opAppliesToSessions = true, _opAppliesToProducts = false, _opStackable = false, _opBirthday;
     private bool _opCbBonusAppliesToSessions = true, _opCbBonusAppliesToProducts = false;
@@ -444,7 +421,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     private MilestoneConfig? _selectedMilestone;
     private string? _msName, _msDesc, _msThreshold;
     private OfferPackage? _msRewardPackage;
-    private MilestoneMetric _msMetric = MilestoneMetric.TotalPoints;
+    private MilestoneMetric _msMetric = MilestoneMetric.TotalSpending;
     private bool _msActive = true, _msRepeatable;
 
     // UserGroup CRUD

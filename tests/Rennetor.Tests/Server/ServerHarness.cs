@@ -83,7 +83,13 @@ public sealed class ServerHarness : IDisposable
         return kiosk;
     }
 
-    public void Dispose() => Tcp.Stop();
+    /// <summary>Stops the service and the session timers, so nothing of this test writes to the next test's database.</summary>
+    public void Dispose()
+    {
+        Tcp.Stop();
+        foreach (var active in Sessions.GetAllActiveSessions())
+            active.Value.Timer?.Dispose();
+    }
 }
 
 /// <summary>One side of a connection: sends with NetworkHelper and keeps every message the server sends.</summary>

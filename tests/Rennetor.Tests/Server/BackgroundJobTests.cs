@@ -1,0 +1,343 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Data.Sqlite;
+using Rennetor.Server.Data;
+using Rennetor.Server.Services;
+using Rennetor.Shared.Helpers;
+using Rennetor.Shared.Models;
+using Rennetor.Shared.Network;
+
+namespace Rennetor.Tests.Server;
+
+/// <summary>The server's background jobs (B1–B9), remote-support relays (J50) and module update (J51).</summary>
+[Collection("Database")]
+public class BackgroundJobTests
+{
+    [Fact]
+    public void B1_OfferSchedule_RenewsAndGrantsBirthdayOffer_OncePerSlot()
+    {
+        using var server = new ServerHarness();
+        var db = server.Db;
+        int groupId = db.AddUserGroup(new UserGroup { Name = "Unlimited offers", MaxActiveOffers = -1 });
+        int weekly = db.AddOfferPackage(new OfferPackage { Name = "Weekly", Type = OfferType.Discount, PercentValue = 10, RecurringInterval = RecurringInterval.Weekly });
+        int birthday = db.AddOfferPackage(new OfferPackage { Name = "Birthday", Type = OfferType.Discount, PercentValue = 20, IsBirthdayOffer = true });
+        int renewer = db.AddMember(new Member { Username = "renewer", UserGroupId = groupId }, "pw");
+        // SQLite's 'now' (UTC) picks the birthday members.
+        int celebrant = db.AddMember(new Member { Username = "celebrant", UserGroupId = groupId, BirthDate = $"2000-{DateTime.UtcNow:MM-dd}" }, "pw");
+        int first = db.AssignOfferToMember(renewer, weekly, 1);
+        using (var conn = new SqliteConnection($"Data Source={db.DbPath};Pooling=False"))
+        {
+            conn.Open();
+            using var due = conn.CreateCommand();
+            due.CommandText = "UPDATE MemberOffers SET NextRenewalAt=@past WHERE Id=@id";
+            due.Parameters.AddWithValue("@past", DateTime.Now.AddDays(-1).ToString("o"));
+            due.Parameters.AddWithValue("@id", first);
+            due.ExecuteNonQuery();
+        }
+
+        // The slots follow the local clock (09:00 and 21:00): the run happens at local noon.
+        AtLocalNoon(() =>
+        {
+            RunTimerWork(server.Tcp, "RunOfferSchedule");
+            RunTimerWork(server.Tcp, "RunOfferSchedule");
+            Assert.Equal($"{DateTime.Now:yyyy-MM-dd}-09", db.GetSetting("OfferScheduleLastSlot", ""));
+        });
+
+        var renewed = db.GetMemberOffers(renewer);
+        Assert.Equal(2, renewed.Count);
+        Assert.Single(renewed, o => o.NextRenewalAt != null);
+        Assert.Single(db.GetMemberOffers(celebrant), o => o.OfferPackageId == birthday);
+        var actions = db.GetLogs().Select(l => l.Action).ToList();
+        Assert.Single(actions, a => a == "offer_renewed");
+        Assert.Single(actions, a => a == "birthday_offer");
+    }
+
+    [Fact]
+    public async Task B3_BookingReminders_ReachTheAdminsAndTheBookedPc()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        using var kiosk = await server.KioskAsync(2);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && (bool)c["IsConnected"]!);
+        server.Db.AddBooking(new Booking { CustomerName = "Sara", ComputerNumber = 2, StartTime = DateTime.Now.AddMinutes(20), EndTime = DateTime.Now.AddMinutes(80) });
+
+        // The program's forwarders (server MainViewModel.6 HandleReminderBookingReady / ...3).
+        var reminders = new BookingReminderService(server.Db);
+        reminders.BookingReminder += b => server.Tcp.NotifyAdminsBookingReminder(b);
+        reminders.BookingWarningForPc += (pc, b, inProgress) => server.Tcp.SendBookingWarningToClient(pc, b, inProgress);
+        RunTimerWork(reminders, "Check", 60);
+
+        var reminder = await admin.ExpectAsync(MessageType.BookingReminder);
+        Assert.Equal("Sara", (string?)reminder["CustomerName"]);
+        var warning = await kiosk.ExpectAsync(MessageType.BookingWarning);
+        Assert.InRange((int)warning["RemainingMinutes"]!, 18, 20);
+        Assert.False((bool)warning["IsInProgress"]!);
+    }
+
+    [Fact]
+    public async Task B4_AutoShutdown_IdlePcPastTheLimitIsShutDown_AdminModeIsSkipped()
+    {
+        using var server = new ServerHarness(db => db.SetSetting("AutoShutdownMinutes", "1"));
+        using var admin = await server.AdminAsync();
+        using var idle = await server.KioskAsync(1);
+        using var serviced = await server.KioskAsync(2);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && (bool)c["IsConnected"]!);
+        await serviced.SendAsync(MessageType.ClientAdminMode, new { IsAdminMode = true });
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && (bool)c["IsAdminMode"]!);
+        // Both have been idle for five minutes.
+        var pcs = server.Tcp.GetComputerSnapshot().Where(c => c.Number is 1 or 2).ToList();
+        pcs.ForEach(c => c.IdleSince = DateTime.Now.AddMinutes(-5));
+
+        RunTimerWork(new AutoShutdownService(server.Db, server.Tcp), "Check");
+
+        await idle.ExpectAsync(MessageType.MessageReceived, m => (string?)m["Command"] == "__CMD__SHUTDOWN");
+        await admin.ExpectAsync(MessageType.SafeShutdown, m => (int)m["ComputerNumber"]! == 1);
+        Assert.Null(pcs.Single(c => c.Number == 1).IdleSince);
+        Assert.NotNull(pcs.Single(c => c.Number == 2).IdleSince);
+    }
+
+    [Fact]
+    public void B5_ScheduledBackup_DueBackupIsWritten_RetentionApplied()
+    {
+        var db = ServerHarness.FreshDatabase();
+        db.SetSetting("BackupRetentionDays", "60");
+        var dir = Directory.CreateDirectory(Path.Combine(AppPaths.Server, "Data", "Backups")).FullName;
+        foreach (var f in Directory.GetFiles(dir, "Rennetor_*.db")) File.Delete(f);
+        for (int i = 0; i < 12; i++)
+        {
+            var old = Path.Combine(dir, $"Rennetor_20000101_0000{i:D2}.db");
+            File.WriteAllText(old, "old");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-100).AddMinutes(i));
+        }
+
+        var backups = new BackupService(db);
+        Assert.True(backups.IsDue());
+        backups.Start();
+        backups.Stop();
+
+        // The new backup and the nine newest old ones are kept.
+        var kept = backups.ListBackups();
+        Assert.Equal(10, kept.Count);
+        Assert.DoesNotContain("Rennetor_20000101_000000.db", kept.Select(b => b.FileName));
+        Assert.False(backups.IsDue());
+        using var copy = new SqliteConnection($"Data Source={Path.Combine(dir, kept[0].FileName)};Pooling=False");
+        copy.Open();
+        using var cmd = copy.CreateCommand();
+        cmd.CommandText = "SELECT COUNT(*) FROM Employees WHERE Username='admin'";
+        Assert.Equal(1L, (long)cmd.ExecuteScalar()!);
+    }
+
+    [Fact]
+    public async Task B6_TrafficTracker_WritesSnapshot_ReadBackAsPeak()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        using var kiosk = await server.KioskAsync(1);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (bool)c["IsConnected"]!);
+        await admin.SendAsync(MessageType.StartPrepaidSession, new { ComputerNumber = 1, Minutes = 30, PlayerCount = 1, BypassGuestDebt = false });
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.InUse);
+
+        var tracker = new TrafficTrackerService(server.Db, server.Tcp);
+        tracker.Start();
+        try { await Until(() => server.Db.GetTrafficSnapshots(1).Count > 0); }
+        finally { tracker.Stop(); }
+
+        var snapshot = Assert.Single(server.Db.GetTrafficSnapshots(1));
+        Assert.Equal(1, snapshot.ActiveSessions);
+        Assert.Equal(server.Tcp.GetComputerSnapshot().Count(c => c.IsConnected), snapshot.ConnectedClients);
+        Assert.Equal(1, server.Db.GetPeakActiveSessions(DateTime.Now.AddHours(-1), DateTime.Now.AddMinutes(1)));
+    }
+
+    [Fact]
+    public async Task B7_DiscoveryResponder_AnswersUnicastDiscover()
+    {
+        var discovery = new UdpDiscoveryService();
+        discovery.Start(7123);
+        try
+        {
+            using var asker = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var ask = Encoding.UTF8.GetBytes("Rennetor_DISCOVER");
+            await asker.SendAsync(ask, ask.Length, new IPEndPoint(IPAddress.Loopback, 7001));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var reply = await asker.ReceiveAsync(timeout.Token);
+            Assert.Equal($"Rennetor_SERVER:{Environment.MachineName}:7123", Encoding.UTF8.GetString(reply.Buffer));
+        }
+        finally { discovery.Stop(); }
+    }
+
+    [Fact]
+    public async Task B9_ClientUpdateDeferredDuringSession_IsTriggeredWhenItEnds()
+    {
+        var deploy = DeployFolder(("Rennetor.Client.exe", new byte[] { 1, 2, 3 }));
+        try
+        {
+            using var server = new ServerHarness(db => db.SetSetting("ClientUpdatePath", deploy));
+            using var admin = await server.AdminAsync();
+            using var kiosk = await server.KioskAsync(1);
+            await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (bool)c["IsConnected"]!);
+            await admin.SendAsync(MessageType.StartPrepaidSession, new { ComputerNumber = 1, Minutes = 30, PlayerCount = 1, BypassGuestDebt = false });
+            await kiosk.ExpectAsync(MessageType.SessionStarted);
+
+            await kiosk.SendAsync(MessageType.UpdateCheckRequest, new { AppType = "client" });
+            Assert.Empty((await kiosk.ExpectAsync(MessageType.UpdateManifest))["Files"]!);
+
+            await admin.SendAsync(MessageType.StopSession, new { ComputerNumber = 1 });
+            await kiosk.ExpectAsync(MessageType.MessageReceived, m => (string?)m["Command"] == "__CMD__FORCE_UPDATE");
+            await kiosk.SendAsync(MessageType.UpdateCheckRequest, new { AppType = "client" });
+            var files = (await kiosk.ExpectAsync(MessageType.UpdateManifest))["Files"]!;
+            Assert.Equal("Rennetor.Client.exe", (string?)Assert.Single(files)["RelPath"]);
+        }
+        finally { Directory.Delete(deploy, true); }
+    }
+
+    [Fact]
+    public async Task J51_AdminUpdate_ManifestThenChunksThatReassemble()
+    {
+        var big = RandomNumberGenerator.GetBytes(2 * 393_216 + 5);
+        var deploy = DeployFolder(("Rennetor.Admin.exe", new byte[] { 7 }), ("lib/big.bin", big));
+        try
+        {
+            using var server = new ServerHarness(db => db.SetSetting("AdminUpdatePath", deploy));
+            using var admin = await server.AdminAsync();
+
+            await admin.SendAsync(MessageType.UpdateCheckRequest, new { AppType = "admin" });
+            var files = (await admin.ExpectAsync(MessageType.UpdateManifest))["Files"]!;
+            Assert.Equal(new[] { "Rennetor.Admin.exe", "lib/big.bin" }, files.Select(f => (string)f["RelPath"]!));
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(big)).ToLowerInvariant(), (string?)files[1]!["Checksum"]);
+            var cache = File.ReadAllText(Path.Combine(AppPaths.Server, "Data", "update_checksums.json"));
+            Assert.Contains("big.bin", cache);
+
+            await admin.SendAsync(MessageType.UpdateFileRequest, new { AppType = "admin", Files = new[] { "lib/big.bin" } });
+            var received = new MemoryStream();
+            for (int i = 0; i < 3; i++)
+            {
+                var chunk = await admin.ExpectAsync(MessageType.UpdateFileChunk);
+                Assert.Equal(i, (int)chunk["ChunkIndex"]!);
+                Assert.Equal(3, (int)chunk["TotalChunks"]!);
+                received.Write(Convert.FromBase64String((string)chunk["Data"]!));
+            }
+            Assert.Equal(big, received.ToArray());
+        }
+        finally { Directory.Delete(deploy, true); }
+    }
+
+    [Fact]
+    public async Task J50_RemoteSupport_RelaysPassBetweenTheAdminAndThePc()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        using var pc = await server.KioskAsync(1);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (bool)c["IsConnected"]!);
+
+        // Screen share with input and clipboard (payloads as AdminService.Commands sends them).
+        await admin.SendAsync(MessageType.RequestScreenShare, new { ComputerNumber = 1, Relay = true });
+        Assert.True((bool)(await pc.ExpectAsync(MessageType.RequestScreenShare))["RelayMode"]!);
+        await pc.SendAsync(MessageType.ScreenFrame, new { Base64 = "RlJBTUU=" });
+        Assert.Equal("RlJBTUU=", (string?)(await admin.ExpectAsync(MessageType.ScreenFrame))["Base64"]);
+        await admin.SendAsync(MessageType.RemoteInput, new { ComputerNumber = 1, Data = "AQI=" });
+        Assert.Equal("AQI=", (string?)(await pc.ExpectAsync(MessageType.RemoteInput))["Data"]);
+        await pc.SendAsync(MessageType.RemoteClipboardResult, new { Text = "copied" });
+        Assert.Equal("copied", (string?)(await admin.ExpectAsync(MessageType.RemoteClipboardResult))["Text"]);
+
+        // Voice both ways.
+        await admin.SendAsync(MessageType.RequestVoiceChat, new { ComputerNumber = 1, Relay = true });
+        await pc.ExpectAsync(MessageType.RequestVoiceChat);
+        await pc.SendAsync(MessageType.VoiceFrameToAdmin, new { ComputerNumber = 1, Data = "UENN" });
+        Assert.Equal("UENN", (string?)(await admin.ExpectAsync(MessageType.VoiceFrameToAdmin))["Data"]);
+        await admin.SendAsync(MessageType.VoiceFrameToClient, new { ComputerNumber = 1, Data = "QURN" });
+        Assert.Equal("QURN", (string?)(await pc.ExpectAsync(MessageType.VoiceFrameToClient))["Data"]);
+
+        // File transfer: direct mode hands the admin the PC's port and token ...
+        await admin.SendAsync(MessageType.RequestFileTransferSession, new { ComputerNumber = 1, Relay = false });
+        var direct = await pc.ExpectAsync(MessageType.RequestFileTransferSession);
+        Assert.False((bool)direct["RelayMode"]!);
+        await pc.SendAsync(MessageType.FileTransferPort, new { Port = 50123 });
+        var port = await admin.ExpectAsync(MessageType.FileTransferPort);
+        Assert.Equal(("127.0.0.1", 50123, (string?)direct["SessionToken"]), ((string?)port["ClientIp"], (int)port["Port"]!, (string?)port["SessionToken"]));
+
+        // ... relay mode carries the file-system requests and their replies.
+        await admin.SendAsync(MessageType.RequestFileTransferSession, new { ComputerNumber = 1, Relay = true });
+        Assert.True((bool)(await pc.ExpectAsync(MessageType.RequestFileTransferSession))["RelayMode"]!);
+        await pc.SendAsync(MessageType.FileTransferSessionReady, new { });
+        await admin.ExpectAsync(MessageType.FileTransferSessionReady, m => (int)m["ComputerNumber"]! == 1);
+        await admin.SendAsync(MessageType.FileTransferRequest, new { ComputerNumber = 1, RequestId = "r1", Op = "list", Payload = "C:\\" });
+        var request = await pc.ExpectAsync(MessageType.FileTransferRequest);
+        Assert.Equal(("r1", "list", "C:\\"), ((string?)request["RequestId"], (string?)request["Op"], (string?)request["Payload"]));
+        await pc.SendAsync(MessageType.FileTransferResponse, new { RequestId = "r1", Op = "list", Payload = "[]" });
+        var response = await admin.ExpectAsync(MessageType.FileTransferResponse);
+        Assert.Equal((1, "r1", "[]"), ((int)response["ComputerNumber"]!, (string?)response["RequestId"], (string?)response["Payload"]));
+    }
+
+    [Fact]
+    public async Task J50_RemoteSupport_StopsWhenEitherSideLeaves()
+    {
+        using var server = new ServerHarness();
+        using var staying = await server.AdminAsync();
+        using var pc1 = await server.KioskAsync(1);
+        var pc2 = await server.KioskAsync(2);
+        await staying.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && (bool)c["IsConnected"]!);
+        await staying.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && (bool)c["IsConnected"]!);
+
+        // The admin leaves: the PC is told to stop all three.
+        var leaving = await server.AdminAsync();
+        await leaving.SendAsync(MessageType.RequestScreenShare, new { ComputerNumber = 1, Relay = true });
+        await leaving.SendAsync(MessageType.RequestVoiceChat, new { ComputerNumber = 1, Relay = true });
+        await leaving.SendAsync(MessageType.RequestFileTransferSession, new { ComputerNumber = 1, Relay = true });
+        await pc1.ExpectAsync(MessageType.RequestFileTransferSession);
+        leaving.Dispose();
+        await pc1.ExpectAsync(MessageType.StopScreenShare);
+        await pc1.ExpectAsync(MessageType.StopVoiceChat);
+        await pc1.ExpectAsync(MessageType.StopFileTransferSession);
+
+        // The PC leaves: the admin in the call is told.
+        await staying.SendAsync(MessageType.RequestVoiceChat, new { ComputerNumber = 2, Relay = true });
+        await pc2.ExpectAsync(MessageType.RequestVoiceChat);
+        pc2.Dispose();
+        await staying.ExpectAsync(MessageType.StopVoiceChat);
+    }
+
+    /// <summary>Runs a timer's work now instead of waiting for its first tick.</summary>
+    private static void RunTimerWork(object service, string method, params object[] args) =>
+        service.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(service, args);
+
+    /// <summary>Runs the action with the local clock moved to a zone where it is about noon.</summary>
+    private static void AtLocalNoon(Action action)
+    {
+        int offset = 12 - DateTime.UtcNow.Hour;
+        var saved = Environment.GetEnvironmentVariable("TZ");
+        // Etc/GMT zones count the other way round: Etc/GMT-5 is UTC+5.
+        Environment.SetEnvironmentVariable("TZ", offset == 0 ? "Etc/GMT" : $"Etc/GMT{(offset > 0 ? "-" : "+")}{Math.Abs(offset)}");
+        TimeZoneInfo.ClearCachedData();
+        try { action(); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", saved);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("condition not met within 5 s");
+            await Task.Delay(50);
+        }
+    }
+
+    private static string DeployFolder(params (string RelPath, byte[] Bytes)[] files)
+    {
+        var dir = Directory.CreateTempSubdirectory("rennetor-deploy-").FullName;
+        foreach (var (rel, bytes) in files)
+        {
+            var path = Path.Combine(dir, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path, bytes);
+        }
+        return dir;
+    }
+}

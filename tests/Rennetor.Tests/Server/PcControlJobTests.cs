@@ -1,0 +1,247 @@
+using Newtonsoft.Json.Linq;
+using Rennetor.Shared.Models;
+using Rennetor.Shared.Network;
+
+namespace Rennetor.Tests.Server;
+
+/// <summary>Jobs J15–J27: session tick, move, player count, time credit, resume, offline sessions and PC control.</summary>
+[Collection("Database")]
+public class PcControlJobTests
+{
+    /// <summary>An admin and a kiosk for each PC number, the admin having seen each kiosk connect.</summary>
+    internal static async Task<(Peer Admin, Peer[] Kiosks)> ConnectedAsync(ServerHarness server, params int[] numbers)
+    {
+        var admin = await server.AdminAsync();
+        var kiosks = new Peer[numbers.Length];
+        for (int i = 0; i < numbers.Length; i++)
+        {
+            int n = numbers[i];
+            kiosks[i] = await server.KioskAsync(n);
+            await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == n && (bool)c["IsConnected"]!);
+        }
+        return (admin, kiosks);
+    }
+
+    internal static async Task<Session> StartPrepaidAsync(ServerHarness server, Peer admin, int number, int minutes)
+    {
+        await admin.SendAsync(MessageType.StartPrepaidSession, new { ComputerNumber = number, Minutes = minutes, PlayerCount = 1, BypassGuestDebt = false });
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == number && (int)c["Status"]! == (int)ComputerStatus.InUse);
+        await admin.ExpectAsync(MessageType.Success);
+        return server.Db.GetOpenSessions().Single(s => s.ComputerNumber == number);
+    }
+
+    private static int Member(ServerHarness server, string username) =>
+        server.Db.AddMember(new Member { Username = username, FullName = username }, "pw");
+
+    [Fact]
+    public async Task J15_TickSendsTimeAndReprices()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1);
+        var session = await StartPrepaidAsync(server, admin, 1, 30);
+
+        await k[0].ExpectAsync(MessageType.SessionCostUpdate);
+        var time = await k[0].ExpectAsync(MessageType.TimeUpdate);
+        Assert.InRange((int)time["TimeRemainingSeconds"]!, 1790, 1800);
+
+        // The sixtieth tick re-prices the session; skip ahead to it rather than wait a minute.
+        server.Sessions.GetActiveSession(session.ComputerId)!.TickCount = 59;
+        await k[0].ExpectAsync(MessageType.SessionCostUpdate);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && c["CurrentEstimatedCost"]!.Type != JTokenType.Null);
+    }
+
+    [Fact]
+    public async Task J16_PostpaidSessionMovesToAnotherPc()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1, 2);
+        await admin.SendAsync(MessageType.StartPostpaidSession, new { ComputerNumber = 1, MemberName = "Guest", MemberId = (int?)null, PlayerCount = 1, BypassGuestDebt = false, Username = (string?)null });
+        await k[0].ExpectAsync(MessageType.SessionStarted);
+        var source = Assert.Single(server.Db.GetOpenSessions());
+
+        await admin.SendAsync(MessageType.MoveSession, new { SourceNumber = 1, TargetNumber = 2, PlayerCount = 0 });
+        await admin.ExpectAsync(MessageType.Success);
+        await k[0].ExpectAsync(MessageType.SessionStopped);
+        await k[1].ExpectAsync(MessageType.SessionStarted, s => (string?)s["SessionType"] == "Postpaid");
+        var moved = Assert.Single(server.Db.GetOpenSessions());
+        Assert.Equal((2, SessionType.Postpaid), (moved.ComputerNumber, moved.Type));
+        Assert.NotNull(server.Db.GetSession(source.Id)!.EndTime);
+    }
+
+    [Fact]
+    public async Task J17_PlayerCountChangesOnAPlayStation()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        await StartPrepaidAsync(server, admin, 9, 60);
+
+        await admin.SendAsync(MessageType.ChangePlayerCount, new { ComputerNumber = 9, NewPlayerCount = 2 });
+        await admin.ExpectAsync(MessageType.Success, p => ((string?)p["Message"])!.StartsWith("Player count changed"));
+        Assert.Equal(2, Assert.Single(server.Db.GetOpenSessions()).PlayerCount);
+    }
+
+    [Fact]
+    public async Task J18_TimeCreditAddedSingleAndBatch()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        int ana = Member(server, "ana");
+
+        await admin.SendAsync(MessageType.AddTimeCredit, new { MemberId = ana, Amount = 50m, IsPaid = false, Notes = "", PaymentMethodId = (int?)null });
+        Assert.Single((JArray)await admin.ExpectAsync(MessageType.TimeCreditList));
+        await admin.ExpectAsync(MessageType.Success);
+
+        await admin.SendAsync(MessageType.BatchAddTimeCredit, new { Items = new[] { new { MemberId = ana, Amount = 20m } }, IsPaid = false, Notes = "", PaymentMethodId = (int?)null });
+        await admin.ExpectAsync(MessageType.Success);
+        Assert.Equal(70m, server.Db.GetTimeCredits(ana).Sum(c => c.Amount));
+    }
+
+    [Fact]
+    public async Task J19_EndedSessionResumesOnAnotherPc()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1, 2);
+        var session = await StartPrepaidAsync(server, admin, 1, 30);
+        await admin.SendAsync(MessageType.StopSession, new { ComputerNumber = 1 });
+        await admin.ExpectAsync(MessageType.SessionEndedNotify);
+
+        await admin.SendAsync(MessageType.ResumeSession, new { SessionId = session.Id, TargetComputerNumber = 2 });
+        await admin.ExpectAsync(MessageType.Success);
+        var started = await k[1].ExpectAsync(MessageType.SessionStarted);
+        Assert.InRange((int)started["RemainingSeconds"]!, 1700, 1800);
+        var resumed = Assert.Single(server.Db.GetOpenSessions());
+        Assert.Equal((session.Id, 2), (resumed.Id, resumed.ComputerNumber));
+    }
+
+    [Fact]
+    public async Task J20_LocalSessionCountsDownThenIsReported()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1);
+
+        await k[0].SendAsync(MessageType.NotifyLocalSession, new { SessionType = "Prepaid", TimeRemainingSeconds = 2, ElapsedSeconds = 0, SessionStart = DateTime.Now.ToString("o") });
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.InUse);
+        await k[0].ExpectAsync(MessageType.SessionStopped);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.Free);
+
+        await k[0].SendAsync(MessageType.OfflineSessionReport, new { SessionId = -1, OfflineSeconds = 120, WasLogout = true, EndTime = DateTime.Now.ToString("o") });
+        await k[0].ExpectAsync(MessageType.OfflineReportAck);
+        var ended = await admin.ExpectAsync(MessageType.SessionEndedNotify);
+        var row = server.Db.GetSession((int)ended["SessionId"]!)!;
+        Assert.Equal((1, 2), (row.ComputerNumber, row.UsedMinutes));
+        Assert.NotNull(row.EndTime);
+    }
+
+    [Fact]
+    public async Task J21_PcLocksAndUnlocks()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1);
+
+        await admin.SendAsync(MessageType.LockComputer, new { ComputerNumber = 1 });
+        await k[0].ExpectAsync(MessageType.ComputerLocked, p => (string?)p["Reason"] == "locked");
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.Locked);
+
+        await admin.SendAsync(MessageType.UnlockComputer, new { ComputerNumber = 1 });
+        await k[0].ExpectAsync(MessageType.ComputerUnlocked);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.Free);
+    }
+
+    [Fact]
+    public async Task J22_ReserveAndOutOfOrderAreStored()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1, 2);
+
+        await admin.SendAsync(MessageType.ReserveComputer, new { ComputerNumber = 1 });
+        await k[0].ExpectAsync(MessageType.ComputerLocked, p => (string?)p["Reason"] == "reserved");
+        await admin.SendAsync(MessageType.MarkOutOfOrder, new { ComputerNumber = 2 });
+        await k[1].ExpectAsync(MessageType.ComputerLocked, p => (string?)p["Reason"] == "outoforder");
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && (bool)c["IsOutOfOrder"]!);
+        var stored = server.Db.GetComputers();
+        Assert.True(stored.Single(c => c.Number == 1).IsReserved);
+        Assert.True(stored.Single(c => c.Number == 2).IsOutOfOrder);
+
+        await admin.SendAsync(MessageType.UnreserveComputer, new { ComputerNumber = 1 });
+        await k[0].ExpectAsync(MessageType.ComputerUnlocked);
+        await admin.SendAsync(MessageType.UnmarkOutOfOrder, new { ComputerNumber = 2 });
+        await k[1].ExpectAsync(MessageType.ComputerUnlocked);
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && !(bool)c["IsOutOfOrder"]! && (int)c["Status"]! == (int)ComputerStatus.Free);
+        Assert.DoesNotContain(server.Db.GetComputers(), c => c.IsReserved || c.IsOutOfOrder);
+    }
+
+    [Fact]
+    public async Task J23_BatchShutdownReachesEachConnectedPc()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1, 2);
+
+        await admin.SendAsync(MessageType.BatchComputerCommand, new { ComputerNumbers = new List<int> { 1, 2 }, Action = "Shutdown", Text = "" });
+        foreach (var kiosk in k)
+            await kiosk.ExpectAsync(MessageType.MessageReceived, p => (string?)p["Message"] == "__CMD__SHUTDOWN");
+        var ok = await admin.ExpectAsync(MessageType.Success);
+        Assert.Equal("Shutdown sent to 2 device(s).", (string?)ok["Message"]);
+    }
+
+    [Fact]
+    public async Task J24_MessageAndCommandReplyReachTheAskingAdmin()
+    {
+        using var server = new ServerHarness();
+        var (asker, k) = await ConnectedAsync(server, 1);
+        using var other = await server.AdminAsync();
+
+        await asker.SendAsync(MessageType.SendMessage, new { ComputerNumber = 1, Message = "hello" });
+        await k[0].ExpectAsync(MessageType.MessageReceived, p => (string?)p["Message"] == "hello");
+        await asker.ExpectAsync(MessageType.Success);
+        Assert.Contains(server.Db.GetLogs(), l => l.Action == "admin_message_sent");
+
+        await asker.SendAsync(MessageType.SendMessage, new { ComputerNumber = 1, Message = "__CMD__SCREENSHOT" });
+        await k[0].ExpectAsync(MessageType.MessageReceived, p => (string?)p["Message"] == "__CMD__SCREENSHOT");
+        await k[0].SendAsync(MessageType.ScreenshotData, new { ComputerNumber = 1, ImageBase64 = "AAAA" });
+        var shot = await asker.ExpectAsync(MessageType.ScreenshotData);
+        Assert.Equal("AAAA", (string?)shot["ImageBase64"]);
+
+        await other.SendAsync(MessageType.GetComputerList, new { });
+        await other.ExpectAsync(MessageType.ComputerList);
+        Assert.DoesNotContain(MessageType.ScreenshotData, other.Received());
+    }
+
+    [Fact]
+    public async Task J25_SafeShutdownIsToldToAdmins()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1);
+
+        await k[0].SendAsync(MessageType.SafeShutdown, new { });
+        var notice = await admin.ExpectAsync(MessageType.SafeShutdown);
+        Assert.Equal(1, (int)notice["ComputerNumber"]!);
+    }
+
+    [Fact]
+    public async Task J26_KioskAdminModeShowsOnTheDashboard()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1);
+
+        await k[0].SendAsync(MessageType.ClientAdminMode, new { IsAdminMode = true });
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && (bool)c["IsAdminMode"]!);
+    }
+
+    [Fact]
+    public async Task J27_TelemetryIsStoredAndShown()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedAsync(server, 1);
+        int ana = Member(server, "ana");
+        var session = await StartPrepaidAsync(server, admin, 1, 30);
+
+        await k[0].SendAsync(MessageType.ReportAppLaunch, new { MemberId = ana, MemberUsername = "ana", AppId = 1, AppName = "Game", LaunchTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
+        await k[0].SendAsync(MessageType.ReportAppExit, new { MemberId = ana, AppId = 1, DurationSeconds = 120, ExitTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
+        await k[0].SendAsync(MessageType.UpdateMouseSpeed, new { Speed = 15 });
+        await k[0].SendAsync(MessageType.RunningAppsUpdate, new { Apps = new List<string> { "steam", "discord" } });
+        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (string?)c["RunningApps"] == "steam, discord");
+
+        Assert.Equal(120, Assert.Single(server.Db.GetLeaderboard(LeaderboardPeriod.AllTime)).TotalSeconds);
+        Assert.Equal(15, server.Db.GetMemberById(session.MemberId!.Value).MouseSpeed);
+    }
+}
