@@ -58,13 +58,11 @@ public class LogTypeColorConverter : IValueConverter
     private static readonly Dictionary<LogType, SolidColorBrush> _brushes = new()
     {
         [LogType.Login] = Frozen(0, 180, 80),
-        [LogType.Logout] = Frozen(0, 180, 220),
-        [LogType.ClientAdded] = Frozen(90, 100, 200),
-        [LogType.ClientRemoved] = Frozen(200, 120, 0),
-        [LogType.ClientStateChanged] = Frozen(180, 50, 180),
+        [LogType.Session] = Frozen(0, 180, 220),
+        [LogType.Member] = Frozen(90, 100, 200),
+        [LogType.Device] = Frozen(180, 50, 180),
         [LogType.Error] = Frozen(200, 160, 0),
-        [LogType.Connection] = Frozen(0, 140, 120),
-        [LogType.CriticalError] = Frozen(220, 50, 50)
+        [LogType.System] = Frozen(0, 140, 120)
     };
     private static readonly SolidColorBrush _default = Frozen(60, 70, 90);
 

@@ -538,7 +538,7 @@ namespace Rennetor.Admin
             // Time-credit methods are left out because this adds time itself. Only active methods
             // are offered.
             var paymentMethods = dash.PaymentMethods
-                .Where(pm => pm.IsActive && pm.Type != PaymentMethodType.TimeCredit)
+                .Where(pm => pm.IsActive && pm.Type != PaymentMethodType.Balance)
                 .ToList();
             var win = new AddTimeByDurationWindow(ratePerHour, Vm.AdminSvc.CurrentCurrencyCode, paymentMethods)
                           { Owner = this };

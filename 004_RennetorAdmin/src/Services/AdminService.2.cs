@@ -310,7 +310,7 @@ namespace Rennetor.Admin.Services
                     {
                         var p = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
                         // When the server gives no reason, this fixed text is shown instead.
-                        string why = p.Reason != null ? (string)p.Reason : "Another login took over this session.";
+                        string why = p.Message != null ? (string)p.Message : "Another login took over this session.";
                         ForceDisconnectedReceived?.Invoke(why);
                         break;
                     }

@@ -66,7 +66,7 @@ public partial class AdminService
             // Reports only when a previous version was recorded and differs from the running one.
             if (prev.Length > 0 && prev != curV)
                 await Send(NetworkMessage.Create(MessageType.ModuleUpdated,
-                    new { Kind = "admin", PreviousVersion = prev, CurrentVersion = curV }));
+                    new { AppType = "admin", OldVersion = prev, NewVersion = curV }));
         }
         catch { }
     }

@@ -53,7 +53,7 @@ public partial class AdminService
     /// <summary>Requests a member's time credits, optionally scoped to a session.</summary>
     public Task GetTimeCreditsAsync(int memberId, int? userSessionId = null)
         => Send(NetworkMessage.Create(MessageType.GetTimeCredits,
-               new { memberId, userSessionId }));
+               new { MemberId = memberId, UserSessionId = userSessionId }));
 
     public Task GetTimeCreditPresetsAsync()
         => Send(NetworkMessage.Create(MessageType.GetTimeCreditPresets, new { }));

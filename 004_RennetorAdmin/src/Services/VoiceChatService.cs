@@ -91,7 +91,7 @@ namespace Rennetor.Admin.Services
             // Register TCS before sending the start command so a quick reply is not missed.
             _portTcs = new TaskCompletionSource<(string, int)>();
 
-            await _svc.RequestVoiceChatAsync(_pcNumber, directMode: false);
+            await _svc.RequestVoiceChatAsync(_pcNumber, relay: false);
 
             // Wait up to 5 s for the agent to open a listener and report its port
             Task timeout = Task.Delay(5000);
@@ -151,7 +151,7 @@ namespace Rennetor.Admin.Services
             _relay = true;
             // Relay mode is set before the request so that OnRelayFrame accepts replies as soon as
             // they arrive.
-            await _svc.RequestVoiceChatAsync(_pcNumber, directMode: true);
+            await _svc.RequestVoiceChatAsync(_pcNumber, relay: true);
             StartMicRelay();
         }
 

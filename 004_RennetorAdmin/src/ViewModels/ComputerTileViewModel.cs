@@ -272,10 +272,8 @@ namespace Rennetor.Admin.ViewModels
                 if (_computer.IsDisabled) return "#151320";
                 return _computer.DeviceType switch
                 {
-                    DeviceType.PC          => "#1A1730",
-                    DeviceType.PS4         => "#0C2A1C",
-                    DeviceType.PS5         => "#2C220A",
-                    DeviceType.VirtualReal => "#241046",
+                    DeviceType.LowEnd or DeviceType.MidRange or DeviceType.HighEnd => "#1A1730",
+                    DeviceType.PlayStation5 => "#2C220A",
                     _                      => "#1A1730"
                 };
             }
@@ -289,10 +287,8 @@ namespace Rennetor.Admin.ViewModels
                 if (_computer.IsDisabled) return "#4A4762";
                 return _computer.DeviceType switch
                 {
-                    DeviceType.PC          => "#6E8BFF",
-                    DeviceType.PS4         => "#2BE08B",
-                    DeviceType.PS5         => "#FFB02E",
-                    DeviceType.VirtualReal => "#C77DFF",
+                    DeviceType.LowEnd or DeviceType.MidRange or DeviceType.HighEnd => "#6E8BFF",
+                    DeviceType.PlayStation5 => "#FFB02E",
                     _                      => "#A29FBD"
                 };
             }

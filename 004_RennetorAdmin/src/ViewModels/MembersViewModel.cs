@@ -537,7 +537,7 @@ public class MembersViewModel : BaseViewModel
             TopUpPaymentMethods.Clear();
             // The balance payment type is excluded, along with inactive methods. Presumably a
             // balance cannot be used to top up itself.
-            foreach (var pm in list.Where(p => p.IsActive && p.Type != PaymentMethodType.RennetorBalance))
+            foreach (var pm in list.Where(p => p.IsActive && p.Type != PaymentMethodType.Balance))
                 TopUpPaymentMethods.Add(pm);
 
             // Keeps the user's choice if it is still offered, otherwise falls back to the first

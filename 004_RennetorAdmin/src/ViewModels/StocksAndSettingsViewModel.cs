@@ -14,7 +14,9 @@ namespace Rennetor.Admin.ViewModels
     public class SettingsViewModel : BaseViewModel
     {
         public MainViewModel Main { get; }
-        public SettingsViewModel(MainViewModel main) { Main = main; }
+        /// <summary>Pricing profiles and daily caps, a section of the Settings page.</summary>
+        public PricingViewModel Pricing { get; }
+        public SettingsViewModel(MainViewModel main) { Main = main; Pricing = new PricingViewModel(main.AdminSvc); }
     }
 
     public class StockControlViewModel : BaseViewModel

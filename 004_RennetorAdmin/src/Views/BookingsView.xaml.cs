@@ -62,7 +62,10 @@ namespace Rennetor.Admin.Views
                     GanttCtrl.ScrollToNow();
                     // Auto-reset StartDate/Hour/Minute to now each time this tab is opened.
                     if (DataContext is BookingsViewModel bvm)
+                    {
                         bvm.ResetStartToNowIfFormUntouched();
+                        bvm.RefreshCommand.Execute(null);
+                    }
                 }
             };
         }

@@ -117,7 +117,7 @@ namespace Rennetor.Admin.Views
             // Pay-later is taken out for the whole batch if even one guest request is present or
             // one member would go negative.
             var availableMethods = (hasGuest || hasNegativeBalance)
-                ? vm.PaymentMethods.Where(m => m.Type != PaymentMethodType.PayLater).ToList()
+                ? vm.PaymentMethods.Where(m => m.Type != PaymentMethodType.Balance).ToList()
                 : vm.PaymentMethods.ToList();
 
             var dlg = new PaymentMethodDialog(availableMethods, true)
@@ -149,7 +149,7 @@ namespace Rennetor.Admin.Views
             bool hasNegativeBalance = CheckBalanceNegative(vm.Requests.ToList(), vm);
 
             var availableMethods = (hasGuest || hasNegativeBalance)
-                ? vm.PaymentMethods.Where(m => m.Type != PaymentMethodType.PayLater).ToList()
+                ? vm.PaymentMethods.Where(m => m.Type != PaymentMethodType.Balance).ToList()
                 : vm.PaymentMethods.ToList();
 
             var dlg = new PaymentMethodDialog(availableMethods, true)

@@ -327,10 +327,10 @@ public partial class AddSessionProductWindow : Window
         decimal grandTotal   = lineTotal - Math.Round(lineTotal * _productDiscountPercent / 100m, 4);
 
         var nonCreditMethods = _paymentMethods
-            .Where(m => m.Type != PaymentMethodType.MemberCredit)
+            .Where(m => m.Type != PaymentMethodType.Balance)
             .ToList();
         var creditMethod = _paymentMethods
-            .FirstOrDefault(m => m.Type == PaymentMethodType.MemberCredit);
+            .FirstOrDefault(m => m.Type == PaymentMethodType.Balance);
 
         // Member credit is offered only when the discounted total is positive and fits within the
         // balance passed in. For example, with a total of 180 and a balance of 150, only the other
@@ -339,14 +339,14 @@ public partial class AddSessionProductWindow : Window
             ? nonCreditMethods.Prepend(creditMethod).ToList()
             : nonCreditMethods;
 
-        var dlg = new PaymentMethodDialog(dlgMethods, allowPayLater: true)
+        var dlg = new PaymentMethodDialog(dlgMethods, showPayLater: true)
             { Owner = this };
         if (dlg.ShowDialog() != true) return;
 
         // Pay-later, and a dialog with no selected method, both send payment method id 0 to the
         // service.
         int paymentMethodId   = dlg.IsPayLater ? 0 : (dlg.SelectedMethod?.Id ?? 0);
-        bool chargeToBalance  = !dlg.IsPayLater && dlg.SelectedMethod?.Type == PaymentMethodType.MemberCredit;
+        bool chargeToBalance  = !dlg.IsPayLater && dlg.SelectedMethod?.Type == PaymentMethodType.Balance;
         decimal memberCost    = chargeToBalance ? grandTotal : 0m;
 
         // Iterates over a snapshot of the cart, so the awaits run over a fixed list of items.

@@ -243,32 +243,32 @@ public partial class BookingEditWindow : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         // Validate direct text input before syncing
-        if (int.TryParse(StartHourDisplay.Text, out var sh))   { if (sh < 0 || sh > 23)  { AdminToast.Show("Start hour must be between 0 and 23.", error: true); return; } }
-        if (int.TryParse(StartMinuteDisplay.Text, out var sm)) { if (sm < 0 || sm > 59)  { AdminToast.Show("Start minute must be between 0 and 59.", error: true); return; } }
+        if (int.TryParse(StartHourDisplay.Text, out var sh))   { if (sh < 0 || sh > 23)  { AdminToast.Show("Start hour must be between 0 and 23.", isError: true); return; } }
+        if (int.TryParse(StartMinuteDisplay.Text, out var sm)) { if (sm < 0 || sm > 59)  { AdminToast.Show("Start minute must be between 0 and 59.", isError: true); return; } }
         // These boxes accept digits only, so the values can never be negative and only the upper
         // bound is checked.
-        if (int.TryParse(DurHoursDisplay.Text, out int dh))    { if (dh > 23)              { AdminToast.Show("Duration hours must be between 0 and 23.", error: true); return; } }
-        if (int.TryParse(DurMinutesDisplay.Text, out int dm))  { if (dm > 59)              { AdminToast.Show("Duration minutes must be between 0 and 59.", error: true); return; } }
+        if (int.TryParse(DurHoursDisplay.Text, out int dh))    { if (dh > 23)              { AdminToast.Show("Duration hours must be between 0 and 23.", isError: true); return; } }
+        if (int.TryParse(DurMinutesDisplay.Text, out int dm))  { if (dm > 59)              { AdminToast.Show("Duration minutes must be between 0 and 59.", isError: true); return; } }
 
         // Sync comes after the range checks so out-of-range text is reported rather than quietly
         // clamped.
         SyncFromTextBoxes();
 
-        if (string.IsNullOrWhiteSpace(NameBox.Text)) { AdminToast.Show("Name is required.", error: true); return; }
+        if (string.IsNullOrWhiteSpace(NameBox.Text)) { AdminToast.Show("Name is required.", isError: true); return; }
 
         var date = GetSelectedDate();
-        if (!date.HasValue) { AdminToast.Show("Select a start date.", error: true); return; }
+        if (!date.HasValue) { AdminToast.Show("Select a start date.", isError: true); return; }
 
         var start        = date.Value.Date.AddHours(_startHour).AddMinutes(_startMinute);
         // The past check uses local time, so an existing booking that has already started cannot
         // be saved unchanged.
-        if (start < DateTime.Now) { AdminToast.Show("Start time cannot be in the past.", error: true); return; }
+        if (start < DateTime.Now) { AdminToast.Show("Start time cannot be in the past.", isError: true); return; }
 
         var totalMinutes = _durHours * 60 + _durMinutes;
-        if (totalMinutes <= 0) { AdminToast.Show("Play time must be > 0.", error: true); return; }
+        if (totalMinutes <= 0) { AdminToast.Show("Play time must be > 0.", isError: true); return; }
 
         var selected = _computers.Where(p => p.IsSelected).ToList();
-        if (selected.Count == 0) { AdminToast.Show("Select at least one device.", error: true); return; }
+        if (selected.Count == 0) { AdminToast.Show("Select at least one device.", isError: true); return; }
 
         var end = start.AddMinutes(totalMinutes);
         // Text that does not parse, including empty, leaves the amount at 0; parsing follows the

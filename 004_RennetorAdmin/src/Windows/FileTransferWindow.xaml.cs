@@ -87,7 +87,7 @@ namespace Rennetor.Admin.Windows
             // task to complete instead of being dropped.
             _portTcs = new TaskCompletionSource<(string, int, string)>();
 
-            await _svc.RequestFileTransferSessionAsync(_pcNumber, relayFallback: false);
+            await _svc.RequestFileTransferSessionAsync(_pcNumber, relay: false);
 
             // If no port arrives within 5 seconds the direct path is skipped and the code goes
             // straight to the relay.
@@ -154,7 +154,7 @@ namespace Rennetor.Admin.Windows
             // RunContinuationsAsynchronously keeps the code after the await from running inline on
             // the thread that raises OnSessionReady.
             _relayReadyTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            await _svc.RequestFileTransferSessionAsync(_pcNumber, relayFallback: true);
+            await _svc.RequestFileTransferSessionAsync(_pcNumber, relay: true);
 
             // The panes load after 5 seconds even without a ready signal. Remote browsing may then
             // fail and is reported through NavigationFailed.

@@ -151,7 +151,7 @@ namespace Rennetor.Admin.Windows
                 // Member-type payment methods are never offered for a walk-in sale, and inactive
                 // ones are hidden.
                 _paymentMethods = methods.Where(pm =>
-                    pm.IsActive && pm.Type != PaymentMethodType.Member).ToList();
+                    pm.IsActive && pm.Type != PaymentMethodType.Balance).ToList();
             });
         }
 

@@ -109,7 +109,7 @@ public partial class NewMemberWindow : Window
         BtnCreate.IsEnabled = false;
         await _svc.AddMemberAsync(username, password,
             TxtFullName.Text.Trim(), TxtPhone.Text.Trim(),
-            0, typeId, quickTopUp: quickOn, birthDate: birthStr);
+            0, typeId, firstLoginOnly: quickOn, birthDate: birthStr);
 
         // Setting DialogResult on a modal closes it. This line is reached only after
         // AddMemberAsync completes.

@@ -38,7 +38,7 @@ public partial class PayMembersWindow : Window
         // Game-account methods and inactive methods are not offered here; with none left nothing
         // is selected and the id becomes 0.
         var activeMethods = mainVm.MembersVM.TopUpPaymentMethods
-            .Where(p => p.IsActive && p.Type != PaymentMethodType.GameAccount).ToList();
+            .Where(p => p.IsActive && p.Type != PaymentMethodType.Balance).ToList();
         PayMethodCombo.ItemsSource = activeMethods;
         PayMethodCombo.SelectedIndex = activeMethods.Count > 0 ? 0 : -1;
 

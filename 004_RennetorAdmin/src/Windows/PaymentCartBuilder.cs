@@ -28,7 +28,7 @@ namespace Rennetor.Admin.Windows
             var virtualAmountUsed = creditFifoOrder.ToDictionary(c => c.Id, c => c.AmountUsed);
 
             var bonusOffers = (currentUserSession?.ActiveOffers ?? new List<MemberOffer>())
-                .Where(o => o.OfferType == OfferType.Bonus
+                .Where(o => o.OfferType == OfferType.BonusCharge
                          && o.Status == MemberOfferStatus.Active
                          && o.BonusRemaining > 0m)
                 .OrderBy(o => o.AssignedAt)
