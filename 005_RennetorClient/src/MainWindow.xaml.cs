@@ -43,6 +43,16 @@ public partial class MainWindow : Window
     [DllImport("kernel32.dll", CharSet = CharSet.Auto)] private static extern IntPtr GetModuleHandle(string lpModuleName);
 
     private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct KBDLLHOOKSTRUCT
+    {
+        public uint vkCode;
+        public uint scanCode;
+        public uint flags;
+        public uint time;
+        public IntPtr dwExtraInfo;
+    }
     private static IntPtr _keyboardHook = IntPtr.Zero;
     /// <summary>
     /// Kept in a static field so the delegate passed to SetWindowsHookEx is not garbage-collected
@@ -300,6 +310,11 @@ public partial class MainWindow : Window
                 e.Handled = true;
             }
         }
+    }
+
+    private void TransferPwdBox_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm) vm.TransferPassword = TransferPwdBox.Password;
     }
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)

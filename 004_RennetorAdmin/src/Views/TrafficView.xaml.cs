@@ -28,6 +28,7 @@ namespace Rennetor.Admin.Views
             {
                 if ((bool)e.NewValue)
                 {
+                    if (DataContext is TrafficViewModel tvm) tvm.RefreshCommand.Execute(null);
                     Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new System.Action(() =>
                     {
                         if (ChartScroller.ActualHeight > 0)

@@ -9,32 +9,6 @@ using Rennetor.Shared.Helpers;
 
 namespace Rennetor.Admin.Windows;
 
-/// <summary>
-/// One pending charge. ChargeAmount is the amount still to collect after the deductions listed on
-/// the row; SelectedPaymentMethodId stays -1 until a method is chosen.
-/// </summary>
-public class PayCartItem
-{
-    public int ItemId { get; set; }
-    public string Category { get; set; } = "";
-    public string Label { get; set; } = "";
-    public decimal OriginalAmount { get; set; }
-    public decimal BalanceOffset { get; set; }
-    public decimal ChargeAmount { get; set; }
-    public decimal BalanceUsed { get; set; }
-    public decimal BonusUsed { get; set; }
-    public decimal TimeBalanceUsed { get; set; }
-    public decimal DiscountUsed { get; set; }
-    public int? DiscountOfferId { get; set; }
-    public string DiscountOfferName { get; set; } = "";
-    public decimal UnusedAmount { get; set; }       // unbilled time to subtract from charge
-    public decimal AlreadyPaidAmount { get; set; }  // partial payment already collected
-    /// <summary>
-    /// -1 means no method is chosen. 0 marks a row fully covered with nothing to collect.
-    /// </summary>
-    public int SelectedPaymentMethodId { get; set; } = -1;
-}
-
 public partial class PayAllPendingDialog : Window
 {
     public List<PayCartItem> ConfirmedItems { get; private set; } = new();

@@ -26,7 +26,7 @@ namespace Rennetor.Client.Services;
 /// the server pushes is raised as an event from the receive loop's thread, so subscribers marshal
 /// to the UI themselves.
 /// </summary>
-public class ClientService
+public partial class ClientService
 {
     private TcpClient? _tcp;
     private Stream? _stream;
@@ -88,6 +88,20 @@ public class ClientService
     public event Action<string, bool, string?>? PersonalFileUploadCompleted;
     public event Action<(string name, long size, string checksum)>? PersonalFileDownloadBeginReceived;
     public event Action<PersonalFileChunk>? PersonalFileDownloadChunkReceived;
+    /// <summary>
+    /// The licence's expiry (UTC), sent by the server after the handshake; the kiosk keeps it for
+    /// offline guest sessions.
+    /// </summary>
+    public event Action<DateTime>? LicenseExpiryReceived;
+    public event Action<bool>? LogoutButtonStateReceived;
+    public event Action? CloseRequested;
+    public event Action<int, int, int>? DisplayModeReceived;
+    public event Action<string, string>? AutoLoginReceived;
+    public event Action? ForceUpdateRequested;
+    /// <summary>
+    /// Every file of an update is in the staging folder; the Updater can take over.
+    /// </summary>
+    public event Action? UpdateStaged;
 
     // =========================
     // DISCOVERY
@@ -387,6 +401,9 @@ public class ClientService
 
     public Task GetMilestoneProgressAsync(int memberId) => Send(MessageType.GetMilestoneProgress, new { MemberId = memberId });
 
+    public Task SubmitGameWishAsync(int memberId, string memberName, string gameName, string? notes)
+        => Send(MessageType.SubmitGameWish, new { MemberId = memberId, MemberName = memberName, GameName = gameName, Notes = notes });
+
     public Task SetAccentColorAsync(int memberId, string accentColor)
         => Send(MessageType.SetMemberAccentColor, new { MemberId = memberId, AccentColor = accentColor });
 
@@ -603,6 +620,16 @@ public class ClientService
                 MilestoneProgressReceived?.Invoke(msg.GetPayload<MilestoneProgressInfo>()); break;
             case MessageType.OfflineReportAck:
                 OfflineReportAckReceived?.Invoke(); break;
+            case MessageType.TimeSync:
+                {
+                    // Only the kiosk handshake's time sync carries expiresAt, and only while the
+                    // server holds a licence.
+                    if (Str(Obj(msg), "expiresAt") is { } exp && DateTime.TryParse(exp,
+                            System.Globalization.CultureInfo.InvariantCulture,
+                            System.Globalization.DateTimeStyles.RoundtripKind, out var expiresAtUtc))
+                        LicenseExpiryReceived?.Invoke(expiresAtUtc);
+                    break;
+                }
             case MessageType.PersonalFilesConfigSync:
                 PersonalFilesConfigReceived?.Invoke(Field(Obj(msg), "configs")?.ToObject<List<PersonalFileConfig>>() ?? new()); break;
             case MessageType.PersonalFileUploadComplete:
@@ -622,9 +649,18 @@ public class ClientService
             case MessageType.PersonalFileDownloadChunk:
                 PersonalFileDownloadChunkReceived?.Invoke(msg.GetPayload<PersonalFileChunk>()); break;
             case MessageType.RequestVoiceChat:
-                VoiceActiveChanged?.Invoke(true); break;
+                VoiceActiveChanged?.Invoke(true);
+                VoiceChatRequested?.Invoke(Bool(Obj(msg), "RelayMode")); break;
             case MessageType.StopVoiceChat:
                 VoiceActiveChanged?.Invoke(false); break;
+            case MessageType.LogoutButtonUpdate:
+                LogoutButtonStateReceived?.Invoke(Bool(Obj(msg), "HideLogout")); break;
+            case MessageType.UpdateManifest:
+                _ = HandleUpdateManifestAsync(msg); break;
+            case MessageType.UpdateFileChunk:
+                HandleUpdateFileChunk(msg); break;
+            default:
+                HandleRemoteSupport(msg); break;
         }
     }
 
@@ -674,8 +710,8 @@ public class ClientService
     /// <summary>
     /// Plain text is a staff message. "__CMD__" text is a remote command: the ones the view model
     /// handles become its events, the ones that need no UI are carried out here and answered.
-    /// CLOSE, DISPLAYMODE::, AUTOLOGIN:: and FORCE_UPDATE need the WPF application or the update
-    /// service, which this class does not reach; they are only kept from showing as messages.
+    /// CLOSE, DISPLAYMODE:: (JSON width, height, refreshRate), AUTOLOGIN:: (JSON Username, Password,
+    /// in either case) and FORCE_UPDATE need the WPF application, so they too become events.
     /// </summary>
     private void HandleServerText(string text)
     {
@@ -702,6 +738,22 @@ public class ClientService
                 _ = SendProcessListAsync(); break;
             case "SCREENSHOT":
                 _ = Task.Run(SendScreenshotAsync); break;
+            case "CLOSE":
+                CloseRequested?.Invoke(); break;
+            case "FORCE_UPDATE":
+                ForceUpdateRequested?.Invoke(); break;
+            case var c when c.StartsWith("DISPLAYMODE::"):
+                {
+                    var o = JObject.Parse(c["DISPLAYMODE::".Length..]);
+                    DisplayModeReceived?.Invoke(Int(o, "width"), Int(o, "height"), Int(o, "refreshRate"));
+                    break;
+                }
+            case var c when c.StartsWith("AUTOLOGIN::"):
+                {
+                    var o = JObject.Parse(c["AUTOLOGIN::".Length..]);
+                    AutoLoginReceived?.Invoke(Str(o, "Username") ?? "", Str(o, "Password") ?? "");
+                    break;
+                }
             case var c when c.StartsWith("WARN::"):
                 WarningReceived?.Invoke(c["WARN::".Length..]); break;
             case var c when c.StartsWith("LAUNCHAPP::"):
@@ -796,6 +848,100 @@ public class ClientService
         var jpeg = CaptureScreenJpeg();
         if (jpeg != null)
             await Send(MessageType.ScreenshotData, new { ComputerNumber, ImageBase64 = Convert.ToBase64String(jpeg) });
+    }
+
+    // =========================
+    // SELF-UPDATE
+    // =========================
+
+    private readonly object _updateLock = new();
+    private readonly Dictionary<string, FileStream> _updateStreams = new();
+    private string? _updateStagingDir;
+    private int _updateFilesExpected;
+    private int _updateFilesComplete;
+
+    /// <summary>
+    /// Asks for the client's update manifest. While a session runs on this PC the server answers
+    /// with an empty one and sends FORCE_UPDATE when the session ends.
+    /// </summary>
+    public Task CheckForUpdateAsync() => Send(MessageType.UpdateCheckRequest, new { AppType = "client" });
+
+    /// <summary>
+    /// Files that are missing from the app folder or differ from it are requested into a fresh
+    /// staging folder (AppPaths.StagingFor("Client"), where the Updater looks); nothing happens
+    /// when every file already matches.
+    /// </summary>
+    private async Task HandleUpdateManifestAsync(NetworkMessage msg)
+    {
+        try
+        {
+            string appRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory)) + Path.DirectorySeparatorChar;
+            var needed = new List<string>();
+            foreach (var f in (Field(Obj(msg), "Files") as JArray ?? new JArray()).OfType<JObject>())
+            {
+                string rel = Str(f, "RelPath") ?? "";
+                string local = Path.GetFullPath(Path.Combine(appRoot, rel.Replace('/', Path.DirectorySeparatorChar)));
+                // Only files inside the application folder are updated.
+                if (!local.StartsWith(appRoot, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!File.Exists(local) || FileChecksum(local) != Str(f, "Checksum")) needed.Add(rel);
+            }
+            if (needed.Count == 0) return;
+
+            string staging = Rennetor.Shared.Helpers.AppPaths.StagingFor("Client");
+            lock (_updateLock)
+            {
+                foreach (var fs in _updateStreams.Values) fs.Dispose();
+                _updateStreams.Clear();
+                Directory.Delete(staging, true);
+                Directory.CreateDirectory(staging);
+                _updateStagingDir = staging;
+                _updateFilesExpected = needed.Count;
+                _updateFilesComplete = 0;
+            }
+            await Send(MessageType.UpdateFileRequest, new { AppType = "client", Files = needed });
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Chunks arrive in order per file; the last chunk of the last expected file raises
+    /// UpdateStaged.
+    /// </summary>
+    private void HandleUpdateFileChunk(NetworkMessage msg)
+    {
+        var o = Obj(msg);
+        string rel = Str(o, "RelPath") ?? "";
+        int index = Int(o, "ChunkIndex"), total = Int(o, "TotalChunks");
+        bool staged = false;
+        lock (_updateLock)
+        {
+            if (_updateStagingDir == null) return;
+            string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_updateStagingDir)) + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
+            if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return;
+            if (index == 0)
+            {
+                if (_updateStreams.Remove(rel, out var earlier)) earlier.Dispose();
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                _updateStreams[rel] = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            }
+            if (!_updateStreams.TryGetValue(rel, out var stream)) return;
+            stream.Write(Convert.FromBase64String(Str(o, "Data") ?? ""));
+            if (index == total - 1)
+            {
+                stream.Dispose();
+                _updateStreams.Remove(rel);
+                staged = ++_updateFilesComplete >= _updateFilesExpected;
+                if (staged) _updateStagingDir = null;
+            }
+        }
+        if (staged) UpdateStaged?.Invoke();
+    }
+
+    private static string FileChecksum(string path)
+    {
+        using var fs = File.OpenRead(path);
+        return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
     // =========================

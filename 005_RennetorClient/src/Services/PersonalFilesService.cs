@@ -50,7 +50,7 @@ public class PersonalFilesService
             if (isGuest)
             {
                 foreach (var cfg in _configs.Where(c => c.IsActive
-                                                          && c.Type == PersonalFileType.Folder
+                                                          && c.Type == PersonalFileType.FileSystem
                                                           && !string.IsNullOrWhiteSpace(c.GuestDefaultPath)
                                                           && c.DeleteLocalAtLogout).ToList())
                 {

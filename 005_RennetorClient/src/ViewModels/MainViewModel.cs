@@ -16,6 +16,78 @@ public class MainViewModel : INotifyPropertyChanged
     private readonly ClientService _client;
     private readonly ClientCacheService _cache;
     private readonly PersonalFilesService _personalFiles;
+    private readonly VoiceChatService _voice;
+
+    /// <summary>
+    /// Builds the kiosk's services and commands, joins the connection's events, and restores what
+    /// the last run left on disk (config, theme, app list, a crashed offline session). Connecting
+    /// starts from MainWindow's Loaded.
+    /// </summary>
+    public MainViewModel()
+    {
+        _client = new ClientService();
+        _cache = new ClientCacheService(_client);
+        _personalFiles = new PersonalFilesService(_client);
+        _voice = new VoiceChatService(_client);
+        _personalFiles.ProgressChanged += UpdatePersonalFilesSyncStatus;
+        _currentTheme = new ClientThemeConfig();
+        _serverTheme = new ClientThemeConfig();
+
+        OpenTransferDialogCommand = new RelayCommand(ExecuteOpenTransferDialog);
+        CloseTransferDialogCommand = new RelayCommand(ExecuteCloseTransferDialog);
+        SubmitTransferCommand = new RelayCommand(ExecuteSubmitTransfer);
+        OpenGiftDialogCommand = new RelayCommand(ExecuteOpenGiftDialog);
+        CloseGiftDialogCommand = new RelayCommand(ExecuteCloseGiftDialog);
+        SubmitGiftCommand = new RelayCommand(ExecuteSubmitGift);
+        ToggleNewsPopupCommand = new RelayCommand(ExecuteToggleNewsPopup);
+        ToggleLeaderboardPopupCommand = new RelayCommand(ExecuteToggleLeaderboardPopup);
+        ToggleHelpPopupCommand = new RelayCommand(ExecuteToggleHelpPopup);
+        OpenTransactionsCommand = new RelayCommand(ExecuteOpenTransactions);
+        OpenOnlineMembersCommand = new RelayCommand(ExecuteOpenOnlineMembers);
+        OpenMilestoneCommand = new RelayCommand(ExecuteOpenMilestone);
+        OpenHardwareInfoCommand = new RelayCommand(ExecuteOpenHardwareInfo);
+        OpenPingCommand = new RelayCommand(ExecuteOpenPing);
+        OpenBookingCommand = new RelayCommand(ExecuteOpenBooking);
+        OpenAccentColorCommand = new RelayCommand(ExecuteOpenAccentColor);
+        OpenGameWishCommand = new RelayCommand(ExecuteOpenGameWish);
+        SendHelpCommand = new RelayCommand(ExecuteSendHelp);
+        ToggleLeaderboardOptOutCommand = new RelayCommand(ExecuteToggleLeaderboardOptOut);
+        LoginCommand = new RelayCommand(ExecuteLogin, CanExecuteLogin);
+        LogoutCommand = new RelayCommand(ExecuteLogout);
+        FirstLoginSubmitCommand = new RelayCommand(ExecuteFirstLoginSubmit);
+        DismissPopupCommand = new RelayCommand(ExecuteDismissPopup);
+        RetryConnectCommand = new RelayCommand(ExecuteRetryConnect);
+        LaunchAppCommand = new RelayCommand(ExecuteLaunchApp);
+        AcceptRulesCommand = new RelayCommand(ExecuteAcceptRules);
+        ViewRulesCommand = new RelayCommand(ExecuteViewRules);
+        CloseRulesViewCommand = new RelayCommand(ExecuteCloseRulesView);
+        ClearSearchCommand = new RelayCommand(ExecuteClearSearch);
+        RequestProductCommand = new RelayCommand(ExecuteRequestProduct);
+        OpenProductOrderCommand = new RelayCommand(ExecuteOpenProductOrder);
+        OpenSecretCommand = new RelayCommand(ExecuteOpenSecret);
+        CloseSecretCommand = new RelayCommand(ExecuteCloseSecret);
+        EmpLoginCommand = new RelayCommand(ExecuteEmpLogin);
+        ExitEmployeePanelCommand = new RelayCommand(ExecuteExitEmployeePanel);
+        CloseClientCommand = new RelayCommand(ExecuteCloseClient);
+        EmpGuestPostpaidCommand = new RelayCommand(ExecuteEmpGuestPostpaid);
+        EmpGuestPrepaidCommand = new RelayCommand(ExecuteEmpGuestPrepaid);
+        EmpUnlockMemberCommand = new RelayCommand(ExecuteEmpUnlockMember);
+        EmpAdminLoginCommand = new RelayCommand(ExecuteEmpAdminLogin);
+        EmpOpenTaskManagerCommand = new RelayCommand(ExecuteEmpOpenTaskManager);
+        EmpShutdownCommand = new RelayCommand(ExecuteEmpShutdown);
+        EmpRestartCommand = new RelayCommand(ExecuteEmpRestart);
+        EmpLogoutWindowsCommand = new RelayCommand(ExecuteEmpLogoutWindows);
+        EmpDeleteConfigRestartCommand = new RelayCommand(ExecuteEmpDeleteConfigRestart);
+        AdminModeCommand = new RelayCommand(ExecuteAdminMode);
+        SelectLeaderboardWeeklyCommand = new RelayCommand(ExecuteSelectLeaderboardWeekly);
+        SelectLeaderboardMonthlyCommand = new RelayCommand(ExecuteSelectLeaderboardMonthly);
+
+        WireClientEvents();
+        LoadConfig();
+        LoadThemeCache();
+        LoadAppCache();
+        RecoverCrashedOfflineSession();
+    }
 
     public static bool HasConfigFile() => File.Exists(ConfigPath);
 
@@ -68,7 +140,7 @@ public class MainViewModel : INotifyPropertyChanged
         get => _serverPort;
         set { _serverPort = value; OnP(); OnP(nameof(ServerAddress)); }
     }
-    public string SecretHotkey { get; set; } = "CTRL+ALT+F9";
+    public string SecretHotkey { get; set; } = "F6";
     
     
     bool _isAdminMode;
@@ -354,7 +426,7 @@ public class MainViewModel : INotifyPropertyChanged
         // A null list from the server becomes an empty list, so consumers never see null.
         AllowedAccentColors = theme.AllowedAccentColors ?? new();
 
-        if (theme.Background == BackgroundStyle.CustomImage
+        if (theme.Background == BackgroundStyle.Image
             && !string.IsNullOrWhiteSpace(theme.ImagePath))
         {
             // A server file name that resolves outside the cache folder gives null and goes down
@@ -518,7 +590,7 @@ public class MainViewModel : INotifyPropertyChanged
 
             // The theme may have changed while the download ran. The new path is applied only if
             // the current theme still uses a custom image.
-            if (CurrentTheme.Background == BackgroundStyle.CustomImage)
+            if (CurrentTheme.Background == BackgroundStyle.Image)
             {
                 var t = CloneTheme(CurrentTheme);
                 t.ImagePath = localPath;
@@ -914,7 +986,7 @@ public class MainViewModel : INotifyPropertyChanged
     decimal _ratePerHour;
     public decimal RatePerHour { get => _ratePerHour; set { _ratePerHour = value; OnP(); } }
 
-    string _currentCurrencyCode = CurrencyCatalog.DefaultCode;
+    string _currentCurrencyCode = CurrencyCatalog.All[0].Code;
     public string CurrentCurrencyCode
     {
         get => _currentCurrencyCode;
@@ -1446,6 +1518,7 @@ public class MainViewModel : INotifyPropertyChanged
 
     string? _popupMsg; public string? PopupMessage { get => _popupMsg; set { _popupMsg = value; OnP(); } }
     bool _showPopup; public bool ShowPopup { get => _showPopup; set { _showPopup = value; OnP(); } }
+    bool _hideLogoutButton; public bool HideLogoutButton { get => _hideLogoutButton; set { _hideLogoutButton = value; OnP(); } }
 
     int? _activeSessionId;
     int _memberId;
@@ -1586,6 +1659,7 @@ public class MainViewModel : INotifyPropertyChanged
                 _stateBeforePanel = ClientState.LockScreen;
         });
         _client.Disconnected += () => Dispatch(OnServerDisconnected);
+        _client.LicenseExpiryReceived += LicenseCache.Save;
         _client.MessageReceived += msg => Dispatch(() =>
         {
             if (_soundMessageFromAdminEnabled)
@@ -1597,7 +1671,22 @@ public class MainViewModel : INotifyPropertyChanged
             TtsHelper.Speak("warning");
             new WarningOverlayWindow(msg).Show();
         });
-        _client.VoiceActiveChanged += active => Dispatch(() => VoiceMicIndicatorWindow.SetActive(active));
+        _client.VoiceActiveChanged += active =>
+        {
+            Dispatch(() => VoiceMicIndicatorWindow.SetActive(active));
+            if (!active) _ = _voice.StopAsync();
+        };
+        // The Admin's call: a direct listener whose port goes back to the Admin, or the relay.
+        _client.VoiceChatRequested += async relay =>
+        {
+            try
+            {
+                await _voice.StartAsync(relay);
+                if (!relay) await _client.SendVoiceChatPortAsync(_voice.DirectPort);
+            }
+            catch (Exception) { }
+        };
+        _client.VoiceFrameReceived += pcm => _voice.PlayRelayFrame(pcm);
         _client.AppCategoryListReceived += cats => Dispatch(() =>
         {
             _allCategories.Clear();
@@ -1840,6 +1929,20 @@ public class MainViewModel : INotifyPropertyChanged
         // Not dispatched, so decoding and writing the image run off the UI thread. The handler
         // dispatches its own UI changes.
         _client.AppImageReceived += (appId, sidebar, ext, checksum, data) => OnAppImageReceived(appId, sidebar, ext, checksum, data);
+        // Staff commands that need the application. The device type's display mode and the global
+        // auto-login give way to this PC's own overrides.
+        _client.CloseRequested += () => Dispatch(() => CloseClientCommand.Execute(null));
+        _client.DisplayModeReceived += (w, h, hz) => Dispatch(() =>
+        {
+            if (!HasResolutionOverride) App.ApplyDisplayMode(w, h, hz);
+        });
+        _client.AutoLoginReceived += (user, pass) => Dispatch(() =>
+        {
+            if (!HasAutoLoginOverride) App.SetAutoLoginCredentials(user, pass);
+        });
+        _client.ForceUpdateRequested += () => _ = _client.CheckForUpdateAsync();
+        _client.UpdateStaged += () => Dispatch(ApplyUpdateAndRestart);
+        _client.LogoutButtonStateReceived += hide => Dispatch(() => HideLogoutButton = hide);
         _client.EmployeeLoginResult += (ok, msg3, perms) => Dispatch(() =>
         {
             DbgLog($"EVENT EmployeeLoginResult: ok={ok} msg='{msg3}' state={State}");
@@ -3108,6 +3211,20 @@ public class MainViewModel : INotifyPropertyChanged
         App.StopProcessKiller();
         App.RevertClientShell();
         App.RestartExplorer();
+        App.ShuttingDown = true;
+        System.Windows.Application.Current.Shutdown();
+    }
+
+    /// <summary>
+    /// Hands the staged update to Rennetor.Updater.exe beside the client, which waits for this
+    /// process (its first argument) to exit, copies the staging folder over the app folder and
+    /// starts the client again. Without the updater the client stays on its version.
+    /// </summary>
+    void ApplyUpdateAndRestart()
+    {
+        string updater = Path.Combine(AppContext.BaseDirectory, "Rennetor.Updater.exe");
+        if (!File.Exists(updater)) return;
+        Process.Start(new ProcessStartInfo(updater, Environment.ProcessId.ToString()) { UseShellExecute = true });
         App.ShuttingDown = true;
         System.Windows.Application.Current.Shutdown();
     }

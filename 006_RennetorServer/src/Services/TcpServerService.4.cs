@@ -115,6 +115,7 @@ public partial class TcpServerService
                 TimeRemainingSeconds = session.TimeRemainingSeconds,
                 BillingMode = isPrepaid ? "Prepaid" : "Postpaid",
                 RatePerHour = session.RatePerHour,
+                IsGuest = true,
                 Success = true,
             }));
 

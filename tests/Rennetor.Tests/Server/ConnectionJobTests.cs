@@ -4,7 +4,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Connection and session-start jobs (J2, J4–J8, J10–J13), each sent as the Admin's AdminService or the kiosk's ClientService sends it.</summary>
+/// <summary>Connection and session-start jobs (J2, J4, J10–J13), each sent as the Admin's AdminService or the kiosk's ClientService sends it (the kiosk's J3, J5–J8 and J20 run through ClientService in KioskJobTests).</summary>
 [Collection("Database")]
 public class ConnectionJobTests
 {
@@ -34,111 +34,6 @@ public class ConnectionJobTests
         kiosk.Dispose();
         var status = await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && !(bool)c["IsConnected"]!);
         Assert.Equal((int)ComputerStatus.Offline, (int)status["Status"]!);
-    }
-
-    [Fact]
-    public async Task J5_MemberLogsInAtKiosk_WrongPasswordIsRefused()
-    {
-        using var server = new ServerHarness(db => { db.EnsureDefaultPricingProfile(); AddMember(db, "sara", "pw1", 100000m); });
-        using var admin = await server.AdminAsync();
-        using var kiosk = await ConnectedKioskAsync(server, admin, 1);
-
-        await kiosk.SendAsync(MessageType.LoginRequest, new { Username = "sara", Password = "nope" });
-        Assert.False((bool)(await kiosk.ExpectAsync(MessageType.LoginResponse))["success"]!);
-
-        await kiosk.SendAsync(MessageType.LoginRequest, new { Username = "sara", Password = "pw1" });
-        var ok = await kiosk.ExpectAsync(MessageType.LoginResponse);
-        Assert.True((bool)ok["success"]!);
-        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.InUse);
-        var open = Assert.Single(server.Db.GetOpenSessions());
-        Assert.Equal((int)ok["sessionId"]!, open.Id);
-        Assert.Equal(SessionType.Member, open.Type);
-        Assert.Equal(server.Db.GetMemberByUsername("sara").Id, open.MemberId);
-    }
-
-    [Fact]
-    public async Task J6_FirstLoginProfileIsSetThenMemberLogsIn()
-    {
-        using var server = new ServerHarness(db => { db.EnsureDefaultPricingProfile(); AddMember(db, "newbie", "", 100000m, firstLogin: true); });
-        using var admin = await server.AdminAsync();
-        using var kiosk = await ConnectedKioskAsync(server, admin, 1);
-
-        await kiosk.SendAsync(MessageType.LoginRequest, new { Username = "newbie", Password = "" });
-        int memberId = (int)(await kiosk.ExpectAsync(MessageType.FirstLoginRequired))["memberId"]!;
-        await kiosk.SendAsync(MessageType.FirstLoginSetup, new
-        {
-            MemberId = memberId, FullName = "New Bie", Phone = "0912", Password = "secret1",
-            IsPasswordReset = false, BirthDate = (string?)null
-        });
-        Assert.False((bool)(await kiosk.ExpectAsync(MessageType.LoginResponse))["success"]!);
-        var member = server.Db.GetMemberById(memberId);
-        Assert.False(member.IsFirstLogin);
-        Assert.Equal("New Bie", member.FullName);
-
-        await kiosk.SendAsync(MessageType.LoginRequest, new { Username = "newbie", Password = "secret1" });
-        Assert.True((bool)(await kiosk.ExpectAsync(MessageType.LoginResponse))["success"]!);
-    }
-
-    [Fact]
-    public async Task J7_MemberLogsOut_SessionEndsAndIsSettledFromWallet()
-    {
-        using var server = new ServerHarness(db =>
-        {
-            LinkProfile(db, 0, new PricingProfile { Name = "Fee", BaseRatePerHour = 60000m, StartFee = 5000m });
-            AddMember(db, "sara", "pw1", 100000m);
-        });
-        using var admin = await server.AdminAsync();
-        using var kiosk = await ConnectedKioskAsync(server, admin, 1);
-        await kiosk.SendAsync(MessageType.LoginRequest, new { Username = "sara", Password = "pw1" });
-        int sessionId = (int)(await kiosk.ExpectAsync(MessageType.LoginResponse))["sessionId"]!;
-
-        await kiosk.SendAsync(MessageType.LogoutRequest, new { });
-        await kiosk.ExpectAsync(MessageType.SessionStopped);
-        var ended = await admin.ExpectAsync(MessageType.SessionEndedNotify);
-        Assert.Equal(sessionId, (int)ended["SessionId"]!);
-        Assert.Equal("sara", (string?)ended["MemberName"]);
-
-        var row = server.Db.GetSession(sessionId)!;
-        Assert.NotNull(row.EndTime);
-        Assert.True(row.IsPaid);
-        Assert.True(row.TotalCost >= 5000m);
-        Assert.Equal(100000m - row.TotalCost, server.Db.GetMemberByUsername("sara").Balance);
-        Assert.Empty(server.Db.GetOpenSessions());
-    }
-
-    [Fact]
-    public async Task J8_StaffAtKiosk_GuestSessionUnlockAndMemberLogin()
-    {
-        int saraId = 0;
-        using var server = new ServerHarness(db =>
-        {
-            db.EnsureDefaultPricingProfile();
-            saraId = AddMember(db, "sara", "pw1", 100000m);
-            db.SetMemberLocked(saraId, true);
-        });
-        using var admin = await server.AdminAsync();
-        using var kiosk1 = await ConnectedKioskAsync(server, admin, 1);
-        using var kiosk2 = await ConnectedKioskAsync(server, admin, 2);
-
-        await kiosk1.SendAsync(MessageType.EmployeeClientLogin, new { Username = "admin", Password = "admin" });
-        var staff = await kiosk1.ExpectAsync(MessageType.EmployeeClientLoginResponse);
-        Assert.True((bool)staff["Success"]!);
-        Assert.Equal("*", (string?)staff["Permissions"]);
-
-        await kiosk1.SendAsync(MessageType.EmpStartGuestSession, new { IsPrepaid = false, Minutes = 0 });
-        await kiosk1.ExpectAsync(MessageType.SessionStarted);
-
-        await kiosk2.SendAsync(MessageType.EmpUnlockMember, new { Username = "sara" });
-        await kiosk2.ExpectAsync(MessageType.Success);
-        Assert.False(server.Db.GetMemberById(saraId).IsLocked);
-
-        await kiosk2.SendAsync(MessageType.EmpAdminLogin, new { Username = "sara" });
-        Assert.Equal(saraId, (int)(await kiosk2.ExpectAsync(MessageType.SessionStarted))["MemberId"]!);
-
-        var open = server.Db.GetOpenSessions();
-        Assert.Equal(2, open.Count);
-        Assert.Contains(open, s => s.ComputerNumber == 1 && s.Type == SessionType.Postpaid && s.MemberId != saraId);
-        Assert.Contains(open, s => s.ComputerNumber == 2 && s.MemberId == saraId);
     }
 
     [Fact]

@@ -5,7 +5,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J28–J38: members, wallet, sales, kiosk orders, stock, settling a bill and debts, with the payloads AdminService and the kiosk's ClientService send.</summary>
+/// <summary>Jobs J28–J38: members, wallet, sales, stock, settling a bill and debts, with the payloads AdminService sends (the kiosk's J33 and J35 run through ClientService in KioskFeatureTests).</summary>
 [Collection("Database")]
 public class MemberWalletJobTests
 {
@@ -129,22 +129,6 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J33_KioskTransfersBalanceToAnotherMember()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        using var kiosk = await MemberAtPcAsync(server, admin, 1, "demo", "demo123");
-        int bob = server.Db.AddMember(new Member { Username = "bob" }, "pw");
-
-        // as ClientService.TransferBalanceAsync sends it
-        await kiosk.SendAsync(MessageType.TransferBalance, new { Password = "demo123", DestUsername = "bob", Amount = 1000m });
-        var result = await kiosk.ExpectAsync(MessageType.TransferBalanceResult);
-        Assert.True((bool)result["Success"]!, (string?)result["Message"]);
-        Assert.Equal(49000m, (decimal)result["NewBalance"]!);
-        Assert.Equal(1000m, server.Db.GetMemberBalance(bob));
-    }
-
-    [Fact]
     public async Task J34_ProductsAreSoldToAMemberAndToAGuest_StockFollows()
     {
         using var server = new ServerHarness();
@@ -165,29 +149,6 @@ public class MemberWalletJobTests
         await Ok(admin);
         await admin.ExpectAsync(MessageType.ProductStockUpdate, s => (int)s["NewStock"]! == 91);
         Assert.Equal(91, server.Db.GetProductStock(Pepsi));
-    }
-
-    [Fact]
-    public async Task J35_KioskOrderIsAcceptedOrDeclined_ThePcHearsIt()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        using var kiosk = await MemberAtPcAsync(server, admin, 1, "demo", "demo123");
-
-        int accepted = await OrderAsync(admin, kiosk);
-        await admin.SendAsync(MessageType.AcceptProductRequest, new { RequestId = accepted, PaymentMethodId = 0 });
-        await Ok(admin);
-        Assert.True((bool)(await kiosk.ExpectAsync(MessageType.ProductRequestResult))["accepted"]!);
-
-        int declined = await OrderAsync(admin, kiosk);
-        await admin.SendAsync(MessageType.DeclineProductRequest, new { RequestId = declined });
-        await Ok(admin);
-        Assert.False((bool)(await kiosk.ExpectAsync(MessageType.ProductRequestResult))["accepted"]!);
-
-        var stored = server.Db.GetProductRequests(false);
-        Assert.Equal(ProductRequestStatus.Accepted, stored.Single(r => r.Id == accepted).Status);
-        Assert.Equal(ProductRequestStatus.Declined, stored.Single(r => r.Id == declined).Status);
-        Assert.Equal(99, server.Db.GetProductStock(Pepsi));
     }
 
     [Fact]
@@ -256,11 +217,7 @@ public class MemberWalletJobTests
 
     // ── helpers ──
 
-    private static async Task<JToken> Ok(Peer admin)
-    {
-        var reply = await admin.ExpectAsync(MessageType.Success, null);
-        return reply;
-    }
+    private static Task<JToken> Ok(Peer admin) => admin.ExpectAsync(MessageType.Success);
 
     /// <summary>A kiosk on this PC with the member logged in (LoginRequest as ClientService.LoginAsync sends it).</summary>
     internal static async Task<Peer> MemberAtPcAsync(ServerHarness server, Peer admin, int pc, string username, string password)
@@ -279,14 +236,5 @@ public class MemberWalletJobTests
         int id = db.CreateSession(new Session { ComputerId = 2, ComputerNumber = 2, MemberId = memberId, MemberName = name, Type = SessionType.Member, StartTime = DateTime.Now.AddHours(-1), RatePerHour = cost });
         db.EndSession(id, 60, cost, 0m);
         return id;
-    }
-
-    private static async Task<int> OrderAsync(Peer admin, Peer kiosk)
-    {
-        // as the kiosk's MainViewModel fills the request for ClientService.RequestProductAsync
-        await kiosk.SendAsync(MessageType.RequestProduct, new ProductRequest { ProductId = Pepsi, ProductName = "Pepsi", Quantity = 1, UnitPrice = 30000m, ComputerNumber = 1 });
-        var notice = await admin.ExpectAsync(MessageType.ProductRequestNotify);
-        await kiosk.ExpectAsync(MessageType.ProductRequestResult, r => r["Success"]?.Type == JTokenType.Null);
-        return (int)notice["Id"]!;
     }
 }

@@ -1,31 +1,14 @@
-using System.Security.Cryptography;
-using Newtonsoft.Json.Linq;
-using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J39–J49: each is sent with the payload the Admin's AdminService or the kiosk's ClientService builds.</summary>
+/// <summary>Jobs J39–J44: each is sent with the payload the Admin's AdminService builds (the kiosk's J43, J45–J49 run through ClientService in KioskFeatureTests).</summary>
 [Collection("Database")]
 public class OfferBookingJobTests
 {
     private static int AddMember(ServerHarness server, string username, decimal balance = 0) =>
         server.Db.AddMember(new Member { Username = username, FullName = username, Balance = balance }, "pw");
-
-    /// <summary>A kiosk for the PC with the member logged in, as the Client's LoginAsync sends it.</summary>
-    private static async Task<Peer> KioskWithMemberAsync(ServerHarness server, int pc, string username)
-    {
-        var kiosk = await server.KioskAsync(pc);
-        await kiosk.ExpectAsync(MessageType.ClientFeatureFlagsUpdate);
-        await kiosk.SendAsync(MessageType.LoginRequest, new { Username = username, Password = "pw" });
-        var reply = (JObject)await kiosk.ExpectAsync(MessageType.LoginResponse);
-        Assert.True((bool)reply.GetValue("Success", StringComparison.OrdinalIgnoreCase)!);
-        return kiosk;
-    }
-
-    private static int OfferPackage(ServerHarness server, string name, OfferType type, decimal amount = 0, decimal percent = 0) =>
-        server.Db.AddOfferPackage(new OfferPackage { Name = name, Type = type, AmountValue = amount, PercentValue = percent });
 
     [Fact]
     public async Task J39_FinancialCorrections_PayDateTopUpProductAndTimeCreditVoids()
@@ -136,28 +119,6 @@ public class OfferBookingJobTests
     }
 
     [Fact]
-    public async Task J43_KioskGiftsOffer_AdminApproves()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        int giver = AddMember(server, "gina");
-        int taker = AddMember(server, "tom");
-        int package = OfferPackage(server, "Half off", OfferType.Discount, percent: 50);
-        int offer = server.Db.AssignOfferToMember(giver, package);
-        using var kiosk = await server.KioskAsync(1);
-
-        await kiosk.SendAsync(MessageType.GetMemberOffers, new { MemberId = giver });
-        Assert.Equal(offer, (int)Assert.Single(await kiosk.ExpectAsync(MessageType.MemberOfferList))["Id"]!);
-        await kiosk.SendAsync(MessageType.SubmitGiftRequest, new { FromMemberId = giver, ToUsername = "tom", OfferPackageId = package });
-        await kiosk.ExpectAsync(MessageType.Success);
-        var notify = await admin.ExpectAsync(MessageType.GiftRequestNotify);
-
-        await admin.SendAsync(MessageType.ApproveGiftRequest, new { GiftRequestId = (int)notify["Id"]! });
-        Assert.Empty(await admin.ExpectAsync(MessageType.GiftRequestList));
-        Assert.Equal(taker, server.Db.GetMemberOfferById(offer)!.MemberId);
-    }
-
-    [Fact]
     public async Task J44_Bookings_AddEditCancelWithLogs()
     {
         using var server = new ServerHarness();
@@ -180,119 +141,5 @@ public class OfferBookingJobTests
         await admin.SendAsync(MessageType.GetBookingLogs, new { BookingId = id });
         var logs = await admin.ExpectAsync(MessageType.BookingLogList);
         Assert.Equal(new[] { "created", "edited", "cancelled" }, logs.Select(l => (string)l["ActionType"]!));
-    }
-
-    [Fact]
-    public async Task J45_KioskSeatRequest_AdminDecisionReachesKiosk()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        int member = AddMember(server, "sam");
-        using var kiosk = await server.KioskAsync(4);
-        var start = DateTime.Now.AddDays(1);
-
-        await kiosk.SendAsync(MessageType.ClientBookingRequest, new
-        {
-            MemberId = member, MemberName = "sam", ComputerNumbers = string.Join(",", new List<int> { 4, 5 }),
-            StartTime = start.ToString("o"), EndTime = start.AddHours(1).ToString("o"), Notes = (string?)"window seat"
-        });
-        var request = await admin.ExpectAsync(MessageType.ClientBookingRequest);
-        Assert.Equal(4, (int)request["ComputerNumber"]!);
-
-        await admin.SendAsync(MessageType.ClientBookingDecision, new { RequestId = (int)request["Id"]!, Approved = true, AdminNote = "see you" });
-        var decision = await kiosk.ExpectAsync(MessageType.ClientBookingDecision);
-        Assert.True((bool)decision["Approved"]!);
-        Assert.Equal("see you", (string?)decision["AdminNote"]);
-        Assert.Equal("Approved", server.Db.GetClientBookingRequest((int)request["Id"]!)!.Status);
-    }
-
-    [Fact]
-    public async Task J46_KioskHelpRequestAndMessageReply_ReachAdmin()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        using var kiosk = await server.KioskAsync(2);
-
-        await kiosk.SendAsync(MessageType.HelpRequest, new { ComputerNumber = 2, MemberName = "ana", Message = (string?)"mouse broken" });
-        var help = await admin.ExpectAsync(MessageType.HelpRequestAlert);
-        Assert.Equal("mouse broken", (string?)help["Message"]);
-
-        await kiosk.SendAsync(MessageType.MessageReply, new { ComputerNumber = 2, MemberName = "ana", ReplyText = "thanks" });
-        var reply = await admin.ExpectAsync(MessageType.MessageReply);
-        Assert.Equal("thanks", (string?)reply["ReplyText"]);
-    }
-
-    [Fact]
-    public async Task J47_KioskCommunityFeatures()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        int member = AddMember(server, "kim", 1000);
-        using var kiosk = await KioskWithMemberAsync(server, 1, "kim");
-
-        await kiosk.SendAsync(MessageType.GetLeaderboard, new { Period = (int)LeaderboardPeriod.Monthly, AppId = (int?)null });
-        await kiosk.ExpectAsync(MessageType.LeaderboardData, d => (int)d["Period"]! == (int)LeaderboardPeriod.Monthly);
-        await kiosk.SendAsync(MessageType.GetMilestoneProgress, new { MemberId = member });
-        await kiosk.ExpectAsync(MessageType.MilestoneProgressData);
-        await kiosk.SendAsync(MessageType.GetMemberTransactions, new { MemberId = member });
-        await kiosk.ExpectAsync(MessageType.MemberTransactionList);
-
-        await kiosk.SendAsync(MessageType.SubmitGameWish, new { MemberId = member, MemberName = "kim", GameName = "Factorio", Notes = (string?)null });
-        Assert.Equal("Factorio", (string?)(await admin.ExpectAsync(MessageType.GameWishAlert))["GameName"]);
-        await kiosk.SendAsync(MessageType.SetLeaderboardOptOut, new { MemberId = member, OptOut = true });
-        await kiosk.SendAsync(MessageType.SetMemberAccentColor, new { MemberId = member, AccentColor = "#FF8800" });
-        await kiosk.SendAsync(MessageType.AcceptRules, new { MemberId = member });
-        await kiosk.SendAsync(MessageType.GetOnlineMembers, new { });
-        var online = await kiosk.ExpectAsync(MessageType.OnlineMemberList);
-        Assert.Contains(online, o => (int)o["ComputerNumber"]! == 1);
-
-        var saved = server.Db.GetMemberById(member);
-        Assert.True(saved.LeaderboardOptOut);
-        Assert.Equal("#FF8800", saved.AccentColor);
-        Assert.True(saved.RulesAccepted);
-    }
-
-    [Fact]
-    public async Task J48_KioskThemeImageAndAppIcon()
-    {
-        using var server = new ServerHarness();
-        var image = RandomNumberGenerator.GetBytes(400_000);
-        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(AppPaths.ServerData, "BackgroundImages")).FullName, "bg.jpg"), image);
-        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(AppPaths.ServerData, "AppImages")).FullName, "7.png"), new byte[] { 1, 2, 3 });
-        using var kiosk = await server.KioskAsync(3);
-
-        await kiosk.SendAsync(MessageType.RequestBackgroundImage, new { FileName = "bg.jpg" });
-        var first = await kiosk.ExpectAsync(MessageType.BackgroundImageChunk, c => (int)c["ChunkIndex"]! == 0);
-        var second = await kiosk.ExpectAsync(MessageType.BackgroundImageChunk, c => (int)c["ChunkIndex"]! == 1);
-        Assert.Equal(2, (int)first["TotalChunks"]!);
-        Assert.Equal(image, Convert.FromBase64String((string)first["Data"]!).Concat(Convert.FromBase64String((string)second["Data"]!)));
-
-        await kiosk.SendAsync(MessageType.GetAppImage, new { AppId = 7, Sidebar = false });
-        var icon = await kiosk.ExpectAsync(MessageType.AppImageData);
-        Assert.Equal(".png", (string?)icon["Extension"]);
-        Assert.Equal(new byte[] { 1, 2, 3 }, Convert.FromBase64String((string)icon["Data"]!));
-    }
-
-    [Fact]
-    public async Task J49_PersonalFiles_UploadThenDownload()
-    {
-        using var server = new ServerHarness();
-        AddMember(server, "pia", 1000);
-        using var kiosk = await KioskWithMemberAsync(server, 2, "pia");
-        var bytes = RandomNumberGenerator.GetBytes(1000);
-        string checksum = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-
-        await kiosk.SendAsync(MessageType.PersonalFileUploadBegin, new { ConfigName = "Saves", FileSize = (long)bytes.Length, Checksum = checksum });
-        await kiosk.SendAsync(MessageType.PersonalFileUploadChunk, new PersonalFileChunk
-        {
-            ConfigName = "Saves", ChunkIndex = 0, TotalChunks = 1, TotalSize = bytes.Length, Checksum = checksum, Data = Convert.ToBase64String(bytes)
-        });
-        Assert.True((bool)(await kiosk.ExpectAsync(MessageType.PersonalFileUploadComplete))["Ok"]!);
-
-        await kiosk.SendAsync(MessageType.PersonalFileDownloadRequest, new { ConfigName = "Saves" });
-        var begin = await kiosk.ExpectAsync(MessageType.PersonalFileDownloadBegin);
-        Assert.Equal(checksum, (string?)begin["Checksum"]);
-        var chunk = await kiosk.ExpectAsync(MessageType.PersonalFileDownloadChunk);
-        Assert.Equal(bytes, Convert.FromBase64String((string)chunk["Data"]!));
     }
 }

@@ -4,7 +4,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J15–J27: session tick, move, player count, time credit, resume, offline sessions and PC control.</summary>
+/// <summary>Jobs J15–J27: session tick, move, player count, time credit, resume and PC control (J20, offline sessions, runs through ClientService in KioskJobTests).</summary>
 [Collection("Database")]
 public class PcControlJobTests
 {
@@ -111,25 +111,6 @@ public class PcControlJobTests
         Assert.InRange((int)started["RemainingSeconds"]!, 1700, 1800);
         var resumed = Assert.Single(server.Db.GetOpenSessions());
         Assert.Equal((session.Id, 2), (resumed.Id, resumed.ComputerNumber));
-    }
-
-    [Fact]
-    public async Task J20_LocalSessionCountsDownThenIsReported()
-    {
-        using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1);
-
-        await k[0].SendAsync(MessageType.NotifyLocalSession, new { SessionType = "Prepaid", TimeRemainingSeconds = 2, ElapsedSeconds = 0, SessionStart = DateTime.Now.ToString("o") });
-        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.InUse);
-        await k[0].ExpectAsync(MessageType.SessionStopped);
-        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.Free);
-
-        await k[0].SendAsync(MessageType.OfflineSessionReport, new { SessionId = -1, OfflineSeconds = 120, WasLogout = true, EndTime = DateTime.Now.ToString("o") });
-        await k[0].ExpectAsync(MessageType.OfflineReportAck);
-        var ended = await admin.ExpectAsync(MessageType.SessionEndedNotify);
-        var row = server.Db.GetSession((int)ended["SessionId"]!)!;
-        Assert.Equal((1, 2), (row.ComputerNumber, row.UsedMinutes));
-        Assert.NotNull(row.EndTime);
     }
 
     [Fact]

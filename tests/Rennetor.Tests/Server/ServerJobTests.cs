@@ -19,20 +19,6 @@ public class ServerJobTests
     }
 
     [Fact]
-    public async Task J3_KioskConnectsAndGetsPushes_UnknownPcIsRefused()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        using var kiosk = await server.KioskAsync(1);
-        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && (bool)c["IsConnected"]!);
-        await kiosk.ExpectAsync(MessageType.ClientFeatureFlagsUpdate);
-
-        using var stranger = await server.KioskAsync(999);
-        var refusal = await stranger.ExpectAsync(MessageType.ComputerLocked);
-        Assert.Equal("notfound", (string?)refusal["reason"]);
-    }
-
-    [Fact]
     public async Task J9_J14_TimedPrepaidStartsAndStops()
     {
         using var server = new ServerHarness();
