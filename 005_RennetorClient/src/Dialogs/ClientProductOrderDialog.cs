@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using Rennetor.Client.Services;
 using Rennetor.Shared.Helpers;
@@ -16,42 +15,23 @@ namespace Rennetor.Client.Dialogs;
 /// Orders products to the seat: a quantity per product, then one request per ordered product for
 /// staff to accept or decline.
 /// </summary>
-public class ClientProductOrderDialog : Window
+public class ClientProductOrderDialog : CardDialog
 {
     public ClientProductOrderDialog(List<Product> products, string currencyCode, int? sessionId, int computerNumber,
                                     Func<ProductRequest, Task> submit)
+        : base(440, "Order Products", "Your order will be sent to staff for approval.")
     {
-        Width = 440; SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        Owner = Application.Current?.MainWindow;
-
-        var panel = new StackPanel { Margin = new Thickness(28) };
-        panel.Children.Add(new TextBlock { Text = "Order Products", Foreground = Brushes2.B("Accent1"), FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) });
-        panel.Children.Add(new TextBlock { Text = "Your order will be sent to staff for approval.", Foreground = Brushes2.B("TextMid"), FontSize = 11, Margin = new Thickness(0, 0, 0, 16) });
-
         var quantities = new Dictionary<Product, int>();
         var total = new TextBlock { Foreground = Brushes.White, FontSize = 13, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 12) };
         void UpdateTotal() => total.Text = "Total: " + MoneyFormatter.Format(quantities.Sum(q => q.Key.Price * q.Value), currencyCode);
 
-        var list = new StackPanel();
-        if (products.Count == 0)
-            list.Children.Add(new TextBlock { Text = "No products available.", Foreground = Brushes2.B("TextMid"), FontSize = 12 });
+        var list = AddList(360, products.Count == 0 ? "No products available." : null, 12);
         foreach (var p in products)
         {
             quantities[p] = 0;
-            var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
             var label = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             label.Children.Add(new TextBlock { Text = p.Name, Foreground = Brushes.White, FontSize = 13 });
             label.Children.Add(new TextBlock { Text = MoneyFormatter.Format(p.Price, currencyCode), Foreground = Brushes2.B("TextMid"), FontSize = 11 });
-            row.Children.Add(label);
 
             var qty = new TextBlock { Text = "0", Foreground = Brushes.White, FontSize = 13, Width = 28, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             var minus = DialogButtons.Ghost("−", 10, 4);
@@ -65,31 +45,18 @@ public class ClientProductOrderDialog : Window
             stepper.Children.Add(minus);
             stepper.Children.Add(qty);
             stepper.Children.Add(plus);
-            Grid.SetColumn(stepper, 1);
-            row.Children.Add(stepper);
-            list.Children.Add(row);
+            list.Children.Add(TwoColumns(label, stepper, 8));
         }
-        panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 12) });
         UpdateTotal();
-        panel.Children.Add(total);
+        Body.Children.Add(total);
 
-        var status = new TextBlock { FontSize = 11, Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed };
-        panel.Children.Add(status);
-
-        var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        var cancel = DialogButtons.Ghost("Cancel");
-        cancel.Margin = new Thickness(0, 0, 8, 0);
-        cancel.Click += (_, _) => Close();
-        var order = DialogButtons.Primary("Order");
+        var order = AddActionButtons("Order");
         order.Click += async (_, _) =>
         {
             var ordered = quantities.Where(q => q.Value > 0).ToList();
             if (ordered.Count == 0)
             {
-                status.Text = "Choose at least one product.";
-                status.Foreground = Brushes2.B("Danger");
-                status.Visibility = Visibility.Visible;
-                return;
+                ShowStatus("Choose at least one product.", false); return;
             }
             order.IsEnabled = false;
             // The request carries what the view model's single-product order fills in.
@@ -103,24 +70,9 @@ public class ClientProductOrderDialog : Window
                     SessionId      = sessionId,
                     ComputerNumber = computerNumber
                 });
-            status.Text = "Order sent. Waiting for admin approval.";
-            status.Foreground = Brushes2.B("Success");
-            status.Visibility = Visibility.Visible;
+            ShowStatus("Order sent. Waiting for admin approval.", true);
             await Task.Delay(900);
             Close();
         };
-        btns.Children.Add(cancel);
-        btns.Children.Add(order);
-        panel.Children.Add(btns);
-
-        Content = new Border
-        {
-            Background = Brushes2.B("SurfaceCard"),
-            BorderBrush = Brushes2.B("Accent1"),
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(14),
-            Child = panel
-        };
-        KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
     }
 }

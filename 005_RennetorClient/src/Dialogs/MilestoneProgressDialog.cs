@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using Rennetor.Client.Services;
 using Rennetor.Shared.Models;
@@ -11,28 +10,12 @@ namespace Rennetor.Client.Dialogs;
 /// <summary>
 /// The member's totals and each milestone's progress towards its threshold.
 /// </summary>
-public class MilestoneProgressDialog : Window
+public class MilestoneProgressDialog : CardDialog
 {
     public MilestoneProgressDialog(MilestoneProgressInfo info)
+        : base(440, "Milestones", $"{info.MilestonesEarned} earned  ·  {info.TotalMinutes / 60}h {info.TotalMinutes % 60}m played  ·  {info.TotalSpent:N0} spent")
     {
-        Width = 440; SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        Owner = Application.Current?.MainWindow;
-
-        var panel = new StackPanel { Margin = new Thickness(28) };
-        panel.Children.Add(new TextBlock { Text = "Milestones", Foreground = Brushes2.B("Accent1"), FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) });
-        panel.Children.Add(new TextBlock
-        {
-            Text = $"{info.MilestonesEarned} earned  ·  {info.TotalMinutes / 60}h {info.TotalMinutes % 60}m played  ·  {info.TotalSpent:N0} spent",
-            Foreground = Brushes2.B("TextMid"), FontSize = 11, Margin = new Thickness(0, 0, 0, 16)
-        });
-
-        var list = new StackPanel();
+        var list = AddList(420);
         foreach (var m in info.Milestones)
         {
             var row = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
@@ -52,21 +35,6 @@ public class MilestoneProgressDialog : Window
             row.Children.Add(new TextBlock { Text = $"{m.CurrentValue:N0} / {m.Threshold:N0}", Foreground = Brushes2.B("TextMid"), FontSize = 10 });
             list.Children.Add(row);
         }
-        panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 16) });
-
-        var close = DialogButtons.Primary("Close");
-        close.HorizontalAlignment = HorizontalAlignment.Right;
-        close.Click += (_, _) => Close();
-        panel.Children.Add(close);
-
-        Content = new Border
-        {
-            Background = Brushes2.B("SurfaceCard"),
-            BorderBrush = Brushes2.B("Accent1"),
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(14),
-            Child = panel
-        };
-        KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
+        AddCloseButton();
     }
 }

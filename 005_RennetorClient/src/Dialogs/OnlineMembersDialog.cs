@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using Rennetor.Client.Services;
 using Rennetor.Shared.Models;
@@ -11,25 +10,11 @@ namespace Rennetor.Client.Dialogs;
 /// <summary>
 /// Who is playing where: one row per member in a session, with the app they run when known.
 /// </summary>
-public class OnlineMembersDialog : Window
+public class OnlineMembersDialog : CardDialog
 {
-    public OnlineMembersDialog(List<OnlineMemberInfo> members)
+    public OnlineMembersDialog(List<OnlineMemberInfo> members) : base(420, "Online Members")
     {
-        Width = 420; SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        Owner = Application.Current?.MainWindow;
-
-        var panel = new StackPanel { Margin = new Thickness(28) };
-        panel.Children.Add(new TextBlock { Text = "Online Members", Foreground = Brushes2.B("Accent1"), FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 16) });
-
-        var list = new StackPanel();
-        if (members.Count == 0)
-            list.Children.Add(new TextBlock { Text = "Nobody else is online.", Foreground = Brushes2.B("TextMid"), FontSize = 12 });
+        var list = AddList(360, members.Count == 0 ? "Nobody else is online." : null);
         foreach (var m in members)
         {
             var row = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -43,21 +28,6 @@ public class OnlineMembersDialog : Window
             });
             list.Children.Add(row);
         }
-        panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 16) });
-
-        var close = DialogButtons.Primary("Close");
-        close.HorizontalAlignment = HorizontalAlignment.Right;
-        close.Click += (_, _) => Close();
-        panel.Children.Add(close);
-
-        Content = new Border
-        {
-            Background = Brushes2.B("SurfaceCard"),
-            BorderBrush = Brushes2.B("Accent1"),
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(14),
-            Child = panel
-        };
-        KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
+        AddCloseButton();
     }
 }

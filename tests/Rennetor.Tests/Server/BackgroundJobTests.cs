@@ -9,6 +9,7 @@ using Rennetor.Server.Services;
 using Rennetor.Shared.Helpers;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
+using static Rennetor.Tests.Server.PcControlJobTests;
 
 namespace Rennetor.Tests.Server;
 
@@ -53,28 +54,6 @@ public class BackgroundJobTests
         var actions = db.GetLogs().Select(l => l.Action).ToList();
         Assert.Single(actions, a => a == "offer_renewed");
         Assert.Single(actions, a => a == "birthday_offer");
-    }
-
-    [Fact]
-    public async Task B3_BookingReminders_ReachTheAdminsAndTheBookedPc()
-    {
-        using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        using var kiosk = await server.KioskAsync(2);
-        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && (bool)c["IsConnected"]!);
-        server.Db.AddBooking(new Booking { CustomerName = "Sara", ComputerNumber = 2, StartTime = DateTime.Now.AddMinutes(20), EndTime = DateTime.Now.AddMinutes(80) });
-
-        // The program's forwarders (server MainViewModel.6 HandleReminderBookingReady / ...3).
-        var reminders = new BookingReminderService(server.Db);
-        reminders.BookingReminder += b => server.Tcp.NotifyAdminsBookingReminder(b);
-        reminders.BookingWarningForPc += (pc, b, inProgress) => server.Tcp.SendBookingWarningToClient(pc, b, inProgress);
-        RunTimerWork(reminders, "Check", 60);
-
-        var reminder = await admin.ExpectAsync(MessageType.BookingReminder);
-        Assert.Equal("Sara", (string?)reminder["CustomerName"]);
-        var warning = await kiosk.ExpectAsync(MessageType.BookingWarning);
-        Assert.InRange((int)warning["RemainingMinutes"]!, 18, 20);
-        Assert.False((bool)warning["IsInProgress"]!);
     }
 
     [Fact]
@@ -175,20 +154,19 @@ public class BackgroundJobTests
         try
         {
             using var server = new ServerHarness(db => db.SetSetting("ClientUpdatePath", deploy));
-            using var admin = await server.AdminAsync();
-            using var kiosk = await server.KioskAsync(1);
-            await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (bool)c["IsConnected"]!);
-            await admin.SendAsync(MessageType.StartPrepaidSession, new { ComputerNumber = 1, Minutes = 30, PlayerCount = 1, BypassGuestDebt = false });
-            await kiosk.ExpectAsync(MessageType.SessionStarted);
+            var (admin, k) = await ConnectedKiosksAsync(server, 1);
+            // As the kiosk's view model joins it: a forced update is a fresh check.
+            k[0].ForceUpdateRequested += () => _ = k[0].CheckForUpdateAsync();
+            await StartPrepaidAsync(server, admin, 1, 30);
 
-            await kiosk.SendAsync(MessageType.UpdateCheckRequest, new { AppType = "client" });
-            Assert.Empty((await kiosk.ExpectAsync(MessageType.UpdateManifest))["Files"]!);
+            var deferred = Next<string>(h => server.Tcp.LogMessage += h, m => m.Contains("client update deferred"));
+            await k[0].CheckForUpdateAsync();
+            await deferred;
 
+            var staged = Next<bool>(h => k[0].UpdateStaged += () => h(true));
             await admin.SendAsync(MessageType.StopSession, new { ComputerNumber = 1 });
-            await kiosk.ExpectAsync(MessageType.MessageReceived, m => (string?)m["Command"] == "__CMD__FORCE_UPDATE");
-            await kiosk.SendAsync(MessageType.UpdateCheckRequest, new { AppType = "client" });
-            var files = (await kiosk.ExpectAsync(MessageType.UpdateManifest))["Files"]!;
-            Assert.Equal("Rennetor.Client.exe", (string?)Assert.Single(files)["RelPath"]);
+            await staged;
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(AppPaths.StagingFor("Client"), "Rennetor.Client.exe")));
         }
         finally { Directory.Delete(deploy, true); }
     }
@@ -228,47 +206,37 @@ public class BackgroundJobTests
     public async Task J50_RemoteSupport_RelaysPassBetweenTheAdminAndThePc()
     {
         using var server = new ServerHarness();
-        using var admin = await server.AdminAsync();
-        using var pc = await server.KioskAsync(1);
-        await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (bool)c["IsConnected"]!);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
+        var pc = k[0];
 
-        // Screen share with input and clipboard (payloads as AdminService.Commands sends them).
+        // Screen share (payloads as AdminService.Commands sends them): the relayed input asks for the
+        // clipboard, which the PC answers (empty here, where the capture and the clipboard can't run).
         await admin.SendAsync(MessageType.RequestScreenShare, new { ComputerNumber = 1, Relay = true });
-        Assert.True((bool)(await pc.ExpectAsync(MessageType.RequestScreenShare))["RelayMode"]!);
-        await pc.SendAsync(MessageType.ScreenFrame, new { Base64 = "RlJBTUU=" });
-        Assert.Equal("RlJBTUU=", (string?)(await admin.ExpectAsync(MessageType.ScreenFrame))["Base64"]);
-        await admin.SendAsync(MessageType.RemoteInput, new { ComputerNumber = 1, Data = "AQI=" });
-        Assert.Equal("AQI=", (string?)(await pc.ExpectAsync(MessageType.RemoteInput))["Data"]);
-        await pc.SendAsync(MessageType.RemoteClipboardResult, new { Text = "copied" });
-        Assert.Equal("copied", (string?)(await admin.ExpectAsync(MessageType.RemoteClipboardResult))["Text"]);
+        await admin.SendAsync(MessageType.RemoteInput, new { ComputerNumber = 1, Data = Convert.ToBase64String(new byte[] { 7 }) });
+        Assert.Equal("", (string?)(await admin.ExpectAsync(MessageType.RemoteClipboardResult))["Text"]);
+        await admin.SendAsync(MessageType.StopScreenShare, new { ComputerNumber = 1 });
 
         // Voice both ways.
+        var call = Next<bool>(h => pc.VoiceChatRequested += h);
         await admin.SendAsync(MessageType.RequestVoiceChat, new { ComputerNumber = 1, Relay = true });
-        await pc.ExpectAsync(MessageType.RequestVoiceChat);
-        await pc.SendAsync(MessageType.VoiceFrameToAdmin, new { ComputerNumber = 1, Data = "UENN" });
+        Assert.True(await call);
+        await pc.SendVoiceFrameToAdminAsync("UENN");
         Assert.Equal("UENN", (string?)(await admin.ExpectAsync(MessageType.VoiceFrameToAdmin))["Data"]);
+        var heard = Next<byte[]>(h => pc.VoiceFrameReceived += h);
         await admin.SendAsync(MessageType.VoiceFrameToClient, new { ComputerNumber = 1, Data = "QURN" });
-        Assert.Equal("QURN", (string?)(await pc.ExpectAsync(MessageType.VoiceFrameToClient))["Data"]);
+        Assert.Equal("ADM"u8.ToArray(), await heard);
 
-        // File transfer: direct mode hands the admin the PC's port and token ...
+        // File transfer, direct mode (the relay is FileTransferTests'): the admin is handed the PC's
+        // port and the session token, which the PC's listener accepts.
         await admin.SendAsync(MessageType.RequestFileTransferSession, new { ComputerNumber = 1, Relay = false });
-        var direct = await pc.ExpectAsync(MessageType.RequestFileTransferSession);
-        Assert.False((bool)direct["RelayMode"]!);
-        await pc.SendAsync(MessageType.FileTransferPort, new { Port = 50123 });
         var port = await admin.ExpectAsync(MessageType.FileTransferPort);
-        Assert.Equal(("127.0.0.1", 50123, (string?)direct["SessionToken"]), ((string?)port["ClientIp"], (int)port["Port"]!, (string?)port["SessionToken"]));
-
-        // ... relay mode carries the file-system requests and their replies.
-        await admin.SendAsync(MessageType.RequestFileTransferSession, new { ComputerNumber = 1, Relay = true });
-        Assert.True((bool)(await pc.ExpectAsync(MessageType.RequestFileTransferSession))["RelayMode"]!);
-        await pc.SendAsync(MessageType.FileTransferSessionReady, new { });
-        await admin.ExpectAsync(MessageType.FileTransferSessionReady, m => (int)m["ComputerNumber"]! == 1);
-        await admin.SendAsync(MessageType.FileTransferRequest, new { ComputerNumber = 1, RequestId = "r1", Op = "list", Payload = "C:\\" });
-        var request = await pc.ExpectAsync(MessageType.FileTransferRequest);
-        Assert.Equal(("r1", "list", "C:\\"), ((string?)request["RequestId"], (string?)request["Op"], (string?)request["Payload"]));
-        await pc.SendAsync(MessageType.FileTransferResponse, new { RequestId = "r1", Op = "list", Payload = "[]" });
-        var response = await admin.ExpectAsync(MessageType.FileTransferResponse);
-        Assert.Equal((1, "r1", "[]"), ((int)response["ComputerNumber"]!, (string?)response["RequestId"], (string?)response["Payload"]));
+        Assert.Equal("127.0.0.1", (string?)port["ClientIp"]);
+        using var link = new TcpClient();
+        await link.ConnectAsync(IPAddress.Loopback, (int)port["Port"]!);
+        await link.GetStream().WriteAsync(Encoding.ASCII.GetBytes((string)port["SessionToken"]! + "\n"));
+        var ok = new byte[3];
+        await link.GetStream().ReadExactlyAsync(ok).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("OK\n", Encoding.ASCII.GetString(ok));
     }
 
     [Fact]

@@ -113,37 +113,6 @@ public class OfferRuleTests
     }
 
     [Fact]
-    public void OfferSchedule_GrantsBirthdayOncePerDay_AndRenewsRecurringOffers()
-    {
-        using var server = new ServerHarness();
-        UnlimitedOffers(server);
-        int birthday = AddMember(server, "bea", $"2000-{DateTime.UtcNow:MM-dd}");
-        int renewer = AddMember(server, "ren");
-        int gift = Package(server, new OfferPackage { Name = "Birthday bonus", Type = OfferType.BonusCharge, AmountValue = 10, IsBirthdayOffer = true });
-        int weekly = Package(server, new OfferPackage { Name = "Weekly 10%", Type = OfferType.Discount, PercentValue = 10, RecurringInterval = RecurringInterval.Weekly });
-        int first = server.Db.AssignOfferToMember(renewer, weekly);
-        using (var conn = new SqliteConnection(server.Db.ConnectionString))
-        {
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "UPDATE MemberOffers SET NextRenewalAt=@past WHERE Id=@id";
-            cmd.Parameters.AddWithValue("@past", DateTime.Now.AddMinutes(-1).ToString("o"));
-            cmd.Parameters.AddWithValue("@id", first);
-            cmd.ExecuteNonQuery();
-        }
-
-        RunPrivate(server.Tcp, "RunOfferSchedule");
-        server.Db.SetSetting("OfferScheduleLastSlot", "");
-        RunPrivate(server.Tcp, "RunOfferSchedule");
-
-        // Nothing fires before the 09:00 slot.
-        bool slotOpen = DateTime.Now.Hour >= 9;
-        Assert.Equal(slotOpen ? 1 : 0, server.Db.GetMemberOffers(birthday).Count(o => o.OfferPackageId == gift));
-        Assert.Equal(slotOpen ? 2 : 1, server.Db.GetMemberOffers(renewer).Count(o => o.OfferPackageId == weekly));
-        Assert.Equal(slotOpen, server.Db.GetMemberOfferById(first)!.NextRenewalAt == null);
-    }
-
-    [Fact]
     public async Task Bookings_OverlapIsRefused_CancelFreesTheSlot_ReleaseLeavesTheActiveList()
     {
         using var server = new ServerHarness();

@@ -1,10 +1,11 @@
 using Newtonsoft.Json.Linq;
+using Rennetor.Client.Services;
 using Rennetor.Shared.Models;
 using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J15–J27: session tick, move, player count, time credit, resume and PC control (J20, offline sessions, runs through ClientService in KioskJobTests).</summary>
+/// <summary>Jobs J15–J27: session tick, move, player count, time credit, resume and PC control; the kiosk side runs through ClientService except in J23 and J24 (J20, offline sessions, runs through ClientService in KioskJobTests).</summary>
 [Collection("Database")]
 public class PcControlJobTests
 {
@@ -22,6 +23,29 @@ public class PcControlJobTests
         return (admin, kiosks);
     }
 
+    /// <summary>An admin and the kiosk's ClientService for each PC number, the admin having seen each kiosk connect.</summary>
+    internal static async Task<(Peer Admin, ClientService[] Kiosks)> ConnectedKiosksAsync(ServerHarness server, params int[] numbers)
+    {
+        var admin = await server.AdminAsync();
+        var kiosks = new ClientService[numbers.Length];
+        for (int i = 0; i < numbers.Length; i++)
+        {
+            int n = numbers[i];
+            kiosks[i] = new ClientService { ComputerNumber = n };
+            Assert.True(await kiosks[i].ConnectAsync("127.0.0.1", server.Port, null, null, null));
+            await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == n && (bool)c["IsConnected"]!);
+        }
+        return (admin, kiosks);
+    }
+
+    /// <summary>The first value a ClientService (or server) event hands over, and the filter accepts, within five seconds.</summary>
+    internal static Task<T> Next<T>(Action<Action<T>> subscribe, Func<T, bool>? match = null)
+    {
+        var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscribe(v => { if (match == null || match(v)) tcs.TrySetResult(v); });
+        return tcs.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
     internal static async Task<Session> StartPrepaidAsync(ServerHarness server, Peer admin, int number, int minutes)
     {
         await admin.SendAsync(MessageType.StartPrepaidSession, new { ComputerNumber = number, Minutes = minutes, PlayerCount = 1, BypassGuestDebt = false });
@@ -37,16 +61,15 @@ public class PcControlJobTests
     public async Task J15_TickSendsTimeAndReprices()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
+        var time = Next<int>(h => k[0].TimeUpdated += (remaining, _) => h(remaining));
         var session = await StartPrepaidAsync(server, admin, 1, 30);
-
-        await k[0].ExpectAsync(MessageType.SessionCostUpdate);
-        var time = await k[0].ExpectAsync(MessageType.TimeUpdate);
-        Assert.InRange((int)time["TimeRemainingSeconds"]!, 1790, 1800);
+        Assert.InRange(await time, 1790, 1800);
 
         // The sixtieth tick re-prices the session; skip ahead to it rather than wait a minute.
+        var cost = Next<decimal>(h => k[0].SessionCostUpdated += (now, _) => h(now));
         server.Sessions.GetActiveSession(session.ComputerId)!.TickCount = 59;
-        await k[0].ExpectAsync(MessageType.SessionCostUpdate);
+        await cost;
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && c["CurrentEstimatedCost"]!.Type != JTokenType.Null);
     }
 
@@ -54,15 +77,18 @@ public class PcControlJobTests
     public async Task J16_PostpaidSessionMovesToAnotherPc()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1, 2);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1, 2);
+        var started = Next<SessionInfo>(h => k[0].SessionStarted += h);
         await admin.SendAsync(MessageType.StartPostpaidSession, new { ComputerNumber = 1, MemberName = "Guest", MemberId = (int?)null, PlayerCount = 1, BypassGuestDebt = false, Username = (string?)null });
-        await k[0].ExpectAsync(MessageType.SessionStarted);
+        await started;
         var source = Assert.Single(server.Db.GetOpenSessions());
 
+        var stopped = Next<bool>(h => k[0].SessionStopped += () => h(true));
+        var arrived = Next<SessionInfo>(h => k[1].SessionStarted += h);
         await admin.SendAsync(MessageType.MoveSession, new { SourceNumber = 1, TargetNumber = 2, PlayerCount = 0 });
         await admin.ExpectAsync(MessageType.Success);
-        await k[0].ExpectAsync(MessageType.SessionStopped);
-        await k[1].ExpectAsync(MessageType.SessionStarted, s => (string?)s["SessionType"] == "Postpaid");
+        await stopped;
+        Assert.Equal("Postpaid", (await arrived).SessionType);
         var moved = Assert.Single(server.Db.GetOpenSessions());
         Assert.Equal((2, SessionType.Postpaid), (moved.ComputerNumber, moved.Type));
         Assert.NotNull(server.Db.GetSession(source.Id)!.EndTime);
@@ -100,15 +126,15 @@ public class PcControlJobTests
     public async Task J19_EndedSessionResumesOnAnotherPc()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1, 2);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1, 2);
         var session = await StartPrepaidAsync(server, admin, 1, 30);
         await admin.SendAsync(MessageType.StopSession, new { ComputerNumber = 1 });
         await admin.ExpectAsync(MessageType.SessionEndedNotify);
 
+        var started = Next<SessionInfo>(h => k[1].SessionStarted += h);
         await admin.SendAsync(MessageType.ResumeSession, new { SessionId = session.Id, TargetComputerNumber = 2 });
         await admin.ExpectAsync(MessageType.Success);
-        var started = await k[1].ExpectAsync(MessageType.SessionStarted);
-        Assert.InRange((int)started["RemainingSeconds"]!, 1700, 1800);
+        Assert.InRange((await started).TimeRemainingSeconds, 1700, 1800);
         var resumed = Assert.Single(server.Db.GetOpenSessions());
         Assert.Equal((session.Id, 2), (resumed.Id, resumed.ComputerNumber));
     }
@@ -117,14 +143,16 @@ public class PcControlJobTests
     public async Task J21_PcLocksAndUnlocks()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
 
+        var locked = Next<string>(h => k[0].ComputerLocked += h);
         await admin.SendAsync(MessageType.LockComputer, new { ComputerNumber = 1 });
-        await k[0].ExpectAsync(MessageType.ComputerLocked, p => (string?)p["Reason"] == "locked");
+        Assert.Equal("locked", await locked);
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.Locked);
 
+        var unlocked = Next<bool>(h => k[0].ComputerUnlocked += () => h(true));
         await admin.SendAsync(MessageType.UnlockComputer, new { ComputerNumber = 1 });
-        await k[0].ExpectAsync(MessageType.ComputerUnlocked);
+        await unlocked;
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Status"]! == (int)ComputerStatus.Free);
     }
 
@@ -132,21 +160,21 @@ public class PcControlJobTests
     public async Task J22_ReserveAndOutOfOrderAreStored()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1, 2);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1, 2);
 
+        var reasons = Task.WhenAll(Next<string>(h => k[0].ComputerLocked += h), Next<string>(h => k[1].ComputerLocked += h));
         await admin.SendAsync(MessageType.ReserveComputer, new { ComputerNumber = 1 });
-        await k[0].ExpectAsync(MessageType.ComputerLocked, p => (string?)p["Reason"] == "reserved");
         await admin.SendAsync(MessageType.MarkOutOfOrder, new { ComputerNumber = 2 });
-        await k[1].ExpectAsync(MessageType.ComputerLocked, p => (string?)p["Reason"] == "outoforder");
+        Assert.Equal(new[] { "reserved", "outoforder" }, await reasons);
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && (bool)c["IsOutOfOrder"]!);
         var stored = server.Db.GetComputers();
         Assert.True(stored.Single(c => c.Number == 1).IsReserved);
         Assert.True(stored.Single(c => c.Number == 2).IsOutOfOrder);
 
+        var freed = Task.WhenAll(k.Select(kiosk => Next<bool>(h => kiosk.ComputerUnlocked += () => h(true))));
         await admin.SendAsync(MessageType.UnreserveComputer, new { ComputerNumber = 1 });
-        await k[0].ExpectAsync(MessageType.ComputerUnlocked);
         await admin.SendAsync(MessageType.UnmarkOutOfOrder, new { ComputerNumber = 2 });
-        await k[1].ExpectAsync(MessageType.ComputerUnlocked);
+        await freed;
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 2 && !(bool)c["IsOutOfOrder"]! && (int)c["Status"]! == (int)ComputerStatus.Free);
         Assert.DoesNotContain(server.Db.GetComputers(), c => c.IsReserved || c.IsOutOfOrder);
     }
@@ -191,9 +219,9 @@ public class PcControlJobTests
     public async Task J25_SafeShutdownIsToldToAdmins()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
 
-        await k[0].SendAsync(MessageType.SafeShutdown, new { });
+        await k[0].SendSafeShutdownAsync();
         var notice = await admin.ExpectAsync(MessageType.SafeShutdown);
         Assert.Equal(1, (int)notice["ComputerNumber"]!);
     }
@@ -202,9 +230,9 @@ public class PcControlJobTests
     public async Task J26_KioskAdminModeShowsOnTheDashboard()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
 
-        await k[0].SendAsync(MessageType.ClientAdminMode, new { IsAdminMode = true });
+        await k[0].SendAdminModeAsync(true);
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && (bool)c["IsAdminMode"]!);
     }
 
@@ -212,14 +240,14 @@ public class PcControlJobTests
     public async Task J27_TelemetryIsStoredAndShown()
     {
         using var server = new ServerHarness();
-        var (admin, k) = await ConnectedAsync(server, 1);
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
         int ana = Member(server, "ana");
         var session = await StartPrepaidAsync(server, admin, 1, 30);
 
-        await k[0].SendAsync(MessageType.ReportAppLaunch, new { MemberId = ana, MemberUsername = "ana", AppId = 1, AppName = "Game", LaunchTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
-        await k[0].SendAsync(MessageType.ReportAppExit, new { MemberId = ana, AppId = 1, DurationSeconds = 120, ExitTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
-        await k[0].SendAsync(MessageType.UpdateMouseSpeed, new { Speed = 15 });
-        await k[0].SendAsync(MessageType.RunningAppsUpdate, new { Apps = new List<string> { "steam", "discord" } });
+        await k[0].ReportAppLaunchAsync(ana, "ana", 1, "Game");
+        await k[0].ReportAppExitAsync(ana, 1, 120);
+        await k[0].SendMouseSpeedAsync(15);
+        await k[0].ReportRunningAppsAsync(new List<string> { "steam", "discord" });
         await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (string?)c["RunningApps"] == "steam, discord");
 
         Assert.Equal(120, Assert.Single(server.Db.GetLeaderboard(LeaderboardPeriod.AllTime)).TotalSeconds);
