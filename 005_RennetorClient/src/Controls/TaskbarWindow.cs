@@ -36,6 +36,7 @@ namespace Rennetor.Client.Controls
 
             var logout = new Button { Content = "Logout", Padding = new Thickness(12, 2, 12, 2), VerticalAlignment = VerticalAlignment.Center };
             logout.SetBinding(Button.CommandProperty, new Binding("LogoutCommand"));
+            logout.SetBinding(VisibilityProperty, new Binding("HideLogoutButton") { Converter = new Rennetor.Client.InverseBoolToVisConverter() });
             DockPanel.SetDock(logout, Dock.Right);
             bar.Children.Add(logout);
 
