@@ -167,7 +167,8 @@ public partial class MainViewModel : INotifyPropertyChanged
                 }
             }));
 
-        _licenseExpiry.ExpiryReminder += msg => App.Current?.Dispatcher.BeginInvoke((Action)(() => AddLog(msg)));
+        _licenseExpiry.ExpiryReminder += HandleLicenseWarning;
+        Computers.CollectionChanged += OnLimitedDevicesChanged;
         _licenseExpiry.Start();
 
         // Defaults are ensured before station rates are refreshed and before the profile lists
