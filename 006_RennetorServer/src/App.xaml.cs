@@ -146,6 +146,8 @@ public partial class App : Application
                 SplashService.SetProgress(70);
                 PumpUI();
             }
+            // The licence panel's texts were bound before the check ran, so they are raised again.
+            vm.RefreshLicenseDisplay();
 
             // The callback closes the splash only when a prompt is actually shown; otherwise the
             // splash stays up for the remaining steps.

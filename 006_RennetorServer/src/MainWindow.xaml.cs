@@ -78,6 +78,16 @@ public partial class MainWindow : Window
 
     private void Lock_Click(object sender, RoutedEventArgs e) => _vm.Lock();
 
+    /// <summary>Moves the selected device one row up or down; the order is saved for the next start.</summary>
+    private void MoveDeviceUp_Click(object sender, RoutedEventArgs e) => MoveSelectedDevice(-1);
+    private void MoveDeviceDown_Click(object sender, RoutedEventArgs e) => MoveSelectedDevice(1);
+    private void MoveSelectedDevice(int step)
+    {
+        if (_vm.SelectedDevice is not { } pc) return;
+        int i = _vm.Computers.IndexOf(pc);
+        _vm.MoveComputer(i, i + step);
+    }
+
     /// <summary>Opens the licence dialog to activate or renew; the server is not stopped.</summary>
     private void License_Click(object sender, RoutedEventArgs e)
     {

@@ -72,6 +72,7 @@ namespace Rennetor.Admin.Services
                     UserGroupListReceived?.Invoke(msg.GetPayload<List<UserGroup>>()); break;
                 case MessageType.AppCategoryList:
                     AppCategoryListReceived?.Invoke(msg.GetPayload<List<AppCategory>>()); break;
+                case MessageType.AppList: // the server's reply to GetApps
                 case MessageType.ClientAppList:
                     ClientAppListReceived?.Invoke(msg.GetPayload<List<ClientApp>>()); break;
                 case MessageType.TrafficStats:

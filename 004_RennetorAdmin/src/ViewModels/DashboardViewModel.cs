@@ -181,6 +181,8 @@ public class DashboardViewModel : BaseViewModel
         _svc.EmployeeProfileReceived        += _ => OnUi(RefreshActions);
         _svc.CurrencyReceived               += OnCurrency;
         _svc.Disconnected                   += OnDisconnected;
+        // The server ends the call when the PC drops; the local microphone stops with it.
+        _svc.VoiceStopped                   += () => { var v = _voice; _voice = null; if (v is not null) _ = v.StopAsync(); };
 
         // ── single PC ──
         Start30MinCommand    = new AsyncRelayCommand(_ => StartPrepaidAsync(30),  _ => CanStart);

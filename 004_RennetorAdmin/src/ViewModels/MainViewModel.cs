@@ -174,6 +174,7 @@ public class MainViewModel : BaseViewModel
         // The global toasts of the server's Success and Error replies.
         AdminSvc.SuccessMessage            += msg => AdminToast.Show(msg);
         AdminSvc.ErrorMessage              += msg => AdminToast.Show(msg, isError: true);
+        AdminSvc.BookingReminderReceived   += b => AdminToast.Show($"Booking soon: {b.CustomerName} on PC-{b.ComputerNumber:D2} at {b.StartTime:HH:mm}");
 
         DashboardVM.PropertyChanged += (_, e) =>
         {

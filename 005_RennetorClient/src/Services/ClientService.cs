@@ -513,6 +513,8 @@ public partial class ClientService
                 }
             case MessageType.SessionStarted:
                 SessionStarted?.Invoke(ToSession(Obj(msg))); break;
+            // An Admin's stop (StopSessionCore) tells the PC with StopSession.
+            case MessageType.StopSession:
             case MessageType.SessionStopped:
                 SessionStopped?.Invoke(); break;
             case MessageType.TimeUpdate:

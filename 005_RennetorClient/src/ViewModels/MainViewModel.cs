@@ -728,7 +728,7 @@ public class MainViewModel : INotifyPropertyChanged
             OnP(nameof(CanTransferBalance));
             OnP(nameof(CanGiftOffer));
             OnP(nameof(ShowRewardsSection));
-            OnP(nameof(NeedsLocalTick));
+            OnP(nameof(NeedsLocalTick)); OnP(nameof(ShowOfflineBanner));
             OnP(nameof(IsPersonalFilesSyncing));
         }
     }
@@ -2157,7 +2157,7 @@ public class MainViewModel : INotifyPropertyChanged
             _ = PrimeCacheForSplashAsync();
             Dispatch(() =>
             {
-                if (!IsActiveSession && State != ClientState.EmployeePanel && !IsSecretOpen) { DbgLog("ConnectAsync→LockScreen"); State = ClientState.LockScreen; }
+                if (!IsActiveSession && State != ClientState.EmployeePanel && State != ClientState.Locked && !IsSecretOpen) { DbgLog("ConnectAsync→LockScreen"); State = ClientState.LockScreen; }
             });
         }
         else
@@ -2229,7 +2229,7 @@ public class MainViewModel : INotifyPropertyChanged
                         // acceptance.
                         if (_handshakeRejected) return;
                         StopRetryTimer();
-                        if (State != ClientState.EmployeePanel && !IsSecretOpen)
+                        if (State != ClientState.EmployeePanel && State != ClientState.Locked && !IsSecretOpen)
                             State = ClientState.LockScreen;
                     });
                 }
@@ -2270,7 +2270,7 @@ public class MainViewModel : INotifyPropertyChanged
         // Without a session, the member fields are cleared so a reconnect starts from an empty
         // login.
         MemberName = ""; _currentCafeUsername = ""; _timeRemaining = 0; _elapsed = 0; SessionType = "";
-        if (State != ClientState.EmployeePanel && !IsSecretOpen)
+        if (State != ClientState.EmployeePanel && !IsSecretOpen && !_handshakeRejected)
             State = ClientState.Connecting;
         StartRetryTimer();
     }

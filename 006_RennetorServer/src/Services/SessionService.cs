@@ -194,7 +194,7 @@ namespace Rennetor.Server.Services
             var out2 = new List<(int, int, int)>();
             for (int d = 0; d < 7; d++)
             {
-                // Bit d stands for day d in the same Monday-first order that GetRateAt uses. Day 6
+                // Bit d stands for day d in the same Sunday-first order that GetRateAt uses. Day 6
                 // wraps its after-midnight part to day 0.
                 if ((rule.DaysOfWeek & (1 << d)) == 0) continue;
                 // If StartMinute equals EndMinute, this method takes the else branch. That gives
@@ -279,10 +279,10 @@ namespace Rennetor.Server.Services
 
         private static decimal GetRateAt(PricingProfile profile, DateTime dt)
         {
-            // DayOfWeek uses Sunday as 0. Shifting by 6 makes Monday bit 0 and Sunday bit 6.
-            int todayBit = (1 << (((int)dt.DayOfWeek + 6) % 7));
+            // DayOfWeek uses Sunday as 0, as PricingTimeRule.DaysOfWeek does: Sunday bit 0 … Saturday bit 6.
+            int todayBit = (1 << (int)dt.DayOfWeek);
             var yesterday = dt.AddDays(-1);
-            int yestBit = (1 << (((int)yesterday.DayOfWeek + 6) % 7));
+            int yestBit = (1 << (int)yesterday.DayOfWeek);
             // Seconds are ignored here, so a rule boundary is matched to the minute.
             int curMin = dt.Hour * 60 + dt.Minute;
 

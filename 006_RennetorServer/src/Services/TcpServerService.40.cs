@@ -186,7 +186,7 @@ public partial class TcpServerService
         EnableSoundBooking30m        = _db.GetSetting("EnableSoundBooking30m",        "1") == "1",
         EnableSoundBooking10m        = _db.GetSetting("EnableSoundBooking10m",        "1") == "1",
         AutoScreenOffMinutes         = int.TryParse(_db.GetSetting("AutoScreenOffMinutes", "0"), out int _asom) ? _asom : 0,
-        AllowReplyToMessages         = false,
+        AllowReplyToMessages         = _db.GetSetting("AllowReplyToMessages", "0") == "1",
     };
 
     public async System.Threading.Tasks.Task BroadcastNewsAsync(int? computerNumber = null)

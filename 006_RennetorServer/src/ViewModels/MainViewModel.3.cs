@@ -565,6 +565,8 @@ public partial class MainViewModel : INotifyPropertyChanged
         OnChanged(nameof(LicenseCustomerName));
         OnChanged(nameof(LicenseExpiryDisplay));
         OnChanged(nameof(LicenseDevicesDisplay));
+        // CanStart reads the licence status, so the Start button is re-queried with it.
+        StartCommand?.RaiseCanExecuteChanged();
     }
 
     // ----- Device-limit enforcement -----

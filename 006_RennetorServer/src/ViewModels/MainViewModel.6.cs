@@ -130,6 +130,8 @@ public partial class MainViewModel : INotifyPropertyChanged
             _trafficTracker.Start();
             _autoShutdown.Start();
             _backupService.Start();
+            // Start may have taken a catch-up backup, so the list and the last-backup time follow it.
+            RefreshBackupsList();
             IsRunning  = true;
             StatusText = $"Running on Port {Port}";
         }
@@ -153,6 +155,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     {
         Backups.Clear();
         foreach (var b in _backupService.ListBackups()) Backups.Add(b);
+        OnChanged(nameof(LastBackupAtDisplay));
     }
 
     /// <summary>
@@ -432,7 +435,7 @@ public partial class MainViewModel : INotifyPropertyChanged
             if (dt.ResolutionWidth > 0 && dt.ResolutionHeight > 0)
             {
                 var modeJson = System.Text.Json.JsonSerializer.Serialize(
-                    new { W = dt.ResolutionWidth, H = dt.ResolutionHeight, Hz = dt.RefreshRate });
+                    new { width = dt.ResolutionWidth, height = dt.ResolutionHeight, refreshRate = dt.RefreshRate });
                 foreach (var c in Computers.Where(c => (int)c.DeviceType == dt.DeviceTypeInt))
                     _tcpServer.SendCommandToClient(c.Number, "DISPLAYMODE::" + modeJson);
             }
