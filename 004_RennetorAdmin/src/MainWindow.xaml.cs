@@ -535,8 +535,7 @@ namespace Rennetor.Admin
             // the per-PC rates can differ, so the window gets zero and each PC is
             // charged at its own rate below.
             decimal ratePerHour = targets.Count == 1 ? HourlyCost(targets[0]) : 0m;
-            // Time-credit methods are left out because this adds time itself. Only active methods
-            // are offered.
+            // The Balance method is left out. Only active methods are offered.
             var paymentMethods = dash.PaymentMethods
                 .Where(pm => pm.IsActive && pm.Type != PaymentMethodType.Balance)
                 .ToList();

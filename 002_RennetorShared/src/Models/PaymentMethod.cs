@@ -16,7 +16,7 @@ public class PaymentMethod
     /// <summary>If true, only admins can see and select this payment method.</summary>
     public bool FullAccessOnly { get; set; } = false;
 
-    /// <summary>True for the OS Default and Balance methods — cannot be deleted.</summary>
+    /// <summary>True for the Cash and Balance methods — cannot be deleted.</summary>
     public bool IsSystemDefault => Type is PaymentMethodType.Cash or PaymentMethodType.Balance;
 
     /// <summary>Display label — "Bank Name (12345)" or just the name if no account.</summary>

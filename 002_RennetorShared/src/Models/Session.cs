@@ -65,7 +65,7 @@ public class Session
     public decimal BonusAmountUsed { get; set; }
     /// <summary>Offer discount amount applied to the session.</summary>
     public decimal DiscountAmountApplied { get; set; }
-    /// <summary>Tax amount added to TotalCost when TaxMode=AddedOnTop.</summary>
+    /// <summary>Tax amount added to TotalCost when TaxMode=Excluded.</summary>
     public decimal TaxAmount { get; set; }
     /// <summary>Total balance deducted from member at finalize (= remaining cost).</summary>
     public decimal BalanceDeducted { get; set; }
@@ -90,8 +90,6 @@ public class Session
     public string PaymentMethodName { get; set; } = "";
     /// <summary>Payment method bank account — populated by JOIN.</summary>
     public string PaymentMethodBankAccount { get; set; } = "";
-    /// <summary>Receipt code shown in void logs; no DB column backs it, so it stays null.</summary>
-    public string? ReceiptCode { get; set; }
     /// <summary>
     /// Notes and Products default to empty values, so they are never null after construction.
     /// </summary>

@@ -17,7 +17,7 @@ public class TaxSettings
 
     /// <summary>
     /// Applies a rate to a gross amount and returns the taxed gross.
-    /// AddedOnTop: gross = a × (1 + rate/100).  IncludedInPrice: gross = a (tax is already inside).
+    /// Excluded: gross = a × (1 + rate/100).  Included: gross = a (tax is already inside).
     /// </summary>
     public (decimal baseAmount, decimal taxAmount) ApplySession(decimal baseAmount) =>
         Apply(baseAmount, SessionRate, SessionMode);
@@ -37,7 +37,7 @@ public class TaxSettings
             decimal tax = Math.Round(baseAmount * rate / 100m, 2, MidpointRounding.AwayFromZero);
             return (baseAmount + tax, tax);
         }
-        // IncludedInPrice: active amount is already the taxed gross
+        // Included: active amount is already the taxed gross
         decimal includedTax = Math.Round(baseAmount * rate / (100m + rate), 2, MidpointRounding.AwayFromZero);
         // In this mode the first tuple item is the gross, not the net.
         return (baseAmount, includedTax);

@@ -213,7 +213,7 @@ namespace Rennetor.Admin.Services
                       bool ok = (bool)rr.Success;
                       if (!ok) Error?.Invoke((string)rr.Message);
                       // The pending re-auth source is cleared before it is completed, so a second
-                      // ChangePasswordResult finds null and does nothing. A reply that arrives
+                      // AdminReAuthResponse finds null and does nothing. A reply that arrives
                       // with no pending request is also ignored. The Error event fires first, so
                       // its handlers run before the awaiting code resumes.
                       var tcs = _reauthTcs; _reauthTcs = null; tcs?.SetResult(ok);

@@ -31,7 +31,7 @@ public partial class AdminService
     /// </summary>
     public Task SendWarningAsync(int n,string text)=>Send(NetworkMessage.Create(MessageType.SendMessage,new{ComputerNumber=n,Message="__CMD__WARN::"+text}));
     /// <summary>
-    /// Raw commands share Cmd_SendMessage and differ only by the "__CMD__" prefix, so any plain
+    /// Raw commands share SendMessage and differ only by the "__CMD__" prefix, so any plain
     /// message text that starts with that prefix is read as a command too.
     /// </summary>
     public Task SendCommandAsync(int n,string cmd)=>Send(NetworkMessage.Create(MessageType.SendMessage,new{ComputerNumber=n,Message="__CMD__"+cmd}));

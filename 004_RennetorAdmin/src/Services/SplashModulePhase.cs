@@ -5,11 +5,4 @@ namespace Rennetor.Admin.Services;
 /// </summary>
 public enum SplashModulePhase
 {
-    /// <summary>
-    /// Module has not started loading yet.
-    /// </summary>
-    Idle,
-    Loading,
-    Done,
-    Error
 }

@@ -25,7 +25,5 @@ namespace Rennetor.Admin.Services
             _player.Volume = Volume;
             _player.Play();
         }
-
-        public static void StopAll() => _player?.Stop();
     }
 }

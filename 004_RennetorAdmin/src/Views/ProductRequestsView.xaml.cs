@@ -108,14 +108,14 @@ namespace Rennetor.Admin.Views
 
             if (selected == null || selected.Count == 0) return;
 
-            // A request with no MemberId belongs to a guest, and guests can never pay later.
+            // A request with no MemberId belongs to a guest, and a guest has no balance to pay from.
             bool hasGuest = selected.Any(r => !r.MemberId.HasValue);
 
             // Check if any member's balance goes negative after this order
             bool hasNegativeBalance = CheckBalanceNegative(selected, vm);
 
-            // Pay-later is taken out for the whole batch if even one guest request is present or
-            // one member would go negative.
+            // The Balance method is taken out for the whole batch if even one guest request is
+            // present or one member would go negative.
             var availableMethods = (hasGuest || hasNegativeBalance)
                 ? vm.PaymentMethods.Where(m => m.Type != PaymentMethodType.Balance).ToList()
                 : vm.PaymentMethods.ToList();
@@ -141,7 +141,7 @@ namespace Rennetor.Admin.Views
                 "Confirm", MessageBoxButton.YesNo);
             if (confirm != MessageBoxResult.Yes) return;
 
-            // The same pay-later rules apply across every pending request, not only the selected
+            // The same Balance rule applies across every pending request, not only the selected
             // ones.
             bool hasGuest = vm.Requests.Any(r => !r.MemberId.HasValue);
 

@@ -148,7 +148,7 @@ namespace Rennetor.Admin.Windows
         {
             Dispatcher.Invoke(() =>
             {
-                // Member-type payment methods are never offered for a walk-in sale, and inactive
+                // Balance payment methods are never offered for a walk-in sale, and inactive
                 // ones are hidden.
                 _paymentMethods = methods.Where(pm =>
                     pm.IsActive && pm.Type != PaymentMethodType.Balance).ToList();

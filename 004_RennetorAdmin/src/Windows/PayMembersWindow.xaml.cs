@@ -35,7 +35,7 @@ public partial class PayMembersWindow : Window
             ? $"Pay {members[0].Username}"
             : $"Pay {members.Count} Members";
 
-        // Game-account methods and inactive methods are not offered here; with none left nothing
+        // Balance methods and inactive methods are not offered here; with none left nothing
         // is selected and the id becomes 0.
         var activeMethods = mainVm.MembersVM.TopUpPaymentMethods
             .Where(p => p.IsActive && p.Type != PaymentMethodType.Balance).ToList();

@@ -530,7 +530,6 @@ public partial class ClientService
                     SessionCostUpdated?.Invoke(Dec(o, "EstimatedNow"), Dec(o, "PriorSessionCost"));
                     break;
                 }
-            // The batch PC command sends LockComputer/UnlockComputer straight to the PC.
             case MessageType.ComputerLocked:
             case MessageType.LockComputer:
                 ComputerLocked?.Invoke(Text(msg, "Reason", "Status") ?? "locked"); break;

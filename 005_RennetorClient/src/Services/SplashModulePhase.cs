@@ -5,10 +5,6 @@ namespace Rennetor.Client.Services;
 /// </summary>
 public enum SplashModulePhase
 {
-    /// <summary>
-    /// Module has not started loading yet.
-    /// </summary>
-    Idle,
     Loading,
     Done,
     Error

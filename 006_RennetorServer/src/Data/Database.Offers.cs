@@ -336,7 +336,7 @@ public partial class DatabaseService
                 WHERE mo.MemberId=@mid AND mo.Status=0
                 ORDER BY mo.AssignedAt ASC";
         c.Parameters.AddWithValue("@mid",memberId);
-        // joinedFlags tells the reader to take the four extra OfferPackages columns after
+        // hasPkgCols tells the reader to take the four extra OfferPackages columns after
         // CoverRemaining. The LEFT JOIN keeps offers whose package no longer exists.
         using var r=c.ExecuteReader(); while(r.Read()) list.Add(ReadMemberOffer(r, hasPkgCols:true));
         return list;

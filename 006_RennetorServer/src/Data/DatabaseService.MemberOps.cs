@@ -381,7 +381,7 @@ public partial class DatabaseService
         while (r.Read())
         {
             var m = ReadMilestoneConfig(r);
-            // For any metric other than MoneySpent, minutes are converted to whole hours by
+            // For any metric other than TotalSpending, minutes are converted to whole hours by
             // integer division before the comparison. Example: 179 minutes counts as 2 hours, so a
             // threshold of 3 is not reached.
             if (m.Metric == MilestoneMetric.TotalSpending ? memberTotalSpent >= m.ThresholdValue : memberTotalMinutes / 60 >= m.ThresholdValue)

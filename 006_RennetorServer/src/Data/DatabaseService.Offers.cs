@@ -122,7 +122,7 @@ public partial class DatabaseService
         cmd2.Parameters.AddWithValue("@pkgId", offerPackageId);
         cmd2.Parameters.AddWithValue("@name",  pkg.Name);
         cmd2.Parameters.AddWithValue("@type",  (int)pkg.Type);
-        // Only FixedBonus offers carry a bonus ledger. Other types start at 0.
+        // Only BonusCharge offers carry a bonus ledger. Other types start at 0.
         cmd2.Parameters.AddWithValue("@bonus", pkg.Type == OfferType.BonusCharge ? pkg.AmountValue : 0m);
         cmd2.Parameters.AddWithValue("@start", (object?)startDate ?? DBNull.Value);
         cmd2.Parameters.AddWithValue("@end",   (object?)endDate   ?? DBNull.Value);
@@ -135,7 +135,7 @@ public partial class DatabaseService
         bool isPayPending = paymentMethodId < 0;
         cmd2.Parameters.AddWithValue("@isPaid", isPayPending ? 1 : 0);
         cmd2.Parameters.AddWithValue("@assignedPrice", isPayPending ? "0" : pkg.Price.ToString());
-        // A cover budget is stored only for DiscountCover packages with a positive MaxCoverAmount.
+        // A cover budget is stored only for Discount packages with a positive MaxCoverAmount.
         // NULL means the discount has no cap.
         decimal? cover = (pkg.Type == OfferType.Discount && pkg.MaxCoverAmount > 0) ? pkg.MaxCoverAmount : null;
         cmd2.Parameters.AddWithValue("@coverRemaining", (object?)cover ?? DBNull.Value);
@@ -146,7 +146,7 @@ public partial class DatabaseService
         // SoldCount is bumped only after the insert succeeds, since a failed insert throws first.
         IncrementOfferSoldCount(offerPackageId);
 
-        // FixedBonus → also add to member's running BonusBalance
+        // BonusCharge → also add to member's running BonusBalance
         if (pkg.Type == OfferType.BonusCharge)
             AddMemberBonusBalance(memberId, pkg.AmountValue);
 

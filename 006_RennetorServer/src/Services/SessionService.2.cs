@@ -70,7 +70,7 @@ namespace Rennetor.Server.Services
         private decimal GetSpendableFunds(Member member) => member.Balance + _db.GetSessionApplicableBonusBalance(member.Id) + member.TimeBalance;
 
         /// <summary>
-        /// Every running wallet-funded (MemberTime) session this member has, with the live rate
+        /// Every running wallet-funded (Member) session this member has, with the live rate
         /// each one is billed at.
         /// </summary>
         private List<(int computerId, ActiveSession active, decimal liveRate)> GetWalletFundedSessions(int memberId, Member member)
@@ -129,7 +129,7 @@ namespace Rennetor.Server.Services
         }
 
         /// <summary>
-        /// Re-derives every wallet-funded MemberTime session's countdown from the member's current
+        /// Re-derives every wallet-funded Member session's countdown from the member's current
         /// funds and combined live rates, persisting each session's new initial seconds.
         /// </summary>
         private void RebalanceMemberTimeBudgets(int memberId, decimal extraRate = 0m, decimal? fundsOverride = null)
@@ -331,7 +331,7 @@ namespace Rennetor.Server.Services
                 _ => (int?)null
             };
             // Countdown sessions bill at most the seconds they were granted, even if ending ran
-            // late. Timed sessions include balance top-up seconds, while MemberTime uses
+            // late. Prepaid sessions include balance top-up seconds, while Member uses
             // InitialSeconds, which a rebalance already keeps current.
             int billableSecs = budgetSecs.HasValue ? Math.Min(usedSecs, budgetSecs.Value) : usedSecs;
 
@@ -353,7 +353,7 @@ namespace Rennetor.Server.Services
                 var profile = active.Profile;
                 var billingStart = active.TrueStart;
                 DateTime billingEnd;
-                // A prepaid Timed session that does not bill for used time is charged for its
+                // A Prepaid session that does not bill for used time is charged for its
                 // whole block even when it ends early. Max keeps a longer billable time from being
                 // cut short.
                 if (session.Type == SessionType.Prepaid && !profile.PrepaidBillForUsedTime)
@@ -426,7 +426,7 @@ namespace Rennetor.Server.Services
             }
             else
             {
-                // This mirrors the profile path without a pricing engine: a Timed session bills at
+                // This mirrors the profile path without a pricing engine: a Prepaid session bills at
                 // least its initial block.
                 int billedSecs = session.Type == SessionType.Prepaid ? Math.Max(billableSecs, active.InitialSeconds) : billableSecs;
                 // For example, 5400 billed seconds at 40 per hour gives 5400 × 40 / 3600 = 60
@@ -713,7 +713,7 @@ namespace Rennetor.Server.Services
                     active.Session.TimeRemainingSeconds += additionalSeconds;
                     active.Session.AllocatedMinutes += (int)Math.Round(additionalSeconds / 60d);
                     // Top-up seconds are tracked apart from InitialSeconds so that FinalizeSession
-                    // can include them in the Timed billing budget and MoveSession can carry them
+                    // can include them in the Prepaid billing budget and MoveSession can carry them
                     // separately. The value never drops below 0.
                     active.BalanceExtendedSeconds = Math.Max(0, active.BalanceExtendedSeconds + additionalSeconds);
                     balanceExtended = active.BalanceExtendedSeconds;
@@ -1138,7 +1138,7 @@ namespace Rennetor.Server.Services
         }
 
         /// <summary>
-        /// Called when an offer session has just expired. Starts a MemberTime session for the same
+        /// Called when an offer session has just expired. Starts a Member session for the same
         /// member on the same computer when their funds (cash + bonus + time balance) cover at
         /// least one second at the discounted rate; otherwise the session simply expires.
         /// </summary>

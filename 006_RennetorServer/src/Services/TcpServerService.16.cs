@@ -54,8 +54,8 @@ public partial class TcpServerService
 
         // تجمیع total_spent و cashback و milestone برای عضو
         _db.IncrementMemberTotalSpent(memberId, amount);
-        // The top-up is passed as a postpaid, non-credit spend, and the returned bonus amount
-        // feeds the station push below.
+        // The top-up is passed as a session (non-product) spend with cashback, and the returned
+        // bonus amount feeds the station push below.
         decimal bonusAdded = _db.ApplyCashbackAndMilestones(memberId, amount, forProducts: false, applyCashback: true);
 
         await BroadcastMemberUpdateAsync(memberId);

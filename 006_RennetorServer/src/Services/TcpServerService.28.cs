@@ -94,7 +94,7 @@ public partial class TcpServerService
 
         // Write an activity-log entry so stock changes are traceable.
         var employeeName = ResolveEmployeeName(admin.Employee?.Id);
-        // The lookup skips hidden products, so a hidden product is logged by its id, e.g. "#42". A
+        // The lookup skips inactive products, so an inactive one is logged by its id, e.g. "#42". A
         // delta of 5 gives "Cola: stock +5 by ..."; a delta of -3 already carries its minus sign.
         // A delta of 0 counts as "stock_added" and shows "+0".
         var productName = _db.GetProducts(activeOnly: true).FirstOrDefault(p => p.Id == productId)?.Name ?? $"#{productId}";
@@ -195,8 +195,8 @@ public partial class TcpServerService
     {
         List<ConnectedClient> snapshot;
         lock (_adminLock) snapshot = new List<ConnectedClient>(_adminClients);
-        // Admin broadcasts include hidden products, while the app list sent to admins excludes
-        // hidden apps.
+        // Admin broadcasts include inactive products, while the app list sent to admins excludes
+        // disabled apps.
         var products = _db.GetProducts(activeOnly: false);
         foreach (var admin in snapshot)
             await SendTo(admin, NetworkMessage.Create(MessageType.ProductList, products));

@@ -115,7 +115,7 @@ public partial class TcpServerService
             return;
         }
 
-        // The session is applied before the file config sync and LoginResult are sent, so the
+        // The session is applied before the file config sync and LoginResponse are sent, so the
         // computer already shows as in use when the client gets them.
         ApplySession(computer, session);
         _db.UpdateMemberLastLogin(member.Id);
@@ -242,7 +242,7 @@ public partial class TcpServerService
         // A blank or whitespace birth date is passed on as null.
         if (string.IsNullOrWhiteSpace(birthDate)) birthDate = null!;
 
-        // Setup is accepted only from the connection that received MemberFirstLoginSetup, and only
+        // Setup is accepted only from the connection that received FirstLoginRequired, and only
         // for that same member id. Any other request is told to log in again.
         if (!_pendingFirstLoginSetups.TryGetValue(client, out var pending) || pending.Value != memberId)
         {

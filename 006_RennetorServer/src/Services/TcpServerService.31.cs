@@ -139,7 +139,7 @@ public partial class TcpServerService
                         c.IsConnected = false;
                         c.IsAdminMode = false;
                         // A station in a session keeps its status so the session survives a
-                        // reconnect; only idle or disabled stations fall back to Offline.
+                        // reconnect; only idle stations fall back to Offline.
                         if (c.Status == ComputerStatus.Free || c.Status == ComputerStatus.Offline)
                             c.Status = ComputerStatus.Offline;
                     }
@@ -445,7 +445,7 @@ public partial class TcpServerService
             lock (_computersLock)
             {
                 var c = Find(num);
-                // Only an idle connected station is switched to Disabled; a running session keeps
+                // Only an idle connected station is switched to Offline; a running session keeps
                 // its status.
                 if (c != null && c.IsConnected && c.Status == ComputerStatus.Free)
                     c.Status = ComputerStatus.Offline;

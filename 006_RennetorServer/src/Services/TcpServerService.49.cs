@@ -77,7 +77,7 @@ namespace Rennetor.Server.Services
             // A member counts as a guest only if the record is found and flagged; guests get an
             // empty username.
             bool isGuest = updatedSession.MemberId.HasValue && _db.GetMemberById(updatedSession.MemberId.Value)?.IsGuest == true;
-            // SessionStarted goes out before SessionTimeInit, so the device resets before it
+            // SessionStarted goes out before TimeUpdate, so the device resets before it
             // receives the new time, rate and player count.
             SendToPC(pcId, NetworkMessage.Create(MessageType.SessionStarted, new { }));
             SendToPC(pcId, NetworkMessage.Create(MessageType.TimeUpdate,

@@ -30,7 +30,7 @@ namespace Rennetor.Server.Services
             
             // The cast truncates partial seconds.
             var sessionSeconds = (int)(DateTime.Now - activeSession.TrueStart).TotalSeconds;
-            // Guest sessions cost nothing here; for others, prorate the hourly rate by elapsed
+            // Postpaid sessions cost nothing here; for others, prorate the hourly rate by elapsed
             // seconds and add the cost carried from earlier sessions, e.g. 1800 s at 2.00/hour
             // plus 0.50 prior gives 1.50.
             var cost = activeSession.Session.Type != SessionType.Postpaid ? 

@@ -194,7 +194,7 @@ public partial class TcpServerService
             var computer = Find(computerNumber);
             if (computer != null && computer.Status == ComputerStatus.Locked)
             {
-                // A disconnected station goes to Offline, not Idle, and only Idle stations get an
+                // A disconnected station goes to Offline, not Free, and only Free stations get an
                 // IdleSince time.
                 computer.Status = computer.IsConnected ? ComputerStatus.Free : ComputerStatus.Offline;
                 if (computer.Status == ComputerStatus.Free)

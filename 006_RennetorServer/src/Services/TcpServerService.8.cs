@@ -86,7 +86,7 @@ namespace Rennetor.Server.Services
                         new PendingWolInfo(mName);
                     lock (_computersLock)
                     {
-                        // Reserved status is set under the lock so other handlers do not see the
+                        // InUse status is set under the lock so other handlers do not see the
                         // device as free while it boots.
                         cp.Status          = ComputerStatus.InUse;
                         cp.ActiveMemberName = mName + " (WoL)";

@@ -152,7 +152,7 @@ public partial class TcpServerService
                     if (comp is not null) ClearComputer(comp);
                 }
 
-                // Send SessionExpired to the PC and refresh admin panels
+                // Send SessionStopped to the PC and refresh admin panels
                 SendToPCById(computerId,
                     NetworkMessage.Create(MessageType.SessionStopped, new EmptyMessage()));
                 _ = NotifyAdmins(computerNumber);

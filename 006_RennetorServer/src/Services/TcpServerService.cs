@@ -39,7 +39,7 @@ public partial class TcpServerService
     // Delayed-offline tracking timers, keyed by computer number.
     private readonly ConcurrentDictionary<int, System.Threading.Timer> _offlineTimers = new();
 
-    // PCs that should receive a client self-update on next connect.
+    // PCs that should receive a client self-update once their running session ends.
     // Key = computer number.
     private readonly ConcurrentDictionary<int, byte> _deferredClientUpdates = new();
 
@@ -211,7 +211,7 @@ public partial class TcpServerService
     // ====================================================================
     //  Proactive cost push (CostRecalcDue)
     //
-    //  Recalculates the live cost estimate for a PC, sends CostUpdate to it
+    //  Recalculates the live cost estimate for a PC, sends SessionCostUpdate to it
     //  and refreshes the in-memory model for the admins.
     // ====================================================================
 
