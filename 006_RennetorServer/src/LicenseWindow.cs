@@ -172,7 +172,9 @@ namespace Rennetor.Server
             // with the same key.
             _activateBtn.IsEnabled = false;
             _statusText.Text = "Validating…";
-            await _license.ActivateAsync(key, _getDeviceCount());
+            var outcome = await _license.ActivateAsync(key, _getDeviceCount());
+            // A refused key leaves the licence in force; the dialog shows why the key was refused.
+            bool accepted = outcome == LicenseStatus.Valid || outcome == LicenseStatus.DeviceLimitExceeded;
 
             // A device-limit failure is recovered here rather than shown: the caller's enforcement
             // hook trims the configuration, then the licence is re-validated against the new
@@ -189,25 +191,25 @@ namespace Rennetor.Server
             // Re-enabled before the status check so a failed attempt leaves the button usable for
             // another key; on success the window closes anyway.
             _activateBtn.IsEnabled = true;
-            RefreshStatusText();
+            RefreshStatusText(accepted ? null : outcome);
 
             // Only Valid closes the dialog; every other status stays open with its explanation so
             // the user can paste a different key or correct the clock.
-            if (_license.Status == LicenseStatus.Valid)
+            if (accepted && _license.Status == LicenseStatus.Valid)
             {
                 Activated = true;
                 Close();
             }
         }
 
-        private void RefreshStatusText()
+        private void RefreshStatusText(LicenseStatus? refused = null)
         {
             // CurrentLicense may be null for states that have details, so those branches fall back
-            // to a generic sentence.
-            var license = _license.CurrentLicense;
+            // to a generic sentence. A refused key is shown without the licence in force's details.
+            var license = refused == null ? _license.CurrentLicense : null;
             // Each status maps to user-facing guidance; an unlisted status falls through to an
             // empty message rather than throwing.
-            _statusText.Text = _license.Status switch
+            _statusText.Text = (refused ?? _license.Status) switch
             {
                 LicenseStatus.Valid               => license != null ? $"Licensed to {license.CustomerName}, valid until {license.ExpiresAtUtc:yyyy-MM-dd}. Enter a new key below to renew or replace this license." : "License is active.",
                 LicenseStatus.Missing             => "No license activated. Enter a license key below to activate.",

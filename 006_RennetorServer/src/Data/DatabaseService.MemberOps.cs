@@ -40,7 +40,7 @@ public partial class DatabaseService
             // 15>=16 and fails.
             deduct.CommandText = """
                 UPDATE Members SET Balance=Balance-@a
-                WHERE Id=@id AND Balance>=@a AND CAST(Balance AS REAL)+CAST(TimeBalance AS REAL)>=@a+@sc
+                WHERE Id=@id AND CAST(Balance AS REAL)>=@a AND CAST(Balance AS REAL)+CAST(TimeBalance AS REAL)>=@a+@sc
                   AND (IsDeleted=0 OR IsDeleted IS NULL)
                 """;
             deduct.Parameters.AddWithValue("@a", amount);

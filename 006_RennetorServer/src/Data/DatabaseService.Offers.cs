@@ -130,11 +130,10 @@ public partial class DatabaseService
         cmd2.Parameters.AddWithValue("@pm",    paymentMethodId);
         cmd2.Parameters.AddWithValue("@empId", employeeId.HasValue ? (object)employeeId.Value : DBNull.Value);
         cmd2.Parameters.AddWithValue("@nextRenewal", (object?)nextRenewalAt ?? DBNull.Value);
-        // A negative payment method id selects the pay-later branch for both IsPaid and
-        // AssignedPrice.
-        bool isPayPending = paymentMethodId < 0;
-        cmd2.Parameters.AddWithValue("@isPaid", isPayPending ? 1 : 0);
-        cmd2.Parameters.AddWithValue("@assignedPrice", isPayPending ? "0" : pkg.Price.ToString());
+        // -1 is free (nothing owed), 0 pay later (owes the price), a method id paid now.
+        bool isFree = paymentMethodId < 0;
+        cmd2.Parameters.AddWithValue("@isPaid", paymentMethodId != 0 ? 1 : 0);
+        cmd2.Parameters.AddWithValue("@assignedPrice", isFree ? "0" : pkg.Price.ToString());
         // A cover budget is stored only for Discount packages with a positive MaxCoverAmount.
         // NULL means the discount has no cap.
         decimal? cover = (pkg.Type == OfferType.Discount && pkg.MaxCoverAmount > 0) ? pkg.MaxCoverAmount : null;

@@ -114,9 +114,10 @@ public class BackupService
         if (!DateTime.TryParse(_db.GetSetting("LastBackupAt", ""), out var last)) return true;
         var interval = int.TryParse(_db.GetSetting("BackupIntervalValue", "24"), out var v) ? v : 24;
         var unit = _db.GetSetting("BackupIntervalUnit", "Hours");
-        // Any unit other than "Days" is treated as hours; for example value 2 with "Days" means 48
-        // hours between backups.
-        var spanVal = unit == "Days" ? TimeSpan.FromDays(interval) : TimeSpan.FromHours(interval);
+        // The value is read in the chosen unit; any unit other than "Days" or "Minutes" is treated
+        // as hours, so value 2 with "Days" means 48 hours between backups.
+        var spanVal = unit == "Days" ? TimeSpan.FromDays(interval)
+            : unit == "Minutes" ? TimeSpan.FromMinutes(interval) : TimeSpan.FromHours(interval);
         return DateTime.Now - last >= spanVal;
     }
 

@@ -20,6 +20,8 @@ public class LicenseService
 {
     private const string LicenseKeySetting = "LicenseKey";
     private const string LastSeenSetting = "LicenseLastSeenUtc";
+    /// <summary>The Settings rows the licence check reads; no admin message reads or writes them.</summary>
+    public static readonly string[] SettingKeys = { LicenseKeySetting, LastSeenSetting };
     private static readonly TimeSpan CheckInInterval = TimeSpan.FromHours(6);
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
@@ -90,46 +92,35 @@ public class LicenseService
     }
 
     /// <summary>
-    /// Verifies a new key, checks it locally and activates it with the licence server. The key is
-    /// stored only after the server accepted it; a key over the device limit is stored too, so the
-    /// caller can trim devices and validate again.
+    /// Verifies a new key, checks it locally and activates it with the licence server, and returns
+    /// the new key's status. The key is stored, and becomes CurrentLicense and Status, only after
+    /// the server accepted it; a key over the device limit is stored too, so the caller can trim
+    /// devices and validate again. A refused key leaves the licence in force as it was.
     /// </summary>
-    public async Task ActivateAsync(string key, int deviceCount)
+    public async Task<LicenseStatus> ActivateAsync(string key, int deviceCount)
     {
         _lastDeviceCount = deviceCount;
         key = key.Trim();
         if (!TryDecode(key, out var payload))
-        {
-            CurrentLicense = null;
-            Status = LicenseStatus.BadSignature;
-            return;
-        }
+            return LicenseStatus.BadSignature;
 
-        CurrentLicense = payload;
         var now = DateTime.UtcNow;
         var status = LicenseValidator.Validate(payload, HardwareId, deviceCount, now, GetLastSeenUtc());
         if (status != LicenseStatus.Valid && status != LicenseStatus.DeviceLimitExceeded)
-        {
-            Status = status;
-            return;
-        }
+            return status;
 
         var answer = await CheckInAsync(payload, "activate", deviceCount);
         if (answer == null)
-        {
-            Status = LicenseStatus.ActivationRequiresInternet;
-            return;
-        }
+            return LicenseStatus.ActivationRequiresInternet;
         if (answer.Revoked)
-        {
-            Status = LicenseStatus.Revoked;
-            return;
-        }
+            return LicenseStatus.Revoked;
 
         _db.SetSetting(LicenseKeySetting, key);
         _db.SetSetting(LastSeenSetting, now.ToString("o"));
         Log.Information("License {LicenseId} activated for {Customer}", payload.LicenseId, payload.CustomerName);
+        CurrentLicense = payload;
         Status = status;
+        return status;
     }
 
     /// <summary>

@@ -844,6 +844,11 @@ namespace Rennetor.Server.Services
             var carryCreditedAmount = source.CreditedAmount - creditOffset;
 
             Diag($"  srcTimeCost={srcTimeCost} prodCost={prodCost} creditOffset={creditOffset} carryCreditedAmount={carryCreditedAmount} newCarryOverSecs={secsUsed + session.CarryOverSeconds}");
+            // A paid session keeps its paid state and payment method on the new row, read before
+            // the source is settled below.
+            var paidSource = _db.GetSession(session.Id);
+            bool wasPaid = paidSource?.IsPaid == true;
+            int paidMethod = wasPaid ? _db.GetSessionPaymentMethodId(session.Id) : 0;
             // The source is priced for exactly the used window, with any leftover credit moved to
             // the new row instead of being consumed here.
             _db.EndSession(session.Id,
@@ -899,6 +904,11 @@ namespace Rennetor.Server.Services
                 _db.UpdateSessionCreditedAmount(newSession.Id, carryCreditedAmount);
             if (newSession.BalanceExtendedSeconds > 0)
                 _db.UpdateSessionBalanceExtendedSeconds(newSession.Id, newSession.BalanceExtendedSeconds);
+            if (wasPaid)
+            {
+                _db.MarkSessionPaidAt(newSession.Id, paidSource!.DatePaid ?? moveNow, paidMethod, null, "");
+                newSession.IsPaid = true;
+            }
 
             Diag($"  New session #{newSession.Id} AllocatedMins={newSession.AllocatedMinutes} TimeRemainingSecs={newSession.TimeRemainingSeconds} CarryOverSecs={newSession.CarryOverSeconds} rate={newSession.RatePerHour} profileId={newSession.PricingProfileId} member={moveResolveMemberId} carryCreditedAmount={carryCreditedAmount} carryBalanceExtSecs={newSession.BalanceExtendedSeconds}");
 
@@ -909,6 +919,8 @@ namespace Rennetor.Server.Services
             // Top-up seconds come back through BalanceExtendedSeconds, so Tick still adds both.
             StartTimer(newSession, trueStartOverride: DateTime.Now, profile: targetProfile,
                        deviceTypeInt: targetDeviceTypeInt, initialSecondsOverride: remainingSeconds_floor);
+            if (wasPaid && _activeSessions.TryGetValue(targetComputerId, out var movedActive))
+                movedActive.ResumePaidPmId = paidMethod;
 
             return (newSession, "");
         }

@@ -148,8 +148,15 @@ public partial class TcpServerService
 
     private async Task HandleGetSettings(ConnectedClient admin)
     {
+        await SendTo(admin, NetworkMessage.Create(MessageType.SettingsList, GetAdminSettings()));
+    }
+
+    /// <summary>Every setting but the rows the licence check reads.</summary>
+    private Dictionary<string, string> GetAdminSettings()
+    {
         var all = _db.GetAllSettings();
-        await SendTo(admin, NetworkMessage.Create(MessageType.SettingsList, all));
+        foreach (var key in LicenseService.SettingKeys) all.Remove(key);
+        return all;
     }
 
     // Path fallback: explicit settings path → Data/Admin or Data/Client under the process base directory.

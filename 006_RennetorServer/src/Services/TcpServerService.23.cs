@@ -92,6 +92,11 @@ namespace Rennetor.Server.Services
             var payload = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
             string key = (string)payload.Key;
             string val = (string)payload.Value;
+            if (LicenseService.SettingKeys.Contains(key))
+            {
+                await SendError(admin, "This setting can't be changed from the Admin.");
+                return;
+            }
 
             _db.SetSetting(key, val);
 
@@ -114,7 +119,7 @@ namespace Rennetor.Server.Services
             // connects or disconnects cannot alter the loop.
             lock (_adminLock) admins = new List<ConnectedClient>(_adminClients);
             
-            var all = _db.GetAllSettings();
+            var all = GetAdminSettings();
             foreach (var a in admins)
                 await SendTo(a, NetworkMessage.Create(MessageType.SettingsList, all));
         }

@@ -37,8 +37,8 @@ namespace Rennetor.Server.Services
                     MemberName = (string)req.MemberName,
                     ComputerNumber = client.ComputerNumber,
                     ComputerNumbers = names,  // display names
-                    StartTime = DateTime.Parse((string)req.StartTime),
-                    EndTime = DateTime.Parse((string)req.EndTime),
+                    StartTime = (DateTime)req.StartTime,
+                    EndTime = (DateTime)req.EndTime,
                     Notes = req.Notes != null ? (string)req.Notes : null,
                     RequestedAt = DateTime.Now
                 };

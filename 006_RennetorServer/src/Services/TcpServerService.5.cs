@@ -29,7 +29,7 @@ public partial class TcpServerService
                 ? (int)payload.ElapsedSeconds
                 : 0;
             DateTime sessionStart = payload?.SessionStart != null
-                ? DateTime.Parse((string)payload.SessionStart)
+                ? (DateTime)payload.SessionStart
                 : DateTime.Now.AddSeconds(-elapsedSeconds);
 
             lock (_computersLock)

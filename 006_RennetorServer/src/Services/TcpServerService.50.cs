@@ -228,7 +228,7 @@ public partial class TcpServerService
                 int    sessionId      = report["SessionId"]      != null ? (int)report["SessionId"]!      : -1;
                 int    offlineSeconds = report["OfflineSeconds"] != null ? (int)report["OfflineSeconds"]! : 0;
                 bool   wasLogout      = report["WasLogout"]      != null && (bool)report["WasLogout"]!;
-                DateTime endTime      = report["EndTime"]        != null ? DateTime.Parse((string)report["EndTime"]!) : DateTime.Now;
+                DateTime endTime      = report["EndTime"]        != null ? (DateTime)report["EndTime"]! : DateTime.Now;
                 await ProcessOfflineReport(client, sessionId, offlineSeconds, wasLogout, endTime);
             }
             // Notify client so it can clear its in-process accumulator

@@ -17,7 +17,7 @@ public partial class TcpServerService
         int offlineSecs = data.OfflineSeconds != null ? (int)data.OfflineSeconds : 0;
         bool wasLogout = data.WasLogout != null && (bool)data.WasLogout;
         DateTime endTime = data.EndTime != null
-            ? DateTime.Parse((string)data.EndTime)
+            ? (DateTime)data.EndTime
             : DateTime.Now;
 
         await ProcessOfflineReport(client, sessionId, offlineSecs, wasLogout, endTime);
@@ -81,7 +81,8 @@ public partial class TcpServerService
                 AllocatedMinutes = 0,
             };
             histSession.Id = _db.CreateSession(histSession);
-            _db.EndSession(histSession.Id, usedMinutes, cost, 0, null, 0, null, 0, cost, null);
+            _db.LinkSessionToUserSession(histSession.Id, member.Id);
+            _db.EndSession(histSession.Id, usedMinutes, cost, 0, null, 0, endTime, 0, cost, null);
             histSession.EndTime = endTime;
             histSession.UsedMinutes = usedMinutes;
             histSession.TotalCost = cost;

@@ -326,7 +326,7 @@ public partial class TcpServerService
                 // that is skipped because of the active-offer limit is therefore dropped, not
                 // retried on the next slot.
                 _db.ClearMemberOfferRenewal(offer.Id);
-                int renewed = _db.AssignOfferToMember(offer.MemberId, offer.OfferPackageId, offer.PaymentMethodId);
+                int renewed = _db.AssignOfferToMember(offer.MemberId, offer.OfferPackageId, Math.Min(offer.PaymentMethodId, 0));
                 // A negative return from AssignOfferToMember means the limit was hit. The member
                 // is logged and skipped, and the loop continues with the next renewal.
                 if (renewed < 0)
@@ -377,8 +377,8 @@ public partial class TcpServerService
                         o.AssignedAt.StartsWith(today));
                     if (alreadyReceived) continue;
 
-                    // A payment method id of -1 is passed for birthday grants, unlike renewals,
-                    // which reuse the offer's own payment method.
+                    // A payment method id of -1 is passed for birthday grants. Renewals keep a free
+                    // offer free and bill any other as pay later, since nobody paid for the new period.
                     int assigned = _db.AssignOfferToMember(member.Id, pkg.Id, -1);
                     if (assigned < 0)
                     {

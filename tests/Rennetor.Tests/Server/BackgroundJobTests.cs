@@ -23,7 +23,7 @@ public class BackgroundJobTests
         using var server = new ServerHarness();
         var db = server.Db;
         int groupId = db.AddUserGroup(new UserGroup { Name = "Unlimited offers", MaxActiveOffers = -1 });
-        int weekly = db.AddOfferPackage(new OfferPackage { Name = "Weekly", Type = OfferType.Discount, PercentValue = 10, RecurringInterval = RecurringInterval.Weekly });
+        int weekly = db.AddOfferPackage(new OfferPackage { Name = "Weekly", Type = OfferType.Discount, PercentValue = 10, Price = 30, RecurringInterval = RecurringInterval.Weekly });
         int birthday = db.AddOfferPackage(new OfferPackage { Name = "Birthday", Type = OfferType.Discount, PercentValue = 20, IsBirthdayOffer = true });
         int renewer = db.AddMember(new Member { Username = "renewer", UserGroupId = groupId }, "pw");
         // SQLite's 'now' (UTC) picks the birthday members.
@@ -50,6 +50,8 @@ public class BackgroundJobTests
         var renewed = db.GetMemberOffers(renewer);
         Assert.Equal(2, renewed.Count);
         Assert.Single(renewed, o => o.NextRenewalAt != null);
+        // The first period was paid; nobody has paid for the renewed one yet.
+        Assert.Single(renewed, o => o.IsPaid);
         Assert.Single(db.GetMemberOffers(celebrant), o => o.OfferPackageId == birthday);
         var actions = db.GetLogs().Select(l => l.Action).ToList();
         Assert.Single(actions, a => a == "offer_renewed");
@@ -107,6 +109,19 @@ public class BackgroundJobTests
         using var cmd = copy.CreateCommand();
         cmd.CommandText = "SELECT COUNT(*) FROM Employees WHERE Username='admin'";
         Assert.Equal(1L, (long)cmd.ExecuteScalar()!);
+    }
+
+    [Fact]
+    public void B5_BackupIntervalInMinutes_IsDueAfterThatManyMinutes()
+    {
+        var db = ServerHarness.FreshDatabase();
+        db.SetSetting("BackupIntervalValue", "30");
+        db.SetSetting("BackupIntervalUnit", "Minutes");
+        var backups = new BackupService(db);
+        db.SetSetting("LastBackupAt", DateTime.Now.AddMinutes(-29).ToString("o"));
+        Assert.False(backups.IsDue());
+        db.SetSetting("LastBackupAt", DateTime.Now.AddMinutes(-30).ToString("o"));
+        Assert.True(backups.IsDue());
     }
 
     [Fact]

@@ -20,11 +20,12 @@ public class KioskFeatureTests
         int bob = server.Db.AddMember(new Member { Username = "bob" }, "pw");
 
         var result = Next<(bool ok, decimal balance, string message)>(h => kiosk.TransferBalanceResult += (a, b, c) => h((a, b, c)));
-        await kiosk.TransferBalanceAsync("demo123", "bob", 1000m);
+        // 50000 covers 9000, though '50000' < '9000' as text.
+        await kiosk.TransferBalanceAsync("demo123", "bob", 9000m);
         var (ok, balance, message) = await result;
         Assert.True(ok, message);
-        Assert.Equal(49000m, balance);
-        Assert.Equal(1000m, server.Db.GetMemberBalance(bob));
+        Assert.Equal(41000m, balance);
+        Assert.Equal(9000m, server.Db.GetMemberBalance(bob));
     }
 
     [Fact]
@@ -77,11 +78,13 @@ public class KioskFeatureTests
     [Fact]
     public async Task J45_KioskSeatRequest_AdminDecisionReachesKiosk()
     {
+        // A server in a day-first culture still reads the kiosk's 1 June as 1 June.
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
         int member = server.Db.AddMember(new Member { Username = "sam", FullName = "sam" }, "pw");
         var kiosk = await KioskAsync(server, 4);
-        var start = DateTime.Now.AddDays(1);
+        var start = new DateTime(DateTime.Now.Year + 1, 6, 1, 18, 0, 0);
 
         await kiosk.RequestBookingAsync(member, "sam", new List<int> { 4, 5 }, start, start.AddHours(1), "window seat");
         var request = await admin.ExpectAsync(MessageType.ClientBookingRequest);
@@ -90,7 +93,8 @@ public class KioskFeatureTests
         var decision = Next<(bool approved, string? note)>(h => kiosk.BookingRequestResultReceived += (a, n, _) => h((a, n)));
         await admin.SendAsync(MessageType.ClientBookingDecision, new { RequestId = (int)request["Id"]!, Approved = true, AdminNote = "see you" });
         Assert.Equal((true, "see you"), await decision);
-        Assert.Equal("Approved", server.Db.GetClientBookingRequest((int)request["Id"]!)!.Status);
+        var stored = server.Db.GetClientBookingRequest((int)request["Id"]!)!;
+        Assert.Equal(("Approved", start), (stored.Status, stored.StartTime));
     }
 
     [Fact]

@@ -149,17 +149,21 @@ public class KioskJobTests
         using var admin = await server.AdminAsync();
         var kiosk = new ClientService { ComputerNumber = 1 };
 
-        // A record as the view model keeps it in offline_sessions.json, sent with the hello.
+        // A record as the view model keeps it in offline_sessions.json, sent with the hello: it ended 4 minutes ago.
+        var ended = DateTime.Now.AddMinutes(-4);
         var pending = new JArray(JObject.FromObject(new
         {
-            SessionId = -1, ComputerNumber = 1, StartTime = DateTime.Now.AddMinutes(-3).ToString("o"),
-            EndTime = DateTime.Now.ToString("o"), ActualSeconds = 180, LogoutRequested = true
+            SessionId = -1, ComputerNumber = 1, StartTime = ended.AddMinutes(-3).ToString("o"),
+            EndTime = ended.ToString("o"), ActualSeconds = 180, LogoutRequested = true
         }));
         var helloAck = Next<bool>(h => kiosk.OfflineReportAckReceived += () => h(true));
         Assert.True(await kiosk.ConnectAsync("127.0.0.1", server.Port, pending, null, null));
         await helloAck;
         var fromHello = server.Db.GetSession((int)(await admin.ExpectAsync(MessageType.SessionEndedNotify))["SessionId"]!)!;
-        Assert.Equal((1, 3), (fromHello.ComputerNumber, fromHello.UsedMinutes));
+        Assert.Equal((1, 3, ended), (fromHello.ComputerNumber, fromHello.UsedMinutes, fromHello.EndTime));
+        // The record is on the PC guest's bill.
+        Assert.True(fromHello.TotalCost > 0);
+        Assert.Equal(fromHello.TotalCost, server.Db.GetMemberWithOutstanding(fromHello.MemberId!.Value).Outstanding);
 
         // A session started on the kiosk while offline: the server counts it down, then the report ends it.
         var stopped = Next<bool>(h => kiosk.SessionStopped += () => h(true));

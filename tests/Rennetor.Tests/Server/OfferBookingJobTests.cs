@@ -116,6 +116,12 @@ public class OfferBookingJobTests
         Assert.True(voided.IsPaid);
         Assert.Equal(MemberOfferStatus.Voided, voided.Status);
         Assert.Equal(0m, server.Db.GetMemberById(member).BonusBalance);
+
+        // Sold for cash (a method id): paid now, at its price.
+        await admin.SendAsync(MessageType.AssignOfferToMember, new { MemberId = member, OfferPackageId = (int)package["Id"]!, PaymentMethodId = 1 });
+        var sold = (await admin.ExpectAsync(MessageType.MemberOfferList, l => l.Count() == 2)).Single(o => (int)o["Id"]! != (int)assigned["Id"]!);
+        Assert.True((bool)sold["IsPaid"]!);
+        Assert.Equal(40m, (decimal)sold["AssignedPrice"]!);
     }
 
     [Fact]

@@ -52,11 +52,14 @@ public class SessionRuleTests
     }
 
     [Fact]
-    public async Task Move_KeepsTheSessionsRemainingTime()
+    public async Task Move_KeepsTheSessionsRemainingTimeAndPayment()
     {
-        using var server = new ServerHarness();
+        using var server = new ServerHarness(db => db.EnsureDefaultPricingProfile());
         var (admin, k) = await ConnectedAsync(server, 1, 2);
-        var source = await StartPrepaidAsync(server, admin, 1, 30);
+        // The block is paid in cash up front.
+        await admin.SendAsync(MessageType.StartPrepaidPaid, new { ComputerNumber = 1, Minutes = 30, PaymentMethodId = 1, PlayerCount = 1, BypassGuestDebt = false });
+        await admin.ExpectAsync(MessageType.Success);
+        var source = Assert.Single(server.Db.GetOpenSessions());
 
         await admin.SendAsync(MessageType.MoveSession, new { SourceNumber = 1, TargetNumber = 2, PlayerCount = 0 });
         var started = await k[1].ExpectAsync(MessageType.SessionStarted);
@@ -67,6 +70,12 @@ public class SessionRuleTests
         var moved = Assert.Single(server.Db.GetOpenSessions());
         Assert.Equal((2, SessionType.Prepaid, source.MemberId), (moved.ComputerNumber, moved.Type, moved.MemberId));
         Assert.True(server.Db.GetSession(source.Id)!.TimeCreditResolved);
+
+        // The moved block stays paid: stopping it leaves the guest owing nothing.
+        await admin.SendAsync(MessageType.StopSession, new { ComputerNumber = 2 });
+        await admin.ExpectAsync(MessageType.SessionEndedNotify, n => (int)n["ComputerNumber"]! == 2);
+        Assert.True(server.Db.GetSession(moved.Id)!.IsPaid);
+        Assert.Equal(0m, server.Db.GetMemberWithOutstanding(source.MemberId!.Value).Outstanding);
     }
 
     [Fact]
