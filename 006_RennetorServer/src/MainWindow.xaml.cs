@@ -25,6 +25,10 @@ public partial class MainWindow : Window
         _vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(MainViewModel.IsAuthenticated)) AuthPasswordBox.Clear();
+            // After a sign-in the tab left selected may be one the new employee can't see, so the
+            // first tab they can see is selected instead.
+            if (e.PropertyName == nameof(MainViewModel.IsAuthenticated) && MainTabs.SelectedItem is TabItem { Visibility: not Visibility.Visible })
+                MainTabs.SelectedItem = MainTabs.Items.OfType<TabItem>().FirstOrDefault(t => t.Visibility == Visibility.Visible);
         };
     }
 
@@ -113,6 +117,10 @@ public partial class MainWindow : Window
         _vm.NewCategoryIsSidebar = c.IsSidebar;
         _vm.SelectedParentCategory = _vm.ParentCategoryOptions.FirstOrDefault(x => x.Id == c.ParentId) ?? MainViewModel.NoParentCategory;
     }
+
+    /// <summary>A row the signed-in employee may not edit under the permission editor's rule stays read-only.</summary>
+    private void EmployeeGrid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
+        => e.Cancel = !_vm.CanEditEmployee(e.Row.Item as Employee);
 
     private void AssignGroup_Click(object sender, RoutedEventArgs e)
     {

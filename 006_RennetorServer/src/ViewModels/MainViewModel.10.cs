@@ -97,8 +97,16 @@ public partial class MainViewModel : INotifyPropertyChanged
         RefreshProductView();
     }
 
-    /// <summary>Product raises no change notices, so the list view is redrawn; the selection stays.</summary>
-    private void RefreshProductView() => CollectionViewSource.GetDefaultView(Products)?.Refresh();
+    /// <summary>
+    /// Product raises no change notices, so the list view is redrawn; the selection stays. A view
+    /// can't be refreshed while a grid row is being edited or added, so then it is left as it is.
+    /// </summary>
+    private void RefreshProductView()
+    {
+        var view = CollectionViewSource.GetDefaultView(Products);
+        if (view is IEditableCollectionView { IsEditingItem: true } or IEditableCollectionView { IsAddingNew: true }) return;
+        view?.Refresh();
+    }
 
     private void CopyProductFrom(Product target, Product src)
     {

@@ -300,6 +300,8 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// </summary>
     public void AssignEmployeeGroup(Employee emp, int? groupId)
     {
+        // The permission editor's rule applies: no one moves their own record or one with more rights.
+        if (!CanEditEmployee(emp)) return;
         var grp = groupId.HasValue ? EmployeeGroups.FirstOrDefault(g => g.Id == groupId.Value) : null;
         // The in-memory employee is updated before the database call. If AssignEmployeeToGroup
         // throws, the UI keeps showing the new group even though nothing was stored.

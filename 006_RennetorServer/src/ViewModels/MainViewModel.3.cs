@@ -518,7 +518,7 @@ public partial class MainViewModel : INotifyPropertyChanged
         get => _calendarSystem;
         set { _calendarSystem = value; OnChanged("CalendarSystem"); }
     }
-    public string[] CalendarOptions { get; } = { "Gregorian", "Jalali (Persian)" };
+    public string[] CalendarOptions { get; } = { "Christian", "Solar", "Lunar" };
 
     // ===== License (server side) =====
     public string LicenseStatusDisplay => _license.Status switch
@@ -895,25 +895,28 @@ public partial class MainViewModel : INotifyPropertyChanged
     public bool HasSelectedEmployee => _selectedEmployee != null;
 
     // Protects staff accounts from being edited by someone holding fewer permissions than they do.
-    public bool CanEditSelectedEmployee
+    public bool CanEditSelectedEmployee => CanEditEmployee(_selectedEmployee);
+
+    /// <summary>
+    /// The same rule for any row: the Employees grid, Save employees and the group buttons use it
+    /// as the permission editor does.
+    /// </summary>
+    public bool CanEditEmployee(Rennetor.Shared.Models.Employee? emp)
     {
-        get
-        {
-            // With no signed-in employee or no selected row, nothing can be edited. This also
-            // hides the permission editor.
-            if (_currentEmployee == null || _selectedEmployee == null) return false;
-            // Staff can never change their own record here, not even a full-access admin. This
-            // stops someone raising or removing their own rights.
-            if (_currentEmployee.Id == _selectedEmployee.Id) return false; // editing own account
-            if (_currentEmployee.IsFullAccess) return true;
-            if (_selectedEmployee.IsFullAccess) return false; // only a full-access admin may demote an admin
-            // Otherwise the editor's own permission sheet is the ceiling.
-            var mine = _currentEmployee.Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
-            var theirs = _selectedEmployee.Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
-            // An employee with an empty permission list is a subset of anyone's, so any signed-in
-            // non-self editor may edit them.
-            return theirs.IsSubsetOf(mine);
-        }
+        // With no signed-in employee or no selected row, nothing can be edited. This also
+        // hides the permission editor.
+        if (_currentEmployee == null || emp == null) return false;
+        // Staff can never change their own record here, not even a full-access admin. This
+        // stops someone raising or removing their own rights.
+        if (_currentEmployee.Id == emp.Id) return false; // editing own account
+        if (_currentEmployee.IsFullAccess) return true;
+        if (emp.IsFullAccess) return false; // only a full-access admin may demote an admin
+        // Otherwise the editor's own permission sheet is the ceiling.
+        var mine = _currentEmployee.Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+        var theirs = emp.Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+        // An employee with an empty permission list is a subset of anyone's, so any signed-in
+        // non-self editor may edit them.
+        return theirs.IsSubsetOf(mine);
     }
 
     /// <summary>

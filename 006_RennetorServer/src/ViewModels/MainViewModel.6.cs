@@ -38,6 +38,8 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     private static readonly string[] _accentPalette = new[]
         { "#7C5CFF", "#2BE08B", "#27C2E0", "#E26DFF", "#FFB02E" };
+    /// <summary>The colours the Appearance tab's accent buttons offer to SelectPrimary/SecondaryAccentCommand.</summary>
+    public static IReadOnlyList<string> AccentPalette => _accentPalette;
 
     // ── App Categories ────────────────────────────────────────────────────────
     public static readonly AppCategory NoParentCategory = new() { Id = -1, Name = "— No Category (Main) —" };

@@ -412,7 +412,8 @@ namespace Rennetor.Server.ViewModels
                 DarkMessageBox.Show("At least one employee must have Full Access.", "Cannot Save", MessageBoxButton.OK, MessageBoxImage.None);
                 return;
             }
-            foreach (var emp in Employees)
+            // Only the rows the permission editor's rule lets the signed-in employee edit are written.
+            foreach (var emp in Employees.Where(CanEditEmployee))
             {
                 _db.UpdateEmployee(emp);
             }

@@ -58,6 +58,8 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     // ---------- Personal Program Lockdown ----------
     public ObservableCollection<PersonalFileConfig> PersonalFiles { get; } = new();
+    /// <summary>The types offered in the Personal Files grid's Type column.</summary>
+    public static readonly PersonalFileType[] PersonalFileTypeOptions = System.Enum.GetValues<PersonalFileType>();
 
     private PersonalFileConfig? _selectedPersonalFile;
     /// <summary>
@@ -299,7 +301,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     /// changed without affecting the others.
     /// </summary>
     private string _languageServer = "en", _languageAdmin = "en", _languageClient = "en";
-    private string _currency = "USD", _calendarSystem = "Gregorian";
+    private string _currency = "USD", _calendarSystem = "Christian";
     /// <summary>
     /// 18671 is the default port until settings are loaded. The admin timeout defaults to 120
     /// minutes.
