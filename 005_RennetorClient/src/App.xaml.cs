@@ -80,8 +80,6 @@ public partial class App : Application
         SplashService.SetStatus("Starting shell...");
         SplashService.SetModule(2, SplashModulePhase.Loading);
         Shell = new ShellManager();
-        // On a machine that also runs the server (a test desk) the kiosk does not take the shell.
-        if (Process.GetProcessesByName("Rennetor.Server").Length == 0) SetClientAsShell();
         SplashService.SetModule(2, SplashModulePhase.Done);
         SplashService.SetProgress(25);
 

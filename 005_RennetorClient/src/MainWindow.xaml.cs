@@ -223,6 +223,11 @@ public partial class MainWindow : Window
                 bool allow = vm.IsActiveSession || vm.IsEmployeePanel;
                 _allowAltTab = allow;
             }
+
+            // The view model blanks the transfer password on open and after each submit; the box
+            // is cleared with it.
+            if (e.PropertyName == nameof(MainViewModel.TransferPassword) && vm.TransferPassword == "")
+                Dispatcher.Invoke(TransferPwdBox.Clear);
         };
 
         // Hide the Windows taskbar unless Rennetor.Server is running on the same machine

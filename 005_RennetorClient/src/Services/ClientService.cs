@@ -55,6 +55,7 @@ public partial class ClientService
     public event Action<string>? WarningReceived;
     public event Action? EnterAdminModeRequested;
     public event Action? ExitAdminModeRequested;
+    public event Action<bool>? SecurityEnabledRequested;
     public event Action<int>? LaunchAppByIdRequested;
     public event Action<bool>? VoiceActiveChanged;
     public event Action<List<AppCategory>>? AppCategoryListReceived;
@@ -724,12 +725,13 @@ public partial class ClientService
         string cmd = text[CommandPrefix.Length..];
         switch (cmd)
         {
-            // "Security off" and "Enter admin mode" both leave kiosk lockdown; "Security on" returns to it.
             case "ENTERADMIN":
-            case "SEC_OFF":
                 EnterAdminModeRequested?.Invoke(); break;
+            // "Security off" and "Security on" only lift and restore the restrictions; the session goes on.
+            case "SEC_OFF":
+                SecurityEnabledRequested?.Invoke(false); break;
             case "SEC_ON":
-                ExitAdminModeRequested?.Invoke(); break;
+                SecurityEnabledRequested?.Invoke(true); break;
             case "SHUTDOWN":
                 _ = ShutdownAsync("/s /t 0"); break;
             case "RESTART":

@@ -87,6 +87,9 @@ public class MainViewModel : INotifyPropertyChanged
         LoadThemeCache();
         LoadAppCache();
         RecoverCrashedOfflineSession();
+        // The profile App loaded from the last push applies until the server sends one, so an
+        // offline start is locked down too.
+        SecurityEnabled = true;
     }
 
     public static bool HasConfigFile() => File.Exists(ConfigPath);
@@ -1032,7 +1035,8 @@ public class MainViewModel : INotifyPropertyChanged
     string? _transferError;
     public string? TransferError { get => _transferError; set { _transferError = value; OnP(); OnP(nameof(HasTransferError)); } }
     public bool HasTransferError => !string.IsNullOrEmpty(_transferError);
-    public string TransferPassword { get; set; } = "";
+    string _transferPassword = "";
+    public string TransferPassword { get => _transferPassword; set => Set(ref _transferPassword, value); }
 
     public RelayCommand OpenTransferDialogCommand { get; private set; } = null!;
     public RelayCommand CloseTransferDialogCommand { get; private set; } = null!;
@@ -1788,6 +1792,11 @@ public class MainViewModel : INotifyPropertyChanged
         _client.EnterAdminModeRequested += () => Dispatch(() =>
         {
             if (!_isAdminMode) AdminModeCommand.Execute(null);
+        });
+        // Like the profile push, this is not applied in admin mode.
+        _client.SecurityEnabledRequested += enabled => Dispatch(() =>
+        {
+            if (!App.IsAdminMode) SecurityEnabled = enabled;
         });
         _client.LaunchAppByIdRequested += id => Dispatch(() =>
         {
@@ -3464,7 +3473,11 @@ public class MainViewModel : INotifyPropertyChanged
         bool optOut = !LeaderboardOptOut;
         // Only opting out asks for confirmation. Opting back in happens at once.
         if (optOut && DarkMessageBox.Show("You will be hidden from all leaderboards.\nOther players won't see your ranking.\n\nOpt out?", "Leaderboard Opt-Out", MessageBoxButton.YesNo, MessageBoxImage.None) != MessageBoxResult.Yes)
+        {
+            // The box ticked itself when clicked; its one-way binding is read again to untick it.
+            OnP(nameof(LeaderboardOptOut));
             return;
+        }
         LeaderboardOptOut = optOut;
         await _client.SetLeaderboardOptOutAsync(_memberId, optOut);
     }

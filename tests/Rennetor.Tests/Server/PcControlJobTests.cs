@@ -237,6 +237,22 @@ public class PcControlJobTests
     }
 
     [Fact]
+    public async Task J26_SecurityOffFromTheAdminIsNotAdminMode()
+    {
+        using var server = new ServerHarness();
+        var (admin, k) = await ConnectedKiosksAsync(server, 1);
+        bool adminMode = false;
+        k[0].EnterAdminModeRequested += () => adminMode = true;
+
+        // The message sent after SEC_OFF reaches the kiosk after it, so SEC_OFF has been handled by then.
+        var after = Next<string>(h => k[0].MessageReceived += h);
+        await admin.SendAsync(MessageType.SendMessage, new { ComputerNumber = 1, Message = "__CMD__SEC_OFF" });
+        await admin.SendAsync(MessageType.SendMessage, new { ComputerNumber = 1, Message = "hello" });
+        Assert.Equal("hello", await after);
+        Assert.False(adminMode);
+    }
+
+    [Fact]
     public async Task J27_TelemetryIsStoredAndShown()
     {
         using var server = new ServerHarness();
