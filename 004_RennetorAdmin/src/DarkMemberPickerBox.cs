@@ -16,6 +16,7 @@ public static class DarkMemberPickerBox
             Title = string.IsNullOrEmpty(title) ? "Rennetor" : title,
             Width = 420, Height = 460,
             ResizeMode = ResizeMode.NoResize,
+            WindowStyle = WindowStyle.None,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ShowInTaskbar = false,
             Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x16, 0x14, 0x2A)),
@@ -23,6 +24,16 @@ public static class DarkMemberPickerBox
         };
 
         var root = new DockPanel { Margin = new Thickness(20) };
+        // With no chrome the title is drawn inside, as DarkDialog draws it, and the dialog is
+        // dragged by its surface.
+        var heading = new TextBlock
+        {
+            Text = dlg.Title, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x7C, 0x5C, 0xFF)),
+            FontSize = 15, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12)
+        };
+        DockPanel.SetDock(heading, Dock.Top);
+        root.Children.Add(heading);
+        dlg.MouseLeftButtonDown += (_, e) => { if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed) dlg.DragMove(); };
         var text = new TextBlock
         {
             Text = prompt, TextWrapping = TextWrapping.Wrap,

@@ -432,10 +432,11 @@ namespace Rennetor.Admin
             {
                 Dispatcher.Invoke(() =>
                 {
-                    // Keeps at most one mini logouts window. A closed window is no longer loaded,
+                    // Keeps at most one mini logouts window. The field is cleared when it closes,
                     // so the next session-ended notice creates a fresh one.
-                    if (_miniLogoutsWindow != null && _miniLogoutsWindow.IsLoaded) return;
+                    if (_miniLogoutsWindow != null) return;
                     _miniLogoutsWindow = new MiniLogoutsWindow(vm);
+                    _miniLogoutsWindow.Closed += (_, _) => _miniLogoutsWindow = null;
                     _miniLogoutsWindow.AddNotice(notice);
                     _miniLogoutsWindow.Show(); // non-modal
                 });

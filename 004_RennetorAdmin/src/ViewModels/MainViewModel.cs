@@ -66,12 +66,8 @@ public class MainViewModel : BaseViewModel
 
     public string StatusText { get => _statusText; private set => Set(ref _statusText, value); }
 
-    /// <summary>Idle minutes before the login overlay locks the window; 0 turns the lock off.</summary>
-    public int AdminTimeoutMinutes
-    {
-        get => _config.AdminTimeoutMinutes;
-        set { _config = _config with { AdminTimeoutMinutes = value }; OnPropertyChanged(); }
-    }
+    /// <summary>Idle minutes before the login overlay locks the window, from the server's AdminTimeoutMinutes setting; 0 turns the lock off.</summary>
+    public int AdminTimeoutMinutes { get; private set; }
 
     public string CurrentCurrencyCode => AdminSvc.CurrentCurrencyCode;
 
@@ -171,9 +167,8 @@ public class MainViewModel : BaseViewModel
         AdminSvc.LanguageReceived          += code => OnUi(() => App.ApplyLanguage(code));
         AdminSvc.CalendarSystemReceived    += _ => OnUi(BookingsVM.OnCalendarChanged);
         AdminSvc.UpdateStatusChanged       += text => OnUi(() => StatusText = text);
-        // The global toasts of the server's Success and Error replies.
-        AdminSvc.SuccessMessage            += msg => AdminToast.Show(msg);
-        AdminSvc.ErrorMessage              += msg => AdminToast.Show(msg, isError: true);
+        AdminSvc.SettingsListReceived      += s => AdminTimeoutMinutes =
+            s.TryGetValue("AdminTimeoutMinutes", out var v) && int.TryParse(v, out var m) ? m : 0;
         AdminSvc.BookingReminderReceived   += b => AdminToast.Show($"Booking soon: {b.CustomerName} on PC-{b.ComputerNumber:D2} at {b.StartTime:HH:mm}");
 
         DashboardVM.PropertyChanged += (_, e) =>
@@ -191,7 +186,9 @@ public class MainViewModel : BaseViewModel
     private async Task ConnectAsync(bool forceDisconnect)
     {
         // Locked by the idle timer on a live connection: sign in again over it (the server may
-        // switch the employee).
+        // switch the employee). A changed server or port drops it and is connected to below.
+        if (IsConnected && (ServerHost != App.ServerIp || ServerPort != App.Port))
+            AdminSvc.Disconnect();
         if (IsConnected)
         {
             if (await AdminSvc.ReAuthAsync(AdminUser, AdminPass))
@@ -232,7 +229,12 @@ public class MainViewModel : BaseViewModel
                 ShowLoginOverlay = false;
                 RaiseToolbar();
                 _ = LoadStartDataAsync();
-                _ = AdminSvc.CheckForUpdateAsync();
+                // False is no update, a timeout or a failed check: the check's own status line is
+                // cleared, and a newer message stays.
+                _ = AdminSvc.CheckForUpdateAsync().ContinueWith(t => OnUi(() =>
+                {
+                    if (!t.Result && StatusText == "Checking for updates...") StatusText = "";
+                }));
                 break;
             case AdminConnectResult.RequiresConfirmation:
                 // The server's message (already in StatusText) says what continuing does.
@@ -251,13 +253,14 @@ public class MainViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Fills the lists the pages and dialogs read before their own page was opened: members,
-    /// groups, payment methods, products, apps and the time-credit presets.
+    /// Fills the lists the pages and dialogs read before their own page was opened: settings (the
+    /// idle lock's timeout), members, groups, payment methods, products, apps and the time-credit presets.
     /// </summary>
     private async Task LoadStartDataAsync()
     {
         try
         {
+            await CacheSvc.Settings.GetAsync();
             await CacheSvc.Members.GetAsync();
             await CacheSvc.UserGroups.GetAsync();
             await CacheSvc.PaymentMethods.GetAsync();

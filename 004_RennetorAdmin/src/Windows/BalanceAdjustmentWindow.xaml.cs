@@ -49,5 +49,7 @@ namespace Rennetor.Admin.Windows
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
+
+        private void Window_DragMove(object sender, System.Windows.Input.MouseButtonEventArgs e) { if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed) DragMove(); }
     }
 }
