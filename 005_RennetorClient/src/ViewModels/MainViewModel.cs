@@ -2401,8 +2401,8 @@ public class MainViewModel : INotifyPropertyChanged
             if (json == null) return;
 
             var computerNumber = json["ComputerNumber"] != null ? (int)json["ComputerNumber"]! : ComputerNumber;
-            // Parsing the round-trip "o" format keeps the original local time.
-            var sessionStart   = json["SessionStart"] != null ? DateTime.Parse((string)json["SessionStart"]!) : DateTime.Now;
+            // Read as a date, the round-trip "o" format keeps the original local time in every culture.
+            var sessionStart   = json["SessionStart"] != null ? (DateTime)json["SessionStart"]! : DateTime.Now;
             var actualSecs     = Math.Max(1, (int)(DateTime.Now - sessionStart).TotalSeconds);
 
             Directory.CreateDirectory(Path.GetDirectoryName(_offlineRecordPath)!);
@@ -2925,7 +2925,7 @@ public class MainViewModel : INotifyPropertyChanged
             if (json == null) return;
             var mid = json["MemberId"] != null ? (int)json["MemberId"]! : 0;
             var aid = json["AppId"] != null ? (int)json["AppId"]! : 0;
-            var trackStart = json["TrackStart"] != null ? DateTime.Parse((string)json["TrackStart"]!) : DateTime.Now;
+            var trackStart = json["TrackStart"] != null ? (DateTime)json["TrackStart"]! : DateTime.Now;
             // The recovered duration runs up to now, so it includes the time the client was down.
             var secs = (int)(DateTime.Now - trackStart).TotalSeconds;
             if (mid > 0 && aid > 0 && secs > 0)

@@ -129,8 +129,8 @@ public partial class TcpServerService
         if (!string.IsNullOrWhiteSpace(msg.Payload) && msg.Payload != "{}")
         {
             dynamic payload = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-            if (payload.From != null) from = DateTime.Parse((string)payload.From!);
-            if (payload.To   != null) to   = DateTime.Parse((string)payload.To!);
+            if (payload.From != null) from = (DateTime)payload.From;
+            if (payload.To   != null) to   = (DateTime)payload.To;
         }
 
         var (revenue, refunds, settlements) = _db.GetFinancialSummary(from, to);

@@ -281,8 +281,8 @@ public partial class TcpServerService
                 dynamic data = JsonConvert.DeserializeObject(msg.Payload)!;
                 // From is assigned before To is parsed. If To fails, the parsed From stays in use
                 // with the default To; if From fails, both keep their defaults.
-                from = DateTime.Parse((string)data.From);
-                to = DateTime.Parse((string)data.To);
+                from = (DateTime)data.From;
+                to = (DateTime)data.To;
             }
             catch { /* fall back to defaults */ }
         }

@@ -20,7 +20,7 @@ public partial class TcpServerService
         dynamic req = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
         string entityType = (string)req.EntityType;
         int entityId = (int)req.Id;
-        DateTime newDate = DateTime.Parse((string)req.NewDate);
+        DateTime newDate = (DateTime)req.NewDate;
 
         bool ok;
         switch (entityType)

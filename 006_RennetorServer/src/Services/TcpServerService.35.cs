@@ -67,7 +67,7 @@ namespace Rennetor.Server.Services
             if (!await CheckAdminPermission(admin, "admin:submitexpenses")) return;
 
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-            var sourceMonth = DateTime.Parse((string)data.SourceMonth);
+            var sourceMonth = (DateTime)data.SourceMonth;
             var (from, to) = ParseExpenseWindow(msg);
 
             var recurring = _db.GetRecurringExpensesForMonth(sourceMonth);
@@ -190,8 +190,8 @@ namespace Rennetor.Server.Services
         private static (DateTime from, DateTime to) ParseExpenseWindow(NetworkMessage msg)
         {
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-            DateTime from = data?.From != null ? DateTime.Parse((string)data.From) : DateTime.Today.AddMonths(-1);
-            DateTime to = data?.To != null ? DateTime.Parse((string)data.To) : DateTime.Today.AddDays(1);
+            DateTime from = data?.From != null ? (DateTime)data.From : DateTime.Today.AddMonths(-1);
+            DateTime to = data?.To != null ? (DateTime)data.To : DateTime.Today.AddDays(1);
             return (from, to);
         }
 

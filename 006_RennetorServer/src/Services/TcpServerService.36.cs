@@ -26,10 +26,10 @@ public partial class TcpServerService
                 // falls through to the Period branch, which then needs Period set.
                 if (reqObj.From != null && reqObj.To != null)
                 {
-                    // The dates are parsed as strings from the dynamic payload, so an unparsable
+                    // The dates are read as dates from the dynamic payload, so an unparsable
                     // date throws here and no reply is sent.
-                    DateTime from = DateTime.Parse((string)reqObj.From);
-                    DateTime to = DateTime.Parse((string)reqObj.To);
+                    DateTime from = (DateTime)reqObj.From;
+                    DateTime to = (DateTime)reqObj.To;
                     var entries = _db.GetLeaderboardRange(from, to, appId, 50);
                     var payload = new LeaderboardPayload { AppId = appId, Entries = entries, Games = _db.GetLeaderboardGames() };
                     await SendTo(client, NetworkMessage.Create(MessageType.LeaderboardData, payload));

@@ -131,8 +131,8 @@ public partial class TcpServerService
         if (!await CheckAdminPermission(admin, "admin:reports")) return;
 
         dynamic data = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
-        DateTime from = DateTime.Parse((string)data.From);
-        DateTime to = DateTime.Parse((string)data.To);
+        DateTime from = (DateTime)data.From;
+        DateTime to = (DateTime)data.To;
         // A missing UsePaidVoidDate means bucketing by the default date rather than the
         // paid/voided date.
         bool bucketByPaidDate = data.UsePaidVoidDate != null && (bool)data.UsePaidVoidDate;
@@ -164,8 +164,8 @@ public partial class TcpServerService
         if (!await CheckAdminPermission(admin, "admin:editfinancial")) return;
         dynamic data = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
         int memberId = (int)data.MemberId;
-        DateTime from = DateTime.Parse((string)data.From);
-        DateTime to = DateTime.Parse((string)data.To);
+        DateTime from = (DateTime)data.From;
+        DateTime to = (DateTime)data.To;
 
         // Per-member drill-down: the latest 100 rows of each kind, newest first.
         // Sessions, products and time credits are bucketed by paid/voided date.

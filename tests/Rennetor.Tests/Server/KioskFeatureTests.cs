@@ -79,7 +79,7 @@ public class KioskFeatureTests
     public async Task J45_KioskSeatRequest_AdminDecisionReachesKiosk()
     {
         // A server in a day-first culture still reads the kiosk's 1 June as 1 June.
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+        using var culture = ServerHarness.InCulture("tr-TR");
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
         int member = server.Db.AddMember(new Member { Username = "sam", FullName = "sam" }, "pw");

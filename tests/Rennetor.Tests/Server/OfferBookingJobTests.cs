@@ -13,6 +13,9 @@ public class OfferBookingJobTests
     [Fact]
     public async Task J39_FinancialCorrections_PayDateTopUpProductAndTimeCreditVoids()
     {
+        // A day-first server reads the Admin's dates as sent; the pay date is the last day of last month (day 28-31).
+        using var culture = ServerHarness.InCulture("en-GB");
+        var payDate = DateTime.Today.AddDays(-DateTime.Today.Day).AddHours(18.5);
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
         int member = AddMember(server, "vera");
@@ -24,10 +27,10 @@ public class OfferBookingJobTests
         server.Db.AddLog(new ActivityLog { MemberId = member, LogType = LogType.Financial, Action = "balance_topup", Cost = 30, IsFinancial = true });
         int topUp = server.Db.GetLogsForMember(member, 1, 0, 0).Single(l => l.Action == "balance_topup").Id;
 
-        await admin.SendAsync(MessageType.UpdateFinancialDate, new { EntityType = "product", Id = sold.Id, NewDate = DateTime.Now.AddDays(-1).ToString("o") });
+        await admin.SendAsync(MessageType.UpdateFinancialDate, new { EntityType = "product", Id = sold.Id, NewDate = payDate.ToString("o") });
         await admin.ExpectAsync(MessageType.Success, m => (string?)m["Message"] == "Pay-date updated.");
-        await admin.SendAsync(MessageType.GetFinancialAdjustments, new { MemberId = member, From = DateTime.Now.AddDays(-2).ToString("o"), To = DateTime.Now.ToString("o") });
-        Assert.Contains((await admin.ExpectAsync(MessageType.FinancialAdjustmentsList))["StandaloneProducts"]!, p => (int)p["Id"]! == sold.Id);
+        await admin.SendAsync(MessageType.GetFinancialAdjustments, new { MemberId = member, From = payDate.AddDays(-1).ToString("o"), To = DateTime.Now.ToString("o") });
+        Assert.Contains((await admin.ExpectAsync(MessageType.FinancialAdjustmentsList))["StandaloneProducts"]!, p => (int)p["Id"]! == sold.Id && (DateTime)p["PaidAt"]! == payDate);
         await admin.SendAsync(MessageType.VoidBalanceTransaction, new { LogId = topUp });
         await admin.ExpectAsync(MessageType.Success, m => (string?)m["Message"] == "Balance transaction voided.");
         Assert.Equal(0m, server.Db.GetMemberBalance(member));
@@ -46,11 +49,12 @@ public class OfferBookingJobTests
     [Fact]
     public async Task J40_Reports_SummaryFinancialOfferAnalyticsLeaderboardLogs()
     {
+        using var culture = ServerHarness.InCulture("en-GB");
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
         int sid = server.Db.CreateSession(new Session { ComputerId = 1, ComputerNumber = 1, MemberName = "Guest", StartTime = DateTime.Now.AddMinutes(-30) });
         server.Db.EndSession(sid, 30, 50, 0);
-        var (from, to) = (DateTime.Now.AddDays(-1), DateTime.Now.AddMinutes(1));
+        var (from, to) = (DateTime.Today.AddDays(-DateTime.Today.Day), DateTime.Now.AddMinutes(1));
 
         await admin.SendAsync(MessageType.GetFinancialSummary, new { From = from.ToString("o"), To = to.ToString("o") });
         var summary = await admin.ExpectAsync(MessageType.FinancialSummary);
@@ -73,10 +77,11 @@ public class OfferBookingJobTests
     [Fact]
     public async Task J41_Expenses_AddThenVoid()
     {
+        using var culture = ServerHarness.InCulture("en-GB");
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
         var category = server.Db.GetExpenseCategories(true).First();
-        var window = new { From = DateTime.Today.AddDays(-1).ToString("o"), To = DateTime.Today.AddDays(1).ToString("o") };
+        var window = new { From = DateTime.Today.AddDays(-DateTime.Today.Day).ToString("o"), To = DateTime.Today.AddDays(1).ToString("o") };
 
         await admin.SendAsync(MessageType.AddExpense, new
         {

@@ -36,6 +36,19 @@ public sealed class ServerHarness : IDisposable
         Tcp.Start(Port);
     }
 
+    /// <summary>Runs the caller in the named culture, as a cafe's own machine is set, until disposed.</summary>
+    public static IDisposable InCulture(string name)
+    {
+        var previous = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(name);
+        return new CultureScope(previous);
+    }
+
+    private sealed class CultureScope(System.Globalization.CultureInfo previous) : IDisposable
+    {
+        public void Dispose() => System.Globalization.CultureInfo.CurrentCulture = previous;
+    }
+
     /// <summary>DatabaseService always opens AppPaths.Server/Data/DB/Rennetor.db, so each test starts by removing it.</summary>
     public static DatabaseService FreshDatabase()
     {
