@@ -235,7 +235,7 @@ public partial class GamingBackdrop
             AuroraLayer.Children.Add(el);
 
             // Durations scale inversely with Speed, so at Speed 2 the 16 s blob drifts in 8 s.
-            var dur = TimeSpan.FromSeconds(blob.Dur / cfg.Speed);
+            var dur = TimeSpan.FromSeconds(blob.Dur / Math.Max(0.01, cfg.Speed));
             var sine = new SineEase { EasingMode = EasingMode.EaseInOut };
             var animX = new DoubleAnimation(0, w * blob.DX, dur) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = sine };
             // Each animation gets its own easing instance instead of sharing one.
@@ -347,7 +347,7 @@ public partial class GamingBackdrop
             {
                 From = startY,
                 To = h + segmentHeight,
-                Duration = TimeSpan.FromSeconds(Rand(2.6, 5.8) / cfg.Speed),
+                Duration = TimeSpan.FromSeconds(Rand(2.6, 5.8) / Math.Max(0.01, cfg.Speed)),
                 BeginTime = TimeSpan.FromSeconds(Rand(0, 3.5)),
                 RepeatBehavior = RepeatBehavior.Forever,
             };
