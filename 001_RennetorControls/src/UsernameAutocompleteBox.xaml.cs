@@ -85,7 +85,7 @@ public partial class UsernameAutocompleteBox : UserControl
         var box = (UsernameAutocompleteBox)d;
         // A null set from outside, for example through a two-way binding, empties the box and
         // closes the list.
-        if (e.NewValue is null)
+        if (e.NewValue is null && !box._suppressTextChanged)
             box.Clear();
     }
 
@@ -113,6 +113,14 @@ public partial class UsernameAutocompleteBox : UserControl
         // not reopen.
         if (_suppressTextChanged)
             return;
+
+        // Typed text is unconfirmed, so the earlier selection no longer applies.
+        if (SelectedMember is not null)
+        {
+            _suppressTextChanged = true;
+            SelectedMember = null;
+            _suppressTextChanged = false;
+        }
 
         _matches.Clear();
         // The text is trimmed, so text of only spaces produces no matches and the popup closes.
