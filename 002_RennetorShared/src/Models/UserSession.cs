@@ -14,7 +14,7 @@ public class UserSession
 	public decimal TotalCost =>
 		Sessions.Where(s => !s.IsVoid && !s.IsActive).Sum(s => s.TimeCost)
 		+ Products.Where(p => !p.IsVoid).Sum(p => p.NetPrice)
-		+ ActiveOffers.Sum(o => o.AssignedPrice);
+		+ ActiveOffers.Where(o => !o.IsVoid).Sum(o => o.AssignedPrice);
 
 	/// <summary>
 	/// An unpaid finished booking counts what was already paid, capped at its time cost. For
