@@ -57,8 +57,8 @@ public partial class App : Application
 
         // Exceptions on the UI thread are marked handled, so the process stays alive after them.
         // Faulted tasks that were never awaited are marked observed.
-        DispatcherUnhandledException += (_, args) => { args.Handled = true; };
-        AppDomain.CurrentDomain.UnhandledException += (_, args) => { };
+        DispatcherUnhandledException += (_, args) => { AppLogger.Exception("DispatcherUnhandledException", args.Exception); args.Handled = true; };
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => { if (args.ExceptionObject is Exception ex) AppLogger.Exception("UnhandledException", ex); };
         TaskScheduler.UnobservedTaskException += (_, args) => { args.SetObserved(); };
     }
 
