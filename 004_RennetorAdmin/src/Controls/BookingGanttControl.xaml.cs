@@ -168,9 +168,9 @@ public partial class BookingGanttControl : UserControl
 
     private void GanttCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        // Only clicks that land on a Canvas count as empty space; clicks on row rectangles, lines
-        // or labels are other elements and neither deselect nor drag.
-        if (e.OriginalSource is System.Windows.Controls.Canvas)
+        // Clicks that land on a Canvas or on a row rectangle or line count as empty space; clicks
+        // on booking blocks or labels are other elements and neither deselect nor drag.
+        if (e.OriginalSource is System.Windows.Controls.Canvas or Shape)
         {
             BookingDeselected?.Invoke();
         }
@@ -178,8 +178,8 @@ public partial class BookingGanttControl : UserControl
 
     private void GanttCanvas_DragStart(object sender, MouseButtonEventArgs e)
     {
-        // Same Canvas-only test as deselection, so a drag starts exactly when a deselect fires.
-        if (e.OriginalSource is System.Windows.Controls.Canvas)
+        // Same empty-space test as deselection, so a drag starts exactly when a deselect fires.
+        if (e.OriginalSource is System.Windows.Controls.Canvas or Shape)
         {
             _isDragging = true;
             // Positions are taken relative to MainScroll, not the canvas, because the canvas moves
