@@ -486,6 +486,9 @@ namespace Rennetor.Admin
                 return;
             }
 
+            // While the login overlay is showing, toolbar F-key shortcuts are ignored.
+            if (Vm.ShowLoginOverlay) return;
+
             // Toolbar F-key shortcuts. Add time, turn on and turn off only fire
             // when the corresponding toolbar action is enabled (its Can* predicate).
             switch (e.Key)
