@@ -24,7 +24,7 @@ public partial class AdminService
         lock (_updateLock) { _updateStreams.Clear(); }
 
         var manifest = JsonConvert.DeserializeObject<dynamic>(msg.Payload ?? "{}")!;
-        var files    = (dynamic[])manifest.Files!;
+        var files    = (IEnumerable<dynamic>)manifest.Files!;
 
         // Count files whose local checksum differs from the server's
         foreach (var f in files)
