@@ -189,8 +189,11 @@ public partial class AdminService
         // task, so the reply handler or the timeout never runs caller code inline.
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only the most recent check is tracked; starting a second check replaces this field, so a
-        // reply resolves the newer task and the older one can only end through its own timeout.
+        // reply resolves the newer task and the older one takes the same result from it.
+        var previous = _updateCheckTcs;
         _updateCheckTcs = tcs;
+        if (previous != null)
+            _ = tcs.Task.ContinueWith(t => previous.TrySetResult(t.IsCompletedSuccessfully && t.Result));
         UpdateStatusChanged?.Invoke("Checking for updates...");
         // The send runs in the background so this method returns the task at once; a send failure
         // resolves it to false rather than throwing to the caller.
