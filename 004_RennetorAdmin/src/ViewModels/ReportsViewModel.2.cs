@@ -69,6 +69,10 @@ public class StockReportRow : INotifyPropertyChanged
     public void NotifyStockChanged()
     {
         Notify(nameof(Stock));
+        Notify(nameof(Delta));
+        Notify(nameof(DeltaDisplay));
+        Notify(nameof(DeltaIsNegative));
+        Notify(nameof(DeltaIsZero));
     }
 }
 
