@@ -23,6 +23,16 @@ namespace Rennetor.Admin.Views
             // Unloaded drops the subscription so a long-lived view model doesn't keep this control
             // alive.
             Unloaded += (_, _) => DetachVm();
+            // Loaded restores the subscription when the view comes back with the same DataContext.
+            Loaded += (_, _) =>
+            {
+                if (_subscribedVm == null && DataContext is MembersViewModel vm)
+                {
+                    _subscribedVm = vm;
+                    vm.PropertyChanged += OnVmPropertyChanged;
+                    SyncTotalSpentColumn();
+                }
+            };
 
             // Right-click selects the row before the context menu opens, so the menu acts on that row.
             MembersGrid.PreviewMouseRightButtonDown += (s, e) =>
