@@ -219,7 +219,16 @@ namespace Rennetor.Admin.Views
             };
             if (dlg.ShowDialog() == true)
             {
-                File.WriteAllText(dlg.FileName, _vm.GeneratedHtml, Encoding.UTF8);
+                try
+                {
+                    File.WriteAllText(dlg.FileName, _vm.GeneratedHtml, Encoding.UTF8);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+                {
+                    DarkMessageBox.Show($"Could not save the report:\n{ex.Message}",
+                        "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 DarkMessageBox.Show($"Report saved to:\n{dlg.FileName}",
                     "Saved", MessageBoxButton.OK, MessageBoxImage.Information);
             }
