@@ -21,6 +21,14 @@ namespace Rennetor.Admin.Views
 
             DataContextChanged += OnDataContextChanged;
             Unloaded += (_, _) => DetachVm();
+            Loaded += (_, _) =>
+            {
+                if (_subscribedVm == null && DataContext is TrafficViewModel vm)
+                {
+                    _subscribedVm = vm;
+                    vm.PropertyChanged += OnVmPropertyChanged;
+                }
+            };
 
             // On becoming visible, drawing waits for Loaded priority so layout has given the
             // scroller a real ActualHeight.
