@@ -25,6 +25,7 @@ public partial class AddSessionProductWindow : Window
     private List<Product> _filtered = new();
     private int? _selectedGroupId = null; // null = All
     private List<PaymentMethod> _paymentMethods = new();
+    private bool _memberCreditCharged;
 
     private readonly System.Collections.ObjectModel.ObservableCollection<CartItem> _cart = new();
 
@@ -347,7 +348,7 @@ public partial class AddSessionProductWindow : Window
         // service.
         int paymentMethodId   = dlg.IsPayLater ? 0 : (dlg.SelectedMethod?.Id ?? 0);
         bool chargeToBalance  = !dlg.IsPayLater && dlg.SelectedMethod?.Type == PaymentMethodType.Balance;
-        decimal memberCost    = chargeToBalance ? grandTotal : 0m;
+        decimal memberCost    = chargeToBalance && !_memberCreditCharged ? grandTotal : 0m;
 
         // Iterates over a snapshot of the cart, so the awaits run over a fixed list of items.
         foreach (var item in _cart.ToList())
@@ -361,9 +362,13 @@ public partial class AddSessionProductWindow : Window
             {
                 AdminToast.Show($"Failed to add {item.ProductName}: {ex.Message}", isError: true);
                 // A failure stops the loop and keeps the window open. Items already sent stay on
-                // the session, and those items remain in the cart.
+                // the session and have been removed from the cart.
                 return;
             }
+
+            _cart.Remove(item);
+            BtnAddToSession.IsEnabled = _cart.Count > 0;
+            if (memberCost > 0m) _memberCreditCharged = true;
 
             // Only the first successful call carries memberCost, so the balance is charged once
             // for the whole discounted total. Later items pass 0 even though they belong to the
