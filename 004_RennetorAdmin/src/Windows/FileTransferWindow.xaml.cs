@@ -35,6 +35,7 @@ namespace Rennetor.Admin.Windows
         private TaskCompletionSource<(string ip, int port, string token)>? _portTcs;
         private TaskCompletionSource<bool>? _relayReadyTcs;
         private CancellationTokenSource? _activeCts;
+        private bool _closed;
 
         // Track which pane the user last interacted with for delete/rename/newfolder
         private FilePaneControl _activePane = null!;
@@ -148,6 +149,7 @@ namespace Rennetor.Admin.Windows
             _directStream = null;
             _directTcp = null;
             await _svc.StopFileTransferSessionAsync(_pcNumber);
+            if (_closed) return;
 
             ModeText.Text = "  [Server Relay]";
             StatusText.Text = $"Relaying through server for PC-{_pcNumber:D2}";
@@ -207,6 +209,7 @@ namespace Rennetor.Admin.Windows
 
         private void Cleanup()
         {
+            _closed = true;
             _activeCts?.Cancel();
             _directCts?.Cancel();
             _svc.FileTransferPortReceived -= OnPortReceived;
