@@ -305,7 +305,7 @@ public partial class FinancialAdjustmentsWindow : Window
             filtered = filtered.Where(r => r.MemberId == memberId.Value);
 
         // Newest first, capped at 100.
-        foreach (var r in filtered.OrderByDescending(r => r.PayDate ?? DateTime.MinValue).Take(100))
+        foreach (var r in filtered.OrderByDescending(r => r.PayDate ?? r.AddedDate ?? DateTime.MinValue).Take(100))
             _rows.Add(r);
     }
 
