@@ -70,6 +70,7 @@ namespace Rennetor.Admin.Windows
         private int? _selectedGroupId = null;
 
         private readonly ObservableCollection<CartItem> _cart = new();
+        private bool _checkoutPending;
 
         public GuestSalesWindow(AdminService svc, AdminCacheService? cache = null)
         {
@@ -263,7 +264,7 @@ namespace Rennetor.Admin.Windows
                     Quantity    = 1
                 });
             RefreshTotal();
-            BtnCheckout.IsEnabled = _cart.Count > 0;
+            BtnCheckout.IsEnabled = _cart.Count > 0 && !_checkoutPending;
             BtnCheckout.Focus();
         }
 
@@ -281,7 +282,7 @@ namespace Rennetor.Admin.Windows
             // Decrementing a quantity of 1 drops the line rather than keeping a zero-quantity
             // item.
             if (item.Quantity <= 0) _cart.Remove(item);
-            BtnCheckout.IsEnabled = _cart.Count > 0;
+            BtnCheckout.IsEnabled = _cart.Count > 0 && !_checkoutPending;
             if (BtnCheckout.IsEnabled) BtnCheckout.Focus();
         }
 
@@ -313,7 +314,7 @@ namespace Rennetor.Admin.Windows
             else if (int.TryParse(tb.Text, out int zero) && zero <= 0)
             {
                 _cart.Remove(item);
-                BtnCheckout.IsEnabled = _cart.Count > 0;
+                BtnCheckout.IsEnabled = _cart.Count > 0 && !_checkoutPending;
             }
             else
                 tb.Text = item.Quantity.ToString();
@@ -360,14 +361,21 @@ namespace Rennetor.Admin.Windows
             var items = _cart.Select(c => (c.ProductId, c.Quantity)).ToList();
             // Disabling checkout during the await prevents a second submission of the same cart.
             BtnCheckout.IsEnabled = false;
+            _checkoutPending = true;
 
             try
             {
                 await _svc.AddGuestSaleCartAsync(items, paymentMethodId);
                 DarkMessageBox.Show("Sale recorded successfully.",
                     "Guest Sales", MessageBoxButton.OK, MessageBoxImage.Information);
-                // The cart is cleared only on success. On error it stays intact for a retry.
-                _cart.Clear();
+                // The sold lines are removed only on success. On error the cart stays intact for a retry.
+                foreach (var (productId, qty) in items)
+                {
+                    var line = _cart.FirstOrDefault(c => c.ProductId == productId);
+                    if (line == null) continue;
+                    if (line.Quantity > qty) line.Quantity -= qty;
+                    else _cart.Remove(line);
+                }
                 RefreshTotal();
             }
             catch (Exception ex)
@@ -377,8 +385,8 @@ namespace Rennetor.Admin.Windows
             }
             finally
             {
-                // Checkout is re-enabled only if lines remain, which means only after a failed
-                // sale.
+                // Checkout is re-enabled only if lines remain.
+                _checkoutPending = false;
                 BtnCheckout.IsEnabled = _cart.Count > 0;
             }
         }
