@@ -138,7 +138,7 @@ public partial class MainWindow : Window
             }
 
             // On ALT key release: activate the selected alt-tab entry
-            if (isUp && kb.vkCode == 0x12 && !App.IsAdminMode) // VK_MENU
+            if (isUp && (kb.vkCode is 0x12 or 0xA4 or 0xA5) && !App.IsAdminMode) // VK_MENU, VK_LMENU, VK_RMENU
             {
                 // Alt release commits the in-app switcher choice and is swallowed so the system
                 // sees no lone Alt release.
