@@ -179,7 +179,16 @@ public class PersonalFilesService
     private async Task RestoreOneAsync(PersonalFileConfig cfg, bool isGuest)
     {
 
-        // Phase 1: Pre-Cleanup
+        // Phase 1: Resolve Bytes (a guest with no default path has no history to pull). A failed
+        // download keeps the local data; an empty one means nothing is stored on the server.
+        byte[]? bytes = null;
+        if (!isGuest || !string.IsNullOrWhiteSpace(cfg.GuestDefaultPath))
+        {
+            bytes = await DownloadBytesAsync(cfg.Name);
+            if (bytes == null) return;
+        }
+
+        // Phase 2: Pre-Cleanup
         if (cfg.DeleteLocalAtLogout)
         {
             if (cfg.Type == PersonalFileType.Registry)
@@ -192,12 +201,8 @@ public class PersonalFilesService
             }
         }
 
-        // Phase 2: Resolve Bytes
-        if (isGuest && string.IsNullOrWhiteSpace(cfg.GuestDefaultPath))
-            return; // Guest has no history to pull
-
-        var bytes = await DownloadBytesAsync(cfg.Name);
-        if (bytes == null || bytes.Length == 0) return;
+        if (bytes == null || bytes.Length == 0)
+            return; // Guest has no history to pull, or the server holds none
 
         // Phase 3: Apply Bytes to Disk
         var tempFile = Path.Combine(Path.GetTempPath(), $"puf_{Guid.NewGuid():N}.tmp");
@@ -230,7 +235,7 @@ public class PersonalFilesService
         void onBegin((string name, long size, string checksum) e)
         {
             if (e.name != configName) return;
-            if (e.size == 0) doneTcs.TrySetResult(null); // no data on server
+            if (e.size == 0) doneTcs.TrySetResult(Array.Empty<byte>()); // no data on server
         }
 
         void onChunk(PersonalFileChunk chunk)
@@ -546,7 +551,8 @@ public class PersonalFilesService
         RegistryValueKind.DWord      => ((int)raw).ToString(),
         RegistryValueKind.QWord      => ((long)raw).ToString(),
         RegistryValueKind.MultiString => JsonConvert.SerializeObject((string[])raw!),
-        _                            => (string)raw!
+        RegistryValueKind.None       => Convert.ToBase64String((byte[])raw),
+        _                            => raw as string ?? (raw is byte[] b ? Convert.ToBase64String(b) : raw.ToString() ?? "")
     };
 
     private static object DeserializeRegValue(string data, RegistryValueKind kind) => kind switch
@@ -555,6 +561,7 @@ public class PersonalFilesService
         RegistryValueKind.DWord       => int.Parse(data),
         RegistryValueKind.QWord       => long.Parse(data),
         RegistryValueKind.MultiString => JsonConvert.DeserializeObject<string[]>(data) ?? Array.Empty<string>(),
+        RegistryValueKind.None        => Convert.FromBase64String(data),
         _                             => data
     };
 
