@@ -228,6 +228,7 @@ public class MainViewModel : INotifyPropertyChanged
     }
 
     static Dictionary<string, string[]>? _checksumCache;
+    static readonly object _checksumLock = new();
     static readonly string ChecksumCacheFile = Path.Combine(DataDir, "checksum_cache.json");
 
     /// <summary>
@@ -263,6 +264,8 @@ public class MainViewModel : INotifyPropertyChanged
     /// </summary>
     static string GetCachedChecksum(string path)
     {
+        lock (_checksumLock)
+        {
         _checksumCache ??= LoadChecksumCache();
         var ticks = File.GetLastWriteTimeUtc(path).Ticks.ToString();
         // The Length == 2 check rejects malformed entries read back from disk instead of indexing
@@ -275,6 +278,7 @@ public class MainViewModel : INotifyPropertyChanged
         // first load writes the file many times.
         SaveChecksumCache();
         return computed;
+        }
     }
 
     /// <summary>
@@ -283,9 +287,12 @@ public class MainViewModel : INotifyPropertyChanged
     /// </summary>
     static void UpdateChecksumCache(string path, string hash)
     {
-        _checksumCache ??= LoadChecksumCache();
-        _checksumCache[path] = new[] { File.GetLastWriteTimeUtc(path).Ticks.ToString(), hash };
-        SaveChecksumCache();
+        lock (_checksumLock)
+        {
+            _checksumCache ??= LoadChecksumCache();
+            _checksumCache[path] = new[] { File.GetLastWriteTimeUtc(path).Ticks.ToString(), hash };
+            SaveChecksumCache();
+        }
     }
 
     static string AppImageCacheDir => Path.Combine(DataDir, "AppImages");
@@ -2133,6 +2140,7 @@ public class MainViewModel : INotifyPropertyChanged
         // Offline session records are sent with the handshake. They are deleted only after the
         // server acknowledges them.
         var pendingReports = ReadPendingOfflineReports();
+        ArmOfflineReportAck();
         var ok = await _client.ConnectAsync(ServerHost, ServerPort, pendingReports, _pinnedServerThumbprint, thumb =>
         {
             _pinnedServerThumbprint = thumb; SaveConfig();
@@ -2201,6 +2209,7 @@ public class MainViewModel : INotifyPropertyChanged
             bool wasInSession = IsActiveSession;
             DbgLog($"RetryTimer FIRE: State={State} wasInSession={wasInSession} IsServerOnline={IsServerOnline}");
             var pendingReports = ReadPendingOfflineReports();
+            ArmOfflineReportAck();
             var success = await _client.ConnectAsync(ServerHost, ServerPort, pendingReports, _pinnedServerThumbprint, thumb =>
             {
                 _pinnedServerThumbprint = thumb; SaveConfig();
@@ -2341,6 +2350,8 @@ public class MainViewModel : INotifyPropertyChanged
     {
         DbgLog($"StartOfflineGuestSession: postpaid={postpaid} min={minutes} State={State}");
         _activeSessionId       = -1;
+        _isGuestSession        = true;
+        _memberId              = 0;
         MemberName             = "Guest";
         _currentCafeUsername   = "";
         _sessionStart          = DateTime.Now;
@@ -2494,13 +2505,24 @@ public class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    TaskCompletionSource<bool>? _offlineAckTcs;
+
+    void OnOfflineReportAck() => _offlineAckTcs?.TrySetResult(true);
+
+    // Armed before the connect call, so an ack that arrives during the handshake is still seen.
+    void ArmOfflineReportAck()
+    {
+        // Continuations run asynchronously so the ack handler does not resume the waiter inline
+        // on the client's receive thread.
+        _offlineAckTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _client.OfflineReportAckReceived -= OnOfflineReportAck;
+        _client.OfflineReportAckReceived += OnOfflineReportAck;
+    }
+
     async Task<bool> WaitForOfflineReportAckAsync(TimeSpan timeout)
     {
-        // Continuations run asynchronously so the ack handler does not resume this method inline
-        // on the client's receive thread.
-        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        void OnAck() => tcs.TrySetResult(true);
-        _client.OfflineReportAckReceived += OnAck;
+        var tcs = _offlineAckTcs;
+        if (tcs == null) return false;
         try
         {
             var winner = await Task.WhenAny(tcs.Task, Task.Delay(timeout));
@@ -2509,7 +2531,7 @@ public class MainViewModel : INotifyPropertyChanged
         }
         finally
         {
-            _client.OfflineReportAckReceived -= OnAck;
+            _client.OfflineReportAckReceived -= OnOfflineReportAck;
         }
     }
 
