@@ -34,7 +34,9 @@ public partial class FirstLoginView : UserControl
             bool isSolar = cal == "Solar";
             // Read through the old calendar's control, since CalendarHelper.Current may already
             // name the new one.
-            var currentDate = GetFlBirthDate();
+            var currentDate = PdpFlBirthDate.Visibility == Visibility.Visible
+                ? PdpFlBirthDate.SelectedDate
+                : FlBirthDatePicker.SelectedDate;
 
             FlBirthDatePicker.Visibility = isSolar ? Visibility.Collapsed : Visibility.Visible;
             PdpFlBirthDate.Visibility = isSolar ? Visibility.Visible : Visibility.Collapsed;
