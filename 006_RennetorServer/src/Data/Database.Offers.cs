@@ -382,11 +382,20 @@ public partial class DatabaseService
         {
             var pkg=GetOfferPackageById(mo.OfferPackageId);
             if (pkg==null||pkg.PercentValue<=0) continue;
-            // The lifetime cap is not reapplied, and MemberCashbackGiven is left unchanged. If the
-            // original credit was capped, more can be taken back than was added.
+            // With a lifetime cap, no more is taken back than the member was credited from this
+            // offer, and MemberCashbackGiven is lowered by the amount reversed.
             decimal reverseAmt=cashPortion*(pkg.PercentValue/100m);
+            if (pkg.MaxCoverAmount>0) reverseAmt=Math.Min(reverseAmt, mo.MemberCashbackGiven);
             if (reverseAmt<=0) continue;
             total+=reverseAmt;
+            using (var gCon=Open())
+            using (var gCmd=gCon.CreateCommand())
+            {
+                gCmd.CommandText="UPDATE MemberOffers SET MemberCashbackGiven=MAX(0,COALESCE(MemberCashbackGiven,0)-@amt) WHERE Id=@id";
+                gCmd.Parameters.AddWithValue("@amt",reverseAmt);
+                gCmd.Parameters.AddWithValue("@id",mo.Id);
+                gCmd.ExecuteNonQuery();
+            }
             AddLog(new ActivityLog { MemberId=memberId, MemberUsername=uname,
                 LogType=LogType.Member, Action="cashback_reversed",
                 Details=$"Cashback {pkg.PercentValue}% on {MoneyFormatter.Format(cashPortion,cur)} = {MoneyFormatter.Format(reverseAmt,cur)} reversed (product voided) from '{pkg.Name}'" });
