@@ -40,7 +40,9 @@ public partial class DatabaseService
                     COALESCE(pm.BankAccount, '') as PaymentMethodBankAccount
                 FROM Sessions s
                 LEFT JOIN Members m ON m.Id = s.MemberId
-                LEFT JOIN FinancialTransactions ft ON ft.SessionId = s.Id AND COALESCE(ft.IsVoid,0)=0
+                LEFT JOIN (SELECT SessionId, SUM(TotalPaid) AS TotalPaid, SUM(BalanceDeducted) AS BalanceDeducted,
+                        SUM(TimeBalanceDeducted) AS TimeBalanceDeducted, SUM(BonusDeducted) AS BonusDeducted
+                    FROM FinancialTransactions WHERE COALESCE(IsVoid,0)=0 GROUP BY SessionId) ft ON ft.SessionId = s.Id
                 LEFT JOIN PaymentMethods pm ON pm.Id = s.PaymentMethod
                 WHERE s.Status=1 AND ({dateCols})
                 ORDER BY s.StartTime DESC";
@@ -193,7 +195,7 @@ public partial class DatabaseService
 		cmd.CommandText = @"
                 SELECT COALESCE(SUM(
                     s2.TotalCost - MIN(s2.TotalCost, COALESCE((SELECT ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted
-                                                                FROM FinancialTransactions ft WHERE ft.SessionId=s2.Id), 0))
+                                                                FROM FinancialTransactions ft WHERE ft.SessionId=s2.Id AND COALESCE(ft.IsVoid,0)=0), 0))
                 ), 0)
                 FROM Sessions s2
                 WHERE s2.UserSessionId = (SELECT UserSessionId FROM Sessions WHERE Id=@sid)
