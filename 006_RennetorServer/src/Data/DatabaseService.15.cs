@@ -33,11 +33,14 @@ namespace Rennetor.Server.Data
                 currentUsId = Convert.ToInt32(result);
             }
 
+            using var tx = conn.BeginTransaction();
+
             using (var cmd = conn.CreateCommand())
             {
                 // Closing before the new period is inserted keeps the newest-open lookup pointing
                 // at the new period afterwards.
                 cmd.CommandText = "UPDATE UserSessions SET Status=1,ClosedAt=@now WHERE Id=@id";
+                cmd.Transaction = tx;
                 cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("o"));
                 cmd.Parameters.AddWithValue("@id", currentUsId);
                 cmd.ExecuteNonQuery();
@@ -49,6 +52,7 @@ namespace Rennetor.Server.Data
                 // Unpaid ids are collected from the old period before the new one exists, so the
                 // later move only touches them.
                 cmd.CommandText = "SELECT Id FROM Sessions WHERE UserSessionId=@usId AND COALESCE(IsPaid,0)=0 AND COALESCE(IsVoid,0)=0";
+                cmd.Transaction = tx;
                 cmd.Parameters.AddWithValue("@usId", currentUsId);
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read()) openSessionIds.Add(reader.GetInt32(0));
@@ -58,6 +62,7 @@ namespace Rennetor.Server.Data
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "INSERT INTO UserSessions (MemberId,Status,CreatedAt) VALUES (@mid,0,@now); SELECT last_insert_rowid();";
+                cmd.Transaction = tx;
                 cmd.Parameters.AddWithValue("@mid", memberId);
                 cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("o"));
                 newUsId = Convert.ToInt32(cmd.ExecuteScalar());
@@ -70,6 +75,7 @@ namespace Rennetor.Server.Data
                 // The ids are integers read from the database, which is why they are joined into
                 // the text here.
                 cmd.CommandText = "UPDATE Sessions SET UserSessionId=@nid WHERE Id IN (" + string.Join(",", openSessionIds) + ")";
+                cmd.Transaction = tx;
                 cmd.Parameters.AddWithValue("@nid", newUsId);
                 cmd.ExecuteNonQuery();
             }
@@ -77,6 +83,7 @@ namespace Rennetor.Server.Data
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "UPDATE SessionProducts SET UserSessionId=@nid WHERE UserSessionId=@oid AND COALESCE(IsPaid,0)=0 AND COALESCE(IsVoid,0)=0";
+                cmd.Transaction = tx;
                 cmd.Parameters.AddWithValue("@nid", newUsId);
                 cmd.Parameters.AddWithValue("@oid", currentUsId);
                 cmd.ExecuteNonQuery();
@@ -88,12 +95,14 @@ namespace Rennetor.Server.Data
                 // 60 with AmountUsed 45 moves. Credits with no period attached are also pulled
                 // into the new one.
                 cmd.CommandText = "UPDATE MemberTimeCredits SET UserSessionId=@nid WHERE MemberId=@mid AND IsVoided=0 AND (COALESCE(IsPaid,0)=0 OR CAST(AmountUsed AS REAL) < CAST(Amount AS REAL)) AND (UserSessionId=@oid OR UserSessionId IS NULL)";
+                cmd.Transaction = tx;
                 cmd.Parameters.AddWithValue("@nid", newUsId);
                 cmd.Parameters.AddWithValue("@mid", memberId);
                 cmd.Parameters.AddWithValue("@oid", currentUsId);
                 cmd.ExecuteNonQuery();
             }
 
+            tx.Commit();
             return (true, "");
         }
     }
