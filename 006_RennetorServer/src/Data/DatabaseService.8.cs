@@ -246,8 +246,11 @@ namespace Rennetor.Server.Data
                     IsFinancial = !r.IsDBNull(12) && SafeInt(r, 12) == 1,
                     Cost = r.IsDBNull(13) ? 0 : SafeDecimal(r, 13),
                     UserBalance = r.IsDBNull(14) ? (decimal?)null : SafeDecimal(r, 14),
+                    ProductId = r.IsDBNull(15) ? (int?)null : SafeInt(r, 15),
+                    ProductCount = r.IsDBNull(16) ? (int?)null : SafeInt(r, 16),
                     PaymentMethod = r.IsDBNull(17) ? (PaymentType?)null : (PaymentType)SafeInt(r, 17),
-                    IsPaid = !r.IsDBNull(18) && SafeInt(r, 18) == 1
+                    IsPaid = !r.IsDBNull(18) && SafeInt(r, 18) == 1,
+                    PaidDateTime = r.IsDBNull(19) ? (DateTime?)null : ParseDt(r, 19)
                 });
             return result;
         }
