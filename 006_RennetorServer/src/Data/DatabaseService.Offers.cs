@@ -36,7 +36,7 @@ public partial class DatabaseService
         cmd.Parameters.AddWithValue("@dtPattern", $"%,{deviceTypeInt},%");
         // Expiry is compared as text, so @now must sort in the same way as the stored EndDate
         // strings.
-        cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("o"));
         using var r = cmd.ExecuteReader();
         while (r.Read()) list.Add(ReadMemberOffer(r, false));
         return list;
@@ -374,8 +374,10 @@ public partial class DatabaseService
                 JOIN OfferPackages op ON op.Id=mo.OfferPackageId
                 WHERE mo.MemberId=@mid AND mo.Status=0 AND mo.OfferType=1
                   AND op.AppliesToProducts=1 AND op.PercentValue>0
+                  AND (mo.EndDate IS NULL OR mo.EndDate > @now)
                 ORDER BY mo.AssignedAt ASC LIMIT 1";
         cmd.Parameters.AddWithValue("@mid", memberId);
+        cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("o"));
         using var r = cmd.ExecuteReader();
         return r.Read() ? ReadMemberOffer(r, true) : null;
     }
@@ -466,7 +468,7 @@ public partial class DatabaseService
             cmd.Parameters.AddWithValue("@mid", memberId);
             // The date text format must match how EndDate is stored for the text comparison to
             // hold.
-            cmd.Parameters.AddWithValue("@now", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            cmd.Parameters.AddWithValue("@now", System.DateTime.Now.ToString("o"));
             using var rdr = cmd.ExecuteReader();
             while (rdr.Read()) offers.Add((rdr.GetInt32(0), rdr.GetDecimal(1)));
         }
