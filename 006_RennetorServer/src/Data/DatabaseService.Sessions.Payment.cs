@@ -260,13 +260,19 @@ namespace Rennetor.Server.Data
             // Obtém o custo da sessão
             using var cmd = conn.CreateCommand();
             cmd.Transaction = tx;
-            cmd.CommandText = "SELECT TotalCost FROM Sessions WHERE Id=@id";
+            cmd.CommandText = @"SELECT TotalCost, COALESCE(IsPaid,0), COALESCE(IsVoid,0),
+                COALESCE((SELECT SUM(TotalPaid) FROM FinancialTransactions WHERE SessionId=@id), 0)
+                + COALESCE((SELECT SUM(TotalPrice) FROM SessionProducts
+                            WHERE SessionId=@id AND COALESCE(IsPaid,0)=1 AND COALESCE(IsVoid,0)=0), 0)
+                FROM Sessions WHERE Id=@id";
             cmd.Parameters.AddWithValue("@id", sessionId);
             using var r = cmd.ExecuteReader();
             // Returning here leaves the transaction uncommitted, so disposing it rolls back and
             // nothing is written. The same applies when the member is missing below.
             if (!r.Read()) return false;
             decimal cost = SafeDecimal(r, 0);
+            if (r.GetInt64(1) != 0 || r.GetInt64(2) != 0) return false;
+            cost = Math.Max(0m, cost - SafeDecimal(r, 3));
             r.Close();
 
             // Verifica saldo do membro
@@ -297,7 +303,7 @@ namespace Rennetor.Server.Data
                 // Debita saldo do membro
                 using var cmdBal = conn.CreateCommand();
                 cmdBal.Transaction = tx;
-                // The member's balance is reduced by the full cost in one statement. The balance
+                // The member's balance is reduced by the remaining cost in one statement. The balance
                 // was already compared with the cost above, so this never takes it below zero from
                 // this path alone.
                 cmdBal.CommandText = "UPDATE Members SET Balance=Balance-@c WHERE Id=@id";
