@@ -83,7 +83,7 @@ public class BackupService
             _db.SetSetting("LastBackupAt", DateTime.Now.ToString("o"));
             CleanupOldBackups();
         }
-        catch { }
+        catch { throw; }
     }
 
     /// <summary>Deletes backups that are both outside the retention window and beyond the newest 10.</summary>
