@@ -105,7 +105,7 @@ namespace Rennetor.Server.Services
                 totalOtherRate += otherRate;
                 // Clamped at 0 so that a TrueStart in the future adds no negative cost.
                 int otherUsed = Math.Max(0, (int)(DateTime.Now - other.TrueStart).TotalSeconds);
-                othersAccumulatedCost += otherUsed * otherRate / 3600m;
+                othersAccumulatedCost += otherUsed * otherRate / 3600m + (other.Profile?.StartFee ?? 0m);
             }
 
             // -1 means there is no rate to budget against. Callers treat a negative value as
@@ -575,7 +575,7 @@ namespace Rennetor.Server.Services
                 var payer = _db.GetMemberById(session.MemberId.Value);
                 if (payer != null)
                 {
-                    decimal timeDue = timeCost;
+                    decimal timeDue = Math.Max(0, totalCost - productsCost);
                     decimal fromTimeBalance = Math.Min(payer.TimeBalance, timeDue);
                     decimal cashDue = timeDue - fromTimeBalance;
                     // A guest account is charged only up to its positive wallet balance. A
@@ -661,6 +661,7 @@ namespace Rennetor.Server.Services
             if (!_activeSessions.TryGetValue(computerId, out var active)) return false;
 
             int additionalSeconds = additionalMinutes * 60;
+            int initialSeconds = -1;
             lock (active.TickLock)
             {
                 active.Session.AllocatedMinutes += additionalMinutes;
@@ -673,8 +674,11 @@ namespace Rennetor.Server.Services
                     // remaining time from InitialSeconds. Changing only TimeRemainingSeconds would
                     // be overwritten on the next tick.
                     active.InitialSeconds += additionalSeconds;
+                    initialSeconds = active.InitialSeconds;
                 }
             }
+            if (initialSeconds >= 0)
+                _db.UpdateSessionInitialSeconds(active.Session.Id, initialSeconds);
             return true;
         }
 
