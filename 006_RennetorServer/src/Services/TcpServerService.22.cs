@@ -64,7 +64,8 @@ public partial class TcpServerService
     {
         dynamic payload = JsonConvert.DeserializeObject<dynamic>(msg.Payload)!;
         var    emp      = msg.GetPayload<Employee>()!;
-        string pwd      = (string)(payload.Password ?? "pass1234");
+        string? pwd     = (string?)payload.Password;
+        if (string.IsNullOrEmpty(pwd)) { await SendError(admin, "Password is required"); return; }
 
         try
         {
