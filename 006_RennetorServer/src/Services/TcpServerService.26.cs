@@ -129,10 +129,11 @@ namespace Rennetor.Server.Services {
             // Track product ids touched by the guest sale cart so we can fan out
             // a stock refresh to every connected admin once the cart is fully written.
             var affectedProductIds = new HashSet<int>();
+            var failedItems = new List<string>();
 
-            // Each item is written and marked paid on its own; an item that throws is skipped
-            // silently, so the cart can be recorded partially and totalCost covers only the rows
-            // that succeeded.
+            // Each item is written and marked paid on its own; an item that throws is collected
+            // in failedItems and reported back, so the cart can be recorded partially and totalCost
+            // covers only the rows that succeeded.
             foreach (dynamic item in items) {
                 int    prodId = (int)item.ProductId;
                 int    qty    = (int)(item.Quantity ?? 1);
@@ -188,7 +189,9 @@ namespace Rennetor.Server.Services {
                     // item triggers no stock broadcast.
                     ProductStockChanged?.Invoke(prodId);
                     affectedProductIds.Add(prodId);
-                } catch { }
+                } catch (Exception ex) {
+                    failedItems.Add($"{qty}x product {prodId}: {ex.Message}");
+                }
             }
 
             // Fan out one stock update per touched product.
@@ -206,7 +209,12 @@ namespace Rennetor.Server.Services {
             // Broadcast update so any open UI reflects the change (guest stats, etc.)
             await BroadcastMemberUpdateAsync(guestMemberId);
 
-            // Sent even if every item failed, in which case the reported total is zero.
+            // If any item failed, an error lists the failed items along with the recorded total.
+            if (failedItems.Count > 0) {
+                await SendError(admin, $"Sale partially recorded — {MoneyFormatter.Format(totalCost, LoadCurrency())}; failed items: {string.Join("; ", failedItems)}");
+                return;
+            }
+
             await SendOk(admin, $"Sale recorded — {MoneyFormatter.Format(totalCost, LoadCurrency())}");
         }
     }
