@@ -103,10 +103,12 @@ namespace Rennetor.Server.Services
             return Task.CompletedTask;
         }
 
-        private Task HandleFileTransferRequestRelay(ConnectedClient admin, NetworkMessage msg)
+        private async Task HandleFileTransferRequestRelay(ConnectedClient admin, NetworkMessage msg)
         {
+            if (!await CheckAdminPermission(admin, "admin:filetransfer")) return;
             dynamic data = JsonConvert.DeserializeObject<dynamic>(msg.Payload);
             int pcNumber = (int)data.ComputerNumber;
+            if (!_fileTransferWatchers.TryGetValue(pcNumber, out var watcher) || !ReferenceEquals(watcher, admin)) return;
             string requestId = (string)data.RequestId;
             string op = (string)data.Op;
             string payload = (string)data.Payload;
@@ -115,7 +117,6 @@ namespace Rennetor.Server.Services
                 MessageType.FileTransferRequest,
                 new { RequestId = requestId, Op = op, Payload = payload }
             ));
-            return Task.CompletedTask;
         }
     }
 }
