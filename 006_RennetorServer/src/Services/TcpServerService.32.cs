@@ -75,6 +75,18 @@ public partial class TcpServerService
         decimal amount = txn.Cost;
         string currency = LoadCurrency();
 
+        if (txn.Action is not ("balance_topup" or "balance_withdrawn"))
+        {
+            await SendError(admin, $"'{txn.Action}' transactions can't be voided here — void the related session/product/credit instead.");
+            return;
+        }
+
+        if (!_db.VoidActivityLog(logId))
+        {
+            await SendError(admin, "Transaction is already voided.");
+            return;
+        }
+
         // Reverse only the top-up/withdrawal amount. Bonus/cashback from a top-up
         // is deliberately not clawed back.
         switch (txn.Action)
@@ -90,12 +102,6 @@ public partial class TcpServerService
             default:
                 await SendError(admin, $"'{txn.Action}' transactions can't be voided here — void the related session/product/credit instead.");
                 return;
-        }
-
-        if (!_db.VoidActivityLog(logId))
-        {
-            await SendError(admin, "Transaction is already voided.");
-            return;
         }
 
         LogFinancialActivity(admin.Employee?.Id, memberId, 0, admin.IpAddress,
