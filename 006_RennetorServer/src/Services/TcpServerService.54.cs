@@ -71,9 +71,15 @@ public partial class TcpServerService
                         IpAddress         = admin.IpAddress
                     });
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Log($"[WARN] Failed to add product for request {reqId}: {ex.Message}");
+                    // Nothing was added, so the request is stored, told and answered as declined.
+                    accepted = false;
+                    _db.ResolveProductRequest(reqId, false, false);
+                }
 
-                if (hasPaymentMethod && req.MemberId.HasValue)
+                if (sp != null && hasPaymentMethod && req.MemberId.HasValue)
                 {
                     // Uses the session row's net price when it was added. Otherwise it uses the
                     // request's unit price times quantity, e.g. 2.50 × 3 = 7.50.
@@ -86,8 +92,7 @@ public partial class TcpServerService
                         _db.DeductBalance(req.MemberId!.Value, cost);
                         netPrice = cost;
                     }
-                    // With no session row there is nothing to mark paid, though a cash balance
-                    // deduction has already happened.
+                    // Marks the added session row paid with the chosen method.
                     if (sp != null)
                         _db.MarkProductPaid(sp.Id, paymentMethodId,
                             admin.Employee?.Id, ResolveEmployeeName(admin.Employee?.Id), sp.DiscountApplied, netPrice, 0);
