@@ -52,7 +52,7 @@ public partial class TcpServerService
         _db.VoidProduct(productId, client.Employee?.Id, employeeName);
 
         // Subtract voided product cost from member's total lifetime spend
-        if (product != null && product.IsPaid && product.PaymentMethodId > 0)
+        if (product != null && !willHardRemove && product.IsPaid && product.PaymentMethodId > 0)
         {
             _db.DecrementMemberTotalSpent(memberId, product.TotalPrice);
             _db.ReverseCashbackForProductVoid(memberId, product.TotalPrice);
