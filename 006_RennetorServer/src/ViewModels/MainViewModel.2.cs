@@ -147,10 +147,10 @@ public partial class MainViewModel : INotifyPropertyChanged
         GrpServerSections.Add(new PermGroupSection { Header = "Client Configurations", Items = GrpServerPermItems.Skip(1).Take(9).ToList() });
         // Skip(10).Take(3) covers positions 10 through 12.
         GrpServerSections.Add(new PermGroupSection { Header = "Admin Configuration",    Items = GrpServerPermItems.Skip(10).Take(3).ToList() });
-        // Skip(13).Take(6) covers positions 13 through 18.
-        GrpServerSections.Add(new PermGroupSection { Header = "Financials",             Items = GrpServerPermItems.Skip(13).Take(6).ToList() });
-        GrpServerSections.Add(new PermGroupSection { Header = "DB Cleanup",             Items = GrpServerPermItems.Skip(19).Take(1).ToList() });
-        GrpServerSections.Add(new PermGroupSection { Header = "Settings",               Items = GrpServerPermItems.Skip(20).Take(1).ToList() });
+        // Skip(13).Take(7) covers positions 13 through 19.
+        GrpServerSections.Add(new PermGroupSection { Header = "Financials",             Items = GrpServerPermItems.Skip(13).Take(7).ToList() });
+        GrpServerSections.Add(new PermGroupSection { Header = "DB Cleanup",             Items = GrpServerPermItems.Skip(20).Take(1).ToList() });
+        GrpServerSections.Add(new PermGroupSection { Header = "Settings",               Items = GrpServerPermItems.Skip(21).Take(1).ToList() });
 
         GrpAdminPermItems.Add(new GroupPermissionItem("admin:dashboard",       "Dashboard")            { IsLocked = true });
         GrpAdminPermItems.Add(new GroupPermissionItem("admin:members",         "Members"));
