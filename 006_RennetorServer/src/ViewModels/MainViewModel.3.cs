@@ -110,10 +110,9 @@ public partial class MainViewModel : INotifyPropertyChanged
         set
         {
             _currentEmployee = value;
-            // Every permission checkbox item follows the signed-in employee. SelectedEmployee
-            // rebinds them again when a row is picked, so the last setter to run decides which
-            // employee they point at.
-            foreach (var pi in AllPermItems) pi.Employee = value;
+            // Every permission checkbox item stays bound to the selected employee row, whichever
+            // employee is signed in. SelectedEmployee rebinds them when a row is picked.
+            foreach (var pi in AllPermItems) pi.Employee = _selectedEmployee;
             // Tab flags are computed properties, so each must be raised again when the signed-in
             // employee changes, or the navigation keeps the old visibility.
             NotifyTabVisibility();
