@@ -85,6 +85,12 @@ namespace Rennetor.Server.ViewModels
                     sel.AltExePaths = AppAltExePaths;
                     sel.LaunchParams = AppParams;
                     sel.Description = AppDesc;
+                    sel.ImagePath = AppImagePath;
+                    var selCats = EditAppCategorySelections.Where(c => c.IsSelected).ToList();
+                    sel.CategoryId = selCats.FirstOrDefault()?.Category.Id;
+                    sel.CategoryIds = string.Join(",", selCats.Select(c => c.Category.Id));
+                    sel.CategoryName = selCats.Count == 0 ? "Uncategorized"
+                        : string.Join(", ", selCats.Select(c => c.Category.Name));
                     sel.WorkingDir = AppWorkingDir;
                     sel.LaunchUri = AppLaunchUri;
                     sel.ProcessName = AppProcessName;
