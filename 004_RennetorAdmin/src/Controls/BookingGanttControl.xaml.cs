@@ -82,6 +82,10 @@ public partial class BookingGanttControl : UserControl
         // Redraw when laid out so ViewportWidth is real
         Loaded += (_, _) =>
         {
+            // A control loaded again after Unloaded takes back its calendar subscription; removing
+            // first keeps a single handler.
+            CalendarHelper.CalendarChanged -= OnCalendarChanged;
+            CalendarHelper.CalendarChanged += OnCalendarChanged;
             Redraw();
             ScrollToNow();
         };
