@@ -364,7 +364,7 @@ public partial class DatabaseService
         c.Parameters.AddWithValue("@dtPattern",$"%,{deviceTypeInt},%");
         // The date is compared as text, so EndDate must be stored in this same sortable format for
         // the comparison to hold.
-        c.Parameters.AddWithValue("@now",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        c.Parameters.AddWithValue("@now",DateTime.Now.ToString("o"));
         using var r=c.ExecuteReader(); return r.Read()?ReadMemberOffer(r):null;
     }
 
@@ -430,7 +430,7 @@ public partial class DatabaseService
         c.Parameters.AddWithValue("@mid",memberId);
         c.Parameters.AddWithValue("@forS",forSessions?1:0);
         c.Parameters.AddWithValue("@forP",forProducts?1:0);
-        c.Parameters.AddWithValue("@now",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        c.Parameters.AddWithValue("@now",DateTime.Now.ToString("o"));
         using var r=c.ExecuteReader(); while(r.Read()) {
             var mo=ReadMemberOffer(r);
             // Column 23 is the extra COALESCE column, read after ReadMemberOffer has consumed

@@ -325,9 +325,10 @@ public partial class DatabaseService
                     FROM MemberOffers mo
                     LEFT JOIN OfferPackages op ON op.Id=mo.OfferPackageId
                     WHERE mo.MemberId=@mid AND mo.Status=0
-                      AND (mo.EndDate IS NULL OR mo.EndDate > datetime('now'))
+                      AND (mo.EndDate IS NULL OR mo.EndDate > @now)
                     ORDER BY mo.AssignedAt ASC";
             cmd.Parameters.AddWithValue("@mid", us.MemberId);
+            cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("o"));
             using var r = cmd.ExecuteReader();
             while (r.Read()) us.ActiveOffers.Add(ReadMemberOffer(r, hasPkgCols: true));
         }

@@ -25,7 +25,7 @@ public partial class DatabaseService
         cmd.Parameters.AddWithValue("@mid", memberId);
         // EndDate is compared as text, so this format has to sort the same way as the stored
         // EndDate strings. The value is local time, not UTC.
-        cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("o"));
         // COALESCE already turns an empty set into 0, so the ?? only guards a null result from the
         // driver.
         return Convert.ToDecimal(cmd.ExecuteScalar() ?? 0m);
