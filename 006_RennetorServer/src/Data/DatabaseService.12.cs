@@ -40,9 +40,7 @@ public partial class DatabaseService
                     COALESCE(pm.BankAccount, '') as PaymentMethodBankAccount
                 FROM Sessions s
                 LEFT JOIN Members m ON m.Id = s.MemberId
-                LEFT JOIN (SELECT SessionId, SUM(TotalPaid) AS TotalPaid, SUM(BalanceDeducted) AS BalanceDeducted,
-                        SUM(TimeBalanceDeducted) AS TimeBalanceDeducted, SUM(BonusDeducted) AS BonusDeducted
-                    FROM FinancialTransactions WHERE COALESCE(IsVoid,0)=0 GROUP BY SessionId) ft ON ft.SessionId = s.Id
+                LEFT JOIN {LiveTransactionTotals} ft ON ft.SessionId = s.Id
                 LEFT JOIN PaymentMethods pm ON pm.Id = s.PaymentMethod
                 WHERE s.Status=1 AND ({dateCols})
                 ORDER BY s.StartTime DESC";
@@ -81,8 +79,7 @@ public partial class DatabaseService
                     LEFT JOIN PaymentMethods pm ON pm.Id = sp.PaymentMethodId
                     WHERE sp.SessionId IN ({sessionIds}) ORDER BY sp.AddedAt";
 			using var pr = pCmd.ExecuteReader();
-			// Grouping before ToDictionary avoids a duplicate-key exception when the join above
-			// yields the same session more than once.
+			// Grouping before ToDictionary keeps a single entry for each session id.
 			var sessionLookup = list.GroupBy(s => s.Id).ToDictionary(g => g.Key, g => g.First());
 			while (pr.Read())
 			{
@@ -118,18 +115,26 @@ public partial class DatabaseService
 		return list;
 	}
 
+	/// <summary>
+	/// Each session's non-void transaction rows summed into one row, so a join on it lists a
+	/// session with several rows once.
+	/// </summary>
+	private const string LiveTransactionTotals = @"(SELECT SessionId, SUM(TotalPaid) AS TotalPaid, SUM(BalanceDeducted) AS BalanceDeducted,
+                        SUM(TimeBalanceDeducted) AS TimeBalanceDeducted, SUM(BonusDeducted) AS BonusDeducted
+                    FROM FinancialTransactions WHERE COALESCE(IsVoid,0)=0 GROUP BY SessionId)";
+
 	public List<Session> GetMemberSessions(int memberId, int limit = 100)
 	{
 		var list = new List<Session>();
 		using var conn = Open();
 		using var cmd = conn.CreateCommand();
-		cmd.CommandText = @"SELECT s.*, m.Username as MemberUsername,
+		cmd.CommandText = $@"SELECT s.*, m.Username as MemberUsername,
                     COALESCE(ft.TimeBalanceDeducted, 0) as TimeBalanceDeducted,
                     COALESCE(ft.BonusDeducted, 0) as BonusDeducted,
                     COALESCE(ft.BalanceDeducted, 0) as BalanceDeducted
                 FROM Sessions s
                 LEFT JOIN Members m ON m.Id = s.MemberId
-                LEFT JOIN FinancialTransactions ft ON ft.SessionId = s.Id AND COALESCE(ft.IsVoid,0)=0
+                LEFT JOIN {LiveTransactionTotals} ft ON ft.SessionId = s.Id
                 WHERE s.MemberId=@mid
                 ORDER BY s.StartTime DESC" + (limit > 0 ? " LIMIT @lim" : "");
 		cmd.Parameters.AddWithValue("@mid", memberId);
@@ -194,7 +199,7 @@ public partial class DatabaseService
 		// contributes 30.
 		cmd.CommandText = @"
                 SELECT COALESCE(SUM(
-                    s2.TotalCost - MIN(s2.TotalCost, COALESCE((SELECT ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted
+                    s2.TotalCost - MIN(s2.TotalCost, COALESCE((SELECT SUM(ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted)
                                                                 FROM FinancialTransactions ft WHERE ft.SessionId=s2.Id AND COALESCE(ft.IsVoid,0)=0), 0))
                 ), 0)
                 FROM Sessions s2

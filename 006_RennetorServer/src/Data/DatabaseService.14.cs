@@ -210,13 +210,13 @@ public partial class DatabaseService
 
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = @"SELECT s.Id,s.ComputerNumber,s.Type,s.StartTime,s.EndTime,s.UsedMinutes,
+            cmd.CommandText = $@"SELECT s.Id,s.ComputerNumber,s.Type,s.StartTime,s.EndTime,s.UsedMinutes,
                         s.RatePerHour,s.TotalCost,COALESCE(s.ProductsCost,0),
                         COALESCE(s.IsPaid,0),COALESCE(s.IsVoid,0),s.Status,COALESCE(s.PaymentMethod,0),
                         COALESCE(s.PaidByName,''),COALESCE(s.StartedByName,''),COALESCE(s.VoidedByName,''),
                         COALESCE(pm.Name,''),COALESCE(pm.BankAccount,''),COALESCE(s.Notes,''),
                         COALESCE(s.ActualUsedTimeCost,0),
-                        COALESCE((SELECT ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted
+                        COALESCE((SELECT SUM(ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted)
                                   FROM FinancialTransactions ft WHERE ft.SessionId=s.Id),0) AS AlreadyPaidAmount,
                         COALESCE(s.AllocatedMinutes,0),COALESCE(s.PlayerCount,1),
                         COALESCE(ft.TimeBalanceDeducted,0) as TimeBalanceDeducted,
@@ -224,7 +224,7 @@ public partial class DatabaseService
                         COALESCE(ft.BalanceDeducted,0) as BalanceDeducted
                     FROM Sessions s
                     LEFT JOIN PaymentMethods pm ON pm.Id = s.PaymentMethod
-                    LEFT JOIN FinancialTransactions ft ON ft.SessionId = s.Id AND COALESCE(ft.IsVoid,0)=0
+                    LEFT JOIN {LiveTransactionTotals} ft ON ft.SessionId = s.Id
                     WHERE s.UserSessionId=@usId
                     ORDER BY s.StartTime";
             cmd.Parameters.AddWithValue("@usId", us.Id);
@@ -263,7 +263,7 @@ public partial class DatabaseService
 
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = @"SELECT sp.Id,sp.SessionId,sp.ProductName,sp.Quantity,sp.UnitPrice,sp.TotalPrice,
+            cmd.CommandText = $@"SELECT sp.Id,sp.SessionId,sp.ProductName,sp.Quantity,sp.UnitPrice,sp.TotalPrice,
                         COALESCE(sp.IsPaid,0),COALESCE(sp.IsVoid,0),COALESCE(sp.PaymentMethodId,0),sp.AddedAt,
                         COALESCE(sp.PaidByName,''),COALESCE(sp.AddedByName,''),COALESCE(sp.UserSessionId,0),
                         COALESCE(pm.Name,''),COALESCE(pm.BankAccount,''),COALESCE(sp.DiscountApplied,'0'),sp.DiscountOfferId,
@@ -272,7 +272,7 @@ public partial class DatabaseService
                         COALESCE(ft.BalanceDeducted,0) as BalanceDeducted
                     FROM SessionProducts sp
                     LEFT JOIN PaymentMethods pm ON pm.Id = sp.PaymentMethodId
-                    LEFT JOIN FinancialTransactions ft ON ft.SessionId = sp.SessionId AND COALESCE(ft.IsVoid,0)=0
+                    LEFT JOIN {LiveTransactionTotals} ft ON ft.SessionId = sp.SessionId
                     WHERE sp.UserSessionId = @usId
                        OR (sp.UserSessionId IS NULL AND sp.SessionId IN (SELECT Id FROM Sessions WHERE UserSessionId=@usId))
                     ORDER BY sp.AddedAt";

@@ -105,7 +105,7 @@ public partial class DatabaseService
                     COALESCE(SUM(CASE
                         WHEN COALESCE(IsVoid,0)=0 AND COALESCE(IsPaid,0)=1 THEN TotalCost-COALESCE(ProductsCost,0)
                         WHEN COALESCE(IsVoid,0)=0 AND Status!=0 THEN MIN(TotalCost-COALESCE(ProductsCost,0),
-                            COALESCE((SELECT ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted
+                            COALESCE((SELECT SUM(ft.BalanceDeducted+ft.BonusDeducted+ft.TimeBalanceDeducted)
                                       FROM FinancialTransactions ft WHERE ft.SessionId=Sessions.Id), 0))
                         ELSE 0 END),0)
                 FROM Sessions

@@ -436,7 +436,7 @@ namespace Rennetor.Server.Data
         {
             using var conn = Open();
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = @"SELECT COALESCE(BalanceDeducted,0), COALESCE(BonusDeducted,0), COALESCE(TimeBalanceDeducted,0) FROM FinancialTransactions WHERE SessionId=@id";
+            cmd.CommandText = @"SELECT COALESCE(SUM(BalanceDeducted),0), COALESCE(SUM(BonusDeducted),0), COALESCE(SUM(TimeBalanceDeducted),0) FROM FinancialTransactions WHERE SessionId=@id";
             cmd.Parameters.AddWithValue("@id", sessionId);
             using var r = cmd.ExecuteReader();
             // A session with no transaction row reports a zero split.
@@ -514,7 +514,7 @@ namespace Rennetor.Server.Data
             using var cmd = conn.CreateCommand();
             // Reads TotalPaid, the sum built up by ApplyBalanceDeduction. It does not read the
             // BalanceDeducted column.
-            cmd.CommandText = "SELECT COALESCE(TotalPaid,0) FROM FinancialTransactions WHERE SessionId=@id";
+            cmd.CommandText = "SELECT COALESCE(SUM(TotalPaid),0) FROM FinancialTransactions WHERE SessionId=@id";
             cmd.Parameters.AddWithValue("@id", sessionId);
             var val = cmd.ExecuteScalar();
             return val == null || val == DBNull.Value ? 0m : Convert.ToDecimal(val);
@@ -531,14 +531,14 @@ namespace Rennetor.Server.Data
             // TotalPaid minus paid products. For example, cost 10, TotalPaid 3 and paid products 2
             // give 5. When s.MemberId is NULL, the s2.MemberId comparison never matches, so the
             // debt is 0.
-            cmd.CommandText = @"SELECT s.*, m.Username as MemberUsername,
+            cmd.CommandText = $@"SELECT s.*, m.Username as MemberUsername,
                     CASE WHEN COALESCE(s.IsPaid,0)=1 THEN s.TotalCost
                          ELSE COALESCE(ft.TotalPaid, 0) + COALESCE((SELECT SUM(sp.TotalPrice) FROM SessionProducts sp
                                    WHERE sp.SessionId=s.Id AND COALESCE(sp.IsPaid,0)=1 AND COALESCE(sp.IsVoid,0)=0), 0)
                     END as BalanceDeducted,
                     COALESCE(m.Balance, 0) as MemberBalance,
                     COALESCE((SELECT SUM(s2.TotalCost
-                                - COALESCE((SELECT ft2.TotalPaid FROM FinancialTransactions ft2 WHERE ft2.SessionId=s2.Id), 0)
+                                - COALESCE((SELECT SUM(ft2.TotalPaid) FROM FinancialTransactions ft2 WHERE ft2.SessionId=s2.Id), 0)
                                 - COALESCE((SELECT SUM(sp2.TotalPrice) FROM SessionProducts sp2
                                             WHERE sp2.SessionId=s2.Id AND COALESCE(sp2.IsPaid,0)=1 AND COALESCE(sp2.IsVoid,0)=0), 0))
                               FROM Sessions s2
@@ -551,7 +551,7 @@ namespace Rennetor.Server.Data
                     COALESCE(ft.BalanceDeducted, 0) as BalanceDeducted
                 FROM Sessions s
                 LEFT JOIN Members m ON m.Id = s.MemberId
-                LEFT JOIN FinancialTransactions ft ON ft.SessionId = s.Id AND COALESCE(ft.IsVoid,0)=0
+                LEFT JOIN {LiveTransactionTotals} ft ON ft.SessionId = s.Id
                 LEFT JOIN PaymentMethods pm ON pm.Id = s.PaymentMethod
                 WHERE s.Status=1
                   AND COALESCE(s.IsVoid,0)=0
