@@ -52,6 +52,22 @@ public class KioskFeatureTests
     }
 
     [Fact]
+    public async Task J35_OrderForAProductTakenOffTheMenu_IsDeclinedAndCostsNothing()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        var kiosk = await KioskWithMemberAsync(server, 1, "demo", "demo123");
+        int request = await OrderAsync(admin, kiosk);
+        server.Db.DeleteProduct(Pepsi);
+
+        var result = Next<(bool ok, string message)>(h => kiosk.ProductRequestResult += (a, b) => h((a, b)), r => r.message.StartsWith("Your request"));
+        await admin.SendAsync(MessageType.AcceptProductRequest, new { RequestId = request, PaymentMethodId = 1 });
+        Assert.False((await result).ok);
+        Assert.Equal(50000m, server.Db.GetMemberByUsername("demo")!.Balance);
+        Assert.Equal(ProductRequestStatus.Declined, server.Db.GetProductRequests(false).Single(r => r.Id == request).Status);
+    }
+
+    [Fact]
     public async Task J43_KioskGiftsOffer_AdminApproves()
     {
         using var server = new ServerHarness();

@@ -105,6 +105,33 @@ public class KioskJobTests
     }
 
     [Fact]
+    public async Task J7_StartFeeStaysOutOfTheBudget_AndIsTakenWithTheTimePlayed()
+    {
+        using var server = new ServerHarness(db =>
+        {
+            ConnectionJobTests.LinkProfile(db, 0, new PricingProfile { Name = "Fee", BaseRatePerHour = 60000m, StartFee = 5000m });
+            AddMember(db, "sara", "pw1");
+        });
+        var kiosk = await KioskAsync(server, 1);
+        var login = NextLogin(kiosk);
+        await kiosk.LoginAsync("sara", "pw1");
+        var row = server.Db.GetSession((await login).info!.SessionId)!;
+        var active = server.Sessions.GetActiveSession(row.ComputerId)!;
+        // 100000 less the 5000 fee buys 95 minutes at 60000 an hour.
+        Assert.InRange(active.Session.TimeRemainingSeconds, 5690, 5700);
+
+        active.TrueStart = DateTime.Now.AddMinutes(-10);
+        var stopped = Next<bool>(h => kiosk.SessionStopped += () => h(true));
+        await kiosk.LogoutAsync();
+        await stopped;
+
+        row = server.Db.GetSession(row.Id)!;
+        Assert.True(row.IsPaid);
+        Assert.True(row.TotalCost >= 15000m);
+        Assert.Equal(100000m - row.TotalCost, server.Db.GetMemberByUsername("sara").Balance);
+    }
+
+    [Fact]
     public async Task J8_StaffAtKiosk_GuestSessionUnlockAndMemberLogin()
     {
         int saraId = 0;

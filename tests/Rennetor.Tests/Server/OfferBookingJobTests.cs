@@ -75,6 +75,20 @@ public class OfferBookingJobTests
     }
 
     [Fact]
+    public async Task J40_Report_ListsASessionWithTwoPaymentRowsOnce()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        int sid = server.Db.CreateSession(new Session { ComputerId = 1, ComputerNumber = 1, MemberName = "Guest", StartTime = DateTime.Now.AddMinutes(-30) });
+        server.Db.RecordSessionPaymentSplit(sid, 20m, 0m, 0m);   // part paid while it ran
+        server.Db.EndSession(sid, 30, 50, 0);
+
+        await admin.SendAsync(MessageType.GetFinancialReport, new { From = DateTime.Today.AddDays(-1).ToString("o"), To = DateTime.Now.AddMinutes(1).ToString("o"), UsePaidVoidDate = true });
+        var report = await admin.ExpectAsync(MessageType.FinancialReportData);
+        Assert.Single(report["Sessions"]!, s => (int)s["Id"]! == sid);
+    }
+
+    [Fact]
     public async Task J41_Expenses_AddThenVoid()
     {
         using var culture = ServerHarness.InCulture("en-GB");

@@ -113,6 +113,53 @@ public class OfferRuleTests
     }
 
     [Fact]
+    public async Task ProductVoid_TakesBackNoMoreCashbackThanTheCapLetThrough()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        int member = AddMember(server, "cap");
+        UnlimitedOffers(server);
+        int product = server.Db.AddProduct(new Product { Name = "Meal", Price = 100, Stock = 10 });
+        server.Db.AssignOfferToMember(member, Package(server, new OfferPackage { Name = "Food cb 10%", Type = OfferType.Cashback, PercentValue = 10, AppliesToSessions = false, AppliesToProducts = true, MaxCoverAmount = 5 }));
+        server.Db.AssignOfferToMember(member, Package(server, new OfferPackage { Name = "Bonus 20", Type = OfferType.BonusCharge, AmountValue = 20 }));
+
+        await admin.SendAsync(MessageType.AddProductToSession, new { SessionId = 0, ProductId = product, Quantity = 1, PaymentMethodId = 1, UserSessionId = (int?)null, MemberId = (int?)member, BalanceToDeduct = 0m, BonusToDeduct = 0m });
+        int row = (int)(await admin.ExpectAsync(MessageType.Success, m => m["Product"] != null))["Product"]!["Id"]!;
+        Assert.Equal(25m, server.Db.GetMemberById(member)!.BonusBalance);
+
+        await admin.SendAsync(MessageType.VoidProduct, new { MemberId = member, ProductId = row, Reason = "" });
+        await admin.ExpectAsync(MessageType.Success, m => (string?)m["Message"] == "Product voided.");
+        Assert.Equal(20m, server.Db.GetMemberById(member)!.BonusBalance);
+    }
+
+    [Fact]
+    public async Task Offers_ThatEndedEarlierToday_GiveNoBonusOrDiscount()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        int member = AddMember(server, "late");
+        UnlimitedOffers(server);
+        int product = server.Db.AddProduct(new Product { Name = "Pizza", Price = 50, Stock = 10 });
+        server.Db.AssignOfferToMember(member, Package(server, new OfferPackage { Name = "Bonus 30", Type = OfferType.BonusCharge, AmountValue = 30, MaxDays = 1 }));
+        int cover = server.Db.AssignOfferToMember(member, Package(server, new OfferPackage { Name = "Food 20%", Type = OfferType.Discount, PercentValue = 20, AppliesToSessions = false, AppliesToProducts = true, MaxCoverAmount = 15, MaxDays = 1 }));
+        // A day on, both ran out a minute ago.
+        using (var conn = server.Db.GetConnection())
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "UPDATE MemberOffers SET EndDate=@end WHERE MemberId=@mid";
+            cmd.Parameters.AddWithValue("@end", DateTime.Now.AddMinutes(-1).ToString("o"));
+            cmd.Parameters.AddWithValue("@mid", member);
+            cmd.ExecuteNonQuery();
+        }
+
+        Assert.Empty(server.Db.GetActiveBonusOffers(member));
+        Assert.Equal(0m, server.Db.GetSessionApplicableBonusBalance(member));
+        await admin.SendAsync(MessageType.AddProductToSession, new { SessionId = 0, ProductId = product, Quantity = 2, PaymentMethodId = 0, UserSessionId = (int?)null, MemberId = (int?)member, BalanceToDeduct = 0m, BonusToDeduct = 0m });
+        Assert.Equal(0m, (decimal)(await admin.ExpectAsync(MessageType.Success, m => m["Product"] != null))["Product"]!["DiscountApplied"]!);
+        Assert.Equal(15m, server.Db.GetMemberOfferById(cover)!.CoverRemaining);
+    }
+
+    [Fact]
     public async Task Bookings_OverlapIsRefused_CancelFreesTheSlot_ReleaseLeavesTheActiveList()
     {
         using var server = new ServerHarness();

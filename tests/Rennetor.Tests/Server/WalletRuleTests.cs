@@ -74,6 +74,28 @@ public class WalletRuleTests
     // ── stock ──
 
     [Fact]
+    public async Task Stock_VoidingAPaidSaleAgain_TakesItsSpendBackOnce()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        int id = server.Db.GetMemberByUsername("demo")!.Id;
+        var rows = new List<int>();
+        for (int i = 0; i < 2; i++)
+        {
+            await admin.SendAsync(MessageType.AddProductToSession, new { SessionId = 0, ProductId = Pepsi, Quantity = 1, PaymentMethodId = Cash, UserSessionId = (int?)null, MemberId = id, BalanceToDeduct = 0m, BonusToDeduct = 0m });
+            rows.Add((int)(await admin.ExpectAsync(MessageType.Success, s => s["Product"] != null))["Product"]!["Id"]!);
+        }
+        Assert.Equal(60000m, server.Db.GetMemberById(id)!.TotalSpent);
+
+        for (int i = 0; i < 2; i++)
+        {
+            await admin.SendAsync(MessageType.VoidProduct, new { MemberId = id, ProductId = rows[0], Reason = "" });
+            await admin.ExpectAsync(MessageType.Success);
+        }
+        Assert.Equal(30000m, server.Db.GetMemberById(id)!.TotalSpent);
+    }
+
+    [Fact]
     public async Task Stock_SaleTakesItAndVoidGivesItBack()
     {
         using var server = new ServerHarness();
@@ -184,6 +206,25 @@ public class WalletRuleTests
 
         await second.SendAsync(MessageType.GetDismissedDebtors, new { });
         await second.ExpectAsync(MessageType.DismissedDebtorList, l => l.Any(x => (int)x == id));
+    }
+
+    [Fact]
+    public async Task Debt_TransferTakesOnlyWhatIsStillOwed()
+    {
+        using var server = new ServerHarness();
+        using var admin = await server.AdminAsync();
+        int demo = server.Db.GetMemberByUsername("demo")!.Id;
+        int paid = MemberWalletJobTests.EndedSession(server.Db, null, "Guest", 8000m);
+        server.Db.MarkSessionPaidAt(paid, DateTime.Now, Cash);
+        int partlyPaid = MemberWalletJobTests.EndedSession(server.Db, null, "Guest", 8000m);
+        server.Db.ApplyBalanceDeduction(partlyPaid, 3000m);
+
+        foreach (int sessionId in new[] { paid, partlyPaid })
+        {
+            await admin.SendAsync(MessageType.TransferDebtToMember, new { SessionId = sessionId, MemberId = demo });
+            await admin.ExpectAsync(MessageType.Success);
+        }
+        Assert.Equal(45000m, server.Db.GetMemberBalance(demo));
     }
 
     [Fact]
