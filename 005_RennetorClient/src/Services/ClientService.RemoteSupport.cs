@@ -12,7 +12,7 @@ using Rennetor.Shared.Network;
 namespace Rennetor.Client.Services;
 
 /// <summary>
-/// The kiosk's side of remote support (J50), as the Admin's windows and the server's relays
+/// The kiosk's side of remote support, as the Admin's windows and the server's relays
 /// expect it. Each session is asked for direct or relayed: direct opens a listener on a free port,
 /// tells the Admin the port through the server and serves one connection (file transfer: the
 /// session token line, screen share: "RENNETOR_SCREEN", each answered "OK"), then carries the

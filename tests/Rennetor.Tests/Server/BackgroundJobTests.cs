@@ -13,12 +13,12 @@ using static Rennetor.Tests.Server.PcControlJobTests;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>The server's background jobs (B1–B9), remote-support relays (J50) and module update (J51).</summary>
+/// <summary>The server's background jobs, remote-support relays and module update.</summary>
 [Collection("Database")]
 public class BackgroundJobTests
 {
     [Fact]
-    public void B1_OfferSchedule_RenewsAndGrantsBirthdayOffer_OncePerSlot()
+    public void OfferSchedule_RenewsAndGrantsBirthdayOffer_OncePerSlot()
     {
         using var server = new ServerHarness();
         var db = server.Db;
@@ -59,7 +59,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task B4_AutoShutdown_IdlePcPastTheLimitIsShutDown_AdminModeIsSkipped()
+    public async Task AutoShutdown_IdlePcPastTheLimitIsShutDown_AdminModeIsSkipped()
     {
         using var server = new ServerHarness(db => db.SetSetting("AutoShutdownMinutes", "1"));
         using var admin = await server.AdminAsync();
@@ -81,7 +81,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public void B5_ScheduledBackup_DueBackupIsWritten_RetentionApplied()
+    public void ScheduledBackup_DueBackupIsWritten_RetentionApplied()
     {
         var db = ServerHarness.FreshDatabase();
         db.SetSetting("BackupRetentionDays", "60");
@@ -112,7 +112,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public void B5_BackupIntervalInMinutes_IsDueAfterThatManyMinutes()
+    public void BackupIntervalInMinutes_IsDueAfterThatManyMinutes()
     {
         var db = ServerHarness.FreshDatabase();
         db.SetSetting("BackupIntervalValue", "30");
@@ -125,7 +125,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task B6_TrafficTracker_WritesSnapshot_ReadBackAsPeak()
+    public async Task TrafficTracker_WritesSnapshot_ReadBackAsPeak()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -146,7 +146,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task B7_DiscoveryResponder_AnswersUnicastDiscover()
+    public async Task DiscoveryResponder_AnswersUnicastDiscover()
     {
         var discovery = new UdpDiscoveryService();
         discovery.Start(7123);
@@ -163,7 +163,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task B9_ClientUpdateDeferredDuringSession_IsTriggeredWhenItEnds()
+    public async Task ClientUpdateDeferredDuringSession_IsTriggeredWhenItEnds()
     {
         var deploy = DeployFolder(("Rennetor.Client.exe", new byte[] { 1, 2, 3 }));
         try
@@ -187,7 +187,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task J51_AdminUpdate_ManifestThenChunksThatReassemble()
+    public async Task AdminUpdate_ManifestThenChunksThatReassemble()
     {
         var big = RandomNumberGenerator.GetBytes(2 * 393_216 + 5);
         var deploy = DeployFolder(("Rennetor.Admin.exe", new byte[] { 7 }), ("lib/big.bin", big));
@@ -218,7 +218,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task J50_RemoteSupport_RelaysPassBetweenTheAdminAndThePc()
+    public async Task RemoteSupport_RelaysPassBetweenTheAdminAndThePc()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);
@@ -255,7 +255,7 @@ public class BackgroundJobTests
     }
 
     [Fact]
-    public async Task J50_RemoteSupport_StopsWhenEitherSideLeaves()
+    public async Task RemoteSupport_StopsWhenEitherSideLeaves()
     {
         using var server = new ServerHarness();
         using var staying = await server.AdminAsync();

@@ -4,12 +4,12 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Connection and session-start jobs (J2, J4, J10–J13), each sent as the Admin's AdminService or the kiosk's ClientService sends it (the kiosk's J3, J5–J8 and J20 run through ClientService in KioskJobTests).</summary>
+/// <summary>Connection and session-start jobs, each sent as the Admin's AdminService or the kiosk's ClientService sends it (the kiosk's own jobs run through ClientService in KioskJobTests).</summary>
 [Collection("Database")]
 public class ConnectionJobTests
 {
     [Fact]
-    public async Task J2_AdminReAuthenticates_WrongPasswordIsRefused()
+    public async Task AdminReAuthenticates_WrongPasswordIsRefused()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -25,7 +25,7 @@ public class ConnectionJobTests
     }
 
     [Fact]
-    public async Task J4_KioskDisconnects_AdminsSeeThePcOffline()
+    public async Task KioskDisconnects_AdminsSeeThePcOffline()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -37,7 +37,7 @@ public class ConnectionJobTests
     }
 
     [Fact]
-    public async Task J10_PrepaidPaidUpFront_SessionIsPaidAtStart()
+    public async Task PrepaidPaidUpFront_SessionIsPaidAtStart()
     {
         using var server = new ServerHarness(db => db.EnsureDefaultPricingProfile());
         using var admin = await server.AdminAsync();
@@ -55,7 +55,7 @@ public class ConnectionJobTests
     }
 
     [Fact]
-    public async Task J11_PostpaidForGuestAndForMember()
+    public async Task PostpaidForGuestAndForMember()
     {
         int saraId = 0;
         using var server = new ServerHarness(db => { db.EnsureDefaultPricingProfile(); saraId = AddMember(db, "sara", "pw1", 100000m); });
@@ -78,7 +78,7 @@ public class ConnectionJobTests
     }
 
     [Fact]
-    public async Task J12_AdminLogsMemberOntoPc()
+    public async Task AdminLogsMemberOntoPc()
     {
         int saraId = 0;
         using var server = new ServerHarness(db => { db.EnsureDefaultPricingProfile(); saraId = AddMember(db, "sara", "pw1", 100000m); });
@@ -95,7 +95,7 @@ public class ConnectionJobTests
     }
 
     [Fact]
-    public async Task J13_BatchStartPrepaidAndPostpaid()
+    public async Task BatchStartPrepaidAndPostpaid()
     {
         using var server = new ServerHarness(db => db.EnsureDefaultPricingProfile());
         using var admin = await server.AdminAsync();

@@ -7,14 +7,14 @@ using Rennetor.Shared.Network;
 namespace Rennetor.Tests.Server;
 
 /// <summary>
-/// The remote file manager (J50): the Admin's RemoteFileTransferSide against the kiosk's
+/// The remote file manager: the Admin's RemoteFileTransferSide against the kiosk's
 /// ClientService and FileTransferAgent, relayed through the real server.
 /// </summary>
 [Collection("Database")]
 public class FileTransferTests
 {
     [Fact]
-    public async Task J50_FileManager_FolderRenameListDeleteAndAFileBothWays_ThroughTheRelay()
+    public async Task FileManager_FolderRenameListDeleteAndAFileBothWays_ThroughTheRelay()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();

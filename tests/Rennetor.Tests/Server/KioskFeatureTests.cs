@@ -13,7 +13,7 @@ public class KioskFeatureTests
     private const int Pepsi = 1;    // seeded product: price 30000, stock 100
 
     [Fact]
-    public async Task J33_KioskTransfersBalanceToAnotherMember()
+    public async Task KioskTransfersBalanceToAnotherMember()
     {
         using var server = new ServerHarness();
         var kiosk = await KioskWithMemberAsync(server, 1, "demo", "demo123");
@@ -29,7 +29,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J35_KioskOrderIsAcceptedOrDeclined_ThePcHearsIt()
+    public async Task KioskOrderIsAcceptedOrDeclined_ThePcHearsIt()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -52,7 +52,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J35_OrderForAProductTakenOffTheMenu_IsDeclinedAndCostsNothing()
+    public async Task OrderForAProductTakenOffTheMenu_IsDeclinedAndCostsNothing()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -68,7 +68,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J43_KioskGiftsOffer_AdminApproves()
+    public async Task KioskGiftsOffer_AdminApproves()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -92,7 +92,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J45_KioskSeatRequest_AdminDecisionReachesKiosk()
+    public async Task KioskSeatRequest_AdminDecisionReachesKiosk()
     {
         // A server in a day-first culture still reads the kiosk's 1 June as 1 June.
         using var culture = ServerHarness.InCulture("tr-TR");
@@ -114,7 +114,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J46_KioskHelpRequestAndMessageReply_ReachAdmin()
+    public async Task KioskHelpRequestAndMessageReply_ReachAdmin()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -128,7 +128,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J47_KioskCommunityFeatures()
+    public async Task KioskCommunityFeatures()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -161,7 +161,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J48_KioskThemeImageAndAppIcon()
+    public async Task KioskThemeImageAndAppIcon()
     {
         using var server = new ServerHarness();
         var image = RandomNumberGenerator.GetBytes(400_000);
@@ -183,7 +183,7 @@ public class KioskFeatureTests
     }
 
     [Fact]
-    public async Task J49_PersonalFiles_UploadThenDownload()
+    public async Task PersonalFiles_UploadThenDownload()
     {
         using var server = new ServerHarness();
         server.Db.AddMember(new Member { Username = "pia", FullName = "pia", Balance = 1000 }, "pw");

@@ -6,12 +6,12 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>The kiosk's main jobs (J3, J5–J8, J20), run through the Client's own ClientService against the real server.</summary>
+/// <summary>The kiosk's main jobs (connect, sign-up, login, logout, staff at the kiosk, offline sessions), run through the Client's own ClientService against the real server.</summary>
 [Collection("Database")]
 public class KioskJobTests
 {
     [Fact]
-    public async Task J3_KioskConnectsAndGetsPushes_UnknownPcIsRefused()
+    public async Task KioskConnectsAndGetsPushes_UnknownPcIsRefused()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -33,7 +33,7 @@ public class KioskJobTests
     }
 
     [Fact]
-    public async Task J5_MemberLogsInAtKiosk_WrongPasswordIsRefused()
+    public async Task MemberLogsInAtKiosk_WrongPasswordIsRefused()
     {
         using var server = new ServerHarness(db => { db.EnsureDefaultPricingProfile(); AddMember(db, "sara", "pw1"); });
         var kiosk = await KioskAsync(server, 1);
@@ -53,7 +53,7 @@ public class KioskJobTests
     }
 
     [Fact]
-    public async Task J6_FirstLoginProfileIsSetThenMemberLogsIn()
+    public async Task FirstLoginProfileIsSetThenMemberLogsIn()
     {
         using var server = new ServerHarness(db => { db.EnsureDefaultPricingProfile(); AddMember(db, "newbie", "", firstLogin: true); });
         var kiosk = await KioskAsync(server, 1);
@@ -77,7 +77,7 @@ public class KioskJobTests
     }
 
     [Fact]
-    public async Task J7_MemberLogsOut_SessionEndsAndIsSettledFromWallet()
+    public async Task MemberLogsOut_SessionEndsAndIsSettledFromWallet()
     {
         using var server = new ServerHarness(db =>
         {
@@ -105,7 +105,7 @@ public class KioskJobTests
     }
 
     [Fact]
-    public async Task J7_StartFeeStaysOutOfTheBudget_AndIsTakenWithTheTimePlayed()
+    public async Task StartFeeStaysOutOfTheBudget_AndIsTakenWithTheTimePlayed()
     {
         using var server = new ServerHarness(db =>
         {
@@ -132,7 +132,7 @@ public class KioskJobTests
     }
 
     [Fact]
-    public async Task J8_StaffAtKiosk_GuestSessionUnlockAndMemberLogin()
+    public async Task StaffAtKiosk_GuestSessionUnlockAndMemberLogin()
     {
         int saraId = 0;
         using var server = new ServerHarness(db =>
@@ -170,7 +170,7 @@ public class KioskJobTests
     }
 
     [Fact]
-    public async Task J20_OfflineReportsAreApplied_LocalSessionCountsDown()
+    public async Task OfflineReportsAreApplied_LocalSessionCountsDown()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();

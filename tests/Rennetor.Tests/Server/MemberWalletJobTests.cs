@@ -5,7 +5,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J28–J38: members, wallet, sales, stock, settling a bill and debts, with the payloads AdminService sends (the kiosk's J33 and J35 run through ClientService in KioskFeatureTests).</summary>
+/// <summary>Members, wallet, sales, stock, settling a bill and debts, with the payloads AdminService sends (the kiosk's balance transfer and orders run through ClientService in KioskFeatureTests).</summary>
 [Collection("Database")]
 public class MemberWalletJobTests
 {
@@ -13,7 +13,7 @@ public class MemberWalletJobTests
     private const int Pepsi = 1;    // seeded product: price 30000, stock 100
 
     [Fact]
-    public async Task J28_MemberIsAddedUpdatedAndDeleted()
+    public async Task MemberIsAddedUpdatedAndDeleted()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -36,7 +36,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J29_AccountFlagsReachTheMemberRow()
+    public async Task AccountFlagsReachTheMemberRow()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -70,7 +70,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J30_NotesAreAddedListedAndCleared()
+    public async Task NotesAreAddedListedAndCleared()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -88,7 +88,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J31_MemberLookupsReply()
+    public async Task MemberLookupsReply()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -107,7 +107,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J32_TopUpAndWithdrawAreToldToTheMembersPc_AdjustChangesTheRow()
+    public async Task TopUpAndWithdrawAreToldToTheMembersPc_AdjustChangesTheRow()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -129,7 +129,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J34_ProductsAreSoldToAMemberAndToAGuest_StockFollows()
+    public async Task ProductsAreSoldToAMemberAndToAGuest_StockFollows()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -152,7 +152,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J36_StockIsAdjustedAndCounted()
+    public async Task StockIsAdjustedAndCounted()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -170,7 +170,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J37_BillIsSettled_SessionAndProduct()
+    public async Task BillIsSettled_SessionAndProduct()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -196,7 +196,7 @@ public class MemberWalletJobTests
     }
 
     [Fact]
-    public async Task J38_DebtorIsDismissed_SessionDebtMovesToAnotherMember()
+    public async Task DebtorIsDismissed_SessionDebtMovesToAnotherMember()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();

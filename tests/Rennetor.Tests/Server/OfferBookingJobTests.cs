@@ -3,7 +3,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J39–J44: each is sent with the payload the Admin's AdminService builds (the kiosk's J43, J45–J49 run through ClientService in KioskFeatureTests).</summary>
+/// <summary>Voids, reports, expenses, offers and bookings: each is sent with the payload the Admin's AdminService builds (the kiosk's side of offers and bookings runs through ClientService in KioskFeatureTests).</summary>
 [Collection("Database")]
 public class OfferBookingJobTests
 {
@@ -11,7 +11,7 @@ public class OfferBookingJobTests
         server.Db.AddMember(new Member { Username = username, FullName = username, Balance = balance }, "pw");
 
     [Fact]
-    public async Task J39_FinancialCorrections_PayDateTopUpProductAndTimeCreditVoids()
+    public async Task FinancialCorrections_PayDateTopUpProductAndTimeCreditVoids()
     {
         // A day-first server reads the Admin's dates as sent; the pay date is the last day of last month (day 28-31).
         using var culture = ServerHarness.InCulture("en-GB");
@@ -47,7 +47,7 @@ public class OfferBookingJobTests
     }
 
     [Fact]
-    public async Task J40_Reports_SummaryFinancialOfferAnalyticsLeaderboardLogs()
+    public async Task Reports_SummaryFinancialOfferAnalyticsLeaderboardLogs()
     {
         using var culture = ServerHarness.InCulture("en-GB");
         using var server = new ServerHarness();
@@ -75,7 +75,7 @@ public class OfferBookingJobTests
     }
 
     [Fact]
-    public async Task J40_Report_ListsASessionWithTwoPaymentRowsOnce()
+    public async Task Report_ListsASessionWithTwoPaymentRowsOnce()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -89,7 +89,7 @@ public class OfferBookingJobTests
     }
 
     [Fact]
-    public async Task J41_Expenses_AddThenVoid()
+    public async Task Expenses_AddThenVoid()
     {
         using var culture = ServerHarness.InCulture("en-GB");
         using var server = new ServerHarness();
@@ -113,7 +113,7 @@ public class OfferBookingJobTests
     }
 
     [Fact]
-    public async Task J42_OfferPackages_AddAssignPayVoid()
+    public async Task OfferPackages_AddAssignPayVoid()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -144,7 +144,7 @@ public class OfferBookingJobTests
     }
 
     [Fact]
-    public async Task J44_Bookings_AddEditCancelWithLogs()
+    public async Task Bookings_AddEditCancelWithLogs()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();

@@ -7,7 +7,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>The rules J39–J47 rest on: voids and refunds, offers, bookings and leaderboard periods.</summary>
+/// <summary>The rules the offer and booking jobs rest on: voids and refunds, offers, bookings and leaderboard periods.</summary>
 [Collection("Database")]
 public class OfferRuleTests
 {

@@ -5,7 +5,7 @@ using Rennetor.Shared.Network;
 
 namespace Rennetor.Tests.Server;
 
-/// <summary>Jobs J15–J27: session tick, move, player count, time credit, resume and PC control; the kiosk side runs through ClientService except in J23 and J24 (J20, offline sessions, runs through ClientService in KioskJobTests).</summary>
+/// <summary>Session tick, move, player count, time credit, resume and PC control; the kiosk side runs through ClientService except in the screenshot and command-reply jobs (offline sessions run through ClientService in KioskJobTests).</summary>
 [Collection("Database")]
 public class PcControlJobTests
 {
@@ -58,7 +58,7 @@ public class PcControlJobTests
         server.Db.AddMember(new Member { Username = username, FullName = username }, "pw");
 
     [Fact]
-    public async Task J15_TickSendsTimeAndReprices()
+    public async Task TickSendsTimeAndReprices()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);
@@ -74,7 +74,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J16_PostpaidSessionMovesToAnotherPc()
+    public async Task PostpaidSessionMovesToAnotherPc()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1, 2);
@@ -95,7 +95,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J17_PlayerCountChangesOnAPlayStation()
+    public async Task PlayerCountChangesOnAPlayStation()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -107,7 +107,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J18_TimeCreditAddedSingleAndBatch()
+    public async Task TimeCreditAddedSingleAndBatch()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -123,7 +123,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J19_EndedSessionResumesOnAnotherPc()
+    public async Task EndedSessionResumesOnAnotherPc()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1, 2);
@@ -140,7 +140,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J21_PcLocksAndUnlocks()
+    public async Task PcLocksAndUnlocks()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);
@@ -157,7 +157,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J22_ReserveAndOutOfOrderAreStored()
+    public async Task ReserveAndOutOfOrderAreStored()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1, 2);
@@ -180,7 +180,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J23_BatchShutdownReachesEachConnectedPc()
+    public async Task BatchShutdownReachesEachConnectedPc()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedAsync(server, 1, 2);
@@ -193,7 +193,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J24_MessageAndCommandReplyReachTheAskingAdmin()
+    public async Task MessageAndCommandReplyReachTheAskingAdmin()
     {
         using var server = new ServerHarness();
         var (asker, k) = await ConnectedAsync(server, 1);
@@ -216,7 +216,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J25_SafeShutdownIsToldToAdmins()
+    public async Task SafeShutdownIsToldToAdmins()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);
@@ -227,7 +227,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J26_KioskAdminModeShowsOnTheDashboard()
+    public async Task KioskAdminModeShowsOnTheDashboard()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);
@@ -237,7 +237,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J26_SecurityOffFromTheAdminIsNotAdminMode()
+    public async Task SecurityOffFromTheAdminIsNotAdminMode()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);
@@ -253,7 +253,7 @@ public class PcControlJobTests
     }
 
     [Fact]
-    public async Task J27_TelemetryIsStoredAndShown()
+    public async Task TelemetryIsStoredAndShown()
     {
         using var server = new ServerHarness();
         var (admin, k) = await ConnectedKiosksAsync(server, 1);

@@ -7,7 +7,7 @@ namespace Rennetor.Tests.Server;
 public class ServerJobTests
 {
     [Fact]
-    public async Task J1_SeededAdminSignsIn_WrongPasswordIsRefused()
+    public async Task SeededAdminSignsIn_WrongPasswordIsRefused()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
@@ -19,7 +19,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public async Task J9_J14_TimedPrepaidStartsAndStops()
+    public async Task TimedPrepaidStartsAndStops()
     {
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
