@@ -27,7 +27,7 @@ public class FileTransferTests
         await admin.ExpectAsync(MessageType.FileTransferSessionReady, m => (int)m["ComputerNumber"]! == 1);
 
         // Requests go out as AdminService.SendFileTransferRequestAsync sends them; the relayed
-        // replies come back in the envelope AdminService.2 builds from them.
+        // replies come back in the envelope AdminService.MessageHandling builds from them.
         using var remote = new RemoteFileTransferSide(env => admin.SendAsync(MessageType.FileTransferRequest,
             new { ComputerNumber = 1, RequestId = env.RequestId, Op = env.Op, Payload = env.Payload }));
         using var stop = new CancellationTokenSource();
