@@ -17,6 +17,10 @@ public partial class TcpServerService
     int packageId    = (int)payload.OfferPackageId;
     string toUsername = ((string?)payload.ToUsername)?.Trim() ?? "";
 
+    // The giver is the member whose session runs on this PC.
+    if (_sessionService.GetActiveSession(client.ComputerId)?.Session.MemberId != fromMemberId)
+    { await SendError(client, "No active member session."); return; }
+
     var offerPkg = _db.GetOfferPackageById(packageId);
     if (offerPkg == null) { await SendError(client, "Offer package not found."); return; }
 

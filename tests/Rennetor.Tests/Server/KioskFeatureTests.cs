@@ -78,6 +78,13 @@ public class KioskFeatureTests
         int offer = server.Db.AssignOfferToMember(giver, package);
         var kiosk = await KioskWithMemberAsync(server, 1, "gina", "pw");
 
+        // Another member's PC can't name gina as the giver.
+        var other = await KioskWithMemberAsync(server, 2, "demo", "demo123");
+        var refused = Next<string>(h => other.EmpPanelError += h);
+        await other.SubmitGiftRequestAsync(giver, "tom", package);
+        await refused;
+        Assert.Empty(server.Db.GetPendingGiftRequests());
+
         var offers = Next<List<MemberOffer>>(h => kiosk.MemberOfferListReceived += h);
         await kiosk.RequestMemberOffersAsync(giver);
         Assert.Equal(offer, Assert.Single(await offers).Id);
