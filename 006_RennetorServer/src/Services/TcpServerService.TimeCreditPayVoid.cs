@@ -26,6 +26,14 @@ public partial class TcpServerService
         int memberId = d.MemberId != null ? (int)d.MemberId : 0;
         decimal totalMixedDeduct = balanceToDeduct + bonusToDeduct + timeBalanceToDeduct;
 
+        // Only an open credit is settled, so a repeated or stale request takes no wallet funds.
+        var creditToPay = _db.GetTimeCreditById(creditId);
+        if (creditToPay == null || creditToPay.IsPaid || creditToPay.IsVoided)
+        {
+            await SendError(admin, "Time credit not found or already settled.");
+            return;
+        }
+
         // Wallet funds are deducted only for a known member; without a member id the deduct
         // amounts are still recorded on the credit but no wallet changes.
         if (memberId > 0)
