@@ -199,7 +199,7 @@ public partial class TcpServerService
         var clientEmployees = _db.GetEmployees().Where(e => e.IsActive).ToList();
         foreach (var emp in clientEmployees) ResolveGroupPermissions(emp);
         var employeesToSend = clientEmployees.Where(e => e.IsFullAccess || PermissionKey.Has(e.Permissions, "client:secretpanel"))
-            .Select(e => new { e.Username, e.PasswordHash, Permissions = e.Permissions, IsFullAccess = e.IsFullAccess, Name = e.Name.Length > 0 ? e.Name : e.Username })
+            .Select(e => new { e.Username, Permissions = e.Permissions, IsFullAccess = e.IsFullAccess, Name = e.Name.Length > 0 ? e.Name : e.Username })
             .ToList();
         await SendTo(client, NetworkMessage.Create(MessageType.EmployeeHashList, employeesToSend));
 
@@ -279,9 +279,10 @@ public partial class TcpServerService
             }
         }
 
-        // WoL session: client booted while staff had a member selected
+        // WoL session: client booted while staff had a member selected. The device was held
+        // InUse for it above, so only a session resumed on it stops the start.
         if (_pendingWolSessions.TryRemove(computerNumber, out var pending) && pending != null
-            && computer != null && computer.Status == ComputerStatus.Free)
+            && computer != null && !resumedSessionSent)
         {
             var pricingProfile = _db.GetPricingProfileForDeviceType((int)computer.DeviceType);
             var (wolSession, _) = _sessionService.StartMemberSession(
@@ -322,6 +323,7 @@ public partial class TcpServerService
                     await BroadcastMemberUpdateAsync(wolMember.Id);
                 await NotifyAdmins(computer.Number);
             }
+            else ClearComputer(computer.Number);
         }
 
         // Send display mode settings to the remote client

@@ -30,6 +30,10 @@ public class ConnectionJobTests
         using var server = new ServerHarness();
         using var admin = await server.AdminAsync();
         var kiosk = await ConnectedKioskAsync(server, admin, 1);
+        // The staff list pushed to the PC names the admin without a password hash.
+        var staff = await kiosk.ExpectAsync(MessageType.EmployeeHashList);
+        Assert.Equal("admin", (string?)Assert.Single(staff)["Username"]);
+        Assert.Null(staff[0]!["PasswordHash"]);
 
         kiosk.Dispose();
         var status = await admin.ExpectAsync(MessageType.ComputerStatusChanged, c => (int)c["Number"]! == 1 && !(bool)c["IsConnected"]!);
