@@ -67,22 +67,20 @@ namespace Rennetor.Server.Data
         public void DeletePricingProfile(int id)
         {
             using var conn = Open();
-            // Move rates on this profile to the default profile first
+            // Move rates on this profile to another default profile first
             using (var chk = conn.CreateCommand())
             {
-                chk.CommandText = "SELECT Id FROM PricingProfiles WHERE IsDefault=1 LIMIT 1";
+                chk.CommandText = "SELECT Id FROM PricingProfiles WHERE IsDefault=1 AND Id<>@id LIMIT 1";
+                chk.Parameters.AddWithValue("@id", id);
                 var defIdObj = chk.ExecuteScalar();
-                // With no default profile, the rates keep the deleted Id.
-                // EnsureDefaultPricingProfile only re-attaches rates whose PricingProfileId is
-                // NULL, so it will not pick these up.
-                if (defIdObj != null && defIdObj != DBNull.Value)
-                {
-                    using var mv = conn.CreateCommand();
-                    mv.CommandText = "UPDATE Rates SET PricingProfileId=@def WHERE PricingProfileId=@id";
-                    mv.Parameters.AddWithValue("@def", defIdObj);
-                    mv.Parameters.AddWithValue("@id", id);
-                    mv.ExecuteNonQuery();
-                }
+                // With no other default profile (the default itself is deleted), the rates are
+                // unlinked (NULL), so EnsureDefaultPricingProfile attaches them to the default it
+                // creates.
+                using var mv = conn.CreateCommand();
+                mv.CommandText = "UPDATE Rates SET PricingProfileId=@def WHERE PricingProfileId=@id";
+                mv.Parameters.AddWithValue("@def", defIdObj ?? DBNull.Value);
+                mv.Parameters.AddWithValue("@id", id);
+                mv.ExecuteNonQuery();
             }
             using (var del1 = conn.CreateCommand())
             {

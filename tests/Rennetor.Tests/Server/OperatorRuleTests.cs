@@ -130,6 +130,11 @@ public class OperatorRuleTests
         Assert.True(db.GetPricingProfileForDeviceType(0).IsDefault);
         Assert.Equal(60000m, db.GetComputers().First(c => c.Number == 1).RatePerHour);
         Assert.DoesNotContain(db.GetAllPricingProfiles(), p => p.Id == evening.Id);
+
+        // Deleting the default itself: the next start's default takes its rates.
+        db.DeletePricingProfile(db.GetPricingProfileForDeviceType(0).Id);
+        db.EnsureDefaultPricingProfile();
+        Assert.True(db.GetPricingProfileForDeviceType(0).IsDefault);
     }
 
     [Fact]
