@@ -132,9 +132,9 @@ public partial class TcpServerService
             if (timeBalanceToDeduct > 0) creditTypes.Add("Time Credit");
             if (bonusToDeduct > 0) creditTypes.Add("Bonus Credit");
             if (balanceToDeduct > 0) creditTypes.Add("Balance");
-            paymentType = PaymentType.Cash;
-            // Labeled Cash only for the log's PaymentType field; methodName carries the real
-            // credit description, and falls back to "Balance" when no credit was used.
+            paymentType = PaymentType.Balance;
+            // methodName carries the real credit description, and falls back to "Balance" when no
+            // credit was used.
             methodName = creditTypes.Count > 0 ? string.Join(" + ", creditTypes) : "Balance";
         }
 
@@ -205,8 +205,8 @@ public partial class TcpServerService
         // the new balance right away.
         if (session?.MemberId != null)
         {
-            // Runs on the possibly reduced TotalCost, and its return value is the balance pushed
-            // to the client PC.
+            // Runs on the possibly reduced TotalCost; its return value is the bonus earned, pushed
+            // to the client PC as the amount added beside the balance read afresh.
             var newBalance = _db.ApplyCashbackAndMilestones(session.MemberId.Value, session.TotalCost, false, true);
             await BroadcastMemberUpdateAsync(session.MemberId.Value);
             await PushMemberOffersToClientPCAsync(session.MemberId.Value);

@@ -160,6 +160,7 @@ public class WalletRuleTests
 
         await admin.SendAsync(MessageType.MarkSessionPaid, pay);
         await admin.ExpectAsync(MessageType.UnpaidSessionList);
+        Assert.Equal(PaymentType.Balance, server.Db.GetLogs().Single(l => l.Action == "payment_received").PaymentMethod);
         await admin.SendAsync(MessageType.MarkSessionPaid, pay);
         Assert.Equal("Session already marked paid.", (string?)(await admin.ExpectAsync(MessageType.Success, s => ((string?)s["Message"])!.Contains("already")))["Message"]);
         Assert.Equal(40000m, server.Db.GetMemberBalance(id));
