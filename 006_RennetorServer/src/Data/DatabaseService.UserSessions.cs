@@ -263,16 +263,15 @@ public partial class DatabaseService
 
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = $@"SELECT sp.Id,sp.SessionId,sp.ProductName,sp.Quantity,sp.UnitPrice,sp.TotalPrice,
+            cmd.CommandText = @"SELECT sp.Id,sp.SessionId,sp.ProductName,sp.Quantity,sp.UnitPrice,sp.TotalPrice,
                         COALESCE(sp.IsPaid,0),COALESCE(sp.IsVoid,0),COALESCE(sp.PaymentMethodId,0),sp.AddedAt,
                         COALESCE(sp.PaidByName,''),COALESCE(sp.AddedByName,''),COALESCE(sp.UserSessionId,0),
                         COALESCE(pm.Name,''),COALESCE(pm.BankAccount,''),COALESCE(sp.DiscountApplied,'0'),sp.DiscountOfferId,
-                        COALESCE(ft.TimeBalanceDeducted,0) as TimeBalanceDeducted,
-                        COALESCE(ft.BonusDeducted,0) as BonusDeducted,
-                        COALESCE(ft.BalanceDeducted,0) as BalanceDeducted
+                        0 as TimeBalanceDeducted,
+                        COALESCE(sp.BonusDeducted,0) as BonusDeducted,
+                        COALESCE(sp.BalanceDeducted,0) as BalanceDeducted
                     FROM SessionProducts sp
                     LEFT JOIN PaymentMethods pm ON pm.Id = sp.PaymentMethodId
-                    LEFT JOIN {LiveTransactionTotals} ft ON ft.SessionId = sp.SessionId
                     WHERE sp.UserSessionId = @usId
                        OR (sp.UserSessionId IS NULL AND sp.SessionId IN (SELECT Id FROM Sessions WHERE UserSessionId=@usId))
                     ORDER BY sp.AddedAt";

@@ -182,6 +182,9 @@ public class MemberWalletJobTests
         await Ok(admin);
         await admin.ExpectAsync(MessageType.UnpaidSessionList);
         Assert.True(server.Db.GetSession(sessionId)!.IsPaid);
+        // A product on that session shows its own split, not the session payment's.
+        var onSession = server.Db.AddProductToSession(sessionId, Pepsi, 1, "admin", server.Db.GetOrCreateUserSession(id), id);
+        Assert.Equal(0m, server.Db.GetUserSessionData(id)!.Products.Single(p => p.Id == onSession.Id).BalanceDeducted);
 
         await admin.SendAsync(MessageType.MarkProductPaid, new { MemberId = id, ProductId = sp.Id, PaymentMethodId = Cash, BalanceToDeduct = 0m, BonusToDeduct = 0m, DiscountToDeduct = 0m, DiscountOfferId = (int?)null });
         await Ok(admin);
@@ -189,9 +192,15 @@ public class MemberWalletJobTests
         Assert.True(server.Db.GetUserSessionData(id)!.Products.Single(p => p.Id == sp.Id).IsPaid);
 
         var credit = server.Db.AddTimeCredit(id, 5000m, false, "");
-        await admin.SendAsync(MessageType.MarkTimeCreditPaid, new { MemberId = id, CreditId = credit.Id, PaymentMethodId = (int?)Cash, BalanceToDeduct = 2000m, BonusToDeduct = 0m, TimeBalanceToDeduct = 0m, PayableAmount = (decimal?)null });
+        var payCredit = new { MemberId = id, CreditId = credit.Id, PaymentMethodId = (int?)Cash, BalanceToDeduct = 2000m, BonusToDeduct = 0m, TimeBalanceToDeduct = 0m, PayableAmount = (decimal?)null };
+        await admin.SendAsync(MessageType.MarkTimeCreditPaid, payCredit);
         await Ok(admin);
         Assert.True(server.Db.GetTimeCreditById(credit.Id)!.IsPaid);
+        Assert.Equal(40000m - 2000m, server.Db.GetMemberBalance(id));
+
+        // Sent again, the settled credit takes nothing more.
+        await admin.SendAsync(MessageType.MarkTimeCreditPaid, payCredit);
+        await admin.ExpectAsync(MessageType.Error);
         Assert.Equal(40000m - 2000m, server.Db.GetMemberBalance(id));
     }
 
