@@ -139,7 +139,6 @@ public partial class AdminService
                 "--server-ip",   App.ServerIp,
                 "--server-port", App.Port.ToString(),
                 "--username",    App.Username,
-                "--password",    App.Password,
             };
             var updaterStartInfo = new System.Diagnostics.ProcessStartInfo
             {

@@ -102,7 +102,7 @@ public partial class NewMemberWindow : Window
         var    bd        = GetBirthDate();
         // The date is sent as ISO text in the Gregorian calendar, e.g. 1990-03-07, or null when no
         // date was picked.
-        string? birthStr = bd.HasValue ? bd.Value.ToString("yyyy-MM-dd") : null;
+        string? birthStr = bd.HasValue ? bd.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : null;
 
         // Disabled before the await so a second click or Enter cannot submit the same member
         // twice.
@@ -112,8 +112,8 @@ public partial class NewMemberWindow : Window
             0, typeId, firstLoginOnly: quickOn, birthDate: birthStr);
 
         // Setting DialogResult on a modal closes it. This line is reached only after
-        // AddMemberAsync completes.
-        DialogResult = true;
+        // AddMemberAsync completes, and skipped when Escape closed the dialog meanwhile.
+        if (IsVisible) DialogResult = true;
     }
 
     /// <summary>

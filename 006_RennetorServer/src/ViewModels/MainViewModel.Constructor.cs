@@ -56,15 +56,19 @@ public partial class MainViewModel : INotifyPropertyChanged
         _tcpServer.ComputerStatusChanged += pc =>
             App.Current?.Dispatcher.BeginInvoke((Action)(() =>
             {
-                // A station with Id 0 is kept only in _pendingPcs, keyed by PcNumber, and the
-                // handler returns without rebuilding the list. A repeat for the same number keeps
-                // the first instance and only resets its Id to 0.
+                // A station with Id 0 is kept in _pendingPcs, keyed by PcNumber, and shown at once
+                // without rebuilding the list. A repeat for the same number keeps the first
+                // instance and only resets its Id to 0.
                 if (pc != null && pc.Id == 0)
                 {
                     if (_pendingPcs.TryGetValue(pc.Number, out var existing))
                         existing.Id = 0;
                     else
+                    {
                         _pendingPcs[pc.Number] = pc;
+                        Computers.Add(pc);
+                        SortComputersByNumber();
+                    }
                     return;
                 }
 
