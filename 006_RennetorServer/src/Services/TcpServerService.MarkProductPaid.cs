@@ -27,6 +27,14 @@ public partial class TcpServerService
         decimal bonusToDeduct   = data?.BonusToDeduct    != null ? (decimal)data.BonusToDeduct    : 0;
         decimal discountToDeduct= data?.DiscountToDeduct != null ? (decimal)data.DiscountToDeduct : 0;
 
+        // A product already paid or voided is not settled again, so a repeated request takes no
+        // wallet funds.
+        if (_db.GetUserSessionData(memberId)?.Products.FirstOrDefault(p => p.Id == productId) is { IsPaid: true } or { IsVoid: true })
+        {
+            await SendError(client, "Product already paid or voided.");
+            return;
+        }
+
         // Charge balance + bonus credit
         decimal totalCharged = balanceToDeduct + bonusToDeduct;
         if (balanceToDeduct > 0) _db.DeductBalance(memberId, balanceToDeduct);

@@ -190,6 +190,10 @@ public class MemberWalletJobTests
         await Ok(admin);
         await admin.ExpectAsync(MessageType.UserSessionData);
         Assert.True(server.Db.GetUserSessionData(id)!.Products.Single(p => p.Id == sp.Id).IsPaid);
+        // Sent again with balance, the paid product takes nothing.
+        await admin.SendAsync(MessageType.MarkProductPaid, new { MemberId = id, ProductId = sp.Id, PaymentMethodId = 0, BalanceToDeduct = 1000m, BonusToDeduct = 0m, DiscountToDeduct = 0m, DiscountOfferId = (int?)null });
+        await admin.ExpectAsync(MessageType.Error);
+        Assert.Equal(40000m, server.Db.GetMemberBalance(id));
 
         var credit = server.Db.AddTimeCredit(id, 5000m, false, "");
         var payCredit = new { MemberId = id, CreditId = credit.Id, PaymentMethodId = (int?)Cash, BalanceToDeduct = 2000m, BonusToDeduct = 0m, TimeBalanceToDeduct = 0m, PayableAmount = (decimal?)null };
