@@ -45,6 +45,9 @@ internal class Program
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             var form = new UpdateProgressForm();
+            // The handle is made now, on the thread that runs the form, so the worker's progress
+            // and close calls are marshalled to it even before Application.Run starts.
+            _ = form.Handle;
 
             ThreadPool.QueueUserWorkItem(_ =>
             {
